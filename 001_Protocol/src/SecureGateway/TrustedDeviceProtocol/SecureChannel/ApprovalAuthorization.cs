@@ -1,0 +1,96 @@
+using System.Text;
+using System.Text.Json.Serialization;
+
+namespace SolreVan.TrustedDeviceProtocol.SecureChannel;
+
+/// <summary>
+/// Desktop-issued challenge shown during passwordless unlock. The signed
+/// payload binds the challenge, approving device, session, nonce and expiry.
+/// </summary>
+public sealed record TrustedDeviceUnlockAuthorization
+{
+    [JsonPropertyName("requirement")]
+    public required TrustedDeviceAuthorizationRequirement Requirement { get; init; }
+
+    [JsonPropertyName("challengeId")]
+    public Guid? ChallengeId { get; init; }
+
+    [JsonPropertyName("deviceId")]
+    public Guid? DeviceId { get; init; }
+
+    [JsonPropertyName("authenticationSessionId")]
+    public Guid? AuthenticationSessionId { get; init; }
+
+    [JsonPropertyName("nonce")]
+    public string? NonceBase64 { get; init; }
+
+    [JsonPropertyName("expiresAtUnixMilliseconds")]
+    public long? ExpiresAtUnixMilliseconds { get; init; }
+
+    [JsonPropertyName("registrationRequired")]
+    public bool RegistrationRequired { get; init; }
+
+    [JsonPropertyName("signingPayloadBase64")]
+    public string SigningPayloadBase64 => Convert.ToBase64String(BuildSigningPayload());
+
+    public byte[] BuildSigningPayload()
+    {
+        if (ChallengeId is not { } challenge ||
+            DeviceId is not { } device ||
+            AuthenticationSessionId is not { } session ||
+            string.IsNullOrWhiteSpace(NonceBase64) ||
+            ExpiresAtUnixMilliseconds is not { } expires ||
+            (Requirement == TrustedDeviceAuthorizationRequirement.Standard && RegistrationRequired))
+            throw new InvalidOperationException("The trusted-device authorization challenge is incomplete.");
+
+        var action = Requirement switch
+        {
+            TrustedDeviceAuthorizationRequirement.Standard => "TrustedDeviceStandard",
+            TrustedDeviceAuthorizationRequirement.Biometric => "TrustedDeviceBiometric",
+            _ => throw new InvalidOperationException("The trusted-device authorization requirement is invalid.")
+        };
+        var payload = string.Join(
+            '|',
+            "SolvaVia",
+            action,
+            "v1",
+            challenge.ToString("N"),
+            device.ToString("N"),
+            session.ToString("N"),
+            NonceBase64,
+            expires.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            RegistrationRequired ? "register" : "verify");
+        return Encoding.UTF8.GetBytes(payload);
+    }
+
+    public static TrustedDeviceUnlockAuthorization Standard(
+        Guid challengeId,
+        Guid deviceId,
+        Guid authenticationSessionId,
+        string nonceBase64,
+        long expiresAtUnixMilliseconds) =>
+        new()
+        {
+            Requirement = TrustedDeviceAuthorizationRequirement.Standard,
+            ChallengeId = challengeId,
+            DeviceId = deviceId,
+            AuthenticationSessionId = authenticationSessionId,
+            NonceBase64 = nonceBase64,
+            ExpiresAtUnixMilliseconds = expiresAtUnixMilliseconds,
+            RegistrationRequired = false
+        };
+}
+
+/// <summary>Signed answer to a Desktop authorization challenge.</summary>
+public sealed record TrustedDeviceUnlockProof(
+    [property: JsonPropertyName("challengeId")]
+    Guid ChallengeId,
+    [property: JsonPropertyName("signature")]
+    string SignatureBase64,
+    [property: JsonPropertyName("publicKey")]
+    string? PublicKeyBase64 = null);
+
+/// <summary>Unsigned mobile biometric capability report.</summary>
+public sealed record TrustedDeviceBiometricCapabilityReport(
+    [property: JsonPropertyName("strongBiometricAvailable")]
+    bool StrongBiometricAvailable);

@@ -1,0 +1,7 @@
+namespace SolvaVia.Core.Commercial
+{
+    public sealed record EntitlementEnvelope(
+        string KeyId,
+        string Payload,
+        string Signature);
+}

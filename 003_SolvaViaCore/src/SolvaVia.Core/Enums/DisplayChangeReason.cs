@@ -1,0 +1,12 @@
+namespace SolvaVia.Core.Enums
+{
+    public enum DisplayChangeReason
+    {
+        Initialization = 0,
+        DisplaySettingsChanged,
+        PowerResume,
+        SessionReconnect,
+        ManualRefresh,
+        Recovery,
+    }
+}

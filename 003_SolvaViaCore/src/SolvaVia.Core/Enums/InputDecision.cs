@@ -1,0 +1,9 @@
+namespace SolvaVia.Core.Enums
+{
+    public enum InputDecision
+    {
+        Forward = 0,
+        Suppress,
+        TriggerLock,
+    }
+}

@@ -1,0 +1,8 @@
+namespace SolvaVia.Core.Enums
+{
+    public enum LicensePaymentModel
+    {
+        Monthly = 0,
+        Permanent,
+    }
+}

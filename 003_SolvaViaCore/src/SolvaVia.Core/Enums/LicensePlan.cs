@@ -1,0 +1,8 @@
+namespace SolvaVia.Core.Enums
+{
+    public enum LicensePlan
+    {
+        Personal = 0,
+        Family,
+    }
+}

@@ -1,0 +1,10 @@
+namespace SolvaVia.Core.Enums
+{
+    public enum LocalNotificationResult
+    {
+        Sent = 0,
+        Disabled,
+        Unavailable,
+        Failed,
+    }
+}

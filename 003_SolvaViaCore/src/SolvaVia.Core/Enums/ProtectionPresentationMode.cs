@@ -1,0 +1,8 @@
+namespace SolvaVia.Core.Enums
+{
+    public enum ProtectionPresentationMode
+    {
+        Visible = 0,
+        Confidential,
+    }
+}

@@ -1,0 +1,10 @@
+namespace SolvaVia.Core.Enums;
+
+public enum RecoveryMediaCandidateState
+{
+    Blank,
+    ActiveEnrollment,
+    RevokedEnrollment,
+    UnrecognizedArtifact,
+    UnreadableArtifact
+}

@@ -1,0 +1,7 @@
+namespace SolvaVia.Core.Enums;
+
+public enum RecoveryMediaStatus
+{
+    Active = 0,
+    Revoked
+}

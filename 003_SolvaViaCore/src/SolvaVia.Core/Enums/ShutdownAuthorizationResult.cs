@@ -1,0 +1,9 @@
+namespace SolvaVia.Core.Enums
+{
+    public enum ShutdownAuthorizationResult
+    {
+        Authorized = 0,
+        Cancelled,
+        Failed
+    }
+}

@@ -1,0 +1,8 @@
+namespace SolvaVia.Core.Enums
+{
+    public enum TemporaryRecoveryGrantStatus
+    {
+        Active = 0,
+        Revoked,
+    }
+}

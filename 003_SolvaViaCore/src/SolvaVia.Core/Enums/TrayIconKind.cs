@@ -1,0 +1,10 @@
+namespace SolvaVia.Core.Enums
+{
+    public enum TrayIconKind
+    {
+        Active = 0,
+        Suspended,
+        Locking,
+        Attention,
+    }
+}

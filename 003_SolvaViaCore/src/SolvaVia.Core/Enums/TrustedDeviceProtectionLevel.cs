@@ -1,0 +1,8 @@
+namespace SolvaVia.Core.Enums
+{
+    public enum TrustedDeviceProtectionLevel
+    {
+        Standard = 0,
+        Biometric
+    }
+}

@@ -1,0 +1,9 @@
+namespace SolvaVia.Core.Enums
+{
+    public enum TrustedDeviceStatus
+    {
+        Active = 0,
+        Suspended,
+        Revoked,
+    }
+}

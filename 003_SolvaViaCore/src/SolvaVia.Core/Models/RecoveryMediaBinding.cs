@@ -1,0 +1,3 @@
+namespace SolvaVia.Core.Models;
+
+public sealed record RecoveryMediaBinding(int Version, string HashBase64);

@@ -1,0 +1,12 @@
+namespace SolvaVia.Core.Models
+{
+    /// <summary>
+    /// Результат чтения, сохранения или инициализации настроек.
+    /// </summary>
+    public sealed record SettingsOperationResult(bool IsSuccess, ApplicationSettings Settings, string Message)
+    {
+        public static SettingsOperationResult Success(ApplicationSettings settings, string message) => new(true, settings, message);
+
+        public static SettingsOperationResult Failure(ApplicationSettings settings, string message) => new(false, settings, message);
+    }
+}

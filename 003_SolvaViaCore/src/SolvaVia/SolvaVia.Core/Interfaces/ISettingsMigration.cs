@@ -1,0 +1,8 @@
+using SolvaVia.Core.Models;
+
+namespace SolvaVia.Core.Interfaces;
+
+public interface ISettingsMigration
+{
+    SettingsMigrationResult Migrate(SettingsRecord source);
+}

@@ -1,0 +1,6 @@
+namespace SolvaVia.Core.Interfaces;
+
+public interface IWindowsSessionLockService
+{
+    Task<bool> LockWindowsAsync(CancellationToken cancellationToken = default);
+}

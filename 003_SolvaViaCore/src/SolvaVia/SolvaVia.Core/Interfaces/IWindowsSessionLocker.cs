@@ -1,0 +1,6 @@
+namespace SolvaVia.Core.Interfaces;
+
+public interface IWindowsSessionLocker
+{
+    bool TryLock();
+}

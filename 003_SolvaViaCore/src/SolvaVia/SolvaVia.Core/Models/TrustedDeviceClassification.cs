@@ -1,0 +1,19 @@
+using SolvaVia.Core.Enums;
+
+namespace SolvaVia.Core.Models;
+
+/// <summary>Classification ergonomique des appareils de confiance.</summary>
+public static class TrustedDeviceClassification
+{
+    /// <summary>
+    /// - materiel (cles de securite FIDO2 physiques) ;
+    /// - mobile (iOS, dont la variante associee par QR Code) ;
+    /// - tout le reste : Autres.
+    /// </summary>
+    public static TrustedDeviceCategory Categorize(TrustedDeviceType deviceType) => deviceType switch
+    {
+        TrustedDeviceType.SecurityKey => TrustedDeviceCategory.Hardware,
+        TrustedDeviceType.Ios or TrustedDeviceType.IosQrCode => TrustedDeviceCategory.Mobile,
+        _ => TrustedDeviceCategory.Other,
+    };
+}

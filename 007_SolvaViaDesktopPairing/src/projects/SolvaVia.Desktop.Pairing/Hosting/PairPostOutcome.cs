@@ -1,0 +1,8 @@
+namespace SolvaVia.Desktop.Pairing.Hosting;
+
+public enum PairPostOutcome
+{
+    Accepted,
+    NoActiveChallenge,
+    InvalidResponse
+}

@@ -1,0 +1,7 @@
+namespace SolvaVia.Desktop.Pairing.Hosting;
+
+public enum PairingPurpose
+{
+    WebCompanionTemporary,
+    InstalledCompanionPermanent
+}

@@ -1,0 +1,6 @@
+namespace SolvaVia.UI.Interop;
+
+public interface IWindowHandleProvider
+{
+    WindowHandleResult GetCurrentWindowHandle();
+}

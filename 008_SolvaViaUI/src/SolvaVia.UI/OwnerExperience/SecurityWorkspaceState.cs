@@ -1,0 +1,10 @@
+namespace SolvaVia.UI.OwnerExperience;
+
+public enum SecurityPage
+{
+    ProtectionLevel,
+    AccessMethods,
+    TrustedDevices,
+    RecoveryMedia,
+    TemporaryAccess
+}

@@ -1,0 +1,82 @@
+namespace SolvaVia.Services.Lifetime;
+
+using System.Diagnostics;
+using SolvaVia.Core.Enums;
+using SolvaVia.Core.Interfaces;
+using SolvaVia.Core.Models;
+
+public sealed partial class ShutdownCoordinator : IApplicationShutdownCoordinator
+{
+    private readonly IApplicationShutdownAdapter _adapter;
+    private readonly IApplicationEventLogger? _logger;
+    private readonly IClock? _clock;
+    private readonly object _sync = new();
+    private Task<ApplicationExitResult>? _activeExit;
+    private bool _isShuttingDown;
+
+    public ShutdownCoordinator(
+        IApplicationShutdownAdapter adapter,
+        IApplicationEventLogger? logger = null,
+        IClock? clock = null)
+    {
+        _adapter = adapter;
+        _logger = logger;
+        _clock = clock;
+    }
+
+    public bool IsShuttingDown
+    {
+        get
+        {
+            lock (_sync) return _isShuttingDown;
+        }
+    }
+
+    public Task<ApplicationExitResult> RequestExitAsync(CancellationToken cancellationToken = default) =>
+        GetOrStartExitAsync(requiresUserAuthorization: true, cancellationToken);
+
+    public Task<ApplicationExitResult> ShutdownForSessionEndingAsync(CancellationToken cancellationToken = default) =>
+        GetOrStartExitAsync(requiresUserAuthorization: false, cancellationToken);
+
+    private Task<ApplicationExitResult> GetOrStartExitAsync(
+        bool requiresUserAuthorization,
+        CancellationToken cancellationToken)
+    {
+        lock (_sync)
+        {
+            if (_activeExit is not null) return _activeExit;
+
+            _isShuttingDown = true;
+            _activeExit = ExitCoreAsync(requiresUserAuthorization, cancellationToken);
+            return _activeExit;
+        }
+    }
+
+    private async Task SafeLogAsync(
+        ApplicationEventLevel level,
+        string eventName,
+        string outcome,
+        Type? exceptionType = null)
+    {
+        if (_logger is null) return;
+
+        try
+        {
+            await _logger.WriteAsync(new ApplicationEvent(
+                _clock?.UtcNow ?? System.TimeProvider.System.GetUtcNow(),
+                level,
+                eventName,
+                "ShutdownCoordinator",
+                outcome,
+                exceptionType?.FullName,
+                null,
+                null,
+                null),
+                CancellationToken.None).ConfigureAwait(false);
+        }
+        catch (Exception exception)
+        {
+            Trace.TraceWarning("Shutdown logging unavailable: {0}", exception.GetType().Name);
+        }
+    }
+}
