@@ -10,18 +10,6 @@ using SolreVan.TrustedDeviceProtocol.Tokens;
 
 namespace SolreVan.TrustedDeviceProtocol.SecureChannel;
 
-/// <summary>Why a resumption attempt did or did not produce a session.</summary>
-public enum SessionResumeOutcome
-{
-    Resumed,
-    UnknownDevice,
-    TokenInvalidSignature,
-    TokenExpired,
-    TokenRevoked,
-    TokenDeviceMismatch,
-    ProofInvalid,
-}
-
 /// <param name="SessionKeys">The fresh, forward-secret session keys. Null unless <see cref="Outcome"/> is <see cref="SessionResumeOutcome.Resumed"/>.</param>
 public readonly record struct SessionResumeResult(
     SessionResumeOutcome Outcome,

@@ -29,14 +29,6 @@ public static class TrustTokenIssuer
     }
 }
 
-public enum TrustTokenValidationResult
-{
-    Valid,
-    InvalidSignature,
-    Expired,
-    Revoked,
-}
-
 public static class TrustTokenValidator
 {
     public static async Task<TrustTokenValidationResult> ValidateAsync(

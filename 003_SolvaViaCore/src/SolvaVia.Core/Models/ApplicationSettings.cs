@@ -14,7 +14,7 @@ public sealed record ApplicationSettings
 
     public static readonly TimeSpan MinimumInactivityDelay = TimeSpan.FromSeconds(30);
     public static readonly TimeSpan MaximumInactivityDelay = TimeSpan.FromHours(24);
-    public static readonly KeyboardShortcut DefaultProtectionShortcut = new(Control: true, Alt: false, Shift: true, Key: "L");
+    public static readonly KeyboardShortcut DefaultProtectionShortcut = new(Ctrl: true, Alt: false, Shift: true, Key: "L");
     public const int MinimumAmbientBackgroundVisibilityPercent = 70;
     public const int MaximumAmbientBackgroundVisibilityPercent = 115;
     public const int DefaultAmbientBackgroundVisibilityPercent = 100;
@@ -192,7 +192,7 @@ public sealed record ApplicationSettings
 
     public InactivitySettings ToInactivitySettings()
     {
-        return new InactivitySettings(this.InactivityDelay, TimeSpan.FromMilliseconds(500), requireExplicitMouseMotion: true);
+        return new InactivitySettings(this.InactivityDelay, TimeSpan.FromMilliseconds(500), isEnabled: true);
     }
 
     public SettingsRecord ToRecord()

@@ -1,3 +1,4 @@
+using System.IO;
 namespace SolvaVia.Core.Models;
 
 public sealed record CredentialConfiguration

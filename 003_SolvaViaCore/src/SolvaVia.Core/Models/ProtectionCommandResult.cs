@@ -4,6 +4,6 @@ namespace SolvaVia.Core.Models;
 
 public sealed record ProtectionCommandResult(ProtectionCommandStatus Status, string Message)
 {
-    public bool IsSuccess => Status is ProtectionCommandStatus.Succeeded
-        or ProtectionCommandStatus.AlreadyActive;
+    public bool IsSuccess => Status is ProtectionCommandStatus.Completed
+        or ProtectionCommandStatus.AlreadyInRequestedState;
 }

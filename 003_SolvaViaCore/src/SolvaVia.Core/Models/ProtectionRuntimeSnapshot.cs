@@ -9,7 +9,6 @@ public sealed record ProtectionRuntimeSnapshot(
     bool IsTransitioning,
     string? Error = null)
 {
-    public bool IsLocked => OfficialState is ProtectionState.Locked
-        or ProtectionState.Suspended
-        or ProtectionState.Degraded;
+    public bool IsLocked => OfficialState is ProtectionState.LockedVisible
+        or ProtectionState.Authenticating;
 }

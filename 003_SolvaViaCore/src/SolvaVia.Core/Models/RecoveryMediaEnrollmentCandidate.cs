@@ -16,5 +16,5 @@ public sealed record RecoveryMediaEnrollmentCandidate(
 
     public bool CanEnroll => State != RecoveryMediaCandidateState.ActiveEnrollment;
 
-    public bool ReplacesExistingArtifact => State != RecoveryMediaCandidateState.NewMedia;
+    public bool ReplacesExistingArtifact => State != RecoveryMediaCandidateState.Blank;
 }

@@ -14,5 +14,5 @@ public sealed record SafeTransitionResult(
     bool AutostartDisabled)
 {
     /// <summary>Indique une sortie terminée ou déjà inactive.</summary>
-    public bool IsSafe => Status is SafeTransitionStatus.Completed or SafeTransitionStatus.AlreadyStopped;
+    public bool IsSafe => Status is SafeTransitionStatus.Completed or SafeTransitionStatus.AlreadySafe;
 }

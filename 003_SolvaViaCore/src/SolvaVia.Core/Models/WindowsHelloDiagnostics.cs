@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 namespace SolvaVia.Core.Models;
 public sealed record WindowsHelloAvailability(SolvaVia.Core.Enums.WindowsHelloAvailabilityStatus Status,string Message) { public bool IsAvailable=>Status==SolvaVia.Core.Enums.WindowsHelloAvailabilityStatus.Available; }
 public sealed record WindowsHelloActivationResult(bool IsEnabled,SolvaVia.Core.Enums.WindowsHelloVerificationStatus VerificationStatus,SolvaVia.Core.Enums.WindowsHelloAvailabilityStatus AvailabilityStatus,string Message);

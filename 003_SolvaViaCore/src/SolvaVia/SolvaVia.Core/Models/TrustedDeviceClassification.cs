@@ -13,7 +13,7 @@ public static class TrustedDeviceClassification
     public static TrustedDeviceCategory Categorize(TrustedDeviceType deviceType) => deviceType switch
     {
         TrustedDeviceType.SecurityKey => TrustedDeviceCategory.Hardware,
-        TrustedDeviceType.Ios or TrustedDeviceType.IosQrCode => TrustedDeviceCategory.Mobile,
+        TrustedDeviceType.Mobile or TrustedDeviceType.Tablet => TrustedDeviceCategory.Mobile,
         _ => TrustedDeviceCategory.Other,
     };
 }

@@ -1,0 +1,3 @@
+namespace SolvaVia.Core.Models;
+
+public sealed record LocalNotification(string Title, string Message);

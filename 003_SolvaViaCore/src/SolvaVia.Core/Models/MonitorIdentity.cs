@@ -1,0 +1,4 @@
+namespace SolvaVia.Core.Models;
+
+/// <summary>Identité stable d'un moniteur, clé des présentateurs d'overlay.</summary>
+public readonly record struct MonitorIdentity(string Value);

@@ -1,0 +1,29 @@
+// Working replacement for SolreVan's shared security SDK, which is not in the repository and cannot be had.
+// It holds only the members that the trusted-device protocol (001) and desktop pairing (007) call, and computes
+// the same bytes as the browser companion page (WebCrypto): ECDSA P-256/SHA-256 with 64-byte r||s signatures and
+// base64 SPKI public keys, ECDH P-256 with the raw 32-byte secret, HKDF-SHA256 session keys, AES-256-GCM messages.
+using System.Security.Cryptography;
+
+namespace SolreVan.SharedSecuritySDK.KeyExchange;
+
+public sealed class EphemeralKeyExchange : IDisposable
+{
+    private readonly ECDiffieHellman _key = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+
+    private EphemeralKeyExchange()
+    {
+    }
+
+    public static EphemeralKeyExchange Create() => new();
+
+    public string ExportPublicKeyBase64() => Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo());
+
+    public byte[] DeriveSharedSecret(string peerPublicKeyBase64)
+    {
+        using var peer = ECDiffieHellman.Create();
+        peer.ImportSubjectPublicKeyInfo(Convert.FromBase64String(peerPublicKeyBase64), out _);
+        return _key.DeriveRawSecretAgreement(peer.PublicKey);
+    }
+
+    public void Dispose() => _key.Dispose();
+}
