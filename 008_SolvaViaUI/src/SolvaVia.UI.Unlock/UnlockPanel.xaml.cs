@@ -1,6 +1,7 @@
 using SolvaVia.Core.Enums;
 using SolvaVia.Core.Interfaces;
 using SolvaVia.UI.Accessibility;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -75,6 +76,22 @@ public partial class UnlockPanel : UserControl
         }
 
         return await _accessibility.FocusAsync(target, cancellationToken);
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs eventArgs)
+    {
+        if (eventArgs.PropertyName != nameof(UnlockViewModel.StatusMessage))
+        {
+            return;
+        }
+
+        _ = Dispatcher.BeginInvoke(() =>
+        {
+            if (_accessibility is not null && _viewModel is not null)
+            {
+                _accessibility.AnnounceStatus(StatusMessageText, _viewModel.StatusMessage);
+            }
+        });
     }
 
     private void OnUnlockClick(object sender, RoutedEventArgs eventArgs)
@@ -155,7 +172,7 @@ public partial class UnlockPanel : UserControl
                 {
                     if (wasHidden)
                     {
-                        _soundEffectService?.PlayIfEnabled(SoundEffectId.UnlockPreviewRevealed);
+                        _soundEffectService?.PlayIfEnabled(SoundEffectId.AuthenticationReveal);
                     }
 
                     await FocusPasswordAsync().ConfigureAwait(true);

@@ -103,7 +103,7 @@ public sealed class UnlockPresenter
 
             _activeHost = host;
             host.Configure(_viewModel, _animationController, _accessibility, _soundEffectService);
-            _viewModel.BeginSession(AuthenticationProviderType.None);
+            _viewModel.BeginSession(AuthenticationProviderType.Password);
             await _viewModel.RefreshAuthenticationMethodsAsync(cancellationToken).ConfigureAwait(true);
         }
 

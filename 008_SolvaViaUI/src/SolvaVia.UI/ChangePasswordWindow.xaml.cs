@@ -20,7 +20,7 @@ public partial class ChangePasswordWindow : Window
         _credentialEngine = credentialEngine;
         _accessibility = accessibility;
         InitializeComponent();
-        _accessibility.RegisterWindow(this, CurrentPasswordInput, initialAnnouncement: true);
+        _accessibility.RegisterWindow(this, CurrentPasswordInput);
     }
 
     private async void Save_Click(object sender, RoutedEventArgs eventArgs)
@@ -52,7 +52,7 @@ public partial class ChangePasswordWindow : Window
                         _accessibility.AnnounceStatus(
                             StatusText,
                             verification.Message,
-                            isAssertive: true);
+                            assertive: true);
                         await _accessibility.FocusAsync(CurrentPasswordInput);
                         return;
                     }
@@ -81,7 +81,7 @@ public partial class ChangePasswordWindow : Window
             _accessibility.AnnounceStatus(
                 StatusText,
                 initialization.Message,
-                isAssertive: true);
+                assertive: true);
             await _accessibility.FocusAsync(NewPasswordInput);
         }
         finally

@@ -17,7 +17,7 @@ public partial class CredentialSetupWindow : Window
         _credentialEngine = credentialEngine;
         _accessibility = accessibility;
         InitializeComponent();
-        _accessibility.RegisterWindow(this, NewPasswordInput, initialAnnouncement: true);
+        _accessibility.RegisterWindow(this, NewPasswordInput);
     }
 
     private async void Save_Click(object sender, RoutedEventArgs eventArgs)
@@ -40,7 +40,7 @@ public partial class CredentialSetupWindow : Window
                 password,
                 confirmation);
             StatusText.Text = result.Message;
-            _accessibility.AnnounceStatus(StatusText, result.Message, isAssertive: !result.IsSuccess);
+            _accessibility.AnnounceStatus(StatusText, result.Message, assertive: !result.IsSuccess);
             if (result.IsSuccess)
             {
                 DialogResult = true;

@@ -319,7 +319,7 @@ public sealed class UnlockViewModel : INotifyPropertyChanged
         TrustProgress = evaluation;
     }
 
-    public UnlockSession BeginSession(AuthenticationProviderType providerType = AuthenticationProviderType.Development)
+    public UnlockSession BeginSession(AuthenticationProviderType providerType = AuthenticationProviderType.Password)
     {
         if (CurrentSession is not null
             && CurrentSession.ProviderType == providerType)
@@ -345,7 +345,7 @@ public sealed class UnlockViewModel : INotifyPropertyChanged
         previous?.Dispose();
 
         CurrentSession = null;
-        ActiveProvider = AuthenticationProviderType.Development;
+        ActiveProvider = AuthenticationProviderType.Password;
         LastResultStatus = null;
         StatusMessage = Guidance;
         IsBusy = false;
@@ -365,8 +365,8 @@ public sealed class UnlockViewModel : INotifyPropertyChanged
         var previous = Interlocked.Exchange(ref _sessionCancellation, replacement);
         previous?.Cancel();
         previous?.Dispose();
-        CurrentSession = UnlockSession.Create(_clock.UtcNow, AuthenticationProviderType.Development);
-        ActiveProvider = AuthenticationProviderType.Development;
+        CurrentSession = UnlockSession.Create(_clock.UtcNow, AuthenticationProviderType.Password);
+        ActiveProvider = AuthenticationProviderType.Password;
         LastResultStatus = UnlockResultStatus.Cancelled;
         StatusMessage = UiStrings.Get("Unlock_SafeLockedSelection");
         TrustProgress = null;
@@ -392,8 +392,8 @@ public sealed class UnlockViewModel : INotifyPropertyChanged
         {
             return new WindowsHelloActivationResult(
                 false,
-                WindowsHelloVerificationStatus.ProviderUnavailable,
-                SolvaVia.Core.Enums.WindowsHelloAvailabilityStatus.NotConfigured,
+                WindowsHelloVerificationStatus.NotSupported,
+                SolvaVia.Core.Enums.WindowsHelloAvailabilityStatus.NotConfiguredForUser,
                 UiStrings.Get("Unlock_HelloNotConfigured"));
         }
 
@@ -415,9 +415,28 @@ public sealed class UnlockViewModel : INotifyPropertyChanged
         StatusMessage = UiStrings.Get("Unlock_HelloDisabled");
     }
 
+    public Task<bool> ApplyOfficialUnlockAsync(
+        string source,
+        CancellationToken cancellationToken,
+        Func<bool> isStillAuthorized)
+    {
+        ArgumentNullException.ThrowIfNull(isStillAuthorized);
+        cancellationToken.ThrowIfCancellationRequested();
+        if (CurrentSession is null || !isStillAuthorized())
+        {
+            return Task.FromResult(false);
+        }
+
+        LastResultStatus = UnlockResultStatus.Success;
+        StatusMessage = UiStrings.Format("Unlock_OfficialUnlockFormat", source);
+        AuthenticationSucceeded?.Invoke(this, EventArgs.Empty);
+        EndSession();
+        return Task.FromResult(true);
+    }
+
     public Task<UnlockResult> SubmitAsync(ReadOnlyMemory<char> credential, CancellationToken cancellationToken = default)
     {
-        return SubmitCoreAsync(AuthenticationProviderType.Development, credential, cancellationToken);
+        return SubmitCoreAsync(AuthenticationProviderType.Password, credential, cancellationToken);
     }
 
     public Task<UnlockResult> SubmitWindowsHelloAsync(CancellationToken cancellationToken = default)
@@ -427,7 +446,7 @@ public sealed class UnlockViewModel : INotifyPropertyChanged
 
     public Task<UnlockResult> SubmitHardwareSecurityKeyAsync(CancellationToken cancellationToken = default)
     {
-        return SubmitCoreAsync(AuthenticationProviderType.HardwareSecurityKey, ReadOnlyMemory<char>.Empty, cancellationToken);
+        return SubmitCoreAsync(AuthenticationProviderType.YubiKey, ReadOnlyMemory<char>.Empty, cancellationToken);
     }
 
     public Task<UnlockResult> SubmitRecoveryMediaAsync(CancellationToken cancellationToken = default)
@@ -443,15 +462,15 @@ public sealed class UnlockViewModel : INotifyPropertyChanged
         var session = CurrentSession;
         if (session is null)
         {
-            return UnlockResult.Unsupported("Aucune session de déverrouillage active.");
+            return UnlockResult.Create(UnlockResultStatus.NotImplemented, providerType, "Aucune session de déverrouillage active.");
         }
         if (session.ProviderType != providerType)
         {
-            return UnlockResult.Unsupported(UiStrings.Get("Unlock_MethodUnavailable"));
+            return UnlockResult.Create(UnlockResultStatus.NotImplemented, providerType, UiStrings.Get("Unlock_MethodUnavailable"));
         }
         if (Interlocked.CompareExchange(ref _submitReservation, 1, 0) != 0)
         {
-            return UnlockResult.Locked(session.CreateLockoutStatus(_clock.UtcNow));
+            return UnlockResult.LockedOut(providerType, UiStrings.Get("Unlock_ProviderLocked"));
         }
 
         var sessionCancellation = _sessionCancellation;
@@ -460,56 +479,52 @@ public sealed class UnlockViewModel : INotifyPropertyChanged
         // source for the same visible session without letting the closed attempt observe it.
         using var sessionLink = sessionCancellation?.Token.Register(attemptCancellation.Cancel);
         var attemptCancellationToken = attemptCancellation.Token;
-        var request = UnlockRequest.CreateBoundToSession(session, providerType, _clock.UtcNow, credential);
+        using var request = UnlockRequest.Create(session, providerType, credential.Span);
         var isStaleSelection = false;
         try
         {
             AuthenticationStarted?.Invoke(
                 this,
-                new AuthenticationAttemptEventArgs(request.ProviderType, session.SessionId, _clock.UtcNow));
+                new AuthenticationAttemptEventArgs(session.Id, request.ProviderType));
 
             if (attemptCancellationToken.IsCancellationRequested)
             {
                 isStaleSelection = sessionCancellation?.IsCancellationRequested ?? false;
                 var cancelledResult = isStaleSelection
-                    ? UnlockResult.AttemptCompleted(
-                        request.ProviderType,
+                    ? UnlockResult.Create(
                         UnlockResultStatus.Cancelled,
+                        request.ProviderType,
                         UiStrings.Get("Unlock_SafeLockedSelection"))
-                    : UnlockResult.Cancelled("Demande de déverrouillage annulée.");
+                    : UnlockResult.Cancelled(request.ProviderType, "Demande de déverrouillage annulée.");
                 AuthenticationCompleted?.Invoke(
                     this,
-                    new AuthenticationResultEventArgs(request.ProviderType, session.SessionId, _clock.UtcNow, cancelledResult));
+                    new AuthenticationResultEventArgs(session.Id, cancelledResult));
                 return cancelledResult;
             }
 
             IsBusy = true;
             LastResultStatus = null;
             StatusMessage = UiStrings.Get("Unlock_Verifying");
-            var result = await _controller.RequestUnlockAsync(request, attemptCancellationToken);
+            var result = await _controller.AuthenticateAsync(request, attemptCancellationToken);
             if (attemptCancellationToken.IsCancellationRequested)
             {
                 isStaleSelection = sessionCancellation?.IsCancellationRequested ?? false;
                 var cancelledResult = isStaleSelection
-                    ? UnlockResult.AttemptCompleted(
-                        result.ProviderType,
+                    ? UnlockResult.Create(
                         UnlockResultStatus.Cancelled,
+                        result.ProviderType,
                         UiStrings.Get("Unlock_SafeLockedSelection"))
-                    : UnlockResult.Cancelled("Demande de déverrouillage annulée.");
+                    : UnlockResult.Cancelled(result.ProviderType, "Demande de déverrouillage annulée.");
                 AuthenticationCompleted?.Invoke(
                     this,
-                    new AuthenticationResultEventArgs(result.ProviderType, session.SessionId, _clock.UtcNow, cancelledResult));
+                    new AuthenticationResultEventArgs(session.Id, cancelledResult));
                 return cancelledResult;
             }
             LastResultStatus = result.Status;
             StatusMessage = ToUserMessage(result);
             AuthenticationCompleted?.Invoke(
                 this,
-                new AuthenticationResultEventArgs(
-                    result.ProviderType,
-                    session.SessionId,
-                    _clock.UtcNow,
-                    result));
+                new AuthenticationResultEventArgs(session.Id, result));
             return result;
         }
         finally
@@ -533,7 +548,7 @@ public sealed class UnlockViewModel : INotifyPropertyChanged
             WindowsHelloEnabled = false;
             WindowsHelloAvailable = false;
             WindowsHelloStatus = UiStrings.Get("Unlock_HelloNotConfigured");
-            WindowsHelloAvailabilityStatus = SolvaVia.Core.Enums.WindowsHelloAvailabilityStatus.NotConfigured;
+            WindowsHelloAvailabilityStatus = SolvaVia.Core.Enums.WindowsHelloAvailabilityStatus.NotConfiguredForUser;
             HardwareSecurityKeyAvailable = false;
             HardwareSecurityKeyAvailableNow = false;
             HardwareSecurityKeyStatus = UiStrings.Get("Unlock_MethodUnavailable");
@@ -548,7 +563,7 @@ public sealed class UnlockViewModel : INotifyPropertyChanged
         WindowsHelloAvailable = helloAvailability.IsAvailable;
         WindowsHelloStatus = helloAvailability.Message;
         WindowsHelloAvailabilityStatus = helloAvailability.WindowsHelloStatus;
-        var hardwareKeyAvailability = _methodCoordinator.GetAvailability(AuthenticationProviderType.HardwareSecurityKey);
+        var hardwareKeyAvailability = _methodCoordinator.GetAvailability(AuthenticationProviderType.YubiKey);
         HardwareSecurityKeyAvailable = hardwareKeyAvailability.IsEnabled;
         HardwareSecurityKeyAvailableNow = hardwareKeyAvailability.IsAvailable;
         HardwareSecurityKeyStatus = hardwareKeyAvailability.Message;
@@ -565,19 +580,19 @@ public sealed class UnlockViewModel : INotifyPropertyChanged
             UnlockResultStatus.Success => result.ProviderType switch
             {
                 AuthenticationProviderType.WindowsHello => UiStrings.Get("Unlock_HelloSuccess"),
-                AuthenticationProviderType.HardwareSecurityKey => UiStrings.Get("Unlock_SecurityKeySuccess"),
+                AuthenticationProviderType.YubiKey => UiStrings.Get("Unlock_SecurityKeySuccess"),
                 AuthenticationProviderType.RecoveryMedia => result.Message,
                 _ => UiStrings.Get("Unlock_PasswordSuccess")
             },
-            UnlockResultStatus.Denied => result.ProviderType switch
+            UnlockResultStatus.Failure => result.ProviderType switch
             {
-                AuthenticationProviderType.HardwareSecurityKey => result.Message,
+                AuthenticationProviderType.YubiKey => result.Message,
                 AuthenticationProviderType.RecoveryMedia => result.Message,
                 _ => UiStrings.Get("Unlock_RequestDenied")
             },
             UnlockResultStatus.Cancelled => UiStrings.Get("Unlock_RequestCancelled"),
-            UnlockResultStatus.Unsupported => "Authentification non implémentée dans la Mission 102.",
-            UnlockResultStatus.Locked => UiStrings.Get("Unlock_ProviderLocked"),
+            UnlockResultStatus.NotImplemented => "Authentification non implémentée dans la Mission 102.",
+            UnlockResultStatus.LockedOut => UiStrings.Get("Unlock_ProviderLocked"),
             UnlockResultStatus.ProviderUnavailable => UiStrings.Get("Unlock_MethodUnavailable"),
             _ => result.Message
         };

@@ -29,7 +29,7 @@ public partial class CursorSparkleLayer : UserControl
             nameof(Preset),
             typeof(Core.Models.AmbientVisualPreset),
             typeof(CursorSparkleLayer),
-            new FrameworkPropertyMetadata(Core.Models.AmbientVisualPreset.Automatic, OnPolicyChanged));
+            new FrameworkPropertyMetadata(Core.Models.AmbientVisualPreset.Light, OnPolicyChanged));
 
     private static void OnPolicyChanged(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs eventArgs)
     {
@@ -119,7 +119,7 @@ public partial class CursorSparkleLayer : UserControl
         return Enabled
             && IsLoaded
             && IsVisible
-            && Preset != Core.Models.AmbientVisualPreset.Off
+            && Preset != Core.Models.AmbientVisualPreset.Disabled
             && !ReducedMotion
             && !SystemParameters.HighContrast
             && SystemParameters.ClientAreaAnimation;

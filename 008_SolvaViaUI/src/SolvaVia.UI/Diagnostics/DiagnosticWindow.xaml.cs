@@ -34,7 +34,7 @@ public partial class DiagnosticWindow
         DataContext = viewModel;
         _viewModel.PropertyChanged += ViewModel_PropertyChanged;
         Closed += Window_Closed;
-        _accessibility.RegisterWindow(this, OpenLogsButton, focusInitialElement: true);
+        _accessibility.RegisterWindow(this, OpenLogsButton);
     }
 
     private async void Window_Loaded(object sender, RoutedEventArgs eventArgs) => await RefreshAsync();
@@ -100,7 +100,7 @@ public partial class DiagnosticWindow
             _viewModel.StatusMessage = result.Message;
             await _logger.WriteAsync(new ApplicationEvent(
                 DateTimeOffset.UtcNow,
-                result.IsSuccess ? ApplicationEventLevel.Info : ApplicationEventLevel.Error,
+                result.IsSuccess ? ApplicationEventLevel.Information : ApplicationEventLevel.Error,
                 result.IsSuccess ? "DiagnosticExportCreated" : "DiagnosticExportFailed",
                 nameof(DiagnosticWindow),
                 result.IsSuccess ? "CreatedLocally" : "Failed",
@@ -144,7 +144,7 @@ public partial class DiagnosticWindow
         {
             await _logger.WriteAsync(new ApplicationEvent(
                 DateTimeOffset.UtcNow,
-                ApplicationEventLevel.Info,
+                ApplicationEventLevel.Information,
                 "LogsCleared",
                 nameof(DiagnosticWindow),
                 "UserConfirmed"));

@@ -352,9 +352,12 @@ public sealed class Mission105MainViewModel : INotifyPropertyChanged, IAsyncDisp
     {
         try
         {
-            _monitor.Configure(SelectedTimeout.Duration);
+            _coordinator.Configure(new InactivitySettings(
+                SelectedTimeout.Duration,
+                InactivitySettings.CreateDefault().PollingInterval,
+                isEnabled: true));
             _trustEngine.Reset();
-            await _coordinator.StartAsync(cancellationToken);
+            _coordinator.Start();
             LastError = UiStrings.Get("Common_None");
             AddLog($"Protection démarrée avec un délai de {SelectedTimeout.Duration.TotalSeconds:0.#} secondes.");
         }
@@ -370,7 +373,7 @@ public sealed class Mission105MainViewModel : INotifyPropertyChanged, IAsyncDisp
         try
         {
             await _overlayEngine.HideAsync();
-            await _coordinator.StopAsync();
+            _coordinator.Stop();
             _trustEngine.Reset();
             AddLog("Protection arrêtée pour modification.");
         }
@@ -521,7 +524,7 @@ public sealed class Mission105MainViewModel : INotifyPropertyChanged, IAsyncDisp
 
     private void OnAuthenticationCompleted(object? sender, AuthenticationResultEventArgs eventArgs)
     {
-        if (eventArgs.Result.Status == UnlockResultStatus.Authenticated)
+        if (eventArgs.Result.Status == UnlockResultStatus.Success)
         {
             HandleFactorAccepted(eventArgs.Result.ProviderType);
             return;
@@ -618,8 +621,8 @@ public sealed class Mission105MainViewModel : INotifyPropertyChanged, IAsyncDisp
         bool resumed = false;
         try
         {
-            await _coordinator.StopAsync().ConfigureAwait(false);
-            await _windowsSessionLocker.LockAsync().ConfigureAwait(false);
+            _coordinator.Stop();
+            _windowsSessionLocker.TryLock();
             await ResumeAfterWindowsFallbackAsync(CancellationToken.None).ConfigureAwait(false);
             resumed = _coordinator.IsRunning;
             RunOnUiThread(() => AddLog(resumed
@@ -640,7 +643,7 @@ public sealed class Mission105MainViewModel : INotifyPropertyChanged, IAsyncDisp
     {
         if (_commercialCommandBarrier is not null)
         {
-            await _commercialCommandBarrier.RunRestoreOwnedIdleAsync(
+            await _commercialCommandBarrier.RunNewProtectionStartAsync(
                 StartCoreAsync,
                 cancellationToken).ConfigureAwait(false);
             return;
@@ -703,7 +706,7 @@ public sealed class Mission105MainViewModel : INotifyPropertyChanged, IAsyncDisp
                 "Trusted Device",
                 cancellationToken,
                 () => _trustEngine.IsCurrentSession(authorizedSessionId)
-                    || _unlockViewModel.CurrentSession?.SessionId == authorizedSessionId)
+                    || _unlockViewModel.CurrentSession?.Id == authorizedSessionId)
                     .ConfigureAwait(false);
             if (unlocked)
             {
@@ -760,9 +763,9 @@ public sealed class Mission105MainViewModel : INotifyPropertyChanged, IAsyncDisp
     {
         return state switch
         {
-            ProtectionState.Idle => "Vous utilisez normalement l'ordinateur.",
+            ProtectionState.Active => "Vous utilisez normalement l'ordinateur.",
             ProtectionState.Monitoring => "Surveillance de l'inactivité en cours.",
-            ProtectionState.Armed => "Délai d'inactivité atteint : la protection est armée.",
+            ProtectionState.ArmedHidden => "Délai d'inactivité atteint : la protection est armée.",
             ProtectionState.LockedVisible => "Écran verrouillé.",
             ProtectionState.Authenticating => "Vérification de votre identité.",
             ProtectionState.Unlocking => "Déverrouillage en cours.",

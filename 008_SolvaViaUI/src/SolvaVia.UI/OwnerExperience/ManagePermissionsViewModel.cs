@@ -23,8 +23,8 @@ public sealed class ManagePermissionsViewModel : INotifyPropertyChanged
         DeviceFriendlyName = deviceFriendlyName;
         _allowUnlock = currentPermissions.HasFlag(TrustedDevicePermissions.Unlock);
         _allowLock = currentPermissions.HasFlag(TrustedDevicePermissions.Lock);
-        _allowViewStatus = currentPermissions.HasFlag(TrustedDevicePermissions.ViewStatus);
-        _allowViewDevices = currentPermissions.HasFlag(TrustedDevicePermissions.ViewTrustedDevices);
+        _allowViewStatus = currentPermissions.HasFlag(TrustedDevicePermissions.ViewProtectionStatus);
+        _allowViewDevices = currentPermissions.HasFlag(TrustedDevicePermissions.ViewDevices);
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
@@ -48,8 +48,8 @@ public sealed class ManagePermissionsViewModel : INotifyPropertyChanged
         var newPermissions = TrustedDevicePermissions.None;
         if (AllowUnlock) newPermissions |= TrustedDevicePermissions.Unlock;
         if (AllowLock) newPermissions |= TrustedDevicePermissions.Lock;
-        if (AllowViewStatus) newPermissions |= TrustedDevicePermissions.ViewStatus;
-        if (AllowViewDevices) newPermissions |= TrustedDevicePermissions.ViewTrustedDevices;
+        if (AllowViewStatus) newPermissions |= TrustedDevicePermissions.ViewProtectionStatus;
+        if (AllowViewDevices) newPermissions |= TrustedDevicePermissions.ViewDevices;
 
         try
         {

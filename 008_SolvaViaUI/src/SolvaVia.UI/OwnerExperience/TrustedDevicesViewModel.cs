@@ -658,7 +658,7 @@ public sealed class TrustedDevicesViewModel : INotifyPropertyChanged
         try
         {
             await _service.UpdateProtectionLevelAsync(deviceId, protectionLevel, cancellationToken).ConfigureAwait(true);
-            StatusMessage = protectionLevel == TrustedDeviceProtectionLevel.BiometricPlus
+            StatusMessage = protectionLevel == TrustedDeviceProtectionLevel.Biometric
                 ? UiStrings.Get("Trusted_ProtectionBiometricSelected")
                 : UiStrings.Get("Trusted_ProtectionStandardSelected");
         }
@@ -671,7 +671,7 @@ public sealed class TrustedDevicesViewModel : INotifyPropertyChanged
     private bool IsHardwareSecurityKey(Guid deviceId)
     {
         var device = _service.Devices.FirstOrDefault(device => device.DeviceId == deviceId);
-        return device?.DeviceType == TrustedDeviceType.HardwareSecurityKey;
+        return device?.DeviceType == TrustedDeviceType.SecurityKey;
     }
 
     public async Task DeleteAsync(Guid deviceId, CancellationToken cancellationToken = default)

@@ -1,4 +1,3 @@
-using SolvaVia.Core.ViewModels;
 
 namespace SolvaVia.UI.Pairing;
 

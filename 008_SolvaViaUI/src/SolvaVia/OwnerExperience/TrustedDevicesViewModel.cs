@@ -1,5 +1,4 @@
 using SolvaVia.Core.Enums;
-using SolvaVia.DesktopApplication;
 using SolvaVia.Core.Localization;
 using SolvaVia.UI.Pairing;
 

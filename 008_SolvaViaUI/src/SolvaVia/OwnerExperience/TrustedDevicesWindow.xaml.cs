@@ -177,7 +177,7 @@ public partial class TrustedDevicesWindow : Window
         var previousCount = _viewModel.Devices.Count;
         await _viewModel.EnrollHardwareSecurityKeyAsync();
         ReactToNewDevice(previousCount);
-        _accessibility.AnnounceStatus(StatusMessageText, _viewModel.StatusMessage, urgent: true);
+        _accessibility.AnnounceStatus(StatusMessageText, _viewModel.StatusMessage, assertive: true);
     }
 
     private void ManagePermissions_Click(object sender, RoutedEventArgs eventArgs)
@@ -217,7 +217,7 @@ public partial class TrustedDevicesWindow : Window
 
         await _viewModel.UpdateProtectionLevelAsync(
             deviceId,
-            TrustedDeviceProtectionLevel.BiometricRequired);
+            TrustedDeviceProtectionLevel.Biometric);
         AnnounceStatus();
     }
 
@@ -296,7 +296,7 @@ public partial class TrustedDevicesWindow : Window
 
     private void AnnounceStatus()
     {
-        _accessibility.AnnounceStatus(StatusMessageText, _viewModel.StatusMessage, urgent: true);
+        _accessibility.AnnounceStatus(StatusMessageText, _viewModel.StatusMessage, assertive: true);
     }
 
     private async void CreateRecoveryMedia_Click(object sender, RoutedEventArgs eventArgs)
@@ -307,7 +307,7 @@ public partial class TrustedDevicesWindow : Window
         {
             AmbientBackground.React(AmbientReaction.TrustedDeviceDetected);
         }
-        _accessibility.AnnounceStatus(StatusMessageText, _viewModel.StatusMessage, urgent: true);
+        _accessibility.AnnounceStatus(StatusMessageText, _viewModel.StatusMessage, assertive: true);
     }
 
     private async void CreateTemporaryRecoveryGrant_Click(

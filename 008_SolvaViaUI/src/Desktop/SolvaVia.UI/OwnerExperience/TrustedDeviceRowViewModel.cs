@@ -20,12 +20,12 @@ public sealed class TrustedDeviceRowViewModel
             TrustedDeviceType.Laptop => UiStrings.Get("Device_Laptop"),
             TrustedDeviceType.Mobile => UiStrings.Get("Device_Mobile"),
             TrustedDeviceType.Tablet => UiStrings.Get("Device_Tablet"),
-            TrustedDeviceType.HardwareSecurityKey => UiStrings.Get("Device_SecurityKey"),
+            TrustedDeviceType.SecurityKey => UiStrings.Get("Device_SecurityKey"),
             _ => UiStrings.Get("Device_Other")
         };
 
         // Security key suspend is meaningless — the key's presence IS the trust signal.
-        IsHardwareSecurityKey = device.DeviceType == TrustedDeviceType.HardwareSecurityKey;
+        IsHardwareSecurityKey = device.DeviceType == TrustedDeviceType.SecurityKey;
 
         // Heartbeat interval adapts by device class — mobile devices use a much
         // longer cadence so that the timestamp is not shown as perpetually stale.
@@ -107,7 +107,7 @@ public sealed class TrustedDeviceRowViewModel
         {
             labels.Add(UiStrings.Get("Trusted_PermissionLock"));
         }
-        if (permissions.HasFlag(TrustedDevicePermissions.ViewStatus))
+        if (permissions.HasFlag(TrustedDevicePermissions.ViewProtectionStatus))
         {
             labels.Add(UiStrings.Get("Trusted_PermissionViewStatus"));
         }

@@ -86,19 +86,19 @@ public partial class ShieldSignature : UserControl
         CircuitLayer.Visibility = Collapse(detail == ShieldDetail.Hero);
         DispersionLayer.Visibility = Collapse(detail == ShieldDetail.Hero);
 
-        InnerWallLayer.Visibility = Collapse(detail <= ShieldDetail.Medallion);
-        BevelLayer.Visibility = Collapse(detail <= ShieldDetail.Medallion);
-        OuterHalo.Visibility = Collapse(detail <= ShieldDetail.Medallion);
-        CorePlate.Visibility = Collapse(detail <= ShieldDetail.Medallion);
+        InnerWallLayer.Visibility = Collapse(detail <= ShieldDetail.Header);
+        BevelLayer.Visibility = Collapse(detail <= ShieldDetail.Header);
+        OuterHalo.Visibility = Collapse(detail <= ShieldDetail.Header);
+        CorePlate.Visibility = Collapse(detail <= ShieldDetail.Header);
         InnerPlate.Visibility = Collapse(detail == ShieldDetail.Hero);
-        ApertureGlow.Visibility = Collapse(detail <= ShieldDetail.Emblem);
-        SymbolDepth.Visibility = Collapse(detail <= ShieldDetail.Medallion);
+        ApertureGlow.Visibility = Collapse(detail <= ShieldDetail.Compact);
+        SymbolDepth.Visibility = Collapse(detail <= ShieldDetail.Header);
 
         SymbolRibbonAEdge.Visibility = Collapse(detail == ShieldDetail.Hero);
         SymbolRibbonBEdge.Visibility = Collapse(detail == ShieldDetail.Hero);
         SymbolBridgeEdge.Visibility = Collapse(detail == ShieldDetail.Hero);
-        SymbolChannelA.Visibility = Collapse(detail <= ShieldDetail.Emblem);
-        SymbolBridge.Visibility = Collapse(detail <= ShieldDetail.Emblem);
+        SymbolChannelA.Visibility = Collapse(detail <= ShieldDetail.Compact);
+        SymbolBridge.Visibility = Collapse(detail <= ShieldDetail.Compact);
     }
 
     private static Visibility Collapse(bool visible) => visible ? Visibility.Visible : Visibility.Collapsed;
@@ -127,7 +127,7 @@ public partial class ShieldSignature : UserControl
 
     private bool ShouldBreathe() => Animated &&
         IsVisible &&
-        Detail <= ShieldDetail.Medallion &&
+        Detail <= ShieldDetail.Header &&
         !SystemParameters.HighContrast &&
         Motion.MotionPreferences.ShouldAnimate(ReducedMotion, SystemParameters.ClientAreaAnimation);
 

@@ -529,7 +529,7 @@ public class SettingsFormViewModel : INotifyPropertyChanged
                 3,
                 inactivityDelay: delay,
                 windowsHelloEnabled: true,
-                requireWindowsUnlock: false,
+                passwordEnabled: PasswordEnabled,
                 startWithWindows: StartWithWindows,
                 checkUpdatesOnStartup: CheckUpdatesOnStartup,
                 showNotifications: ShowNotifications,

@@ -302,7 +302,7 @@ public sealed class WpfApplicationWindowHost : IApplicationWindowHost
 
     public Task ShowTrustedDevicesAsync(bool focusSecurityKeys, CancellationToken cancellationToken = default)
         => ShowSecurityPageAsync(
-            focusSecurityKeys ? SecurityPage.SecurityKeys : SecurityPage.TrustedDevices,
+            focusSecurityKeys ? SecurityPage.AccessMethods : SecurityPage.TrustedDevices,
             cancellationToken);
 
     public async Task ShowSecurityPageAsync(SecurityPage page, CancellationToken cancellationToken = default)

@@ -154,7 +154,7 @@ public partial class SettingsWindow : Window
             return;
         }
 
-        var result = await _safeExit.RestoreNormalWindowsOperationAsync(removeSas: true);
+        var result = await _safeExit.RestoreNormalWindowsOperationAsync(disableAutostart: true);
         _viewModel.ValidationMessage = result.IsSafe
             ? CoreUiStrings.Get("Settings_SafeExitCompleted")
             : result.Message;
@@ -186,20 +186,16 @@ public partial class SettingsWindow : Window
                         return (await _hardwareSecurityKeyService.VerifyAnyAsync(cancellationToken)).Succeeded;
                     case ProtectionTestScenario.RecoveryMedia:
                         return (await _recoveryMediaService.ValidateAnyAsync(cancellationToken)).Succeeded;
-                    case ProtectionTestScenario.PairedSmartphone:
+                    case ProtectionTestScenario.TrustedDevice:
                         return _trustedDeviceService.Devices.Any(device =>
                             device.DeviceStatus == TrustedDeviceStatus.Active &&
-                            device.DevicePermissions.HasFlag(TrustedDevicePermissions.UnlockProtection));
-                    case ProtectionTestScenario.FullScreenOverlay:
+                            device.DevicePermissions.HasFlag(TrustedDevicePermissions.Unlock));
+                    case ProtectionTestScenario.VisibleMode:
                         return true;
-                    case ProtectionTestScenario.WindowsReturn:
-                        return !_viewModel.ConfidentialProtectionEnabled;
                     case ProtectionTestScenario.ConfidentialMode:
                         return _viewModel.ConfidentialProtectionEnabled;
                     case ProtectionTestScenario.SafeExit:
                         return _safeExit is not null;
-                    case ProtectionTestScenario.MemoryCleanupSummary:
-                        return true;
                     default:
                         return false;
                 }
@@ -220,7 +216,7 @@ public partial class SettingsWindow : Window
     {
         if (_recoveryReadiness is null)
         {
-            _viewModel.SetRecoveryReadiness(RecoveryReadinessStatus.Unknown);
+            _viewModel.SetRecoveryReadiness(RecoveryReadinessStatus.NotVerified);
             return;
         }
 
@@ -243,7 +239,7 @@ public partial class SettingsWindow : Window
         }
         catch (Exception)
         {
-            _viewModel.SetRecoveryReadiness(RecoveryReadinessStatus.Unknown);
+            _viewModel.SetRecoveryReadiness(RecoveryReadinessStatus.NotVerified);
         }
     }
 

@@ -110,7 +110,7 @@ public partial class MainWindow : Window
         UpdateNavigationSelection(HomeNavigationButton);
         _viewModel.PropertyChanged += OnViewModelPropertyChanged;
         Closed += Window_Closed;
-        _accessibility.RegisterWindow(this, SidebarToggleButton, preserveOrigin: true);
+        _accessibility.RegisterWindow(this, SidebarToggleButton);
     }
 
     internal void AllowApplicationClose()
@@ -159,7 +159,7 @@ public partial class MainWindow : Window
 
     private void MinimizeWindow_Click(object sender, RoutedEventArgs eventArgs)
     {
-        _soundEffectService?.PlayIfEnabled(SoundEffectId.NavigationActivate);
+        _soundEffectService?.PlayIfEnabled(SoundEffectId.UiClick);
         WindowState = WindowState.Minimized;
     }
 
@@ -170,7 +170,7 @@ public partial class MainWindow : Window
 
     private void ToggleWindowState_Click(object sender, RoutedEventArgs eventArgs)
     {
-        _soundEffectService?.PlayIfEnabled(SoundEffectId.NavigationActivate);
+        _soundEffectService?.PlayIfEnabled(SoundEffectId.UiClick);
         ToggleWindowState();
     }
 
@@ -277,7 +277,7 @@ public partial class MainWindow : Window
             return QuickProtectionMode.Discreet;
         }
 
-        return settings.ProtectionPresentationMode == ProtectionPresentationMode.BackgroundOnly
+        return settings.ProtectionPresentationMode == ProtectionPresentationMode.Confidential
             ? QuickProtectionMode.HiddenBackground
             : QuickProtectionMode.Standard;
     }
@@ -407,8 +407,8 @@ public partial class MainWindow : Window
         ApplicationSettings targetSettings = previousSettings.With(
             overlayOpacityPercent: (int)Math.Round(HomeOverlayIntensitySlider.Value),
             protectionPresentationMode: mode == QuickProtectionMode.HiddenBackground
-                ? ProtectionPresentationMode.BackgroundOnly
-                : ProtectionPresentationMode.ProtectedDisplay);
+                ? ProtectionPresentationMode.Confidential
+                : ProtectionPresentationMode.Visible);
         OwnerExperienceSettings targetOwnerSettings = previousOwnerSettings with
         {
             DiscreetModeEnabled = mode == QuickProtectionMode.Discreet
@@ -574,20 +574,20 @@ public partial class MainWindow : Window
 
     private async void Settings_Click(object sender, RoutedEventArgs e)
     {
-        _soundEffectService?.PlayIfEnabled(SoundEffectId.NavigationActivate);
+        _soundEffectService?.PlayIfEnabled(SoundEffectId.UiClick);
         await _openSettingsAsync();
     }
 
     private async void HomeNavigation_Click(object sender, RoutedEventArgs eventArgs)
     {
-        _soundEffectService?.PlayIfEnabled(SoundEffectId.NavigationActivate);
+        _soundEffectService?.PlayIfEnabled(SoundEffectId.UiClick);
         ShowProductView(DashboardPanel);
         await _accessibility.FocusAsync(GetHomeFocusTarget());
     }
 
     private void SidebarToggle_Click(object sender, RoutedEventArgs eventArgs)
     {
-        _soundEffectService?.PlayIfEnabled(SoundEffectId.NavigationActivate);
+        _soundEffectService?.PlayIfEnabled(SoundEffectId.UiClick);
         SetSidebarExpanded(!_isSidebarExpanded);
     }
 
@@ -678,7 +678,7 @@ public partial class MainWindow : Window
 
     private async Task OpenSecurityPageAsync(SecurityPage page)
     {
-        _soundEffectService?.PlayIfEnabled(SoundEffectId.NavigationActivate);
+        _soundEffectService?.PlayIfEnabled(SoundEffectId.UiClick);
         if (_openSecurityPageAsync is not null)
         {
             await _openSecurityPageAsync(page);
@@ -687,7 +687,7 @@ public partial class MainWindow : Window
 
     private async void PersonalizationNavigation_Click(object sender, RoutedEventArgs eventArgs)
     {
-        _soundEffectService?.PlayIfEnabled(SoundEffectId.NavigationActivate);
+        _soundEffectService?.PlayIfEnabled(SoundEffectId.UiClick);
         if (_personalizationViewModel is not null)
         {
             _personalizationViewModel.PropertyChanged -= OnPersonalizationPropertyChanged;
@@ -704,7 +704,7 @@ public partial class MainWindow : Window
 
     private async void ActivityNavigation_Click(object sender, RoutedEventArgs eventArgs)
     {
-        _soundEffectService?.PlayIfEnabled(SoundEffectId.NavigationActivate);
+        _soundEffectService?.PlayIfEnabled(SoundEffectId.UiClick);
         ShowProductView(ActivityPanel);
         await _accessibility.FocusAsync(ActivityPanel);
     }
@@ -763,7 +763,7 @@ public partial class MainWindow : Window
         ApplyAmbientResources(settings);
         RefreshSoundAvailability();
         PersonalizationStatusText.Text = UiStrings.Get("Personalization_Saved");
-        _soundEffectService?.PlayIfEnabled(SoundEffectId.NavigationActivate);
+        _soundEffectService?.PlayIfEnabled(SoundEffectId.UiClick);
         _accessibility.AnnounceStatus(PersonalizationStatusText, PersonalizationStatusText.Text);
     }
 
@@ -1018,14 +1018,14 @@ public partial class MainWindow : Window
 
     private async void AdvancedMode_Click(object sender, RoutedEventArgs e)
     {
-        _soundEffectService?.PlayIfEnabled(SoundEffectId.NavigationActivate);
+        _soundEffectService?.PlayIfEnabled(SoundEffectId.UiClick);
         ShowProductView(AdvancedPanel);
         await _accessibility.FocusAsync(BackToDashboardButton);
     }
 
     private async void BackToDashboard_Click(object sender, RoutedEventArgs e)
     {
-        _soundEffectService?.PlayIfEnabled(SoundEffectId.NavigationActivate);
+        _soundEffectService?.PlayIfEnabled(SoundEffectId.UiClick);
         ShowProductView(DashboardPanel);
         await _accessibility.FocusAsync(GetHomeFocusTarget());
     }
