@@ -1,0 +1,60 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using SolvaVia.Core.Commercial;
+
+namespace SolvaVia.Tests;
+
+public sealed class CoreTests
+{
+    private const string InstallationId = "installation-1";
+    private static readonly DateTimeOffset PaidThrough = new(2026, 12, 31, 0, 0, 0, TimeSpan.Zero);
+    private readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+
+    private CommercialEntitlementConfiguration Configuration =>
+        CommercialEntitlementConfiguration.ForTest(Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo()));
+
+    private string Receipt(string installationId = InstallationId, string keyId = "ENTITLEMENT_TEST_R1", Func<string, string>? tamper = null)
+    {
+        var issuedAt = PaidThrough.AddDays(-30);
+        var payload = JsonSerializer.Serialize(new EntitlementClaims(
+            1, "SolvaVia", "TEST", "STRIPE_TEST", "account-1", installationId, issuedAt, issuedAt,
+            PaidThrough, "ACTIVE", PaidThrough + SignedEntitlement.GraceDuration, "CONFIGURED", false), SignedEntitlement.Json);
+        var signature = _key.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+        var signedPayload = tamper?.Invoke(payload) ?? payload;
+        return JsonSerializer.Serialize(new EntitlementEnvelope(
+            keyId, Convert.ToBase64String(Encoding.UTF8.GetBytes(signedPayload)), Convert.ToBase64String(signature)), SignedEntitlement.Json);
+    }
+
+    [Fact]
+    public void Receipt_state_follows_the_local_clock()
+    {
+        Assert.Equal(CommercialEntitlementState.Active, SignedEntitlement.Verify(Receipt(), Configuration, InstallationId, PaidThrough.AddDays(-1)).State);
+        Assert.Equal(CommercialEntitlementState.Grace, SignedEntitlement.Verify(Receipt(), Configuration, InstallationId, PaidThrough.AddDays(10)).State);
+        Assert.Equal(CommercialEntitlementState.Expired, SignedEntitlement.Verify(Receipt(), Configuration, InstallationId, PaidThrough.AddDays(15)).State);
+    }
+
+    [Fact]
+    public void Tampered_foreign_or_wrongly_keyed_receipts_are_refused()
+    {
+        var now = PaidThrough.AddDays(-1);
+        Assert.Throws<InvalidDataException>(() => SignedEntitlement.Verify(
+            Receipt(tamper: payload => payload.Replace("account-1", "account-2")), Configuration, InstallationId, now));
+        Assert.Throws<InvalidDataException>(() => SignedEntitlement.Verify(Receipt(keyId: "OTHER_KEY"), Configuration, InstallationId, now));
+        Assert.Throws<InvalidDataException>(() => SignedEntitlement.Verify(Receipt(installationId: "installation-2"), Configuration, InstallationId, now));
+    }
+
+    [Fact]
+    public void Expired_access_blocks_new_protection_and_settings()
+    {
+        var policy = new CommercialAccessPolicy();
+        CommercialAccessSnapshot? raised = null;
+        policy.AccessChanged += (_, snapshot) => raised = snapshot;
+
+        policy.Apply(SignedEntitlement.Verify(Receipt(), Configuration, InstallationId, PaidThrough.AddDays(20)));
+
+        Assert.Same(raised, policy.Current);
+        Assert.False(policy.Current.NewProtectionAllowed);
+        Assert.False(policy.Current.NormalConfigurationAccess);
+    }
+}
