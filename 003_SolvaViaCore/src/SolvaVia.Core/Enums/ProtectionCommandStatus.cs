@@ -9,5 +9,6 @@ namespace SolvaVia.Core.Enums
         Failed,
         RejectedUnsafeToLock,
         RejectedCommerciallyExpired,
+        InvalidForState,
     }
 }

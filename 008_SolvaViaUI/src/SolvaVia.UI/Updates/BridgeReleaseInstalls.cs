@@ -10,7 +10,7 @@ namespace SolvaVia.UI.Updates;
 public static class BridgeSafeState
 {
     public static bool Allows(ProtectionRuntimeSnapshot state) =>
-        state.OfficialState is ProtectionState.Disarmed && !state.IsRunning && !state.IsTransitioning && state.Error is null;
+        state.OfficialState is ProtectionState.Active && !state.IsRunning && !state.IsTransitioning && state.Error is null;
 }
 
 public sealed class BridgeApplyGate

@@ -425,7 +425,7 @@ public sealed class UpdateBridgeController : INotifyPropertyChanged,IDisposable
 
  public bool IsMaintenancePending=>_maintenanceLease is {IsValid:true};
  bool CanPauseForMaintenance(ProtectionRuntimeSnapshot state)
-  => state.OfficialState is ProtectionState.Idle or ProtectionState.Running
+  => state.OfficialState is ProtectionState.Active or ProtectionState.Monitoring
    && !state.IsTransitioning && state.Error is null && !_overlay.IsVisible;
 
  async Task<UpdateMaintenanceLease?> AcquireMaintenanceAsync(bool allowPause)
@@ -440,7 +440,7 @@ public sealed class UpdateBridgeController : INotifyPropertyChanged,IDisposable
    if(!state.IsRunning) return Safe("maintenance_already_stopped");
    if(!allowPause)return false;
    var result=await _protection.SuspendAsync(token);
-   if(result.Status==ProtectionCommandStatus.Success)
+   if(result.Status==ProtectionCommandStatus.Completed)
     Interlocked.Exchange(ref restoration.OwnsSuspension,1);
    Interlocked.Exchange(ref restoration.CommandRevision,
     Interlocked.Read(ref _protectionCommandRevision));

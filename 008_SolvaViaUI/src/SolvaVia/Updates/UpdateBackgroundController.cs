@@ -87,7 +87,7 @@ public sealed class UpdateBackgroundController : IDisposable
             verifier,
             new JsonUpdateDeferralStore(Path.Combine(root, "deferrals.json")),
             logger,
-            policy: UpdateSignaturePolicy.VerifyIfConfigured);
+            signaturePolicy: UpdateSignaturePolicy.VerifyIfConfigured);
         return new UpdateBackgroundController(
             dispatcher,
             notifications,

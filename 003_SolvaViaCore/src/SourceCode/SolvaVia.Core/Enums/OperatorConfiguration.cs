@@ -24,4 +24,5 @@ public enum ApplicationExitResult
     Completed = 1,
     Failed = 2,
     AuthenticationFailed = 3,
+    AlreadyInProgress = 4,
 }

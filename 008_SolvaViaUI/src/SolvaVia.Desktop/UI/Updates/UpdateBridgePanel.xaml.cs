@@ -19,7 +19,7 @@ public partial class UpdateBridgePanel : UserControl
     {
         var controller = UpdateBridgeController.Instance;
         if (controller is null) return;
-        await controller.CheckAsync(userInitiated: true);
+        await controller.CheckAsync(manual: true);
     }
 
     private async void Install_Click(object sender, RoutedEventArgs e)
