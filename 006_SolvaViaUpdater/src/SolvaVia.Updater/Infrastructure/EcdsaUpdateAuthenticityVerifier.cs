@@ -6,7 +6,8 @@ namespace SolvaVia.Updater.Infrastructure;
 
 /// <summary>
 /// Checks the package signature announced by the manifest: ECDSA P-256 / SHA-256, IEEE P1363 (64 bytes, Base64)
-/// over the package bytes, against the release public key (SubjectPublicKeyInfo, Base64).
+/// over the package bytes, against the release public key (SubjectPublicKeyInfo, Base64). The V1 manifest carries
+/// no signature of its own: its check only confirms that a package signature of that form is announced.
 /// </summary>
 public sealed class EcdsaUpdateAuthenticityVerifier : IUpdateAuthenticityVerifier
 {

@@ -50,7 +50,8 @@ try
             using(var probe=StartProcess(layout,log,new[]{"--bridge-health-probe",token}))
             {
                 using var probeDeadline=new CancellationTokenSource(TimeSpan.FromSeconds(40));
-                await probe.WaitForExitAsync(probeDeadline.Token);
+                try{await probe.WaitForExitAsync(probeDeadline.Token);}
+                catch(OperationCanceledException){probe.Kill(true);probe.WaitForExit();throw;}
                 if(probe.ExitCode!=0||File.ReadAllText(Path.Combine(layout.Updates,"health-"+token))!=request.NextVersion)throw new InvalidDataException("POST_UPDATE_HEALTH_FAILED");
             }
             using var restarted=StartProcess(layout,log,new[]{"--bridge-restart",token});
