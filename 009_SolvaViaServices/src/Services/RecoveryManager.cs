@@ -91,7 +91,7 @@ public sealed class RecoveryManager : IRecoveryManager
             {
                 await TryActionAsync("Protection", async () => (await _protection
                     .ActivateAsync(cancellationToken).ConfigureAwait(false)).Status is
-                    ProtectionCommandStatus.Success or
+                    ProtectionCommandStatus.Completed or
                     ProtectionCommandStatus.AlreadyInRequestedState, completed, failed).ConfigureAwait(false);
             }
 
@@ -173,7 +173,7 @@ public sealed class RecoveryManager : IRecoveryManager
         IReadOnlyList<string> completed, IReadOnlyList<string> failed)
     {
         var protection = _protection.Snapshot;
-        var settingsAvailable = _settings.Status is SettingsServiceStatus.Available or SettingsServiceStatus.Fallback;
+        var settingsAvailable = _settings.Status is SettingsServiceStatus.Ready or SettingsServiceStatus.Recovered;
         var modelCoherent = (protection.IsSuspended || protection.IsRunning) &&
             protection.IsLocked == _overlay.IsVisible && _tray.IsInitialized && settingsAvailable &&
             windowsReusable && failed.Count == 0;

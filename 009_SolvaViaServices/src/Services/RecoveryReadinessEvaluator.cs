@@ -29,7 +29,7 @@ public sealed class RecoveryReadinessEvaluator : IRecoveryReadinessEvaluator
         var warnings = input.Warnings?.ToList() ?? new List<string>();
         if (!input.EvaluationSucceeded)
         {
-            return new RecoveryReadinessReport(RecoveryReadinessStatus.Unknown, false, false,
+            return new RecoveryReadinessReport(RecoveryReadinessStatus.NotVerified, false, false,
                 _clock.UtcNow, new[] { "Le controle de recuperation n'a pas pu etre execute." }, warnings);
         }
 
@@ -56,14 +56,14 @@ public sealed class RecoveryReadinessEvaluator : IRecoveryReadinessEvaluator
             _clock.UtcNow - testedAt <= RecentTestWindow;
         if (critical.Count > 0 || !hasRecoveryPath)
         {
-            return new RecoveryReadinessReport(RecoveryReadinessStatus.Insufficient,
+            return new RecoveryReadinessReport(RecoveryReadinessStatus.ActionRequired,
                 policyCanBeSatisfied, hasRecoveryPath, _clock.UtcNow, critical, warnings);
         }
 
         if (!recentSuccessfulTest || input.TestedRecoveryMediaCount < input.RecoveryMediaCount)
         {
             warnings.Add("La recuperation est possible mais doit etre testee ou retestee.");
-            return new RecoveryReadinessReport(RecoveryReadinessStatus.Degraded,
+            return new RecoveryReadinessReport(RecoveryReadinessStatus.Attention,
                 policyCanBeSatisfied, hasRecoveryPath, _clock.UtcNow, System.Array.Empty<string>(), warnings);
         }
 

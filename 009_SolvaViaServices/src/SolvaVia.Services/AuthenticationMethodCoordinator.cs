@@ -44,10 +44,10 @@ public sealed class AuthenticationMethodCoordinator : IAuthenticationMethodCoord
                 false,
                 false,
                 "Windows Hello a été retiré de SolvaVia.",
-                WindowsHelloAvailabilityStatus.Inactive);
+                WindowsHelloAvailabilityStatus.NotSupported);
         }
 
-        if (providerType == AuthenticationProviderType.FidoKey)
+        if (providerType == AuthenticationProviderType.YubiKey)
         {
             var providerAvailable = _providers.TryGetValue(providerType, out var provider) && provider.IsAvailable;
             var platformAvailable = !providerAvailable || _hardwareSecurityKeyService is null || _hardwarePlatformAvailable;

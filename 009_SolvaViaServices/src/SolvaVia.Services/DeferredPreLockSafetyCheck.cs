@@ -17,7 +17,7 @@ public sealed class DeferredPreLockSafetyCheck : IPreLockSafetyCheck
     {
         var inner = _inner;
         return inner is null
-            ? PreLockSafetyResult.Unknown(SolvaVia.Core.Enums.TrustPolicyLevel.Strong)
+            ? PreLockSafetyResult.Unknown(SolvaVia.Core.Enums.TrustPolicyLevel.Enhanced)
             : inner.Evaluate();
     }
 }

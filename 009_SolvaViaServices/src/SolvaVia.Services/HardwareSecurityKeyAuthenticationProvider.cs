@@ -17,10 +17,10 @@ public sealed class HardwareSecurityKeyAuthenticationProvider : IAuthenticationP
         _trustedDeviceService = trustedDeviceService;
     }
 
-    public AuthenticationProviderType ProviderType => AuthenticationProviderType.FidoKey;
+    public AuthenticationProviderType ProviderType => AuthenticationProviderType.YubiKey;
 
     public bool IsAvailable => _trustedDeviceService.Devices.Any(device =>
-        device.DeviceType == TrustedDeviceType.HardwareSecurityKey
+        device.DeviceType == TrustedDeviceType.SecurityKey
         && device.DeviceStatus == TrustedDeviceStatus.Active
         && device.DevicePermissions.HasFlag(TrustedDevicePermissions.Unlock)
         && !string.IsNullOrWhiteSpace(device.CredentialIdBase64)

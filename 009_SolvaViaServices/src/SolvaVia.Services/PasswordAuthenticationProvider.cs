@@ -27,12 +27,12 @@ public sealed class PasswordAuthenticationProvider : IAuthenticationProvider
         return verification.Status switch
         {
             CredentialVerificationStatus.Success => UnlockResult.Success(ProviderType, "Authentification réussie."),
-            CredentialVerificationStatus.Failure => UnlockResult.Failure(ProviderType, "Mot de passe incorrect."),
-            CredentialVerificationStatus.LockedOut => UnlockResult.LockedOut(
+            CredentialVerificationStatus.InvalidPassword => UnlockResult.Failure(ProviderType, "Mot de passe incorrect."),
+            CredentialVerificationStatus.TemporarilyBlocked => UnlockResult.LockedOut(
                 ProviderType,
                 $"Réessayez dans {Math.Max(1, Math.Ceiling(verification.RetryAfter.TotalSeconds)):0} seconde(s)."),
             CredentialVerificationStatus.Cancelled => UnlockResult.Cancelled(ProviderType, "La demande a ete annulee."),
-            CredentialVerificationStatus.NoCredentialConfigured => UnlockResult.ProviderUnavailable(
+            CredentialVerificationStatus.NotInitialized => UnlockResult.ProviderUnavailable(
                 ProviderType,
                 "Aucun mot de passe n'est configuré."),
             CredentialVerificationStatus.UnsupportedVersion => UnlockResult.ProviderUnavailable(

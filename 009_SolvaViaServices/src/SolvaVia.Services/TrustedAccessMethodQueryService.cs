@@ -91,7 +91,7 @@ public sealed class TrustedAccessMethodQueryService : ITrustedAccessMethodQueryS
         CancellationToken cancellationToken)
     {
         var keyDevices = _trustedDeviceService.Devices
-            .Where(device => device.DeviceType == TrustedDeviceType.HardwareSecurityKey)
+            .Where(device => device.DeviceType == TrustedDeviceType.SecurityKey)
             .ToArray();
         var activeDeviceIds = keyDevices
             .Where(device => device.DeviceStatus == TrustedDeviceStatus.Active)

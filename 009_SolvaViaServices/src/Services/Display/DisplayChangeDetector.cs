@@ -62,7 +62,7 @@ public sealed class DisplayChangeDetector
 
             if (previousDisplay.IsPrimary != currentDisplay.IsPrimary)
             {
-                kind |= DisplayTopologyChangeKind.PrimaryChanged;
+                kind |= DisplayTopologyChangeKind.PrimaryDisplayChanged;
                 changed = true;
             }
 
@@ -80,7 +80,7 @@ public sealed class DisplayChangeDetector
 
         if (previous.Topology.PrimaryMonitor != current.Topology.PrimaryMonitor)
         {
-            kind |= DisplayTopologyChangeKind.PrimaryChanged;
+            kind |= DisplayTopologyChangeKind.PrimaryDisplayChanged;
         }
 
         return new DisplayTopologyChange(kind, added, removed, reconfigured);

@@ -64,9 +64,9 @@ public sealed class ApplicationDiagnosticSectionProvider : IDiagnosticSectionPro
             Entry("opaqueCoveredDisplayCount", (_overlay.CurrentSession?.Presentation.IsOpaque == true
                 ? _overlay.CurrentSession.Displays.Count : 0).ToString(System.Globalization.CultureInfo.InvariantCulture)),
             Entry("authenticationInProgress", _windowsHello.IsVerificationInProgress.ToString()),
-            Entry("lastError", protection.Error ?? _overlay.LastError ?? "none", protection.Error is null && _overlay.LastError is null ? DiagnosticSeverity.Ok : DiagnosticSeverity.Degraded),
-            Entry("recentRecovery", recovery is null ? "none" : recovery.IsCoherent ? "succeeded" : "incomplete", recovery is not null && !recovery.IsCoherent ? DiagnosticSeverity.Degraded : DiagnosticSeverity.Ok),
-            Entry("trayState", _tray.IsInitialized ? "ready" : "unavailable", _tray.IsInitialized ? DiagnosticSeverity.Ok : DiagnosticSeverity.Degraded),
+            Entry("lastError", protection.Error ?? _overlay.LastError ?? "none", protection.Error is null && _overlay.LastError is null ? DiagnosticSeverity.Information : DiagnosticSeverity.Warning),
+            Entry("recentRecovery", recovery is null ? "none" : recovery.IsCoherent ? "succeeded" : "incomplete", recovery is not null && !recovery.IsCoherent ? DiagnosticSeverity.Warning : DiagnosticSeverity.Information),
+            Entry("trayState", _tray.IsInitialized ? "ready" : "unavailable", _tray.IsInitialized ? DiagnosticSeverity.Information : DiagnosticSeverity.Warning),
             Entry("monitoringState", protection.IsRunning ? "running" : protection.IsSuspended ? "suspended" : "stopped"),
             Entry("settingsStorage", _settings.Status.ToString()),
             Entry("credentialEngine", credentialStatus.ToString()),
@@ -81,7 +81,7 @@ public sealed class ApplicationDiagnosticSectionProvider : IDiagnosticSectionPro
             Entry("monitorCount", (displaySnapshot?.Displays.Count ?? 0).ToString(System.Globalization.CultureInfo.InvariantCulture)),
             Entry("logFileCount", logFiles.Length.ToString(System.Globalization.CultureInfo.InvariantCulture)),
             Entry("logSizeBytes", logFiles.Sum(file => file.Length).ToString(System.Globalization.CultureInfo.InvariantCulture)),
-            Entry("droppedLogEvents", _logger.DroppedEventCount.ToString(System.Globalization.CultureInfo.InvariantCulture), _logger.DroppedEventCount == 0 ? DiagnosticSeverity.Ok : DiagnosticSeverity.Degraded)
+            Entry("droppedLogEvents", _logger.DroppedEventCount.ToString(System.Globalization.CultureInfo.InvariantCulture), _logger.DroppedEventCount == 0 ? DiagnosticSeverity.Information : DiagnosticSeverity.Warning)
         };
 
         if (_entitlement is not null)
@@ -116,6 +116,6 @@ public sealed class ApplicationDiagnosticSectionProvider : IDiagnosticSectionPro
     private static DiagnosticEntry Entry(
         string name,
         string value,
-        DiagnosticSeverity severity = DiagnosticSeverity.Ok) =>
+        DiagnosticSeverity severity = DiagnosticSeverity.Information) =>
         new(name, value, severity);
 }

@@ -38,7 +38,7 @@ public sealed class DisplayManager : IDisplayManager, IAsyncDisposable
             return existing;
         }
 
-        await RefreshAsync(DisplayChangeReason.Startup, cancellationToken).ConfigureAwait(false);
+        await RefreshAsync(DisplayChangeReason.Initialization, cancellationToken).ConfigureAwait(false);
         return CurrentSnapshot
             ?? throw new InvalidOperationException(
                 "L'initialisation de la topologie n'a produit aucun instantané.");
@@ -63,9 +63,8 @@ public sealed class DisplayManager : IDisplayManager, IAsyncDisposable
                 ? newSnapshot
                 : previousSnapshot;
             var requiresOverlayRefresh = change.HasChanges || reason is
-                DisplayChangeReason.WindowsDisplaySettingsChanged or
-                DisplayChangeReason.AfterResume or
-                DisplayChangeReason.UserWakeUp;
+                DisplayChangeReason.DisplaySettingsChanged or
+                DisplayChangeReason.PowerResume;
 
             Volatile.Write(ref _currentSnapshot, current);
             await LogSnapshotAsync(
@@ -88,7 +87,7 @@ public sealed class DisplayManager : IDisplayManager, IAsyncDisposable
                     cancellationToken).ConfigureAwait(false);
             }
 
-            if ((change.Kind & DisplayTopologyChangeKind.PrimaryChanged) != 0)
+            if ((change.Kind & DisplayTopologyChangeKind.PrimaryDisplayChanged) != 0)
             {
                 await SafeLogAsync(
                     ApplicationEventLevel.Warning,

@@ -87,7 +87,7 @@ public sealed class CommercialEntitlementController
     /// <summary>Preserves the current state only after a secure non-authentication outcome.</summary>
     public CommercialEntitlementApplicationResult PreserveOnUnavailable(string reason)
         => Result(
-            CommercialEntitlementApplicationStatus.PreservedUnavailable,
+            CommercialEntitlementApplicationStatus.UnavailablePreserved,
             false,
             _safetyReleaseCompleted,
             reason);
@@ -95,7 +95,7 @@ public sealed class CommercialEntitlementController
     /// <summary>Preserves the current state for transport, WinTrust and HTTP 4xx.</summary>
     public CommercialEntitlementApplicationResult PreserveOnRejected(string reason)
         => Result(
-            CommercialEntitlementApplicationStatus.PreservedRejected,
+            CommercialEntitlementApplicationStatus.RejectedPreserved,
             false,
             _safetyReleaseCompleted,
             reason);

@@ -89,7 +89,7 @@ public sealed class CommercialEntitlementRuntime
                 return _controller.PreserveOnRejected("CACHED_ENTITLEMENT_REJECTED");
             }
 
-            if (verified.State == CommercialEntitlementState.ExpiredUnlocked &&
+            if (verified.State == CommercialEntitlementState.Expired &&
                 (!_cache.ExpiryLocallyConfirmed || verified.IssuedAt < verified.GraceUntil))
             {
                 return _controller.PreserveOnUnavailable(
@@ -103,7 +103,7 @@ public sealed class CommercialEntitlementRuntime
             }
             catch (Exception exception) when (IsAvailabilityFailure(exception))
             {
-                if (verified.State == CommercialEntitlementState.ExpiredUnlocked)
+                if (verified.State == CommercialEntitlementState.Expired)
                 {
                     return _controller.PreserveOnUnavailable(
                         "LOCAL_ENTITLEMENT_STORE_UNAVAILABLE");
@@ -166,7 +166,7 @@ public sealed class CommercialEntitlementRuntime
                 return _controller.PreserveOnRejected("RECEIVED_ENTITLEMENT_REJECTED");
             }
 
-            if (verified.State == CommercialEntitlementState.ExpiredUnlocked &&
+            if (verified.State == CommercialEntitlementState.Expired &&
                 verified.IssuedAt < verified.GraceUntil)
             {
                 return _controller.PreserveOnUnavailable(
@@ -178,7 +178,7 @@ public sealed class CommercialEntitlementRuntime
                 Receipt: receipt,
                 LastSeenUtc: now,
                 LatestIssuedUtc: verified.IssuedAt,
-                ExpiryLocallyConfirmed: verified.State == CommercialEntitlementState.ExpiredUnlocked);
+                ExpiryLocallyConfirmed: verified.State == CommercialEntitlementState.Expired);
             try
             {
                 await _store.SaveAsync(next, cancellationToken).ConfigureAwait(false);

@@ -26,7 +26,7 @@ public sealed class CommercialSafetyReleaseService : ICommercialSafetyRelease
         ArgumentNullException.ThrowIfNull(entitlement);
         if (!entitlement.IsLocallyAuthenticated ||
             entitlement.GrantsUnlockAuthority ||
-            entitlement.State != CommercialEntitlementState.ExpiredUnlocked)
+            entitlement.State != CommercialEntitlementState.Expired)
         {
             throw new InvalidOperationException(
                 "COMMERCIAL_SAFETY_RELEASE_REQUIRES_AUTHENTICATED_EXPIRY");

@@ -37,38 +37,38 @@ public sealed class LocalEntitlementService : ILocalEntitlementService
             plan,
             LicensePaymentModel.Monthly,
             periodEndsUtc > _clock.UtcNow
-                ? LocalEntitlementStatus.ActiveMonthly
-                : LocalEntitlementStatus.LockedExpired,
+                ? LocalEntitlementStatus.MonthlyActive
+                : LocalEntitlementStatus.MonthlyExpired,
             periodEndsUtc,
             _clock.UtcNow)), cancellationToken, persist: true);
 
     public Task<LocalEntitlement> CancelMonthlyAsync(CancellationToken cancellationToken = default) =>
-        TransitionAsync(current => current.Status == LocalEntitlementStatus.ActiveMonthly
-            ? current with { Status = LocalEntitlementStatus.CancelledPendingPeriodEnd, UpdatedUtc = _clock.UtcNow }
+        TransitionAsync(current => current.Status == LocalEntitlementStatus.MonthlyActive
+            ? current with { Status = LocalEntitlementStatus.MonthlyCancelledPendingEnd, UpdatedUtc = _clock.UtcNow }
             : current, cancellationToken);
 
     public Task<LocalEntitlement> ReactivateMonthlyAsync(CancellationToken cancellationToken = default) =>
-        TransitionAsync(current => current.Status == LocalEntitlementStatus.CancelledPendingPeriodEnd &&
+        TransitionAsync(current => current.Status == LocalEntitlementStatus.MonthlyCancelledPendingEnd &&
                                   current.PeriodEndsUtc > _clock.UtcNow
-            ? current with { Status = LocalEntitlementStatus.ActiveMonthly, UpdatedUtc = _clock.UtcNow }
+            ? current with { Status = LocalEntitlementStatus.MonthlyActive, UpdatedUtc = _clock.UtcNow }
             : current, cancellationToken);
 
     public Task<LocalEntitlement> ConvertToPermanentAsync(CancellationToken cancellationToken = default) =>
-        TransitionAsync(current => current.Status == LocalEntitlementStatus.Permanent
+        TransitionAsync(current => current.Status == LocalEntitlementStatus.PermanentActive
             ? current
             : current with
             {
                 PaymentModel = LicensePaymentModel.Permanent,
-                Status = LocalEntitlementStatus.Permanent,
+                Status = LocalEntitlementStatus.PermanentActive,
                 PeriodEndsUtc = null,
                 UpdatedUtc = _clock.UtcNow
             }, cancellationToken);
 
     public Task<LocalEntitlement> EvaluateTimeAsync(CancellationToken cancellationToken = default) =>
-        TransitionAsync(current => current.Status is LocalEntitlementStatus.ActiveMonthly
-            or LocalEntitlementStatus.CancelledPendingPeriodEnd &&
+        TransitionAsync(current => current.Status is LocalEntitlementStatus.MonthlyActive
+            or LocalEntitlementStatus.MonthlyCancelledPendingEnd &&
                                   current.PeriodEndsUtc <= _clock.UtcNow
-            ? current with { Status = LocalEntitlementStatus.LockedExpired, UpdatedUtc = _clock.UtcNow }
+            ? current with { Status = LocalEntitlementStatus.MonthlyExpired, UpdatedUtc = _clock.UtcNow }
             : current, cancellationToken);
 
     private Task<LocalEntitlement> TransitionAsync(

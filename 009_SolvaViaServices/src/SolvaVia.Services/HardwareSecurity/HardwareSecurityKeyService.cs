@@ -55,7 +55,7 @@ public sealed class HardwareSecurityKeyService : IHardwareSecurityKeyService
             throw new ArgumentException("Donnez un nom simple à cette clé.", nameof(friendlyName));
 
         await LogEventAsync(
-            DiagnosticEventId.SecurityKeyEnrollmentStarted,
+            DiagnosticEventId.HardwareKeyEnrollmentStarted,
             ApplicationEventLevel.Information,
             "Started",
             cancellationToken).ConfigureAwait(false);
@@ -63,7 +63,7 @@ public sealed class HardwareSecurityKeyService : IHardwareSecurityKeyService
         if (provider is null)
         {
             await LogEventAsync(
-                DiagnosticEventId.SecurityKeyEnrollmentFailed,
+                DiagnosticEventId.HardwareKeyEnrollmentFailed,
                 ApplicationEventLevel.Warning,
                 "NoProviderAvailable",
                 cancellationToken).ConfigureAwait(false);
@@ -72,7 +72,7 @@ public sealed class HardwareSecurityKeyService : IHardwareSecurityKeyService
         }
 
         var excludedCredentialIdsBase64 = _trustedDeviceService.Devices
-            .Where(device => device.DeviceType == TrustedDeviceType.HardwareSecurityKey)
+            .Where(device => device.DeviceType == TrustedDeviceType.SecurityKey)
             .Select(device => device.CredentialIdBase64)
             .Where(value => !string.IsNullOrWhiteSpace(value))
             .Cast<string>()
@@ -90,7 +90,7 @@ public sealed class HardwareSecurityKeyService : IHardwareSecurityKeyService
         if (!result.Succeeded || result.Descriptor is null)
         {
             await LogEventAsync(
-                DiagnosticEventId.SecurityKeyEnrollmentFailed,
+                DiagnosticEventId.HardwareKeyEnrollmentFailed,
                 ApplicationEventLevel.Warning,
                 result.IsCanceled ? "Canceled" : "ProviderDeclined",
                 CancellationToken.None).ConfigureAwait(false);
@@ -107,9 +107,9 @@ public sealed class HardwareSecurityKeyService : IHardwareSecurityKeyService
 
         var device = await _trustedDeviceService.AddAsync(
                 friendlyName.Trim(),
-                TrustedDeviceType.HardwareSecurityKey,
+                TrustedDeviceType.SecurityKey,
                 true,
-                expiresIn: null,
+                trustDuration: null,
                 TrustedDevicePermissions.Unlock,
                 descriptor.PublicKeyBase64,
                 credentialIdBase64: descriptor.CredentialIdBase64,
@@ -118,7 +118,7 @@ public sealed class HardwareSecurityKeyService : IHardwareSecurityKeyService
                 cancellationToken: cancellationToken)
             .ConfigureAwait(false);
         await LogEventAsync(
-            DiagnosticEventId.SecurityKeyEnrollmentSucceeded,
+            DiagnosticEventId.HardwareKeyEnrolled,
             ApplicationEventLevel.Information,
             "Success",
             cancellationToken,
@@ -166,7 +166,7 @@ public sealed class HardwareSecurityKeyService : IHardwareSecurityKeyService
         EnsureIsSecurityKey(deviceId);
         await _trustedDeviceService.SuspendAsync(deviceId, cancellationToken).ConfigureAwait(false);
         await LogEventAsync(
-            DiagnosticEventId.SecurityKeySuspended,
+            DiagnosticEventId.HardwareKeySuspended,
             ApplicationEventLevel.Information,
             "Success",
             cancellationToken,
@@ -178,7 +178,7 @@ public sealed class HardwareSecurityKeyService : IHardwareSecurityKeyService
         EnsureIsSecurityKey(deviceId);
         await _trustedDeviceService.ResumeAsync(deviceId, cancellationToken).ConfigureAwait(false);
         await LogEventAsync(
-            DiagnosticEventId.SecurityKeyReactivated,
+            DiagnosticEventId.HardwareKeyReactivated,
             ApplicationEventLevel.Information,
             "Success",
             cancellationToken,
@@ -190,7 +190,7 @@ public sealed class HardwareSecurityKeyService : IHardwareSecurityKeyService
         EnsureIsSecurityKey(deviceId);
         await _trustedDeviceService.RevokeAsync(deviceId, cancellationToken).ConfigureAwait(false);
         await LogEventAsync(
-            DiagnosticEventId.SecurityKeyRevoked,
+            DiagnosticEventId.HardwareKeyRevoked,
             ApplicationEventLevel.Information,
             "Success",
             cancellationToken,
@@ -202,7 +202,7 @@ public sealed class HardwareSecurityKeyService : IHardwareSecurityKeyService
         EnsureIsSecurityKey(deviceId);
         await _trustedDeviceService.DeleteAsync(deviceId, cancellationToken).ConfigureAwait(false);
         await LogEventAsync(
-            DiagnosticEventId.SecurityKeyRevoked,
+            DiagnosticEventId.HardwareKeyRevoked,
             ApplicationEventLevel.Information,
             "Removed",
             cancellationToken,
@@ -234,7 +234,7 @@ public sealed class HardwareSecurityKeyService : IHardwareSecurityKeyService
         if (!result.Succeeded || string.IsNullOrWhiteSpace(result.CredentialIdBase64))
         {
             await LogEventAsync(
-                DiagnosticEventId.SecurityKeyVerificationFailed,
+                DiagnosticEventId.HardwareKeyAuthenticationFailed,
                 ApplicationEventLevel.Warning,
                 result.IsCanceled ? "Canceled" : "Denied",
                 CancellationToken.None).ConfigureAwait(false);
@@ -254,7 +254,7 @@ public sealed class HardwareSecurityKeyService : IHardwareSecurityKeyService
             ? null
             : _trustedDeviceService.Devices.FirstOrDefault(device =>
                 device.DeviceId == matchedDevice.DeviceId
-                && device.DeviceType == TrustedDeviceType.HardwareSecurityKey
+                && device.DeviceType == TrustedDeviceType.SecurityKey
                 && device.DeviceStatus == TrustedDeviceStatus.Active
                 && device.DevicePermissions.HasFlag(TrustedDevicePermissions.Unlock)
                 && string.Equals(
@@ -264,7 +264,7 @@ public sealed class HardwareSecurityKeyService : IHardwareSecurityKeyService
         if (liveDevice is null)
         {
             await LogEventAsync(
-                DiagnosticEventId.SecurityKeyVerificationFailed,
+                DiagnosticEventId.HardwareKeyAuthenticationFailed,
                 ApplicationEventLevel.Warning,
                 "NoLongerTrusted",
                 CancellationToken.None).ConfigureAwait(false);
@@ -296,7 +296,7 @@ public sealed class HardwareSecurityKeyService : IHardwareSecurityKeyService
         }
 
         await LogEventAsync(
-            DiagnosticEventId.SecurityKeyVerificationSucceeded,
+            DiagnosticEventId.HardwareKeyAuthenticationSucceeded,
             ApplicationEventLevel.Information,
             "Success",
             cancellationToken,
@@ -310,7 +310,7 @@ public sealed class HardwareSecurityKeyService : IHardwareSecurityKeyService
     {
         credential = null;
         if (device is null
-            || device.DeviceType != TrustedDeviceType.HardwareSecurityKey
+            || device.DeviceType != TrustedDeviceType.SecurityKey
             || device.DeviceStatus != TrustedDeviceStatus.Active
             || !device.DevicePermissions.HasFlag(TrustedDevicePermissions.Unlock)
             || string.IsNullOrWhiteSpace(device.CredentialIdBase64)
@@ -332,7 +332,7 @@ public sealed class HardwareSecurityKeyService : IHardwareSecurityKeyService
         CancellationToken cancellationToken)
     {
         await LogEventAsync(
-            DiagnosticEventId.SecurityKeyVerificationFailed,
+            DiagnosticEventId.HardwareKeyAuthenticationFailed,
             ApplicationEventLevel.Warning,
             "UnknownOrInactive",
             cancellationToken,
@@ -351,7 +351,7 @@ public sealed class HardwareSecurityKeyService : IHardwareSecurityKeyService
             candidate.DeviceId == deviceId);
         if (device is null)
             throw new InvalidOperationException("Cette clé de sécurité est introuvable.");
-        if (device.DeviceType != TrustedDeviceType.HardwareSecurityKey)
+        if (device.DeviceType != TrustedDeviceType.SecurityKey)
             throw new ArgumentException("Cet appareil n'est pas une clé de sécurité.", nameof(deviceId));
     }
 
@@ -382,6 +382,6 @@ public sealed class HardwareSecurityKeyService : IHardwareSecurityKeyService
                 Component,
                 outcome,
                 null,
-                CorrelationId: correlationId),
+                correlationId: correlationId),
             cancellationToken);
 }

@@ -13,6 +13,6 @@ public static class ApplicationLaunchModeParser
         return arguments.Any(argument =>
             string.Equals(argument, WindowsStartupArgument, StringComparison.OrdinalIgnoreCase))
             ? ApplicationLaunchMode.WindowsStartup
-            : ApplicationLaunchMode.Interactive;
+            : ApplicationLaunchMode.Manual;
     }
 }

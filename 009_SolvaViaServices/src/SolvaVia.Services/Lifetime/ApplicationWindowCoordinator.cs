@@ -17,6 +17,15 @@ public sealed class ApplicationWindowCoordinator : IApplicationWindowCoordinator
 
     public bool IsOverlayActive => _host.IsOverlayActive;
 
+    public Task<bool> OpenMainAsync(CancellationToken cancellationToken = default) =>
+        ExecuteOpenAsync(_host.ShowMainAsync, cancellationToken);
+
+    public Task<bool> OpenSettingsAsync(CancellationToken cancellationToken = default) =>
+        ExecuteOpenAsync(_host.ShowSettingsAsync, cancellationToken);
+
+    public Task<bool> OpenChangePasswordAsync(CancellationToken cancellationToken = default) =>
+        ExecuteOpenAsync(_host.ShowChangePasswordAsync, cancellationToken);
+
     public async Task HideMainAsync(CancellationToken cancellationToken = default)
     {
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);

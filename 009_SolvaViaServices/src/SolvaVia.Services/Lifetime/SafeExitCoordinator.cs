@@ -31,14 +31,14 @@ public sealed class SafeExitCoordinator : ISafeExitCoordinator
             if (_protection.Snapshot.IsLocked)
             {
                 return Result(
-                    SafeTransitionStatus.RequiresAuthentication,
+                    SafeTransitionStatus.DeferredWhileLocked,
                     "Authentifiez d'abord le cycle de protection en cours.",
                     autostartDisabled: false);
             }
             if (_protection.Snapshot.IsRunning)
             {
                 var suspend = await _protection.SuspendAsync(cancellationToken).ConfigureAwait(false);
-                if (suspend.Status == ProtectionCommandStatus.OperationInProgress) return Result(
+                if (suspend.Status == ProtectionCommandStatus.Failed) return Result(
                     SafeTransitionStatus.Failed,
                     "La protection n'a pas pu etre suspendue proprement.",
                     autostartDisabled: false);

@@ -52,6 +52,59 @@ public sealed partial class ShutdownCoordinator : IApplicationShutdownCoordinato
         }
     }
 
+    private async Task<ApplicationExitResult> ExitCoreAsync(
+        bool requiresUserAuthorization,
+        CancellationToken cancellationToken)
+    {
+        await Task.Yield();
+        try
+        {
+            if (requiresUserAuthorization)
+            {
+                if (!await _adapter.ConfirmExitAsync(cancellationToken).ConfigureAwait(false))
+                {
+                    return await EndAbortedExitAsync(ApplicationExitResult.Cancelled).ConfigureAwait(false);
+                }
+
+                var authorization = await _adapter.AuthorizeExitAsync(cancellationToken).ConfigureAwait(false);
+                if (authorization != ShutdownAuthorizationResult.Authorized)
+                {
+                    return await EndAbortedExitAsync(authorization == ShutdownAuthorizationResult.Cancelled
+                        ? ApplicationExitResult.Cancelled
+                        : ApplicationExitResult.AuthenticationFailed).ConfigureAwait(false);
+                }
+            }
+
+            await _adapter.StopProtectionAsync(cancellationToken).ConfigureAwait(false);
+            await _adapter.CloseWindowsAsync(cancellationToken).ConfigureAwait(false);
+            await _adapter.DisposeTrayAsync(cancellationToken).ConfigureAwait(false);
+            await _adapter.ShutdownApplicationAsync(cancellationToken).ConfigureAwait(false);
+            await SafeLogAsync(ApplicationEventLevel.Information, "ApplicationExit", nameof(ApplicationExitResult.Completed)).ConfigureAwait(false);
+            return ApplicationExitResult.Completed;
+        }
+        catch (OperationCanceledException)
+        {
+            return await EndAbortedExitAsync(ApplicationExitResult.Cancelled).ConfigureAwait(false);
+        }
+        catch (Exception exception)
+        {
+            await SafeLogAsync(ApplicationEventLevel.Error, "ApplicationExit", nameof(ApplicationExitResult.Failed), exception.GetType()).ConfigureAwait(false);
+            return await EndAbortedExitAsync(ApplicationExitResult.Failed).ConfigureAwait(false);
+        }
+    }
+
+    private async Task<ApplicationExitResult> EndAbortedExitAsync(ApplicationExitResult result)
+    {
+        lock (_sync)
+        {
+            _activeExit = null;
+            _isShuttingDown = false;
+        }
+
+        await SafeLogAsync(ApplicationEventLevel.Information, "ApplicationExit", result.ToString()).ConfigureAwait(false);
+        return result;
+    }
+
     private async Task SafeLogAsync(
         ApplicationEventLevel level,
         string eventName,

@@ -30,7 +30,7 @@ public sealed class WindowsSessionLockService : IWindowsSessionLockService
             if (before.IsRunning)
             {
                 var suspend = await _protection.SuspendAsync(cancellationToken).ConfigureAwait(false);
-                if (suspend.Status == ProtectionCommandStatus.OperationInProgress) return false;
+                if (suspend.Status == ProtectionCommandStatus.Failed) return false;
             }
             await _overlay.HideAsync(CancellationToken.None).ConfigureAwait(false);
             var locked = _windows.TryLock();

@@ -311,7 +311,7 @@ public sealed class InactivityMonitor : IInactivityMonitor, IAsyncDisposable
                 return;
             }
 
-            if (_stateMachine.CurrentState == ProtectionState.Protected
+            if (_stateMachine.CurrentState == ProtectionState.Monitoring
                 && idleTimeResult.IdleTime < _currentIdleDuration)
             {
                 _cycleGeneration++;
@@ -325,7 +325,7 @@ public sealed class InactivityMonitor : IInactivityMonitor, IAsyncDisposable
             var timeoutSinceArming = _armingBarrierTimestamp is null
                 || _clock.GetElapsedTime(_armingBarrierTimestamp.Value) >= settings.Timeout;
 
-            if (_stateMachine.CurrentState == ProtectionState.Protected
+            if (_stateMachine.CurrentState == ProtectionState.Monitoring
                 && timeoutSinceArming
                 && idleTimeResult.IdleTime >= settings.Timeout)
             {
@@ -376,7 +376,7 @@ public sealed class InactivityMonitor : IInactivityMonitor, IAsyncDisposable
         catch (Exception exception)
         {
             System.Diagnostics.Trace.TraceError("Pre-lock safety check failed, refusing to arm: {0}", exception.GetType().Name);
-            return PreLockSafetyResult.Unknown(TrustPolicyLevel.Unknown);
+            return PreLockSafetyResult.Unknown(TrustPolicyLevel.Standard);
         }
     }
 

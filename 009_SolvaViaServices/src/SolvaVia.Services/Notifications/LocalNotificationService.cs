@@ -17,7 +17,7 @@ public sealed class LocalNotificationService : ILocalNotificationService
     {
         ArgumentNullException.ThrowIfNull(notification);
         if (!_settings.Current.ShowNotifications)
-            return LocalNotificationResult.Suppressed;
+            return LocalNotificationResult.Disabled;
 
         try { return await _adapter.SendAsync(notification, cancellationToken).ConfigureAwait(false); }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }

@@ -153,12 +153,12 @@ public sealed class LockCoordinator : ILockCoordinator
             {
                 try { _stateMachine.Arm(); }
                 catch (InvalidOperationException exception)
-                when (_stateMachine.CurrentState == ProtectionState.Armed)
+                when (_stateMachine.CurrentState == ProtectionState.ArmedHidden)
                 {
                     Trace.TraceInformation("Natural lock transition won race: {0}", exception.GetType().Name);
                 }
             }
-            if (_stateMachine.CurrentState != ProtectionState.Armed)
+            if (_stateMachine.CurrentState != ProtectionState.ArmedHidden)
             {
                 SafeLog("ManualLockIgnored", _stateMachine.CurrentState.ToString());
                 return false;
@@ -201,11 +201,11 @@ public sealed class LockCoordinator : ILockCoordinator
             if (!_isRunning) throw new InvalidOperationException("Le coordinateur doit être actif pour déverrouiller.");
         }
         if (_stateMachine.CurrentState == ProtectionState.Monitoring) return;
-        if (_stateMachine.CurrentState is not (ProtectionState.LockRequested or ProtectionState.Authenticating))
+        if (_stateMachine.CurrentState is not (ProtectionState.LockedVisible or ProtectionState.Authenticating))
             throw new InvalidOperationException($"Le déverrouillage est invalide depuis {_stateMachine.CurrentState}.");
 
         _inputGate.BeginUnlockTeardown();
-        if (_stateMachine.CurrentState == ProtectionState.LockRequested)
+        if (_stateMachine.CurrentState == ProtectionState.LockedVisible)
             _stateMachine.BeginAuthentication();
         _stateMachine.CompleteUnlock();
         _inactivityMonitor.ResetCycle();
@@ -266,7 +266,7 @@ public sealed class LockCoordinator : ILockCoordinator
     {
         lock (_lockTransitionSync)
         {
-            if (_stateMachine.CurrentState == ProtectionState.Armed)
+            if (_stateMachine.CurrentState == ProtectionState.ArmedHidden)
             {
                 _stateMachine.TriggerLock();
                 SafeLog("TriggerLock");

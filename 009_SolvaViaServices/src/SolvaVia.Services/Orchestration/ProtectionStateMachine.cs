@@ -7,7 +7,7 @@ namespace SolvaVia.Services.Orchestration;
 public sealed class ProtectionStateMachine : IProtectionStateMachine
 {
     private readonly object _sync = new();
-    private ProtectionState _currentState = ProtectionState.Stopped;
+    private ProtectionState _currentState = ProtectionState.Active;
 
     public ProtectionState CurrentState
     {
@@ -23,8 +23,8 @@ public sealed class ProtectionStateMachine : IProtectionStateMachine
         {
             switch (_currentState)
             {
-                case ProtectionState.Stopped:
-                case ProtectionState.Armed:
+                case ProtectionState.Active:
+                case ProtectionState.ArmedHidden:
                     _currentState = ProtectionState.Monitoring;
                     raisedState = _currentState;
                     break;
@@ -41,10 +41,10 @@ public sealed class ProtectionStateMachine : IProtectionStateMachine
     {
         lock (_sync)
         {
-            if (_currentState != ProtectionState.Monitoring) throw InvalidTransition(_currentState, ProtectionState.Armed);
-            _currentState = ProtectionState.Armed;
+            if (_currentState != ProtectionState.Monitoring) throw InvalidTransition(_currentState, ProtectionState.ArmedHidden);
+            _currentState = ProtectionState.ArmedHidden;
         }
-        StateChanged?.Invoke(this, ProtectionState.Armed);
+        StateChanged?.Invoke(this, ProtectionState.ArmedHidden);
     }
 
     public void StopMonitoring()
@@ -54,17 +54,17 @@ public sealed class ProtectionStateMachine : IProtectionStateMachine
         {
             switch (_currentState)
             {
-                case ProtectionState.Stopped:
+                case ProtectionState.Active:
                     return;
-                case ProtectionState.Monitoring or ProtectionState.Armed or ProtectionState.LockRequested or ProtectionState.Authenticating or ProtectionState.Unlocked:
-                    _currentState = ProtectionState.Stopped;
+                case ProtectionState.Monitoring or ProtectionState.ArmedHidden or ProtectionState.LockedVisible or ProtectionState.Authenticating or ProtectionState.Unlocking:
+                    _currentState = ProtectionState.Active;
                     raise = true;
                     break;
                 default:
-                    throw InvalidTransition(_currentState, ProtectionState.Stopped);
+                    throw InvalidTransition(_currentState, ProtectionState.Active);
             }
         }
-        if (raise) StateChanged?.Invoke(this, ProtectionState.Stopped);
+        if (raise) StateChanged?.Invoke(this, ProtectionState.Active);
     }
 
     public void TriggerLock()
@@ -72,12 +72,12 @@ public sealed class ProtectionStateMachine : IProtectionStateMachine
         bool raise = false;
         lock (_sync)
         {
-            if (_currentState == ProtectionState.LockRequested) return;
-            if (_currentState != ProtectionState.Armed) throw InvalidTransition(_currentState, ProtectionState.LockRequested);
-            _currentState = ProtectionState.LockRequested;
+            if (_currentState == ProtectionState.LockedVisible) return;
+            if (_currentState != ProtectionState.ArmedHidden) throw InvalidTransition(_currentState, ProtectionState.LockedVisible);
+            _currentState = ProtectionState.LockedVisible;
             raise = true;
         }
-        if (raise) StateChanged?.Invoke(this, ProtectionState.LockRequested);
+        if (raise) StateChanged?.Invoke(this, ProtectionState.LockedVisible);
     }
 
     public void BeginAuthentication()
@@ -85,7 +85,7 @@ public sealed class ProtectionStateMachine : IProtectionStateMachine
         lock (_sync)
         {
             if (_currentState == ProtectionState.Authenticating) return;
-            if (_currentState != ProtectionState.LockRequested) throw InvalidTransition(_currentState, ProtectionState.Authenticating);
+            if (_currentState != ProtectionState.LockedVisible) throw InvalidTransition(_currentState, ProtectionState.Authenticating);
             _currentState = ProtectionState.Authenticating;
         }
         StateChanged?.Invoke(this, ProtectionState.Authenticating);
@@ -95,23 +95,23 @@ public sealed class ProtectionStateMachine : IProtectionStateMachine
     {
         lock (_sync)
         {
-            if (_currentState == ProtectionState.LockRequested) return;
-            if (_currentState != ProtectionState.Authenticating) throw InvalidTransition(_currentState, ProtectionState.LockRequested);
-            _currentState = ProtectionState.LockRequested;
+            if (_currentState == ProtectionState.LockedVisible) return;
+            if (_currentState != ProtectionState.Authenticating) throw InvalidTransition(_currentState, ProtectionState.LockedVisible);
+            _currentState = ProtectionState.LockedVisible;
         }
-        StateChanged?.Invoke(this, ProtectionState.LockRequested);
+        StateChanged?.Invoke(this, ProtectionState.LockedVisible);
     }
 
     public void CompleteUnlock()
     {
         lock (_sync)
         {
-            if (_currentState != ProtectionState.Authenticating) throw InvalidTransition(_currentState, ProtectionState.Unlocked);
-            _currentState = ProtectionState.Unlocked;
+            if (_currentState != ProtectionState.Authenticating) throw InvalidTransition(_currentState, ProtectionState.Unlocking);
+            _currentState = ProtectionState.Unlocking;
         }
-        StateChanged?.Invoke(this, ProtectionState.Unlocked);
-        lock (_sync) _currentState = ProtectionState.Stopped;
-        StateChanged?.Invoke(this, ProtectionState.Stopped);
+        StateChanged?.Invoke(this, ProtectionState.Unlocking);
+        lock (_sync) _currentState = ProtectionState.Active;
+        StateChanged?.Invoke(this, ProtectionState.Active);
     }
 
     private static InvalidOperationException InvalidTransition(ProtectionState current, ProtectionState requested)

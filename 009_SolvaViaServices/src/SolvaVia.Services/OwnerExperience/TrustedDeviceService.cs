@@ -77,13 +77,13 @@ public sealed class TrustedDeviceService : ITrustedDeviceService
         TrustedDeviceType deviceType,
         bool permanentTrust,
         TimeSpan? trustDuration,
-        TrustedDevicePermissions devicePermissions = TrustedDevicePermissions.ViewScreen,
+        TrustedDevicePermissions devicePermissions = TrustedDevicePermissions.Unlock,
         string? publicKeyBase64 = null,
         Guid? deviceId = null,
         string? credentialIdBase64 = null,
         string? fido2UserHandleBase64 = null,
         uint fido2SignatureCounter = 0,
-        TrustedDeviceProtectionLevel protectionLevel = TrustedDeviceProtectionLevel.PasswordOnly,
+        TrustedDeviceProtectionLevel protectionLevel = TrustedDeviceProtectionLevel.Standard,
         TrustedDeviceBiometricAvailability biometricAvailability =
             TrustedDeviceBiometricAvailability.Unavailable,
         string? biometricPublicKeyBase64 = null,
@@ -161,13 +161,13 @@ public sealed class TrustedDeviceService : ITrustedDeviceService
             deviceId,
             device =>
             {
-                if (device.Category != TrustedDeviceCategory.DeviceOnly)
+                if (device.Category != TrustedDeviceCategory.Mobile)
                 {
                     throw new InvalidOperationException(
                         "Seul un appareil mobile peut utiliser cette protection.");
                 }
 
-                if (protectionLevel == TrustedDeviceProtectionLevel.MobileSecureApproval &&
+                if (protectionLevel == TrustedDeviceProtectionLevel.Biometric &&
                     device.BiometricAvailability !=
                         TrustedDeviceBiometricAvailability.Available)
                 {
@@ -177,8 +177,8 @@ public sealed class TrustedDeviceService : ITrustedDeviceService
 
                 return device.With(
                     protectionLevel: protectionLevel,
-                    removeBiometricCredential: protectionLevel ==
-                        TrustedDeviceProtectionLevel.PasswordOnly);
+                    clearBiometricPublicKey: protectionLevel ==
+                        TrustedDeviceProtectionLevel.Standard);
             },
             cancellationToken);
     }
@@ -194,7 +194,7 @@ public sealed class TrustedDeviceService : ITrustedDeviceService
         return ReplaceAsync(
             "BiometricAvailabilityReported",
             deviceId,
-            device => device.Category == TrustedDeviceCategory.DeviceOnly
+            device => device.Category == TrustedDeviceCategory.Mobile
                 ? device.With(biometricAvailability: availability)
                 : throw new InvalidOperationException(
                     "Seul un appareil mobile peut déclarer une biométrie."),
@@ -210,9 +210,9 @@ public sealed class TrustedDeviceService : ITrustedDeviceService
             "BiometricCredentialRegistered",
             deviceId,
             device => device.Category ==
-                        TrustedDeviceCategory.DeviceOnly &&
+                        TrustedDeviceCategory.Mobile &&
                     device.ProtectionLevel ==
-                        TrustedDeviceProtectionLevel.MobileSecureApproval &&
+                        TrustedDeviceProtectionLevel.Biometric &&
                     device.BiometricAvailability ==
                         TrustedDeviceBiometricAvailability.Available &&
                     !string.IsNullOrWhiteSpace(publicKeyBase64)
@@ -235,16 +235,16 @@ public sealed class TrustedDeviceService : ITrustedDeviceService
         return ReplaceAsync(
             "SecurityKeyUsed",
             deviceId,
-            device => device.DeviceType == TrustedDeviceType.FidoKey &&
+            device => device.DeviceType == TrustedDeviceType.SecurityKey &&
                       device.DeviceStatus == TrustedDeviceStatus.Active &&
                       device.DevicePermissions.HasFlag(
-                          TrustedDevicePermissions.ViewScreen) &&
+                          TrustedDevicePermissions.Unlock) &&
                       string.Equals(
                           device.CredentialIdBase64,
                           credentialIdBase64,
                           StringComparison.Ordinal)
                 ? device.With(
-                    lastUsedUtc: _timeProvider.GetUtcNow(),
+                    lastSeen: _timeProvider.GetUtcNow(),
                     fido2SignatureCounter: signatureCounter)
                 : throw new InvalidOperationException(
                     "Cette clé de sécurité n'est plus autorisée."),
@@ -370,8 +370,8 @@ public sealed class TrustedDeviceService : ITrustedDeviceService
                     ApplicationEventLevel.Information,
                     "TrustedDeviceStoreMutation",
                     nameof(TrustedDeviceService),
-                    Detail: operation,
-                    Metadata: new Dictionary<string, string>
+                    outcome: operation,
+                    technicalDetails: new Dictionary<string, string>
                     {
                         ["deviceCount"] = deviceCount.ToString(
                             System.Globalization.CultureInfo.InvariantCulture)

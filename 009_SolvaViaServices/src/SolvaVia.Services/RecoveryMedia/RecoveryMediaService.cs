@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using SolvaVia.Core.Enums;
 using SolvaVia.Core.Interfaces;
+using SolvaVia.Core.Localization;
 using SolvaVia.Core.Models;
 using SolvaVia.Infrastructure.RecoveryMedia;
 using SolvaVia.Security;
@@ -96,7 +97,7 @@ public sealed class RecoveryMediaService : IRecoveryMediaService
     {
         if (!device.HasExistingArtifact)
         {
-            return RecoveryMediaCandidateState.New;
+            return RecoveryMediaCandidateState.Blank;
         }
 
         RecoveryMediaArtifact? artifact;
@@ -106,12 +107,12 @@ public sealed class RecoveryMediaService : IRecoveryMediaService
         }
         catch (RecoveryMediaIoException)
         {
-            return RecoveryMediaCandidateState.Unreadable;
+            return RecoveryMediaCandidateState.UnreadableArtifact;
         }
 
         if (artifact is null)
         {
-            return RecoveryMediaCandidateState.Unreadable;
+            return RecoveryMediaCandidateState.UnreadableArtifact;
         }
 
         try
@@ -119,12 +120,12 @@ public sealed class RecoveryMediaService : IRecoveryMediaService
             var record = _media.FirstOrDefault(candidate => candidate.ArtifactId == artifact.ArtifactId);
             if (record is null)
             {
-                return RecoveryMediaCandidateState.ForeignOrRevoked;
+                return RecoveryMediaCandidateState.UnrecognizedArtifact;
             }
 
             return record.Status == RecoveryMediaStatus.Active
-                ? RecoveryMediaCandidateState.ReplaceExisting
-                : RecoveryMediaCandidateState.Revoked;
+                ? RecoveryMediaCandidateState.ActiveEnrollment
+                : RecoveryMediaCandidateState.RevokedEnrollment;
         }
         finally
         {
@@ -132,17 +133,85 @@ public sealed class RecoveryMediaService : IRecoveryMediaService
         }
     }
 
+    public async Task<RecoveryMediaCreationResult> CreateAsync(
+        string driveLetter,
+        string friendlyName,
+        CancellationToken cancellationToken = default)
+    {
+        var normalized = NormalizeDriveLetter(driveLetter);
+        var previousArtifactId = await TryReadArtifactIdAsync(normalized, cancellationToken).ConfigureAwait(false);
+        var replaced = _media.FirstOrDefault(record => record.ArtifactId == previousArtifactId);
+        if (CountActiveExcept(_media, replaced) >= RecoveryMediaPolicy.MaxActiveMedia)
+        {
+            return RecoveryMediaCreationResult.Failure(LimitReachedMessage);
+        }
+
+        var artifactId = Guid.NewGuid();
+        var secret = RandomNumberGenerator.GetBytes(32);
+        try
+        {
+            await _artifactStore.WriteAsync(
+                normalized,
+                new RecoveryMediaArtifact(1, artifactId, secret.ToArray()),
+                cancellationToken).ConfigureAwait(false);
+            if (!await VerifyJustWrittenArtifactAsync(normalized, artifactId, secret, cancellationToken).ConfigureAwait(false))
+            {
+                return RecoveryMediaCreationResult.Failure(UiStrings.Get("RecoveryMedia_WriteFailed"));
+            }
+
+            var (salt, verifier) = RecoveryMediaCredentialHasher.Create(secret, DefaultIterations);
+            var record = RecoveryMediaRecord.CreateNew(artifactId, friendlyName, _timeProvider.GetUtcNow(), salt, verifier, DefaultIterations);
+            await MutateAsync(working =>
+            {
+                if (CountActiveExcept(working, replaced) >= RecoveryMediaPolicy.MaxActiveMedia)
+                {
+                    throw new RecoveryMediaLimitReachedException(LimitReachedMessage);
+                }
+
+                if (replaced is not null)
+                {
+                    working.RemoveAll(existing => existing.RecordId == replaced.RecordId);
+                }
+
+                working.Add(record);
+            }, cancellationToken).ConfigureAwait(false);
+
+            if (replaced is not null && _temporaryGrantService is not null)
+            {
+                await _temporaryGrantService.InvalidateMediaAsync(replaced.RecordId, cancellationToken).ConfigureAwait(false);
+            }
+
+            await TryLogAsync(DiagnosticEventId.RecoveryMediaCreated, ApplicationEventLevel.Information, "Success", cancellationToken, record.RecordId.ToString("N")).ConfigureAwait(false);
+            return RecoveryMediaCreationResult.Success(record, UiStrings.Get("RecoveryMedia_Created"));
+        }
+        catch (RecoveryMediaLimitReachedException exception)
+        {
+            return RecoveryMediaCreationResult.Failure(exception.Message);
+        }
+        catch (IOException)
+        {
+            return RecoveryMediaCreationResult.Failure(UiStrings.Get("RecoveryMedia_WriteFailed"));
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(secret);
+        }
+    }
+
+    private static int CountActiveExcept(IEnumerable<RecoveryMediaRecord> media, RecoveryMediaRecord? replaced) =>
+        media.Count(record => record.Status == RecoveryMediaStatus.Active && record.RecordId != replaced?.RecordId);
+
     public async Task<RecoveryMediaValidationResult> ValidateAnyAsync(CancellationToken cancellationToken = default)
     {
         var driveLetters = await _detectionService.ScanForArtifactDriveLettersAsync(cancellationToken).ConfigureAwait(false);
         if (driveLetters.Count == 0)
         {
-            return RecoveryMediaValidationResult.Denied(RecoveryMediaValidationOutcome.NoMedia, "Branchez votre support de récupération.");
+            return RecoveryMediaValidationResult.Denied(RecoveryMediaValidationOutcome.NoMediaDetected, "Branchez votre support de récupération.");
         }
 
-        await TryLogAsync(DiagnosticEventId.RecoveryMediaPresented, ApplicationEventLevel.Information, "Presented", cancellationToken).ConfigureAwait(false);
+        await TryLogAsync(DiagnosticEventId.RecoveryMediaUsed, ApplicationEventLevel.Information, "Presented", cancellationToken).ConfigureAwait(false);
 
-        var bestOutcome = RecoveryMediaValidationOutcome.NoMedia;
+        var bestOutcome = RecoveryMediaValidationOutcome.NoMediaDetected;
         foreach (var driveLetter in driveLetters)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -155,7 +224,7 @@ public sealed class RecoveryMediaService : IRecoveryMediaService
             bestOutcome = CombineOutcomes(bestOutcome, outcome);
         }
 
-        await TryLogAsync(DiagnosticEventId.RecoveryMediaFailure, ApplicationEventLevel.Warning, bestOutcome.ToString(), cancellationToken).ConfigureAwait(false);
+        await TryLogAsync(DiagnosticEventId.RecoveryMediaUnlockFailed, ApplicationEventLevel.Warning, bestOutcome.ToString(), cancellationToken).ConfigureAwait(false);
         return RecoveryMediaValidationResult.Denied(bestOutcome, MessageFor(bestOutcome));
     }
 
@@ -192,7 +261,7 @@ public sealed class RecoveryMediaService : IRecoveryMediaService
         var present = await _detectionService.ScanPresentDriveLettersAsync(cancellationToken).ConfigureAwait(false);
         if (!present.Select(NormalizeDriveLetter).Contains(normalized, StringComparer.OrdinalIgnoreCase))
         {
-            return RecoveryMediaValidationResult.Denied(RecoveryMediaValidationOutcome.NoMedia, "Branchez votre support de récupération.");
+            return RecoveryMediaValidationResult.Denied(RecoveryMediaValidationOutcome.NoMediaDetected, "Branchez votre support de récupération.");
         }
 
         var (outcome, success) = await TryValidateCandidateAsync(normalized, recordUsage: true, cancellationToken).ConfigureAwait(false);
@@ -201,17 +270,17 @@ public sealed class RecoveryMediaService : IRecoveryMediaService
             return success;
         }
 
-        await TryLogAsync(DiagnosticEventId.RecoveryMediaFailure, ApplicationEventLevel.Warning, outcome.ToString(), cancellationToken).ConfigureAwait(false);
+        await TryLogAsync(DiagnosticEventId.RecoveryMediaUnlockFailed, ApplicationEventLevel.Warning, outcome.ToString(), cancellationToken).ConfigureAwait(false);
         return RecoveryMediaValidationResult.Denied(outcome, MessageFor(outcome));
     }
 
     private static string MessageFor(RecoveryMediaValidationOutcome outcome) => outcome switch
     {
-        RecoveryMediaValidationOutcome.Revoked => "Ce support n'est plus autorisé.",
-        RecoveryMediaValidationOutcome.NotReadable => "Impossible de lire ce support.",
-        RecoveryMediaValidationOutcome.InvalidArtifact => "Impossible de lire ce support.",
-        RecoveryMediaValidationOutcome.Replayed => "Ce support a déjà été utilisé. Retirez-le puis rebranchez-le pour réessayer.",
-        RecoveryMediaValidationOutcome.NoMedia => "Branchez votre support de récupération.",
+        RecoveryMediaValidationOutcome.RevokedMedia => "Ce support n'est plus autorisé.",
+        RecoveryMediaValidationOutcome.IoError => "Impossible de lire ce support.",
+        RecoveryMediaValidationOutcome.CorruptedArtifact => "Impossible de lire ce support.",
+        RecoveryMediaValidationOutcome.InsertionAlreadyConsumed => "Ce support a déjà été utilisé. Retirez-le puis rebranchez-le pour réessayer.",
+        RecoveryMediaValidationOutcome.NoMediaDetected => "Branchez votre support de récupération.",
         _ => "Ce support n'est pas un support de récupération autorisé."
     };
 
@@ -399,12 +468,12 @@ public sealed class RecoveryMediaService : IRecoveryMediaService
         }
         catch (RecoveryMediaIoException)
         {
-            return (RecoveryMediaValidationOutcome.NotReadable, null);
+            return (RecoveryMediaValidationOutcome.IoError, null);
         }
 
         if (artifact is null)
         {
-            return (RecoveryMediaValidationOutcome.InvalidArtifact, null);
+            return (RecoveryMediaValidationOutcome.CorruptedArtifact, null);
         }
 
         try
@@ -412,17 +481,17 @@ public sealed class RecoveryMediaService : IRecoveryMediaService
             var record = _media.FirstOrDefault(candidate => candidate.ArtifactId == artifact.ArtifactId);
             if (record is null)
             {
-                return (RecoveryMediaValidationOutcome.UnknownArtifact, null);
+                return (RecoveryMediaValidationOutcome.UnknownMedia, null);
             }
 
             if (record.Status != RecoveryMediaStatus.Active)
             {
-                return (RecoveryMediaValidationOutcome.Revoked, null);
+                return (RecoveryMediaValidationOutcome.RevokedMedia, null);
             }
 
             if (!RecoveryMediaCredentialHasher.Verify(artifact.Secret, record.SaltBase64, record.VerifierHashBase64, record.Iterations))
             {
-                return (RecoveryMediaValidationOutcome.SecretMismatch, null);
+                return (RecoveryMediaValidationOutcome.CredentialMismatch, null);
             }
 
             if (_temporaryGrantService is not null
@@ -434,17 +503,17 @@ public sealed class RecoveryMediaService : IRecoveryMediaService
 
                 if (!grantResult.Succeeded)
                 {
-                    return (RecoveryMediaValidationOutcome.RecoveryGrantUnavailable, null);
+                    return (RecoveryMediaValidationOutcome.TemporaryGrantDenied, null);
                 }
             }
 
             if (recordUsage)
             {
                 await MarkUsedAsync(record.RecordId, cancellationToken).ConfigureAwait(false);
-                await TryLogAsync(DiagnosticEventId.RecoveryMediaValidated, ApplicationEventLevel.Information, "Success", cancellationToken, record.RecordId.ToString("N")).ConfigureAwait(false);
+                await TryLogAsync(DiagnosticEventId.RecoveryMediaUnlockSucceeded, ApplicationEventLevel.Information, "Success", cancellationToken, record.RecordId.ToString("N")).ConfigureAwait(false);
             }
 
-            return (RecoveryMediaValidationOutcome.Valid, RecoveryMediaValidationResult.Success(record.RecordId, "Support reconnu."));
+            return (RecoveryMediaValidationOutcome.Success, RecoveryMediaValidationResult.Success(record.RecordId, "Support reconnu."));
         }
         finally
         {
@@ -457,12 +526,12 @@ public sealed class RecoveryMediaService : IRecoveryMediaService
         // A grant/revocation condition outranks every other denial.
         static int Priority(RecoveryMediaValidationOutcome outcome) => outcome switch
         {
-            RecoveryMediaValidationOutcome.RecoveryGrantUnavailable => 5,
-            RecoveryMediaValidationOutcome.Revoked => 4,
-            RecoveryMediaValidationOutcome.UnknownArtifact => 3,
-            RecoveryMediaValidationOutcome.SecretMismatch => 3,
-            RecoveryMediaValidationOutcome.NotReadable => 2,
-            RecoveryMediaValidationOutcome.InvalidArtifact => 2,
+            RecoveryMediaValidationOutcome.TemporaryGrantDenied => 5,
+            RecoveryMediaValidationOutcome.RevokedMedia => 4,
+            RecoveryMediaValidationOutcome.UnknownMedia => 3,
+            RecoveryMediaValidationOutcome.CredentialMismatch => 3,
+            RecoveryMediaValidationOutcome.IoError => 2,
+            RecoveryMediaValidationOutcome.CorruptedArtifact => 2,
             _ => 1
         };
 

@@ -137,11 +137,11 @@ public sealed class TemporaryRecoveryGrantService : ITemporaryRecoveryGrantServi
                 now,
                 expiresAtUtc,
                 nonExpiring,
-                TemporaryRecoveryGrantScope.InteractiveRecovery,
+                TemporaryRecoveryGrantScope.RecoveryUnlock,
                 state.AuthenticationKey);
             TemporaryRecoveryGrantRecord[] grants = state.Grants
                 .Where(existing => existing.RecoveryMediaId != media.RecordId)
-                .Append(new TemporaryRecoveryGrantRecord(artifact, TemporaryRecoveryGrantStatus.Active))
+                .Append(new TemporaryRecoveryGrantRecord(artifact, TemporaryRecoveryGrantStatus.Active, null, null))
                 .ToArray();
             TemporaryRecoveryGrantState updated = state with
             {
@@ -264,29 +264,29 @@ public sealed class TemporaryRecoveryGrantService : ITemporaryRecoveryGrantServi
                 cancellationToken).ConfigureAwait(false);
             if (artifact is null)
             {
-                return await DeniedAsync(TemporaryRecoveryGrantValidationOutcome.GrantNotFound)
+                return await DeniedAsync(TemporaryRecoveryGrantValidationOutcome.MissingGrant)
                     .ConfigureAwait(false);
             }
 
             if (artifact.FormatVersion != 1
                 || !TemporaryRecoveryGrantAuthenticator.Verify(artifact, state.AuthenticationKey))
             {
-                return await DeniedAsync(TemporaryRecoveryGrantValidationOutcome.MalformedOrAuthentication)
+                return await DeniedAsync(TemporaryRecoveryGrantValidationOutcome.MalformedGrant)
                     .ConfigureAwait(false);
             }
             if (artifact.InstallationId != state.InstallationId)
             {
-                return await DeniedAsync(TemporaryRecoveryGrantValidationOutcome.InstallationMismatch)
+                return await DeniedAsync(TemporaryRecoveryGrantValidationOutcome.WrongInstallation)
                     .ConfigureAwait(false);
             }
             if (artifact.RecoveryMediaId != media.RecordId || artifact.RecoveryArtifactId != media.ArtifactId)
             {
-                return await DeniedAsync(TemporaryRecoveryGrantValidationOutcome.MediaMismatch)
+                return await DeniedAsync(TemporaryRecoveryGrantValidationOutcome.WrongMedia)
                     .ConfigureAwait(false);
             }
-            if (artifact.Scope != TemporaryRecoveryGrantScope.InteractiveRecovery)
+            if (artifact.Scope != TemporaryRecoveryGrantScope.RecoveryUnlock)
             {
-                return await DeniedAsync(TemporaryRecoveryGrantValidationOutcome.ScopeMismatch)
+                return await DeniedAsync(TemporaryRecoveryGrantValidationOutcome.InvalidScope)
                     .ConfigureAwait(false);
             }
 
@@ -313,12 +313,12 @@ public sealed class TemporaryRecoveryGrantService : ITemporaryRecoveryGrantServi
                 .ConfigureAwait(false);
             if (binding is null)
             {
-                return await DeniedAsync(TemporaryRecoveryGrantValidationOutcome.BindingUnavailable, artifact.GrantId)
+                return await DeniedAsync(TemporaryRecoveryGrantValidationOutcome.MediaBindingUnavailable, artifact.GrantId)
                     .ConfigureAwait(false);
             }
             if (!FixedTimeBase64Equals(binding.HashBase64, artifact.MediaBindingHashBase64))
             {
-                return await DeniedAsync(TemporaryRecoveryGrantValidationOutcome.MediaMismatch, artifact.GrantId)
+                return await DeniedAsync(TemporaryRecoveryGrantValidationOutcome.WrongMedia, artifact.GrantId)
                     .ConfigureAwait(false);
             }
             if (now < artifact.ValidFromUtc)
@@ -342,7 +342,7 @@ public sealed class TemporaryRecoveryGrantService : ITemporaryRecoveryGrantServi
             if (recordUsage)
             {
                 TemporaryRecoveryGrantRecord[] grants = state.Grants
-                    .Select(grant => grant.GrantId == artifact.GrantId ? grant.With(lastValidatedAtUtc: now) : grant)
+                    .Select(grant => grant.GrantId == artifact.GrantId ? grant.With(lastUsedAtUtc: now) : grant)
                     .ToArray();
                 _state = state with { Grants = grants };
                 await _repository.SaveAsync(_state, cancellationToken).ConfigureAwait(false);
@@ -496,7 +496,7 @@ public sealed class TemporaryRecoveryGrantService : ITemporaryRecoveryGrantServi
                     eventId,
                     nameof(TemporaryRecoveryGrantService),
                     outcome,
-                    TargetId: grantId?.ToString("N")),
+                    correlationId: grantId?.ToString("N")),
                 CancellationToken.None).ConfigureAwait(false);
         }
         catch

@@ -50,34 +50,34 @@ public sealed class TrustPolicyAvailabilityService : ITrustPolicyAvailabilitySer
         var families = new HashSet<AuthenticationFactorFamily>();
 
         if (_authenticationMethodCoordinator
-            .GetAvailability(AuthenticationProviderType.LocalPin)
+            .GetAvailability(AuthenticationProviderType.Password)
             .IsEnabled)
         {
-            families.Add(AuthenticationFactorFamily.Knowledge);
+            families.Add(AuthenticationFactorFamily.Password);
         }
 
         if (_authenticationMethodCoordinator
-            .GetAvailability(AuthenticationProviderType.Biometric)
+            .GetAvailability(AuthenticationProviderType.WindowsHello)
             .IsEnabled)
         {
-            families.Add(AuthenticationFactorFamily.Biometric);
+            families.Add(AuthenticationFactorFamily.WindowsHello);
         }
 
         if (_authenticationMethodCoordinator
-            .GetAvailability(AuthenticationProviderType.FidoPasskey)
+            .GetAvailability(AuthenticationProviderType.YubiKey)
             .IsEnabled)
         {
-            families.Add(AuthenticationFactorFamily.Passkey);
+            families.Add(AuthenticationFactorFamily.Fido2);
         }
 
         var hasTrustedMobile = _trustedDeviceService.Devices.Any(device =>
-            device.Category == TrustedDeviceCategory.MobileCompanion
-            && device.DeviceStatus == TrustedDeviceStatus.Trusted
-            && device.DevicePermissions.HasFlag(TrustedDevicePermissions.UnlockSession));
+            device.Category == TrustedDeviceCategory.Mobile
+            && device.DeviceStatus == TrustedDeviceStatus.Active
+            && device.DevicePermissions.HasFlag(TrustedDevicePermissions.Unlock));
 
         if (hasTrustedMobile)
         {
-            families.Add(AuthenticationFactorFamily.PossessionMobile);
+            families.Add(AuthenticationFactorFamily.TrustedDevice);
         }
 
         return families;
@@ -97,9 +97,9 @@ public sealed class TrustPolicyAvailabilityService : ITrustPolicyAvailabilitySer
             }
         }
 
-        AddWhenAvailable(AuthenticationProviderType.LocalPin, AuthenticationFactorFamily.Knowledge);
-        AddWhenAvailable(AuthenticationProviderType.Biometric, AuthenticationFactorFamily.Biometric);
-        AddWhenAvailable(AuthenticationProviderType.FidoPasskey, AuthenticationFactorFamily.Passkey);
+        AddWhenAvailable(AuthenticationProviderType.Password, AuthenticationFactorFamily.Password);
+        AddWhenAvailable(AuthenticationProviderType.WindowsHello, AuthenticationFactorFamily.WindowsHello);
+        AddWhenAvailable(AuthenticationProviderType.YubiKey, AuthenticationFactorFamily.Fido2);
 
         return families;
     }

@@ -38,9 +38,9 @@ public sealed class WindowsHelloAuthenticationProvider : IAuthenticationProvider
 
         return verification.Status switch
         {
-            WindowsHelloVerificationStatus.Success => UnlockResult.Success(ProviderType, verification.Message),
-            WindowsHelloVerificationStatus.Cancelled => UnlockResult.Cancelled(ProviderType, verification.Message),
-            WindowsHelloVerificationStatus.Failed => UnlockResult.Failure(ProviderType, verification.Message),
+            WindowsHelloVerificationStatus.Verified => UnlockResult.Success(ProviderType, verification.Message),
+            WindowsHelloVerificationStatus.Canceled => UnlockResult.Cancelled(ProviderType, verification.Message),
+            WindowsHelloVerificationStatus.PlatformError => UnlockResult.Failure(ProviderType, verification.Message),
             _ => UnlockResult.ProviderUnavailable(ProviderType, verification.Message)
         };
     }

@@ -52,9 +52,9 @@ public sealed class WindowsWebAuthnHardwareSecurityKeyProvider
         {
             return Task.FromResult(
                 new HardwareSecurityKeyPlatformAvailability(
-                    isSupported: false,
-                    capabilities: HardwareSecurityKeyCapability.None,
-                    message:
+                    IsSupported: false,
+                    Capabilities: HardwareSecurityKeyCapability.None,
+                    Message:
                         "Les clés de sécurité nécessitent Windows 10 1903 ou une version plus récente."));
         }
 
@@ -64,16 +64,16 @@ public sealed class WindowsWebAuthnHardwareSecurityKeyProvider
             return Task.FromResult(
                 apiVersion >= 4
                     ? new HardwareSecurityKeyPlatformAvailability(
-                        isSupported: true,
-                        capabilities:
-                            HardwareSecurityKeyCapability.Available
+                        IsSupported: true,
+                        Capabilities:
+                            HardwareSecurityKeyCapability.Fido2
                             | HardwareSecurityKeyCapability.Usb
                             | HardwareSecurityKeyCapability.Nfc,
-                        message: "Windows est prêt à utiliser une clé de sécurité FIDO2.")
+                        Message: "Windows est prêt à utiliser une clé de sécurité FIDO2.")
                     : new HardwareSecurityKeyPlatformAvailability(
-                        isSupported: false,
-                        capabilities: HardwareSecurityKeyCapability.None,
-                        message:
+                        IsSupported: false,
+                        Capabilities: HardwareSecurityKeyCapability.None,
+                        Message:
                             "Cette version de Windows ne fournit pas les cérémonies de clé de sécurité requises."));
         }
         catch (Exception exception)
@@ -82,9 +82,9 @@ public sealed class WindowsWebAuthnHardwareSecurityKeyProvider
         {
             return Task.FromResult(
                 new HardwareSecurityKeyPlatformAvailability(
-                    isSupported: false,
-                    capabilities: HardwareSecurityKeyCapability.None,
-                    message:
+                    IsSupported: false,
+                    Capabilities: HardwareSecurityKeyCapability.None,
+                    Message:
                         "Les clés de sécurité nécessitent Windows 10 1903 ou une version plus récente."));
         }
     }
@@ -102,10 +102,10 @@ public sealed class WindowsWebAuthnHardwareSecurityKeyProvider
             || request.Challenge.Length < 16)
         {
             return new HardwareSecurityKeyEnrollmentResult(
-                IsSucceeded: false,
+                Succeeded: false,
                 Descriptor: null,
                 Message: "La demande de clé de sécurité est invalide.",
-                IsCancelled: false);
+                IsCanceled: false);
         }
 
         try
@@ -192,18 +192,18 @@ public sealed class WindowsWebAuthnHardwareSecurityKeyProvider
                 Convert.ToBase64String(credential.User.Id),
                 credential.SignCount);
             return new HardwareSecurityKeyEnrollmentResult(
-                IsSucceeded: true,
+                Succeeded: true,
                 Descriptor: descriptor,
                 Message: "Clé ajoutée.",
-                IsCancelled: false);
+                IsCanceled: false);
         }
         catch (OperationCanceledException)
         {
             return new HardwareSecurityKeyEnrollmentResult(
-                IsSucceeded: false,
+                Succeeded: false,
                 Descriptor: null,
                 Message: "Ajout de la clé annulé.",
-                IsCancelled: true);
+                IsCanceled: true);
         }
         catch (Exception exception)
             when (exception is FormatException
@@ -212,12 +212,12 @@ public sealed class WindowsWebAuthnHardwareSecurityKeyProvider
                 or Fido2VerificationException)
         {
             return new HardwareSecurityKeyEnrollmentResult(
-                IsSucceeded: false,
+                Succeeded: false,
                 Descriptor: null,
                 Message: HumanizeFailure(
                     exception,
                     "Impossible d'ajouter cette clé."),
-                IsCancelled: false);
+                IsCanceled: false);
         }
     }
 
@@ -234,20 +234,20 @@ public sealed class WindowsWebAuthnHardwareSecurityKeyProvider
             || request.Challenge.Length < 16)
         {
             return new HardwareSecurityKeyAssertionResult(
-                IsVerified: false,
+                Succeeded: false,
                 Message: "La demande de vérification est invalide.",
-                ReturnedCredentialIdBase64: null,
+                CredentialIdBase64: null,
                 SignatureCounter: 0,
-                IsCancelled: false);
+                IsCanceled: false);
         }
         if (request.Credentials.Count == 0)
         {
             return new HardwareSecurityKeyAssertionResult(
-                IsVerified: false,
+                Succeeded: false,
                 Message: "Aucune clé autorisée n'est enregistrée.",
-                ReturnedCredentialIdBase64: null,
+                CredentialIdBase64: null,
                 SignatureCounter: 0,
-                IsCancelled: false);
+                IsCanceled: false);
         }
 
         try
@@ -292,11 +292,11 @@ public sealed class WindowsWebAuthnHardwareSecurityKeyProvider
             if (stored is null)
             {
                 return new HardwareSecurityKeyAssertionResult(
-                    IsVerified: false,
+                    Succeeded: false,
                     Message: "Cette clé n'est pas autorisée.",
-                    ReturnedCredentialIdBase64: null,
+                    CredentialIdBase64: null,
                     SignatureCounter: 0,
-                    IsCancelled: false);
+                    IsCanceled: false);
             }
             var response = new AuthenticatorAssertionRawResponse
             {
@@ -338,28 +338,28 @@ public sealed class WindowsWebAuthnHardwareSecurityKeyProvider
                     .FixedTimeEquals(result.CredentialId, stored.CredentialId))
             {
                 return new HardwareSecurityKeyAssertionResult(
-                    IsVerified: false,
+                    Succeeded: false,
                     Message: "Cette clé n'est pas autorisée.",
-                    ReturnedCredentialIdBase64: null,
+                    CredentialIdBase64: null,
                     SignatureCounter: 0,
-                    IsCancelled: false);
+                    IsCanceled: false);
             }
 
             return new HardwareSecurityKeyAssertionResult(
-                IsVerified: true,
+                Succeeded: true,
                 Message: "Clé reconnue.",
-                ReturnedCredentialIdBase64: stored.Source.CredentialIdBase64,
+                CredentialIdBase64: stored.Source.CredentialIdBase64,
                 SignatureCounter: result.SignCount,
-                IsCancelled: false);
+                IsCanceled: false);
         }
         catch (OperationCanceledException)
         {
             return new HardwareSecurityKeyAssertionResult(
-                IsVerified: false,
+                Succeeded: false,
                 Message: "Vérification annulée.",
-                ReturnedCredentialIdBase64: null,
+                CredentialIdBase64: null,
                 SignatureCounter: 0,
-                IsCancelled: true);
+                IsCanceled: true);
         }
         catch (Exception exception)
             when (exception is FormatException
@@ -368,13 +368,13 @@ public sealed class WindowsWebAuthnHardwareSecurityKeyProvider
                 or Fido2VerificationException)
         {
             return new HardwareSecurityKeyAssertionResult(
-                IsVerified: false,
+                Succeeded: false,
                 Message: HumanizeFailure(
                     exception,
                     "Cette clé n'est pas autorisée."),
-                ReturnedCredentialIdBase64: null,
+                CredentialIdBase64: null,
                 SignatureCounter: 0,
-                IsCancelled: false);
+                IsCanceled: false);
         }
     }
 
@@ -438,7 +438,7 @@ public sealed class WindowsWebAuthnHardwareSecurityKeyProvider
     private static HardwareSecurityKeyCapability MapCapabilities(
         uint usedTransport)
     {
-        var capabilities = HardwareSecurityKeyCapability.Available;
+        var capabilities = HardwareSecurityKeyCapability.Fido2;
         if ((usedTransport & 0x00000001) != 0)
         {
             capabilities |= HardwareSecurityKeyCapability.Usb;
@@ -449,7 +449,7 @@ public sealed class WindowsWebAuthnHardwareSecurityKeyProvider
         }
         if ((usedTransport & 0x00000004) != 0)
         {
-            capabilities |= HardwareSecurityKeyCapability.Bluetooth;
+            capabilities |= HardwareSecurityKeyCapability.Ble;
         }
         return capabilities;
     }
