@@ -401,9 +401,17 @@ public sealed class TemporaryRecoveryGrantService : ITemporaryRecoveryGrantServi
         List<string> matches = new();
         foreach (RecoveryMediaDeviceCandidate candidate in candidates)
         {
-            RecoveryMediaArtifact? artifact = await _classicArtifactStore.TryReadAsync(
-                candidate.DriveLetter,
-                cancellationToken).ConfigureAwait(false);
+            RecoveryMediaArtifact? artifact;
+            try
+            {
+                artifact = await _classicArtifactStore.TryReadAsync(
+                    candidate.DriveLetter,
+                    cancellationToken).ConfigureAwait(false);
+            }
+            catch (RecoveryMediaIoException)
+            {
+                continue;
+            }
             if (artifact is null)
             {
                 continue;

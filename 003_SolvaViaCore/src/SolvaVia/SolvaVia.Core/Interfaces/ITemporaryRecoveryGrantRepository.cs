@@ -4,7 +4,7 @@ namespace SolvaVia.Core.Interfaces;
 
 public interface ITemporaryRecoveryGrantRepository
 {
-    Task<TemporaryRecoveryGrantState> LoadAsync(
+    Task<TemporaryRecoveryGrantState?> LoadAsync(
         CancellationToken cancellationToken = default);
 
     Task SaveAsync(
