@@ -36,7 +36,7 @@ internal sealed class RecoveryDriveFile
     {
         try
         {
-            return await JsonFile.ReadAsync<T>(PathOn(driveLetter), cancellationToken).ConfigureAwait(false);
+            return await AtomicJsonFile.ReadIfExistsAsync<T>(PathOn(driveLetter), cancellationToken).ConfigureAwait(false);
         }
         catch (Exception exception) when (exception is JsonException or InvalidDataException or NotSupportedException)
         {
@@ -52,7 +52,7 @@ internal sealed class RecoveryDriveFile
     {
         try
         {
-            await JsonFile.WriteAsync(PathOn(driveLetter), value, cancellationToken).ConfigureAwait(false);
+            await AtomicJsonFile.WriteAsync(PathOn(driveLetter), value, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {

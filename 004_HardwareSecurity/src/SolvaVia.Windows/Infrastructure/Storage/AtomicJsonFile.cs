@@ -13,6 +13,17 @@ internal static class AtomicJsonFile
         return await JsonSerializer.DeserializeAsync<T>(stream, Options, cancellationToken).ConfigureAwait(false);
     }
 
+    public static string DefaultRoot => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "SolvaVia");
+
+    /// <summary>Null when the file does not exist yet (first run).</summary>
+    public static async Task<T?> ReadIfExistsAsync<T>(string path, CancellationToken cancellationToken)
+        where T : class =>
+        File.Exists(path)
+            ? await ReadAsync<T>(path, cancellationToken).ConfigureAwait(false) ?? throw new InvalidDataException(path)
+            : null;
+
     public static async Task WriteAsync<T>(string path, T value, CancellationToken cancellationToken)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);

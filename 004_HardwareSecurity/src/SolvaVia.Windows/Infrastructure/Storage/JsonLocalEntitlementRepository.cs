@@ -10,14 +10,14 @@ public sealed class JsonLocalEntitlementRepository : ILocalEntitlementRepository
 
     public JsonLocalEntitlementRepository(string? rootFolder = null, TimeProvider? timeProvider = null)
     {
-        _filePath = Path.Combine(rootFolder ?? JsonFile.DefaultRoot, "local-entitlement.json");
+        _filePath = Path.Combine(rootFolder ?? AtomicJsonFile.DefaultRoot, "local-entitlement.json");
         _timeProvider = timeProvider ?? TimeProvider.System;
     }
 
     public async Task<LocalEntitlement> ReadAsync(CancellationToken cancellationToken = default) =>
-        await JsonFile.ReadAsync<LocalEntitlement>(_filePath, cancellationToken).ConfigureAwait(false)
+        await AtomicJsonFile.ReadIfExistsAsync<LocalEntitlement>(_filePath, cancellationToken).ConfigureAwait(false)
             ?? LocalEntitlement.NotConfigured(_timeProvider.GetUtcNow());
 
     public Task WriteAsync(LocalEntitlement entitlement, CancellationToken cancellationToken = default) =>
-        JsonFile.WriteAsync(_filePath, entitlement, cancellationToken);
+        AtomicJsonFile.WriteAsync(_filePath, entitlement, cancellationToken);
 }

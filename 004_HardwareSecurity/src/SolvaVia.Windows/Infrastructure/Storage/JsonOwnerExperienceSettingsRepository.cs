@@ -7,15 +7,15 @@ public sealed class JsonOwnerExperienceSettingsRepository : IOwnerExperienceSett
 {
     public JsonOwnerExperienceSettingsRepository(string? rootFolder = null)
     {
-        FilePath = Path.Combine(rootFolder ?? JsonFile.DefaultRoot, "owner-experience.json");
+        FilePath = Path.Combine(rootFolder ?? AtomicJsonFile.DefaultRoot, "owner-experience.json");
     }
 
     public string FilePath { get; }
 
     public async Task<OwnerExperienceSettings> LoadAsync(CancellationToken cancellationToken = default) =>
-        await JsonFile.ReadAsync<OwnerExperienceSettings>(FilePath, cancellationToken).ConfigureAwait(false)
+        await AtomicJsonFile.ReadIfExistsAsync<OwnerExperienceSettings>(FilePath, cancellationToken).ConfigureAwait(false)
             ?? OwnerExperienceSettings.CreateDefault();
 
     public Task SaveAsync(OwnerExperienceSettings settings, CancellationToken cancellationToken = default) =>
-        JsonFile.WriteAsync(FilePath, settings, cancellationToken);
+        AtomicJsonFile.WriteAsync(FilePath, settings, cancellationToken);
 }

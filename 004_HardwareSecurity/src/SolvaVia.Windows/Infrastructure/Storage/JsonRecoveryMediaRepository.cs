@@ -9,15 +9,15 @@ public sealed class JsonRecoveryMediaRepository : IRecoveryMediaRepository
 
     public JsonRecoveryMediaRepository(string? rootFolder = null)
     {
-        _filePath = Path.Combine(rootFolder ?? JsonFile.DefaultRoot, "recovery-media.json");
+        _filePath = Path.Combine(rootFolder ?? AtomicJsonFile.DefaultRoot, "recovery-media.json");
     }
 
     public async Task<IReadOnlyList<RecoveryMediaRecord>> LoadAsync(CancellationToken cancellationToken = default)
     {
-        var records = await JsonFile.ReadAsync<RecoveryMediaRecordDto[]>(_filePath, cancellationToken).ConfigureAwait(false);
+        var records = await AtomicJsonFile.ReadIfExistsAsync<RecoveryMediaRecordDto[]>(_filePath, cancellationToken).ConfigureAwait(false);
         return (records ?? []).Select(RecoveryMediaRecord.FromDto).ToArray();
     }
 
     public Task SaveAsync(IReadOnlyList<RecoveryMediaRecord> records, CancellationToken cancellationToken = default) =>
-        JsonFile.WriteAsync(_filePath, records.Select(record => record.ToDto()).ToArray(), cancellationToken);
+        AtomicJsonFile.WriteAsync(_filePath, records.Select(record => record.ToDto()).ToArray(), cancellationToken);
 }

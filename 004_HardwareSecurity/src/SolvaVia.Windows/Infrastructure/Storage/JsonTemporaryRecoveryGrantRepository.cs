@@ -13,19 +13,19 @@ public sealed class JsonTemporaryRecoveryGrantRepository : ITemporaryRecoveryGra
 
     public JsonTemporaryRecoveryGrantRepository(string? rootFolder = null)
     {
-        _filePath = Path.Combine(rootFolder ?? JsonFile.DefaultRoot, "recovery-grants.json");
+        _filePath = Path.Combine(rootFolder ?? AtomicJsonFile.DefaultRoot, "recovery-grants.json");
     }
 
     public async Task<TemporaryRecoveryGrantState?> LoadAsync(CancellationToken cancellationToken = default)
     {
-        var stored = await JsonFile.ReadAsync<TemporaryRecoveryGrantState>(_filePath, cancellationToken).ConfigureAwait(false);
+        var stored = await AtomicJsonFile.ReadIfExistsAsync<TemporaryRecoveryGrantState>(_filePath, cancellationToken).ConfigureAwait(false);
         return stored is null
             ? null
             : stored with { AuthenticationKey = Unprotect(stored.AuthenticationKey) };
     }
 
     public Task SaveAsync(TemporaryRecoveryGrantState state, CancellationToken cancellationToken = default) =>
-        JsonFile.WriteAsync(_filePath, state with { AuthenticationKey = Protect(state.AuthenticationKey) }, cancellationToken);
+        AtomicJsonFile.WriteAsync(_filePath, state with { AuthenticationKey = Protect(state.AuthenticationKey) }, cancellationToken);
 
     private static byte[] Protect(byte[] key) => OperatingSystem.IsWindows()
         ? ProtectedData.Protect(key, Entropy, DataProtectionScope.CurrentUser)

@@ -7,20 +7,20 @@ public sealed class JsonTrustedDeviceRepository : ITrustedDeviceRepository
 {
     public JsonTrustedDeviceRepository(string? rootFolder = null)
     {
-        FilePath = Path.Combine(rootFolder ?? JsonFile.DefaultRoot, "trusted-devices.json");
+        FilePath = Path.Combine(rootFolder ?? AtomicJsonFile.DefaultRoot, "trusted-devices.json");
     }
 
     public string FilePath { get; }
 
     public async Task<IReadOnlyList<TrustedDevice>> LoadAsync(CancellationToken cancellationToken = default)
     {
-        var collection = await JsonFile.ReadAsync<TrustedDeviceCollectionRecord>(FilePath, cancellationToken).ConfigureAwait(false)
+        var collection = await AtomicJsonFile.ReadIfExistsAsync<TrustedDeviceCollectionRecord>(FilePath, cancellationToken).ConfigureAwait(false)
             ?? TrustedDeviceCollectionRecord.CreateEmpty();
         return collection.Devices.Select(TrustedDevice.FromRecord).ToArray();
     }
 
     public Task SaveAsync(IReadOnlyList<TrustedDevice> devices, CancellationToken cancellationToken = default) =>
-        JsonFile.WriteAsync(
+        AtomicJsonFile.WriteAsync(
             FilePath,
             new TrustedDeviceCollectionRecord(
                 TrustedDeviceCollectionRecord.CurrentVersion,
