@@ -34,16 +34,16 @@ public sealed class CompanionCommandHandler : ICompanionCommandHandler
         {
             if (!await _unlockCompletion.CompleteAsync(proof, cancellationToken).ConfigureAwait(false))
             {
-                await LogAsync(DiagnosticEventId.WebCompanionCommandRejected, "Unlock", deviceId, cancellationToken).ConfigureAwait(false);
+                await LogAsync(DiagnosticEventId.CompanionCommandFailed, "Unlock", deviceId, cancellationToken).ConfigureAwait(false);
                 return false;
             }
 
-            await LogAsync(DiagnosticEventId.WebCompanionCommandAccepted, "Unlock", deviceId, cancellationToken).ConfigureAwait(false);
+            await LogAsync(DiagnosticEventId.CompanionCommandAccepted, "Unlock", deviceId, cancellationToken).ConfigureAwait(false);
             return true;
         }
         catch (InvalidOperationException ex)
         {
-            await LogAsync(DiagnosticEventId.WebCompanionCommandRejected, "Unlock", deviceId, cancellationToken, ex.Message).ConfigureAwait(false);
+            await LogAsync(DiagnosticEventId.CompanionCommandFailed, "Unlock", deviceId, cancellationToken, ex.Message).ConfigureAwait(false);
             return false;
         }
     }
@@ -52,7 +52,7 @@ public sealed class CompanionCommandHandler : ICompanionCommandHandler
     {
         var result = await _protectionCommands.LockNowAsync(cancellationToken).ConfigureAwait(false);
         await LogAsync(
-            result.IsSuccess ? DiagnosticEventId.WebCompanionCommandAccepted : DiagnosticEventId.WebCompanionCommandRejected,
+            result.IsSuccess ? DiagnosticEventId.CompanionCommandAccepted : DiagnosticEventId.CompanionCommandFailed,
             "Lock",
             deviceId,
             cancellationToken,
@@ -71,8 +71,8 @@ public sealed class CompanionCommandHandler : ICompanionCommandHandler
             ProtectionState = snapshot.IsSuspended
                 ? CompanionProtectionState.Paused
                 : snapshot.IsRunning
-                    ? CompanionProtectionState.Active
-                    : CompanionProtectionState.Idle
+                    ? CompanionProtectionState.Protected
+                    : CompanionProtectionState.Stopped
         });
     }
 
@@ -121,7 +121,7 @@ public sealed class CompanionCommandHandler : ICompanionCommandHandler
             await _applicationLogger.WriteAsync(
                 new ApplicationEvent(
                     DateTimeOffset.UtcNow,
-                    eventId == DiagnosticEventId.WebCompanionCommandRejected
+                    eventId == DiagnosticEventId.CompanionCommandFailed
                         ? ApplicationEventLevel.Warning
                         : ApplicationEventLevel.Information,
                     eventId.ToString(),

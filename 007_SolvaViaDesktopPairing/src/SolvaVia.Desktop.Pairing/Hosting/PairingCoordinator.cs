@@ -34,10 +34,10 @@ public sealed class PairingCoordinator
     //
     // Watch periyodik bildirim varyantı ortak SDK kısıtı olduğu için desteklenmiyor (PERM-3).
     private const TrustedDevicePermissions SupportedCompanionPermissions =
-        TrustedDevicePermissions.ViewLiveImage |
-        TrustedDevicePermissions.ControlRemoteInput |
-        TrustedDevicePermissions.ViewSystemState |
-        TrustedDevicePermissions.Notifications;
+        TrustedDevicePermissions.Unlock |
+        TrustedDevicePermissions.Lock |
+        TrustedDevicePermissions.ViewProtectionStatus |
+        TrustedDevicePermissions.ViewDevices;
 
     private readonly DesktopIdentityProvider _identityProvider;
     private readonly ITrustedDeviceService _trustedDeviceService;
@@ -189,7 +189,7 @@ public sealed class PairingCoordinator
 
         // Strong-biometry must be available at persistence time too; the prompt
         // declared it, but the desktop sets the policy.
-        if (decision.ProtectionLevel == TrustedDeviceProtectionLevel.StrongBiometric &&
+        if (decision.ProtectionLevel == TrustedDeviceProtectionLevel.Biometric &&
             !pending.StrongBiometricAvailable)
         {
             _outcomes[pending.PairingId] = new PairStatusResult(PairStatusOutcome.Denied, null, null);
@@ -208,7 +208,7 @@ public sealed class PairingCoordinator
         }
 
         var trustDuration = purpose == PairingPurpose.InstalledCompanionPermanent
-            ? TrustDuration.Always
+            ? TrustDuration.Permanent
             : decision.Duration;
 
         // Permanent installed companions get what the owner approved, capped at the
@@ -224,25 +224,24 @@ public sealed class PairingCoordinator
             pending.DeviceId,
             trustDuration,
             issuedAt,
-            TrustTokenScope.ViewLiveImage |
-            TrustTokenScope.ControlRemoteInput |
-            TrustTokenScope.ViewSystemState |
-            TrustTokenScope.Notifications);
+            TrustTokenScope.All);
 
-        // A session-only pairing leaves no persisted device behind, and an already
-        // known device is not added again.
+        // An already known device is not added again.
         //
         // Persist BEFORE returning Approved, and keep the mapping pending until the
         // credential is durable. A failed IO or protected-key write would otherwise
         // leave the companion with a valid in-memory SecureSession and the desktop
         // with no persisted device.
-        if (trustDuration != TrustDuration.Session && existing is null)
+        if (existing is null)
         {
-            var (isTrusted, expiresAfter) = TrustDurationMapping.ToCoreTrust(trustDuration);
+            // A session-only pairing is kept for its token's lifetime, so its commands find the device.
+            var (isTrusted, expiresAfter) = trustDuration == TrustDuration.SingleSession
+                ? (false, TrustTokenIssuer.SingleSessionTokenLifetime)
+                : TrustDurationMapping.ToCoreTrust(trustDuration);
 
             await _trustedDeviceService.AddAsync(
                 pending.DisplayName,
-                TrustedDeviceType.ChromeExtension,
+                TrustedDeviceType.Mobile,
                 isTrusted,
                 expiresAfter,
                 permissions,
@@ -254,7 +253,7 @@ public sealed class PairingCoordinator
                 decision.ProtectionLevel,
                 pending.StrongBiometricAvailable
                     ? TrustedDeviceBiometricAvailability.Available
-                    : TrustedDeviceBiometricAvailability.NotAvailable);
+                    : TrustedDeviceBiometricAvailability.Unavailable);
         }
 
         // Only now is the desktop committed: the token, trusted-device record

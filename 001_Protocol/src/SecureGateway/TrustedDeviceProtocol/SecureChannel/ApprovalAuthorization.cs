@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace SolreVan.TrustedDeviceProtocol.SecureChannel;
@@ -29,6 +30,10 @@ public sealed record TrustedDeviceUnlockAuthorization
 
     [JsonPropertyName("registrationRequired")]
     public bool RegistrationRequired { get; init; }
+
+    /// <summary>The companion's biometric answer, carried back with the Unlock command.</summary>
+    [JsonPropertyName("response")]
+    public TrustedDeviceBiometricUnlockResponse? Response { get; init; }
 
     [JsonPropertyName("signingPayloadBase64")]
     public string SigningPayloadBase64 => Convert.ToBase64String(BuildSigningPayload());
@@ -63,6 +68,22 @@ public sealed record TrustedDeviceUnlockAuthorization
         return Encoding.UTF8.GetBytes(payload);
     }
 
+    public static bool TryParse(JsonElement element, out TrustedDeviceUnlockAuthorization? authorization, out string? error)
+    {
+        try
+        {
+            authorization = element.Deserialize<TrustedDeviceUnlockAuthorization>(new JsonSerializerOptions(JsonSerializerDefaults.Web));
+            error = authorization is null ? "EMPTY" : null;
+            return authorization is not null;
+        }
+        catch (JsonException exception)
+        {
+            authorization = null;
+            error = exception.Message;
+            return false;
+        }
+    }
+
     public static TrustedDeviceUnlockAuthorization Standard(
         Guid challengeId,
         Guid deviceId,
@@ -94,3 +115,32 @@ public sealed record TrustedDeviceUnlockProof(
 public sealed record TrustedDeviceBiometricCapabilityReport(
     [property: JsonPropertyName("strongBiometricAvailable")]
     bool StrongBiometricAvailable);
+
+/// <summary>How the companion's biometric prompt signed the unlock challenge.</summary>
+public enum BiometricAuthenticationFlow
+{
+    Unknown = 0,
+    SingleTransactionCoSign = 1
+}
+
+/// <summary>
+/// The companion's biometric answer to a Biometric challenge: the challenge fields echoed back
+/// and the signature over their signing payload by the device's biometric key.
+/// </summary>
+public sealed record TrustedDeviceBiometricUnlockResponse(
+    [property: JsonPropertyName("flow")]
+    BiometricAuthenticationFlow Flow,
+    [property: JsonPropertyName("challengeId")]
+    Guid ChallengeId,
+    [property: JsonPropertyName("deviceId")]
+    Guid DeviceId,
+    [property: JsonPropertyName("authenticationSessionId")]
+    Guid AuthenticationSessionId,
+    [property: JsonPropertyName("nonce")]
+    string NonceBase64,
+    [property: JsonPropertyName("expiresAtUnixMilliseconds")]
+    long ExpiresAtUnixMilliseconds,
+    [property: JsonPropertyName("biometricPublicKey")]
+    string? BiometricPublicKeyBase64,
+    [property: JsonPropertyName("signature")]
+    string SignatureBase64);

@@ -31,4 +31,10 @@ public sealed record StatusSnapshot
 
     [JsonPropertyName("canUnlock")]
     public bool CanUnlock { get; init; }
+
+    [JsonPropertyName("capabilityReported")]
+    public bool? CapabilityReported { get; init; }
+
+    [JsonPropertyName("message")]
+    public string? Message { get; init; }
 }

@@ -17,8 +17,9 @@ public sealed record OwnerApprovalDecision(
     bool Approved,
     TrustDuration Duration,
     TrustedDeviceProtectionLevel ProtectionLevel =
-        TrustedDeviceProtectionLevel.BiometricPreferred,
+        TrustedDeviceProtectionLevel.Standard,
     TrustedDevicePermissions Permissions =
-        TrustedDevicePermissions.ViewNotifications |
-        TrustedDevicePermissions.DismissNotifications |
-        TrustedDevicePermissions.ReplyNotifications);
+        TrustedDevicePermissions.Unlock |
+        TrustedDevicePermissions.Lock |
+        TrustedDevicePermissions.ViewProtectionStatus |
+        TrustedDevicePermissions.ViewDevices);

@@ -623,7 +623,7 @@ internal static class WebCompanionPage
       const timeout = setTimeout(() => controller.abort(), 8000);
       let response;
       try {
-        response = await fetch(`/channel/${encodeURIComponent(pairingState.deviceId)}`, {
+        response = await fetch(`/web/channel/${encodeURIComponent(pairingState.deviceId)}`, {
           method: "POST", credentials: "omit", cache: "no-store", signal: controller.signal,
           headers: { "Content-Type": "application/json" }, body: JSON.stringify(envelope)
         });
@@ -783,7 +783,7 @@ internal static class WebCompanionPage
         const result = requestedLock
           ? await sendCommand(COMMAND.LOCK)
           : await requestStandardUnlock();
-        if (result?.success !== true) throw codedError("COMMAND_FAILED");
+        if (!result || result.message) throw codedError("COMMAND_FAILED");
         renderStatus(await waitForExpectedState(requestedLock), true);
       } catch (error) {
         handleChannelError(error, true);

@@ -253,13 +253,13 @@ public sealed class LocalPairingServer : IAsyncDisposable
 
                 string? errorCode = result.Outcome switch
                 {
-                    SessionResumeOutcome.ChallengeExpired => "SESSION_EXPIRED",
-                    SessionResumeOutcome.DeviceRejected when device.DeviceStatus == TrustedDeviceStatus.Suspended => "DEVICE_SUSPENDED",
-                    SessionResumeOutcome.DeviceRejected when device.DeviceStatus == TrustedDeviceStatus.Revoked => "DEVICE_REVOKED",
+                    SessionResumeOutcome.TokenExpired => "SESSION_EXPIRED",
+                    SessionResumeOutcome.TokenRevoked when device.DeviceStatus == TrustedDeviceStatus.Suspended => "DEVICE_SUSPENDED",
+                    SessionResumeOutcome.TokenRevoked when device.DeviceStatus == TrustedDeviceStatus.Revoked => "DEVICE_REVOKED",
                     _ => null,
                 };
 
-                if (result.Outcome != SessionResumeOutcome.Granted && errorCode is null)
+                if (result.Outcome != SessionResumeOutcome.Resumed && errorCode is null)
                 {
                     return Results.StatusCode(StatusCodes.Status403Forbidden);
                 }
@@ -272,7 +272,7 @@ public sealed class LocalPairingServer : IAsyncDisposable
                     now.AddSeconds(30),
                     desktopIdentity);
 
-                if (result.Outcome == SessionResumeOutcome.Granted)
+                if (result.Outcome == SessionResumeOutcome.Resumed)
                 {
                     _coordinator.RegisterSession(resumeRequest.DeviceId, SecureSession.ForDesktop(result.SessionKeys!.Value));
                     return Results.Json(resumeResponse, statusCode: StatusCodes.Status200OK);
@@ -312,7 +312,7 @@ public sealed class LocalPairingServer : IAsyncDisposable
                         Convert.FromBase64String(resumeRequest.NonceBase64));
                     Guid resumeId = Guid.NewGuid();
                     _pendingWebResumes[resumeId] = new PendingWebResume(resumeRequest.DeviceId, SecureSession.ForDesktop(keys), now.AddSeconds(30));
-                    return Results.Ok(new { resumeId, desktopEphemeralPublicKeyBase64 = desktopEphemeral.ExportPublicKeyBase64() });
+                    return Results.Ok(new { resumeId, desktopEphemeralPublicKey = desktopEphemeral.ExportPublicKeyBase64() });
                 }
                 catch (Exception ex) when (ex is FormatException or CryptographicException or ArgumentException) { return Results.BadRequest(); }
             });
@@ -359,15 +359,16 @@ public sealed class LocalPairingServer : IAsyncDisposable
                             _ => "SESSION_INVALID",
                         };
                 }
-                if (command != CompanionCommand.GetStatus && errorCode is null) errorCode = "COMMAND_DENIED";
+                if (command != CompanionCommand.RequestStatus && errorCode is null) errorCode = "COMMAND_DENIED";
                 if (errorCode is not null) return CreateWebResumeResult(pending.Session, new WebChannelError(errorCode), StatusCodes.Status403Forbidden);
                 _coordinator.RegisterSession(pending.DeviceId, pending.Session);
                 return CreateWebResumeResult(pending.Session, new WebResumeAccepted(true), StatusCodes.Status200OK);
             });
 
-            app.MapPost("/channel/{deviceId:guid}", async (Guid deviceId, HttpRequest request, CancellationToken ct) =>
+            // The browser page, served through the relay, sends the same sealed commands to /web/channel.
+            var channel = async (Guid deviceId, HttpRequest request, CancellationToken ct) =>
             {
-                if (IsWebRelayRequest(request))
+                if (IsWebRelayRequest(request) && !request.Path.StartsWithSegments("/web"))
                 {
                     return Results.NotFound();
                 }
@@ -385,7 +386,7 @@ public sealed class LocalPairingServer : IAsyncDisposable
                     string body = await new StreamReader(request.Body).ReadToEndAsync(ct);
                     WireSealedMessage envelope = JsonSerializer.Deserialize<WireSealedMessage>(body)
                         ?? throw new FormatException("Missing sealed message.");
-                    (command, token, _, payload) = SecureChannelCodec.OpenRequestWithPayload(
+                    (command, token, payload) = SecureChannelCodec.OpenRequestWithPayload(
                         session,
                         new SealedMessage(envelope.Counter, Convert.FromBase64String(envelope.CiphertextBase64)));
                 }
@@ -429,7 +430,7 @@ public sealed class LocalPairingServer : IAsyncDisposable
                     };
                 }
 
-                if (command != CompanionCommand.GetStatus && rejectionReason is null)
+                if (command != CompanionCommand.RequestStatus && rejectionReason is null)
                 {
                     if (!device.DevicePermissions.HasFlag(RequiredPermission(command)))
                     {
@@ -437,19 +438,29 @@ public sealed class LocalPairingServer : IAsyncDisposable
                         return CreateDeniedResult(request, session, "COMMAND_DENIED");
                     }
 
-                    if (command == CompanionCommand.RequestLock)
+                    if (command == CompanionCommand.Lock)
                     {
-                        bool canLock = await _commandHandler.LockWorkstationAsync(ct);
+                        bool canLock = await _commandHandler.LockAsync(deviceId, ct);
                         rejectionReason = canLock ? null : "COMMAND_DENIED";
                     }
-                    else if (command == CompanionCommand.RequestUnlock)
+                    else if (command == CompanionCommand.Unlock)
                     {
                         bool unlocked = await AuthorizeUnlockAsync(device, payload, ct);
                         rejectionReason = unlocked ? null : "COMMAND_DENIED";
                     }
+                    else if (command == CompanionCommand.RequestUnlockAuthorization)
+                    {
+                        TrustedDeviceUnlockAuthorization? authorization = CreateUnlockAuthorization(device);
+                        if (authorization is not null)
+                        {
+                            return CreateWebResumeResult(session, authorization, StatusCodes.Status200OK);
+                        }
+
+                        rejectionReason = "COMMAND_DENIED";
+                    }
                 }
 
-                if (rejectionReason is not null && command != CompanionCommand.GetStatus)
+                if (rejectionReason is not null && command != CompanionCommand.RequestStatus)
                 {
                     await LogRejectionAsync(deviceId, rejectionReason, ct, payload?.ToString());
                 }
@@ -461,14 +472,15 @@ public sealed class LocalPairingServer : IAsyncDisposable
                     snapshot = snapshot with { CapabilityReported = report.Accepted };
                 }
 
-                if (rejectionReason is not null || command != CompanionCommand.GetStatus)
+                if (rejectionReason is not null || command != CompanionCommand.RequestStatus)
                 {
                     snapshot = snapshot with { Message = rejectionReason };
                 }
 
-                object response = SecureChannelCodec.SealResponse(session, snapshot);
-                return Results.Json(response, statusCode: StatusCodes.Status200OK);
-            });
+                return CreateWebResumeResult(session, snapshot, StatusCodes.Status200OK);
+            };
+            app.MapPost("/channel/{deviceId:guid}", channel);
+            app.MapPost("/web/channel/{deviceId:guid}", channel);
 
             try
             {
@@ -538,12 +550,12 @@ public sealed class LocalPairingServer : IAsyncDisposable
     }
 
     private Task LogRejectionAsync(Guid deviceId, string reason, CancellationToken cancellationToken, string? detail = null)
-        => LogAsync(DiagnosticEventId.CompanionChannelRejected, ApplicationEventLevel.Warning, deviceId, reason, detail, cancellationToken);
+        => LogAsync(DiagnosticEventId.CompanionCommandRejectedTrust, ApplicationEventLevel.Warning, deviceId, reason, detail, cancellationToken);
 
     private Task LogPermissionRejectionAsync(Guid deviceId, CompanionCommand command, CancellationToken cancellationToken)
         => LogAsync(
-            DiagnosticEventId.CompanionPermissionDenied,
-            ApplicationEventLevel.Notice,
+            DiagnosticEventId.CompanionCommandRejectedPermission,
+            ApplicationEventLevel.Information,
             deviceId,
             command.ToString(),
             $"requires {RequiredPermission(command)}",
@@ -560,15 +572,15 @@ public sealed class LocalPairingServer : IAsyncDisposable
         {
             await _applicationLogger.WriteAsync(
                 new ApplicationEvent(
-                    TimestampUtc: DateTimeOffset.UtcNow,
-                    Level: level,
-                    EventName: eventId.ToString(),
-                    Source: nameof(LocalPairingServer),
-                    Outcome: outcome,
-                    SessionId: null,
-                    DeviceId: deviceId.ToString("N"),
-                    Properties: detail is null ? null : new Dictionary<string, string?> { ["reason"] = detail },
-                    ExceptionSummary: null),
+                    timestampUtc: DateTimeOffset.UtcNow,
+                    level: level,
+                    eventName: eventId.ToString(),
+                    component: nameof(LocalPairingServer),
+                    outcome: outcome,
+                    exceptionType: null,
+                    correlationId: deviceId.ToString("N"),
+                    technicalDetails: detail is null ? null : new Dictionary<string, string> { ["reason"] = detail },
+                    technicalException: null),
                 cancellationToken).ConfigureAwait(false);
         }
         catch (Exception)
@@ -580,12 +592,12 @@ public sealed class LocalPairingServer : IAsyncDisposable
 
     private static TrustedDevicePermissions RequiredPermission(CompanionCommand command) => command switch
     {
-        CompanionCommand.RequestUnlock => TrustedDevicePermissions.CanUnlock,
-        CompanionCommand.ReportBiometricCapability => TrustedDevicePermissions.CanUnlock,
-        CompanionCommand.UpdatePresence => TrustedDevicePermissions.CanShowActivity,
-        CompanionCommand.RequestLock => TrustedDevicePermissions.CanLock,
-        CompanionCommand.GetStatus => TrustedDevicePermissions.CanShowActivity,
-        CompanionCommand.RequestExtraction => TrustedDevicePermissions.CanExtract,
+        CompanionCommand.Unlock => TrustedDevicePermissions.Unlock,
+        CompanionCommand.ReportBiometricCapability => TrustedDevicePermissions.Unlock,
+        CompanionCommand.RequestUnlockAuthorization => TrustedDevicePermissions.Unlock,
+        CompanionCommand.Lock => TrustedDevicePermissions.Lock,
+        CompanionCommand.RequestStatus => TrustedDevicePermissions.ViewProtectionStatus,
+        CompanionCommand.RequestDevices => TrustedDevicePermissions.ViewDevices,
         _ => TrustedDevicePermissions.None,
     };
 
@@ -600,16 +612,16 @@ public sealed class LocalPairingServer : IAsyncDisposable
             _ => CompanionTrustState.Unknown,
         };
 
-        CompanionPermissions permissions = device.DevicePermissions;
-        bool canLock = trustState == CompanionTrustState.Active && permissions.HasFlag(CompanionPermissions.CanLock);
-        bool canUnlock = trustState == CompanionTrustState.Active && permissions.HasFlag(CompanionPermissions.CanUnlock);
+        CompanionPermissions permissions = (CompanionPermissions)device.DevicePermissions;
+        bool canLock = trustState == CompanionTrustState.Active && permissions.HasFlag(CompanionPermissions.Lock);
+        bool canUnlock = trustState == CompanionTrustState.Active && permissions.HasFlag(CompanionPermissions.Unlock);
 
         return status with
         {
             TrustState = trustState,
-            ProtectionLevel = device.ProtectionLevel == TrustedDeviceProtectionLevel.BiometricPresence
-                ? CompanionProtectionLevel.BiometricPresence
-                : CompanionProtectionLevel.None,
+            ProtectionLevel = device.ProtectionLevel == TrustedDeviceProtectionLevel.Biometric
+                ? CompanionProtectionLevel.Biometric
+                : CompanionProtectionLevel.Standard,
             GrantedPermissions = permissions,
             CanLock = canLock,
             CanUnlock = canUnlock,
@@ -618,8 +630,8 @@ public sealed class LocalPairingServer : IAsyncDisposable
 
     private TrustedDeviceUnlockAuthorization? CreateUnlockAuthorization(TrustedDevice device)
     {
-        if (device.ProtectionLevel is not (TrustedDeviceProtectionLevel.None or TrustedDeviceProtectionLevel.BiometricPresence)
-            || (device.ProtectionLevel == TrustedDeviceProtectionLevel.BiometricPresence
+        if (device.ProtectionLevel is not (TrustedDeviceProtectionLevel.Standard or TrustedDeviceProtectionLevel.Biometric)
+            || (device.ProtectionLevel == TrustedDeviceProtectionLevel.Biometric
                 && device.BiometricAvailability != TrustedDeviceBiometricAvailability.Available))
         {
             // Fail closed: no authorization for an unknown protection level or when
@@ -649,11 +661,11 @@ public sealed class LocalPairingServer : IAsyncDisposable
         Guid challengeId = Guid.NewGuid();
         string nonce = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
         TrustedDeviceUnlockAuthorization authorization;
-        if (device.ProtectionLevel != TrustedDeviceProtectionLevel.None)
+        if (device.ProtectionLevel != TrustedDeviceProtectionLevel.Standard)
         {
             authorization = new TrustedDeviceUnlockAuthorization
             {
-                Requirement = TrustedDeviceAuthorizationRequirement.HardwareUnlockChallenge,
+                Requirement = TrustedDeviceAuthorizationRequirement.Biometric,
                 ChallengeId = challengeId,
                 DeviceId = device.DeviceId,
                 AuthenticationSessionId = authenticationSessionId,
@@ -673,9 +685,34 @@ public sealed class LocalPairingServer : IAsyncDisposable
 
     private async Task<bool> AuthorizeUnlockAsync(TrustedDevice device, JsonElement? payload, CancellationToken cancellationToken)
     {
-        if (device.ProtectionLevel == TrustedDeviceProtectionLevel.None)
+        if (device.ProtectionLevel == TrustedDeviceProtectionLevel.Standard)
         {
-            bool unlocked = await _commandHandler.UnlockWorkstationAsync(cancellationToken).ConfigureAwait(false);
+            // The page signs the Standard challenge with the device's identity key: {challengeId, signature}.
+            TrustedDeviceUnlockProof proof;
+            try
+            {
+                proof = SecureChannelCodec.DeserializePayload<TrustedDeviceUnlockProof>(payload);
+            }
+            catch (Exception ex) when (ex is FormatException or JsonException)
+            {
+                await LogRejectionAsync(device.DeviceId, "PROOF_REQUIRED", cancellationToken).ConfigureAwait(false);
+                return false;
+            }
+
+            if (!_pendingUnlockAuthorizations.TryRemove(proof.ChallengeId, out PendingUnlockAuthorization? standard) ||
+                standard.ExpiresAt <= DateTimeOffset.UtcNow ||
+                standard.Authorization.DeviceId != device.DeviceId ||
+                !_commandHandler.IsCurrentAuthenticationSession(standard.Authorization.AuthenticationSessionId!.Value) ||
+                !VerifyStandardProof(device, standard.Authorization, proof))
+            {
+                await LogRejectionAsync(device.DeviceId, "CHALLENGE_REJECTED", cancellationToken, proof.ChallengeId.ToString()).ConfigureAwait(false);
+                return false;
+            }
+
+            bool unlocked = await _commandHandler.UnlockAsync(
+                device.DeviceId,
+                new VerifiedTrustedDeviceProof(standard.Authorization.AuthenticationSessionId.Value),
+                cancellationToken).ConfigureAwait(false);
             return unlocked;
         }
 
@@ -749,8 +786,23 @@ public sealed class LocalPairingServer : IAsyncDisposable
             return false;
         }
 
-        bool biometricResult = await _commandHandler.UnlockWorkstationAsync(cancellationToken).ConfigureAwait(false);
+        bool biometricResult = await _commandHandler.UnlockAsync(
+            device.DeviceId,
+            new VerifiedTrustedDeviceProof(response.AuthenticationSessionId),
+            cancellationToken).ConfigureAwait(false);
         return biometricResult;
+    }
+
+    private static bool VerifyStandardProof(TrustedDevice device, TrustedDeviceUnlockAuthorization authorization, TrustedDeviceUnlockProof proof)
+    {
+        try
+        {
+            return DeviceSigningKey.Verify(device.PublicKeyBase64!, authorization.BuildSigningPayload(), Convert.FromBase64String(proof.SignatureBase64));
+        }
+        catch (Exception ex) when (ex is FormatException or CryptographicException or ArgumentException)
+        {
+            return false;
+        }
     }
 
     private async Task<TrustedDeviceCapabilityReportResult> ReportBiometricCapabilityAsync(TrustedDevice device, JsonElement? payload, CancellationToken cancellationToken)
