@@ -1,5 +1,3 @@
-using SolvaVia.Core.ViewModels;
-
 namespace SolvaVia.UI.Pairing;
 
 public enum AddDevicePairingMode
