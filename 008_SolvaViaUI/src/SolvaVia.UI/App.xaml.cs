@@ -65,7 +65,7 @@ public partial class App : Application
                         ? ApplicationEventLevel.Error
                         : ApplicationEventLevel.Information,
                     "UpdateApplicationRecovery", "App", recovery.Action.ToString(),
-                    TechnicalDetails: new Dictionary<string, string>
+                    technicalDetails: new Dictionary<string, string>
                     {
                         ["message"] = recovery.Message
                     })).ConfigureAwait(true);

@@ -57,6 +57,17 @@ public partial class AccountSyncPanel : UserControl
         CommercialStatusText.Text = _readCommercialStatus?.Invoke() ?? string.Empty;
         SyncButton.IsEnabled = _host is { IsBusy: false };
         CancelButton.IsEnabled = _operation is not null;
-        SyncStatusText.Text = _host is null ? string.Empty : UiStrings.Get("AccountSync_Status" + _host.Status);
+        SyncStatusText.Text = _host is null ? string.Empty : StatusText(_host.Status);
     }
+
+    private static string StatusText(AccountSyncHostStatus status) => status switch
+    {
+        AccountSyncHostStatus.Idle => string.Empty,
+        AccountSyncHostStatus.Binding or AccountSyncHostStatus.Syncing => UiStrings.Get("AccountSync_Working"),
+        AccountSyncHostStatus.EntitlementDelivered => UiStrings.Get("AccountSync_Delivered"),
+        AccountSyncHostStatus.SessionRefused or AccountSyncHostStatus.SessionRequired => UiStrings.Get("AccountSync_SessionRefused"),
+        AccountSyncHostStatus.Busy => UiStrings.Get("AccountSync_Busy"),
+        AccountSyncHostStatus.Cancelled or AccountSyncHostStatus.TimedOut => UiStrings.Get("AccountSync_Cancelled"),
+        _ => UiStrings.Get("AccountSync_Unavailable")
+    };
 }

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http;
+using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
