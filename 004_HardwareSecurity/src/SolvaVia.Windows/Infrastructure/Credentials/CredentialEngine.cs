@@ -210,19 +210,14 @@ public sealed class CredentialEngine : ICredentialEngine
 
     private async Task<CredentialStoreReadResult> LoadAsync(CancellationToken cancellationToken)
     {
-        if (!File.Exists(_configuration.FilePath))
-        {
-            return CredentialStoreReadResult.Missing();
-        }
-
         try
         {
-            var record = await AtomicJsonFile.ReadAsync<CredentialRecord>(_configuration.FilePath, cancellationToken).ConfigureAwait(false);
-            return record?.Credential is null
-                ? CredentialStoreReadResult.Corrupted("CREDENTIAL_EMPTY")
+            var record = await AtomicJsonFile.ReadIfExistsAsync<CredentialRecord>(_configuration.FilePath, cancellationToken).ConfigureAwait(false);
+            return record is null ? CredentialStoreReadResult.Missing()
+                : record.Credential is null ? CredentialStoreReadResult.Corrupted("CREDENTIAL_EMPTY")
                 : CredentialStoreReadResult.Success(record);
         }
-        catch (JsonException)
+        catch (Exception exception) when (exception is JsonException or InvalidDataException)
         {
             return CredentialStoreReadResult.Corrupted("CREDENTIAL_CORRUPTED");
         }

@@ -19,19 +19,14 @@ public sealed class JsonSettingsRepository : ISettingsRepository
 
     public async Task<SettingsRepositoryReadResult> LoadAsync(CancellationToken cancellationToken = default)
     {
-        if (!File.Exists(FilePath))
-        {
-            return SettingsRepositoryReadResult.Missing();
-        }
-
         try
         {
-            var record = await AtomicJsonFile.ReadAsync<SettingsRecord>(FilePath, cancellationToken).ConfigureAwait(false);
+            var record = await AtomicJsonFile.ReadIfExistsAsync<SettingsRecord>(FilePath, cancellationToken).ConfigureAwait(false);
             return record is null
-                ? SettingsRepositoryReadResult.Failure(SettingsReadStatus.Corrupted, "SETTINGS_EMPTY")
+                ? SettingsRepositoryReadResult.Missing()
                 : SettingsRepositoryReadResult.FromRecord(SettingsReadStatus.Success, record, "SETTINGS_READ");
         }
-        catch (JsonException)
+        catch (Exception exception) when (exception is JsonException or InvalidDataException)
         {
             return SettingsRepositoryReadResult.Failure(SettingsReadStatus.Corrupted, "SETTINGS_CORRUPTED");
         }

@@ -20,14 +20,12 @@ public sealed class JsonTrustPolicySettingsRepository : ITrustPolicySettingsRepo
     {
         try
         {
-            var settings = File.Exists(FilePath)
-                ? await AtomicJsonFile.ReadAsync<TrustPolicySettings>(FilePath, cancellationToken).ConfigureAwait(false)
-                : null;
+            var settings = await AtomicJsonFile.ReadIfExistsAsync<TrustPolicySettings>(FilePath, cancellationToken).ConfigureAwait(false);
             return settings is { Version: TrustPolicySettings.CurrentVersion } && Enum.IsDefined(settings.Level)
                 ? settings
                 : TrustPolicySettings.CreateDefault();
         }
-        catch (Exception exception) when (exception is JsonException or IOException or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is JsonException or InvalidDataException or IOException or UnauthorizedAccessException)
         {
             return TrustPolicySettings.CreateDefault();
         }

@@ -18,24 +18,14 @@ public sealed class WindowsHelloSettingsStore : IWindowsHelloSettingsStore
 
     public async Task<WindowsHelloSettingsReadResult> LoadAsync(CancellationToken cancellationToken = default)
     {
-        if (!File.Exists(_filePath))
-        {
-            return WindowsHelloSettingsReadResult.Missing();
-        }
-
         try
         {
-            var settings = await AtomicJsonFile.ReadAsync<WindowsHelloSettings>(_filePath, cancellationToken).ConfigureAwait(false);
-            if (settings is null)
-            {
-                return WindowsHelloSettingsReadResult.Corrupted("WINDOWS_HELLO_SETTINGS_EMPTY");
-            }
-
-            return settings.ConfigurationVersion == WindowsHelloSettings.CurrentConfigurationVersion
-                ? WindowsHelloSettingsReadResult.Success(settings)
+            var settings = await AtomicJsonFile.ReadIfExistsAsync<WindowsHelloSettings>(_filePath, cancellationToken).ConfigureAwait(false);
+            return settings is null ? WindowsHelloSettingsReadResult.Missing()
+                : settings.ConfigurationVersion == WindowsHelloSettings.CurrentConfigurationVersion ? WindowsHelloSettingsReadResult.Success(settings)
                 : WindowsHelloSettingsReadResult.UnsupportedVersion("WINDOWS_HELLO_SETTINGS_VERSION");
         }
-        catch (JsonException)
+        catch (Exception exception) when (exception is JsonException or InvalidDataException)
         {
             return WindowsHelloSettingsReadResult.Corrupted("WINDOWS_HELLO_SETTINGS_CORRUPTED");
         }
