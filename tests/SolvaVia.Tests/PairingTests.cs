@@ -1,0 +1,305 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using SolreVan.SharedSecuritySDK.Derivation;
+using SolreVan.SharedSecuritySDK.KeyExchange;
+using SolreVan.SharedSecuritySDK.Sessions;
+using SolreVan.SharedSecuritySDK.Signatures;
+using SolreVan.TrustedDeviceProtocol.DeviceIdentity;
+using SolreVan.TrustedDeviceProtocol.Pairing;
+using SolreVan.TrustedDeviceProtocol.SecureChannel;
+using SolreVan.TrustedDeviceProtocol.Tokens;
+using SolvaVia.Core.Enums;
+using SolvaVia.Core.Interfaces;
+using SolvaVia.Core.Models;
+using SolvaVia.Desktop.Pairing.Hosting;
+using SolvaVia.Desktop.Pairing.Identity;
+using SolvaVia.Desktop.Pairing.Integration;
+using SolvaVia.Infrastructure.Storage;
+using SolvaVia.Services.OwnerExperience;
+using SolvaVia.UI.Pairing;
+
+namespace SolvaVia.Tests;
+
+// The pairing server over real HTTP on 127.0.0.1, joined as the app joins it; the companion is
+// played by the protocol's own classes. cloudflared is absent, so pairing falls back to the LAN.
+public sealed class PairingTests : IAsyncLifetime
+{
+    private const string RelayHost = "solrevan-web-relay.local";
+    private readonly string _root = Directory.CreateTempSubdirectory("solvavia-pairing-").FullName;
+    private readonly Queue<OwnerApprovalDecision> _ownerDecisions = new();
+    private readonly RecordingProtectionCommands _protection = new();
+    private readonly LockScreenSession _lockScreen = new();
+    private TrustedDeviceService _trusted = null!;
+    private DesktopPairingService _pairing = null!;
+    private HttpClient _http = null!;
+
+    public async Task InitializeAsync()
+    {
+        _trusted = new TrustedDeviceService(new JsonTrustedDeviceRepository(_root));
+        await _trusted.InitializeAsync();
+        var coordinator = new PairingCoordinator(
+            new DesktopIdentityProvider(new MemoryKeyStore()), _trusted, new OwnerClick(_ownerDecisions));
+        var server = new LocalPairingServer(
+            coordinator,
+            new CompanionCommandHandler(_protection, _lockScreen, _trusted),
+            currentLanAddressResolver: () => IPAddress.Loopback);
+        using var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        _pairing = new DesktopPairingService(coordinator, server, new QuickTunnelManager(Path.Combine(_root, "cloudflared.exe")), port);
+        _http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+    }
+
+    public async Task DisposeAsync()
+    {
+        _http.Dispose();
+        await _pairing.StopAsync();
+        Directory.Delete(_root, recursive: true);
+    }
+
+    [Fact]
+    public async Task Pairing_gives_a_valid_token_and_saves_the_device_but_not_on_refusal_or_replay()
+    {
+        var web = await Assert.ThrowsAsync<PairingStartException>(() => _pairing.StartWebPairingSessionAsync());
+        Assert.Equal(PairingStartFailureReason.WebTunnelUnavailable, web.Reason);
+
+        var (companion, status) = await PairAsync(new OwnerApprovalDecision(true, TrustDuration.Hours24));
+        Assert.Equal(HttpStatusCode.OK, status);
+        string desktopKey = await _pairing.Coordinator.GetDesktopIdentityPublicKeyBase64Async();
+        Assert.Equal(TrustTokenValidationResult.Valid, await TrustTokenValidator.ValidateAsync(
+            companion.Token!, desktopKey, new TrustedDeviceServiceRevocationAdapter(_trusted), DateTimeOffset.UtcNow));
+        var reloaded = new TrustedDeviceService(new JsonTrustedDeviceRepository(_root));
+        await reloaded.InitializeAsync();
+        Assert.Contains(reloaded.Devices, d => d.DeviceId == companion.DeviceId && d.PublicKeyBase64 == companion.Key.ExportPublicKeyBase64());
+
+        var (refused, refusedStatus) = await PairAsync(new OwnerApprovalDecision(false, TrustDuration.Hours24));
+        Assert.Equal(HttpStatusCode.Forbidden, refusedStatus);
+        Assert.Null(refused.Token);
+        Assert.DoesNotContain(_trusted.Devices, d => d.DeviceId == refused.DeviceId);
+    }
+
+    [Fact]
+    public async Task A_single_session_device_reads_status_locks_and_unlocks_until_revoked()
+    {
+        var (companion, _) = await PairAsync(new OwnerApprovalDecision(true, TrustDuration.SingleSession));
+
+        var (code, status, _) = await SendAsync(companion, CompanionCommand.RequestStatus);
+        Assert.Equal(HttpStatusCode.OK, code);
+        Assert.False(status.GetProperty("locked").GetBoolean());
+
+        var (_, locked, sent) = await SendAsync(companion, CompanionCommand.Lock);
+        Assert.Equal(1, _protection.LockCount);
+        Assert.Equal(JsonValueKind.Null, locked.GetProperty("message").ValueKind);
+        Assert.True(locked.GetProperty("locked").GetBoolean());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync($"/channel/{companion.DeviceId}", sent)).StatusCode);
+
+        var (_, authorization, _) = await SendAsync(companion, CompanionCommand.RequestUnlockAuthorization);
+        byte[] signature = companion.Key.Sign(Convert.FromBase64String(authorization.GetProperty("signingPayloadBase64").GetString()!));
+        var proof = new TrustedDeviceUnlockProof(authorization.GetProperty("challengeId").GetGuid(), Convert.ToBase64String(signature));
+        var (_, unlocked, _) = await SendAsync(companion, CompanionCommand.Unlock, proof);
+        Assert.Equal(JsonValueKind.Null, unlocked.GetProperty("message").ValueKind);
+        Assert.Equal(new VerifiedTrustedDeviceProof(_lockScreen.CurrentAuthenticationSessionId), _lockScreen.Completed);
+        var (_, replayedProof, _) = await SendAsync(companion, CompanionCommand.Unlock, proof);
+        Assert.Equal("COMMAND_DENIED", replayedProof.GetProperty("message").GetString());
+
+        await _trusted.RevokeAsync(companion.DeviceId);
+        var (_, refused, _) = await SendAsync(companion, CompanionCommand.Lock);
+        Assert.Equal("DEVICE_REVOKED", refused.GetProperty("message").GetString());
+        Assert.Equal(1, _protection.LockCount);
+    }
+
+    [Fact]
+    public async Task A_known_device_resumes_natively_and_from_the_page_until_revoked()
+    {
+        var (companion, _) = await PairAsync(new OwnerApprovalDecision(true, TrustDuration.Hours24));
+
+        Assert.Equal(HttpStatusCode.OK, await ResumeNativeAsync(companion));
+        Assert.Equal(HttpStatusCode.OK, (await SendAsync(companion, CompanionCommand.RequestStatus)).Code);
+        var (webCode, webReply) = await ResumeWebAsync(companion);
+        Assert.Equal(HttpStatusCode.OK, webCode);
+        Assert.True(webReply.GetProperty("resumed").GetBoolean());
+
+        await _trusted.RevokeAsync(companion.DeviceId);
+        Assert.Equal(HttpStatusCode.Forbidden, await ResumeNativeAsync(companion));
+        (webCode, webReply) = await ResumeWebAsync(companion);
+        Assert.Equal(HttpStatusCode.Forbidden, webCode);
+        Assert.Equal("DEVICE_REVOKED", webReply.GetProperty("errorCode").GetString());
+    }
+
+    [Fact]
+    public async Task The_page_is_served_and_its_relayed_replies_carry_the_fields_its_script_reads()
+    {
+        var (companion, _) = await PairAsync(new OwnerApprovalDecision(true, TrustDuration.Hour1), RelayHost);
+        var page = await SendHttpAsync(HttpMethod.Get, "/companion/", null, RelayHost);
+        Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+        Assert.Contains("/web/channel/", await page.Content.ReadAsStringAsync());
+        var (code, status, _) = await SendAsync(companion, CompanionCommand.RequestStatus, host: RelayHost);
+        Assert.Equal(HttpStatusCode.OK, code);
+        Assert.Equal(JsonValueKind.False, status.GetProperty("locked").ValueKind);
+        var (_, authorization, _) = await SendAsync(companion, CompanionCommand.RequestUnlockAuthorization, host: RelayHost);
+        Assert.Equal(0, authorization.GetProperty("requirement").GetInt32());
+        Assert.Equal(companion.DeviceId, authorization.GetProperty("deviceId").GetGuid());
+        Assert.True(authorization.GetProperty("expiresAtUnixMilliseconds").GetInt64() > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+
+        var native = await PostAsync($"/channel/{companion.DeviceId}", "{}", RelayHost);
+        Assert.Equal(HttpStatusCode.NotFound, native.StatusCode);
+    }
+
+    private async Task<(Companion Companion, HttpStatusCode Status)> PairAsync(OwnerApprovalDecision decision, string? host = null)
+    {
+        _ownerDecisions.Enqueue(decision);
+        var (challenge, _, _, _, _) = await _pairing.StartPairingSessionAsync();
+        var companion = new Companion();
+        using var ephemeral = EphemeralKeyExchange.Create();
+        var (response, keys) = CompanionPairingHandshake.Begin(
+            challenge, companion.Key, ephemeral, companion.DeviceId, "Pixel", DevicePlatform.Android);
+        companion.Session = SecureSession.ForCompanion(keys);
+        string body = response.ToJson();
+        Assert.Equal(HttpStatusCode.Accepted, (await PostAsync("/pair", body, host)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync("/pair", body, host)).StatusCode);
+
+        string route = host is null ? $"/pair/{challenge.PairingId}/status" : $"/web/pair/{challenge.PairingId}/status";
+        HttpResponseMessage status;
+        while ((status = await SendHttpAsync(HttpMethod.Get, route, null, host)).StatusCode == HttpStatusCode.Accepted)
+        {
+            await Task.Delay(50);
+        }
+
+        if (status.StatusCode == HttpStatusCode.OK)
+        {
+            JsonElement approved = host is null ? await ReadJsonAsync(status) : await OpenAsync(companion.Session, status);
+            companion.Token = TrustToken.FromJson(approved.GetProperty("token").GetString()!);
+            Assert.Equal(companion.DeviceId, approved.GetProperty("deviceId").GetGuid());
+        }
+
+        return (companion, status.StatusCode);
+    }
+
+    private async Task<(HttpStatusCode Code, JsonElement Reply, string Sent)> SendAsync(
+        Companion companion, CompanionCommand command, object? payload = null, string? host = null)
+    {
+        SealedMessage request = payload is null
+            ? SecureChannelCodec.SealRequest(companion.Session!, command, companion.Token!)
+            : SecureChannelCodec.SealRequest(companion.Session!, command, companion.Token!, payload);
+        string sent = Wire(request);
+        string route = host is null ? $"/channel/{companion.DeviceId}" : $"/web/channel/{companion.DeviceId}";
+        var response = await PostAsync(route, sent, host);
+        return (response.StatusCode, await OpenAsync(companion.Session!, response), sent);
+    }
+
+    private async Task<HttpStatusCode> ResumeNativeAsync(Companion companion)
+    {
+        using var ephemeral = EphemeralKeyExchange.Create();
+        var request = SessionResumeRequest.Create(companion.DeviceId, companion.Token!.ToJson(), companion.Key, ephemeral);
+        var response = await PostAsync("/session/resume", request.ToJson());
+        if (response.IsSuccessStatusCode)
+        {
+            var verdict = SessionResumeResponse.FromJson(await response.Content.ReadAsStringAsync());
+            companion.Session = SecureSession.ForCompanion(
+                SessionResumeCoordinator.CompleteResume(request, ephemeral, verdict.DesktopEphemeralPublicKeyBase64!));
+        }
+
+        return response.StatusCode;
+    }
+
+    private async Task<(HttpStatusCode Code, JsonElement Reply)> ResumeWebAsync(Companion companion)
+    {
+        using var ephemeral = EphemeralKeyExchange.Create();
+        var request = WebSessionResumeRequest.Create(companion.DeviceId, companion.Key, ephemeral);
+        var started = await ReadJsonAsync(await PostAsync("/web/session/resume/start", request.ToJson(), RelayHost));
+        var session = SecureSession.ForCompanion(SessionKeyMaterial.Derive(
+            ephemeral.DeriveSharedSecret(started.GetProperty("desktopEphemeralPublicKey").GetString()!),
+            Convert.FromBase64String(request.NonceBase64)));
+        var complete = await PostAsync(
+            $"/web/session/resume/{started.GetProperty("resumeId").GetGuid()}/complete",
+            Wire(SecureChannelCodec.SealRequest(session, CompanionCommand.RequestStatus, companion.Token!)),
+            RelayHost);
+        return (complete.StatusCode, await OpenAsync(session, complete));
+    }
+
+    private static string Wire(SealedMessage message) =>
+        JsonSerializer.Serialize(new { counter = message.Counter, ciphertextBase64 = Convert.ToBase64String(message.Ciphertext) });
+
+    private static async Task<JsonElement> OpenAsync(SecureSession session, HttpResponseMessage response)
+    {
+        var envelope = await ReadJsonAsync(response);
+        byte[] plain = session.Open(new SealedMessage(
+            envelope.GetProperty("counter").GetInt64(),
+            Convert.FromBase64String(envelope.GetProperty("ciphertextBase64").GetString()!)));
+        return JsonDocument.Parse(plain).RootElement;
+    }
+
+    private static async Task<JsonElement> ReadJsonAsync(HttpResponseMessage response) =>
+        JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+
+    private Task<HttpResponseMessage> PostAsync(string route, string json, string? host = null) =>
+        SendHttpAsync(HttpMethod.Post, route, new StringContent(json, Encoding.UTF8, "application/json"), host);
+
+    private Task<HttpResponseMessage> SendHttpAsync(HttpMethod method, string route, HttpContent? content, string? host)
+    {
+        var request = new HttpRequestMessage(method, route) { Content = content };
+        request.Headers.Host = host;
+        return _http.SendAsync(request);
+    }
+
+    private sealed class Companion
+    {
+        public DeviceSigningKey Key { get; } = DeviceSigningKey.Create();
+        public Guid DeviceId { get; } = Guid.NewGuid();
+        public SecureSession? Session { get; set; }
+        public TrustToken? Token { get; set; }
+    }
+
+    // DPAPI stands in Windows; the key lives in memory here.
+    private sealed class MemoryKeyStore : ISecureKeyStore
+    {
+        private byte[]? _key;
+        public Task<byte[]?> LoadPrivateKeyAsync() => Task.FromResult(_key);
+        public Task SavePrivateKeyAsync(byte[] pkcs8PrivateKey) => Task.FromResult(_key = pkcs8PrivateKey);
+        public Task DeleteAsync() => Task.FromResult(_key = null);
+    }
+
+    // The owner's click in the approval window.
+    private sealed class OwnerClick(Queue<OwnerApprovalDecision> decisions) : IOwnerApprovalPrompt
+    {
+        public Task<OwnerApprovalDecision> RequestApprovalAsync(PairingApprovalRequest request, CancellationToken cancellationToken) =>
+            Task.FromResult(decisions.Dequeue());
+    }
+
+    // The lock screen's authentication session that a trusted device's proof completes.
+    private sealed class LockScreenSession : ITrustedUnlockCompletion
+    {
+        public Guid CurrentAuthenticationSessionId { get; } = Guid.NewGuid();
+        public VerifiedTrustedDeviceProof? Completed { get; private set; }
+        public bool IsCurrentAuthenticationSession(Guid sessionId) => sessionId == CurrentAuthenticationSessionId;
+
+        public Task<bool> CompleteAsync(VerifiedTrustedDeviceProof proof, CancellationToken cancellationToken)
+        {
+            Completed = proof;
+            return Task.FromResult(true);
+        }
+    }
+
+    // The app's protection engine behind its seam (issue 7 writes the real one).
+    private sealed class RecordingProtectionCommands : IProtectionCommandService
+    {
+        public int LockCount { get; private set; }
+        public ProtectionRuntimeSnapshot Snapshot { get; private set; } = new(ProtectionState.Monitoring, true, false, false);
+        public event EventHandler<ProtectionRuntimeSnapshot>? StatusChanged;
+
+        public Task<ProtectionCommandResult> LockNowAsync(CancellationToken cancellationToken = default)
+        {
+            LockCount++;
+            Snapshot = Snapshot with { OfficialState = ProtectionState.LockedVisible };
+            StatusChanged?.Invoke(this, Snapshot);
+            return Task.FromResult(new ProtectionCommandResult(ProtectionCommandStatus.Completed, "locked"));
+        }
+
+        public Task<ProtectionCommandResult> ActivateAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<ProtectionCommandResult> SuspendAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+}
