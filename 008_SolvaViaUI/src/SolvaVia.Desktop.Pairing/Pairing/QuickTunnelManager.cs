@@ -1,6 +1,7 @@
 namespace SolvaVia.UI.Pairing;
 
 using System.Diagnostics;
+using System.IO;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;

@@ -1,5 +1,6 @@
 namespace SolvaVia.UI.Pairing;
 
+using System.IO;
 using System.Text.Json;
 
 /// <summary>

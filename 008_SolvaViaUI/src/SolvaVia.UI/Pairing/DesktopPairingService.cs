@@ -1,3 +1,4 @@
+using System.IO;
 using SolreVan.SharedSecuritySDK.Signatures;
 using SolreVan.TrustedDeviceProtocol.Pairing;
 using SolvaVia.Core.Enums;
