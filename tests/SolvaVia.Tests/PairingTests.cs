@@ -28,7 +28,7 @@ public sealed class PairingTests : IAsyncLifetime
 {
     private const string RelayHost = "solrevan-web-relay.local";
     private readonly string _root = Directory.CreateTempSubdirectory("solvavia-pairing-").FullName;
-    private readonly Queue<OwnerApprovalDecision> _ownerDecisions = new();
+    private readonly Queue<(bool Approve, TrustDuration Duration)> _ownerClicks = new();
     private readonly RecordingProtectionCommands _protection = new();
     private readonly LockScreenSession _lockScreen = new();
     private TrustedDeviceService _trusted = null!;
@@ -40,7 +40,7 @@ public sealed class PairingTests : IAsyncLifetime
         _trusted = new TrustedDeviceService(new JsonTrustedDeviceRepository(_root));
         await _trusted.InitializeAsync();
         var coordinator = new PairingCoordinator(
-            new DesktopIdentityProvider(new MemoryKeyStore()), _trusted, new OwnerClick(_ownerDecisions));
+            new DesktopIdentityProvider(new MemoryKeyStore()), _trusted, new OwnerClick(_ownerClicks));
         var server = new LocalPairingServer(
             coordinator,
             new CompanionCommandHandler(_protection, _lockScreen, _trusted),
@@ -66,16 +66,17 @@ public sealed class PairingTests : IAsyncLifetime
         var web = await Assert.ThrowsAsync<PairingStartException>(() => _pairing.StartWebPairingSessionAsync());
         Assert.Equal(PairingStartFailureReason.WebTunnelUnavailable, web.Reason);
 
-        var (companion, status) = await PairAsync(new OwnerApprovalDecision(true, TrustDuration.Hours24));
+        var (companion, status) = await PairAsync(true, TrustDuration.Hours24);
         Assert.Equal(HttpStatusCode.OK, status);
         string desktopKey = await _pairing.Coordinator.GetDesktopIdentityPublicKeyBase64Async();
         Assert.Equal(TrustTokenValidationResult.Valid, await TrustTokenValidator.ValidateAsync(
             companion.Token!, desktopKey, new TrustedDeviceServiceRevocationAdapter(_trusted), DateTimeOffset.UtcNow));
         var reloaded = new TrustedDeviceService(new JsonTrustedDeviceRepository(_root));
         await reloaded.InitializeAsync();
-        Assert.Contains(reloaded.Devices, d => d.DeviceId == companion.DeviceId && d.PublicKeyBase64 == companion.Key.ExportPublicKeyBase64());
+        Assert.Contains(reloaded.Devices, d => d.DeviceId == companion.DeviceId
+            && d.PublicKeyBase64 == companion.Key.ExportPublicKeyBase64() && d.TrustDuration == TimeSpan.FromHours(24));
 
-        var (refused, refusedStatus) = await PairAsync(new OwnerApprovalDecision(false, TrustDuration.Hours24));
+        var (refused, refusedStatus) = await PairAsync(false, TrustDuration.Hours24);
         Assert.Equal(HttpStatusCode.Forbidden, refusedStatus);
         Assert.Null(refused.Token);
         Assert.DoesNotContain(_trusted.Devices, d => d.DeviceId == refused.DeviceId);
@@ -84,7 +85,7 @@ public sealed class PairingTests : IAsyncLifetime
     [Fact]
     public async Task A_single_session_device_reads_status_locks_and_unlocks_until_revoked()
     {
-        var (companion, _) = await PairAsync(new OwnerApprovalDecision(true, TrustDuration.SingleSession));
+        var (companion, _) = await PairAsync(true, TrustDuration.SingleSession);
 
         var (code, status, _) = await SendAsync(companion, CompanionCommand.RequestStatus);
         Assert.Equal(HttpStatusCode.OK, code);
@@ -114,7 +115,7 @@ public sealed class PairingTests : IAsyncLifetime
     [Fact]
     public async Task A_known_device_resumes_natively_and_from_the_page_until_revoked()
     {
-        var (companion, _) = await PairAsync(new OwnerApprovalDecision(true, TrustDuration.Hours24));
+        var (companion, _) = await PairAsync(true, TrustDuration.Hours24);
 
         Assert.Equal(HttpStatusCode.OK, await ResumeNativeAsync(companion));
         Assert.Equal(HttpStatusCode.OK, (await SendAsync(companion, CompanionCommand.RequestStatus)).Code);
@@ -132,7 +133,7 @@ public sealed class PairingTests : IAsyncLifetime
     [Fact]
     public async Task The_page_is_served_and_its_relayed_replies_carry_the_fields_its_script_reads()
     {
-        var (companion, _) = await PairAsync(new OwnerApprovalDecision(true, TrustDuration.Hour1), RelayHost);
+        var (companion, _) = await PairAsync(true, TrustDuration.Hour1, RelayHost);
         var page = await SendHttpAsync(HttpMethod.Get, "/companion/", null, RelayHost);
         Assert.Equal(HttpStatusCode.OK, page.StatusCode);
         Assert.Contains("/web/channel/", await page.Content.ReadAsStringAsync());
@@ -148,9 +149,9 @@ public sealed class PairingTests : IAsyncLifetime
         Assert.Equal(HttpStatusCode.NotFound, native.StatusCode);
     }
 
-    private async Task<(Companion Companion, HttpStatusCode Status)> PairAsync(OwnerApprovalDecision decision, string? host = null)
+    private async Task<(Companion Companion, HttpStatusCode Status)> PairAsync(bool approve, TrustDuration duration, string? host = null)
     {
-        _ownerDecisions.Enqueue(decision);
+        _ownerClicks.Enqueue((approve, duration));
         var (challenge, _, _, _, _) = await _pairing.StartPairingSessionAsync();
         var companion = new Companion();
         using var ephemeral = EphemeralKeyExchange.Create();
@@ -262,11 +263,16 @@ public sealed class PairingTests : IAsyncLifetime
         public Task DeleteAsync() => Task.FromResult(_key = null);
     }
 
-    // The owner's click in the approval window.
-    private sealed class OwnerClick(Queue<OwnerApprovalDecision> decisions) : IOwnerApprovalPrompt
+    // The owner's choice and click in the approval window.
+    private sealed class OwnerClick(Queue<(bool Approve, TrustDuration Duration)> clicks) : IOwnerApprovalPrompt
     {
-        public Task<OwnerApprovalDecision> RequestApprovalAsync(PairingApprovalRequest request, CancellationToken cancellationToken) =>
-            Task.FromResult(decisions.Dequeue());
+        public Task<OwnerApprovalDecision> RequestApprovalAsync(PairingApprovalRequest request, CancellationToken cancellationToken)
+        {
+            var (approve, duration) = clicks.Dequeue();
+            var window = new OwnerApprovalViewModel(request) { SelectedDuration = TrustDurationOption.All.Single(o => o.Duration == duration) };
+            if (approve) window.Approve();
+            return Task.FromResult(window.BuildDecision());
+        }
     }
 
     // The lock screen's authentication session that a trusted device's proof completes.
