@@ -12,7 +12,7 @@ public partial class AddDeviceWindow : Window
         _viewModel = viewModel;
         InitializeComponent();
         DataContext = viewModel;
-        accessibility.RegisterWindow(this, CloseButton, modalSecurity: false);
+        accessibility.RegisterWindow(this, CloseButton, closeOnEscape: true);
     }
 
     private async void Window_Loaded(object sender, RoutedEventArgs eventArgs)
