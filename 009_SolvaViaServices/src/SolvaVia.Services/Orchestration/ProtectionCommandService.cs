@@ -123,8 +123,8 @@ public sealed class ProtectionCommandService :
     /// <summary>Runs inside <see cref="RunSafetyReleaseAsync"/>, which already holds the command gate.</summary>
     public async Task DisengageAsync(CancellationToken cancellationToken = default)
     {
-        _coordinator.Stop();
-        await _overlay.HideAsync(cancellationToken).ConfigureAwait(false);
+        try { _coordinator.Stop(); }
+        finally { await _overlay.HideAsync(cancellationToken).ConfigureAwait(false); }
     }
 
     public ValueTask DisposeAsync()
