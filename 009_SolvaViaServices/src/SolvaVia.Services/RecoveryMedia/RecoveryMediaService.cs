@@ -152,7 +152,7 @@ public sealed class RecoveryMediaService : IRecoveryMediaService
         {
             await _artifactStore.WriteAsync(
                 normalized,
-                new RecoveryMediaArtifact(1, artifactId, secret.ToArray()),
+                new RecoveryMediaArtifact(1, artifactId, secret),
                 cancellationToken).ConfigureAwait(false);
             if (!await VerifyJustWrittenArtifactAsync(normalized, artifactId, secret, cancellationToken).ConfigureAwait(false))
             {
