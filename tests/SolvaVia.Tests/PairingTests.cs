@@ -113,6 +113,36 @@ public sealed class PairingTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_biometric_device_unlocks_only_with_its_biometric_key_signature()
+    {
+        var (companion, _) = await PairAsync(true, TrustDuration.Hours24);
+        using var biometricKey = DeviceSigningKey.Create();
+        var (_, reported, _) = await SendAsync(companion, CompanionCommand.ReportBiometricCapability, new TrustedDeviceBiometricCapabilityReport(true));
+        Assert.True(reported.GetProperty("capabilityReported").GetBoolean());
+        await _trusted.UpdateProtectionLevelAsync(companion.DeviceId, TrustedDeviceProtectionLevel.Biometric);
+        await _trusted.RegisterBiometricCredentialAsync(companion.DeviceId, biometricKey.ExportPublicKeyBase64());
+
+        foreach (var signer in new[] { companion.Key, biometricKey })
+        {
+            var (_, challenge, _) = await SendAsync(companion, CompanionCommand.RequestUnlockAuthorization);
+            Assert.Equal(1, challenge.GetProperty("requirement").GetInt32());
+            byte[] signature = signer.Sign(Convert.FromBase64String(challenge.GetProperty("signingPayloadBase64").GetString()!));
+            var response = new TrustedDeviceBiometricUnlockResponse(
+                BiometricAuthenticationFlow.SingleTransactionCoSign,
+                challenge.GetProperty("challengeId").GetGuid(),
+                companion.DeviceId,
+                challenge.GetProperty("authenticationSessionId").GetGuid(),
+                challenge.GetProperty("nonce").GetString()!,
+                challenge.GetProperty("expiresAtUnixMilliseconds").GetInt64(),
+                biometricKey.ExportPublicKeyBase64(),
+                Convert.ToBase64String(signature));
+            var (_, reply, _) = await SendAsync(companion, CompanionCommand.Unlock, new { requirement = 1, response });
+            Assert.Equal(signer == biometricKey, reply.GetProperty("message").ValueKind == JsonValueKind.Null);
+            Assert.Equal(signer == biometricKey, _lockScreen.Completed is not null);
+        }
+    }
+
+    [Fact]
     public async Task A_known_device_resumes_natively_and_from_the_page_until_revoked()
     {
         var (companion, _) = await PairAsync(true, TrustDuration.Hours24);
