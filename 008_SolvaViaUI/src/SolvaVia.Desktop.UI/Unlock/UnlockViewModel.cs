@@ -428,7 +428,6 @@ public sealed class UnlockViewModel : INotifyPropertyChanged
         }
 
         LastResultStatus = UnlockResultStatus.Success;
-        StatusMessage = UiStrings.Format("Unlock_OfficialUnlockFormat", source);
         AuthenticationSucceeded?.Invoke(this, EventArgs.Empty);
         EndSession();
         return Task.FromResult(true);

@@ -34,7 +34,6 @@ public sealed class AmbientCyberBackground : Border
         IsHitTestVisible = false;
         Focusable = false;
         Child = _glow;
-        SetResourceReference(BackgroundProperty, "CyberBackgroundBrush");
     }
 
     public void React(AmbientReaction reaction)

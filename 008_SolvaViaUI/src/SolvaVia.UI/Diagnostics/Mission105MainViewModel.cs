@@ -710,6 +710,7 @@ public sealed class Mission105MainViewModel : INotifyPropertyChanged, IAsyncDisp
                     .ConfigureAwait(false);
             if (unlocked)
             {
+                _coordinator.CompleteAuthenticatedUnlock();
                 RunOnUiThread(() =>
                 {
                     MonitoringStatus = "Active";
