@@ -14,13 +14,17 @@ public sealed class CoreTests
     private CommercialEntitlementConfiguration Configuration =>
         CommercialEntitlementConfiguration.ForTest(Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo()));
 
-    private string Receipt(string installationId = InstallationId, string keyId = "ENTITLEMENT_TEST_R1", Func<string, string>? tamper = null)
+    private string Receipt(string installationId = InstallationId, string keyId = "ENTITLEMENT_TEST_R1", Func<string, string>? tamper = null) =>
+        SignReceipt(_key, installationId, PaidThrough.AddDays(-30), PaidThrough, keyId, tamper);
+
+    internal static string SignReceipt(
+        ECDsa key, string installationId, DateTimeOffset issuedAt, DateTimeOffset paidThrough,
+        string keyId = "ENTITLEMENT_TEST_R1", Func<string, string>? tamper = null)
     {
-        var issuedAt = PaidThrough.AddDays(-30);
         var payload = JsonSerializer.Serialize(new EntitlementClaims(
             1, "SolvaVia", "TEST", "STRIPE_TEST", "account-1", installationId, issuedAt, issuedAt,
-            PaidThrough, "ACTIVE", PaidThrough + SignedEntitlement.GraceDuration, "CONFIGURED", false), SignedEntitlement.Json);
-        var signature = _key.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+            paidThrough, "ACTIVE", paidThrough + SignedEntitlement.GraceDuration, "CONFIGURED", false), SignedEntitlement.Json);
+        var signature = key.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
         var signedPayload = tamper?.Invoke(payload) ?? payload;
         return JsonSerializer.Serialize(new EntitlementEnvelope(
             keyId, Convert.ToBase64String(Encoding.UTF8.GetBytes(signedPayload)), Convert.ToBase64String(signature)), SignedEntitlement.Json);

@@ -5,6 +5,7 @@ using SolvaVia.Core.Commercial;
 using SolvaVia.Core.Enums;
 using SolvaVia.Core.Interfaces;
 using SolvaVia.Core.Models;
+using SolvaVia.Infrastructure.Storage;
 using SolvaVia.Infrastructure.Settings;
 using SolvaVia.Infrastructure.Time;
 using SolvaVia.Infrastructure.TrustPolicy;
@@ -56,7 +57,7 @@ public sealed class ServicesProtectionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Activate_monitors_with_the_saved_delay_suspend_stops_and_an_expired_licence_refuses()
+    public async Task Activate_monitors_with_the_saved_delay_and_suspend_stops()
     {
         Assert.Equal(ProtectionCommandStatus.Completed, (await _protection.ActivateAsync()).Status);
         Assert.True(_protection.Snapshot is { IsRunning: true, IsSuspended: false, OfficialState: ProtectionState.Monitoring });
@@ -64,10 +65,6 @@ public sealed class ServicesProtectionTests : IAsyncLifetime
 
         Assert.Equal(ProtectionCommandStatus.Completed, (await _protection.SuspendAsync()).Status);
         Assert.True(_protection.Snapshot is { IsRunning: false, IsSuspended: true, OfficialState: ProtectionState.Active });
-
-        _access.Apply(ExpiredEntitlement());
-        Assert.Equal(ProtectionCommandStatus.RejectedCommerciallyExpired, (await _protection.ActivateAsync()).Status);
-        Assert.False(_protection.Snapshot.IsRunning);
     }
 
     [Fact]
@@ -120,15 +117,24 @@ public sealed class ServicesProtectionTests : IAsyncLifetime
     [Fact]
     public async Task Licence_expiry_while_locked_disengages_protection_and_refuses_new_activation()
     {
-        var controller = new CommercialEntitlementController(
-            _access, new CommercialSafetyReleaseService(_protection, _protection));
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var store = new JsonCommercialEntitlementStore(_root);
+        var installationId = (await store.GetOrCreateInstallationIdAsync())!;
+        var runtime = new CommercialEntitlementRuntime(
+            store,
+            CommercialEntitlementConfiguration.ForTest(Convert.ToBase64String(key.ExportSubjectPublicKeyInfo())),
+            new CommercialEntitlementController(_access, new CommercialSafetyReleaseService(_protection, _protection)),
+            _clock);
+        var now = DateTimeOffset.UtcNow;
+        await runtime.ImportAsync(CoreTests.SignReceipt(key, installationId, now, paidThrough: now.AddDays(30)));
+        Assert.Equal(CommercialEntitlementState.Active, runtime.Access.State);
         await _protection.ActivateAsync();
         await _protection.LockNowAsync();
         await Eventually(() => _overlay.IsVisible);
 
-        var applied = await controller.ApplyAsync(ExpiredEntitlement());
+        await runtime.ImportAsync(CoreTests.SignReceipt(key, installationId, now.AddSeconds(1), paidThrough: now.AddDays(-30)));
 
-        Assert.True(applied.CommercialSafetyReleaseCompleted);
+        Assert.Equal(CommercialEntitlementState.Expired, runtime.Access.State);
         Assert.True(_protection.Snapshot is { IsRunning: false, IsLocked: false });
         Assert.False(_overlay.IsVisible);
         Assert.Empty(_presenters.Visible);
@@ -151,20 +157,6 @@ public sealed class ServicesProtectionTests : IAsyncLifetime
     {
         for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
         Assert.True(condition());
-    }
-
-    private static VerifiedCommercialEntitlement ExpiredEntitlement()
-    {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var configuration = CommercialEntitlementConfiguration.ForTest(Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()));
-        var now = DateTimeOffset.UtcNow;
-        var paidThrough = now.AddDays(-30);
-        var payload = JsonSerializer.SerializeToUtf8Bytes(new EntitlementClaims(
-            1, "SolvaVia", configuration.Environment, configuration.Source, "owner", "installation", now, now,
-            paidThrough, "EXPIRED", paidThrough + SignedEntitlement.GraceDuration, "CONFIGURED", false), SignedEntitlement.Json);
-        var envelope = new EntitlementEnvelope(
-            configuration.KeyId!, Convert.ToBase64String(payload), Convert.ToBase64String(key.SignData(payload, HashAlgorithmName.SHA256)));
-        return SignedEntitlement.Verify(JsonSerializer.Serialize(envelope, SignedEntitlement.Json), configuration, "installation", now);
     }
 
     // Doubles stand only where Windows sits: idle time, input hooks, displays and the overlay windows.

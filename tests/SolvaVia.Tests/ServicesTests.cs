@@ -1,9 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Threading.Channels;
 using Microsoft.Extensions.Time.Testing;
-using SolvaVia.Core.Commercial;
 using SolvaVia.Core.Enums;
 using SolvaVia.Core.Interfaces;
 using SolvaVia.Core.Models;
@@ -11,7 +9,6 @@ using SolvaVia.Infrastructure.RecoveryMedia;
 using SolvaVia.Infrastructure.Storage;
 using SolvaVia.Infrastructure.Time;
 using SolvaVia.Infrastructure.TrustPolicy;
-using SolvaVia.Services.Entitlement;
 using SolvaVia.Services.Lifetime;
 using SolvaVia.Services.Monitoring;
 using SolvaVia.Services.Orchestration;
@@ -147,31 +144,6 @@ public sealed class ServicesTests : IDisposable
     }
 
     [Fact]
-    public async Task Licence_ImportedReceiptGivesActive_AndAnExpiredOneReleasesProtection()
-    {
-        using var signingKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var configuration = CommercialEntitlementConfiguration.ForTest(
-            Convert.ToBase64String(signingKey.ExportSubjectPublicKeyInfo()));
-        var store = new JsonCommercialEntitlementStore(_root);
-        var installationId = (await store.GetOrCreateInstallationIdAsync())!;
-        var teardown = new ProtectionTeardown();
-        var runtime = new CommercialEntitlementRuntime(
-            store,
-            configuration,
-            new CommercialEntitlementController(new CommercialAccessPolicy(), new CommercialSafetyReleaseService(teardown, teardown)),
-            new SystemClock());
-
-        var now = DateTimeOffset.UtcNow;
-        await runtime.ImportAsync(SignReceipt(signingKey, installationId, now, paidThrough: now.AddDays(30)));
-        Assert.Equal(CommercialEntitlementState.Active, runtime.Access.State);
-        Assert.False(teardown.Disengaged);
-
-        await runtime.ImportAsync(SignReceipt(signingKey, installationId, now.AddSeconds(1), paidThrough: now.AddDays(-30)));
-        Assert.Equal(CommercialEntitlementState.Expired, runtime.Access.State);
-        Assert.True(teardown.Disengaged);
-    }
-
-    [Fact]
     public async Task Exit_RunsTheShutdownStepsInOrder_AndStopsWhenAuthorizationIsRefused()
     {
         var refused = new ShutdownSteps(ShutdownAuthorizationResult.Failed);
@@ -200,16 +172,6 @@ public sealed class ServicesTests : IDisposable
             new JsonRecoveryMediaRepository(_root), artifacts, drive, timeProvider: time, temporaryGrantService: grants);
         await media.InitializeAsync();
         return (media, drive, grants);
-    }
-
-    private static string SignReceipt(ECDsa key, string installationId, DateTimeOffset issuedAt, DateTimeOffset paidThrough)
-    {
-        var payload = JsonSerializer.SerializeToUtf8Bytes(new EntitlementClaims(
-            1, "SolvaVia", "TEST", "STRIPE_TEST", "account-1", installationId, issuedAt, issuedAt, paidThrough,
-            "ACTIVE", paidThrough + SignedEntitlement.GraceDuration, "CONFIGURED", false), SignedEntitlement.Json);
-        var signature = key.SignData(payload, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-        return JsonSerializer.Serialize(new { keyId = "ENTITLEMENT_TEST_R1", payload = Convert.ToBase64String(payload),
-            signature = Convert.ToBase64String(signature) });
     }
 
     // The lock stack as the app joins it; doubles stand only for Windows (idle time, input hook and gate).
@@ -297,27 +259,6 @@ public sealed class ServicesTests : IDisposable
 
         public Task<RecoveryMediaBinding?> GetBindingAsync(string driveLetter, CancellationToken cancellationToken = default) =>
             Task.FromResult<RecoveryMediaBinding?>(new RecoveryMediaBinding(1, Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(Letter)))));
-    }
-
-    // Stands in for issue 7's protection command service (barrier and teardown).
-    private sealed class ProtectionTeardown : ICommercialProtectionCommandBarrier, ICommercialProtectionTeardown
-    {
-        public bool Disengaged { get; private set; }
-        public bool IsProtectionActive => !Disengaged;
-        public bool IsNormalWindowsAccessRestored => Disengaged;
-
-        public Task DisengageAsync(CancellationToken cancellationToken = default)
-        {
-            Disengaged = true;
-            return Task.CompletedTask;
-        }
-
-        public Task<bool> RunNewProtectionStartAsync(Func<CancellationToken, Task> start, CancellationToken cancellationToken = default) =>
-            throw new NotSupportedException();
-
-        public Task<CommercialSafetyReleaseResult> RunSafetyReleaseAsync(
-            Func<CancellationToken, Task<CommercialSafetyReleaseResult>> release,
-            CancellationToken cancellationToken = default) => release(cancellationToken);
     }
 
     // The WPF shell's shutdown adapter: the owner confirms and authorizes.
