@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Text.Json;
 using System.Threading.Channels;
 using SolvaVia.Core.Commercial;
 using SolvaVia.Core.Enums;
