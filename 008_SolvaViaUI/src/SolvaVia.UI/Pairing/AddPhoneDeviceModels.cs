@@ -1,4 +1,3 @@
-
 namespace SolvaVia.UI.Pairing;
 
 public enum AddDevicePairingMode
