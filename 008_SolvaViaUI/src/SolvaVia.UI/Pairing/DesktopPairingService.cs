@@ -89,6 +89,13 @@ public sealed class DesktopPairingService
         return Task.CompletedTask;
     }
 
+    /// <summary>Starts the server and its beacon for the paired devices, and the tunnel's supervisor.</summary>
+    public async Task StartAsync(CancellationToken cancellationToken = default)
+    {
+        await EnsureServerStartedAsync(PairingTransportKind.NativeLan, cancellationToken).ConfigureAwait(false);
+        await _supervisor.StartAsync().ConfigureAwait(false);
+    }
+
     public async Task StopAsync()
     {
         await _supervisor.DisposeAsync().ConfigureAwait(false);
