@@ -37,32 +37,26 @@ public partial class ChangePasswordWindow : Window
         NewPasswordInput.Clear();
         ConfirmationInput.Clear();
 
+        var current = CurrentPasswordInput.Password.ToCharArray();
+        CurrentPasswordInput.Clear();
+
         try
         {
             if (!_currentPasswordConsumed)
             {
-                var current = CurrentPasswordInput.Password.ToCharArray();
-                CurrentPasswordInput.Clear();
-                try
+                var verification = await _credentialEngine.DeleteAsync(current);
+                if (!verification.IsSuccess)
                 {
-                    var verification = await _credentialEngine.DeleteAsync(current);
-                    if (!verification.IsSuccess)
-                    {
-                        StatusText.Text = verification.Message;
-                        _accessibility.AnnounceStatus(
-                            StatusText,
-                            verification.Message,
-                            assertive: true);
-                        await _accessibility.FocusAsync(CurrentPasswordInput);
-                        return;
-                    }
+                    StatusText.Text = verification.Message;
+                    _accessibility.AnnounceStatus(
+                        StatusText,
+                        verification.Message,
+                        assertive: true);
+                    await _accessibility.FocusAsync(CurrentPasswordInput);
+                    return;
+                }
 
-                    _currentPasswordConsumed = true;
-                }
-                finally
-                {
-                    Zero(current);
-                }
+                _currentPasswordConsumed = true;
             }
 
             var initialization = await _credentialEngine.InitializeAsync(
@@ -77,7 +71,15 @@ public partial class ChangePasswordWindow : Window
                 return;
             }
 
-            EnterRecoveryState();
+            // The new password was refused: put the old one back so the owner is never left without one.
+            if (current.Length > 0 && (await _credentialEngine.InitializeAsync(current, current)).IsSuccess)
+            {
+                _currentPasswordConsumed = false;
+            }
+            else
+            {
+                EnterRecoveryState();
+            }
             _accessibility.AnnounceStatus(
                 StatusText,
                 initialization.Message,
@@ -86,6 +88,7 @@ public partial class ChangePasswordWindow : Window
         }
         finally
         {
+            Zero(current);
             Zero(newPassword);
             Zero(confirmation);
             _isSaving = false;

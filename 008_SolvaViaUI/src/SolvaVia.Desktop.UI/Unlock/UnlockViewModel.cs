@@ -464,10 +464,6 @@ public sealed class UnlockViewModel : INotifyPropertyChanged
         {
             return UnlockResult.Create(UnlockResultStatus.NotImplemented, providerType, "Aucune session de déverrouillage active.");
         }
-        if (session.ProviderType != providerType)
-        {
-            return UnlockResult.Create(UnlockResultStatus.NotImplemented, providerType, UiStrings.Get("Unlock_MethodUnavailable"));
-        }
         if (Interlocked.CompareExchange(ref _submitReservation, 1, 0) != 0)
         {
             return UnlockResult.LockedOut(providerType, UiStrings.Get("Unlock_ProviderLocked"));

@@ -58,6 +58,9 @@ public partial class DiscreetModeConfirmationWindow : Window
         // simply has not finished assembling the full chord yet.
         if (IsModifierOnly(key)) return;
 
+        // Tab, Enter and Space move to and press Cancel.
+        if (key is Key.Tab or Key.Enter or Key.Space) return;
+
         ConfirmationStatusText.Text = UiStrings.Get("DiscreetConfirm_Incorrect");
         ConfirmationStatusText.SetResourceReference(TextBlock.ForegroundProperty, "CyberCriticalBrush");
         AutomationProperties.SetName(ConfirmationStatusText, ConfirmationStatusText.Text);

@@ -142,13 +142,13 @@ public partial class DiagnosticWindow
 
         try
         {
+            var deleted = await _logger.ClearAsync();
             await _logger.WriteAsync(new ApplicationEvent(
                 DateTimeOffset.UtcNow,
                 ApplicationEventLevel.Information,
                 "LogsCleared",
                 nameof(DiagnosticWindow),
                 "UserConfirmed"));
-            var deleted = await _logger.ClearAsync();
             _viewModel.StatusMessage = UiStrings.Format("Diagnostic_DeletedFormat", deleted);
             await _viewModel.RefreshAsync();
         }

@@ -609,6 +609,10 @@ public sealed class Mission105MainViewModel : INotifyPropertyChanged, IAsyncDisp
             });
             await FallbackToWindowsLockAsync().ConfigureAwait(false);
         }
+        finally
+        {
+            Volatile.Write(ref _overlayCycleStarted, 0);
+        }
     }
 
     private async Task FallbackToWindowsLockAsync()

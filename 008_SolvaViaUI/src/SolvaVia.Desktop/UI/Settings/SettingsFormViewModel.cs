@@ -528,7 +528,7 @@ public class SettingsFormViewModel : INotifyPropertyChanged
             settings = new ApplicationSettings(
                 3,
                 inactivityDelay: delay,
-                windowsHelloEnabled: true,
+                windowsHelloEnabled: WindowsHelloEnabled,
                 passwordEnabled: PasswordEnabled,
                 startWithWindows: StartWithWindows,
                 checkUpdatesOnStartup: CheckUpdatesOnStartup,

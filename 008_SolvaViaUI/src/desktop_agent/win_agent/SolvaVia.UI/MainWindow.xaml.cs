@@ -759,7 +759,14 @@ public partial class MainWindow : Window
             return;
         }
 
-        await _settingsService.SaveAsync(settings);
+        SettingsOperationResult result = await _settingsService.SaveAsync(settings);
+        if (!result.IsSuccess)
+        {
+            PersonalizationStatusText.Text = result.Message;
+            _accessibility.AnnounceStatus(PersonalizationStatusText, PersonalizationStatusText.Text);
+            return;
+        }
+
         ApplyAmbientResources(settings);
         RefreshSoundAvailability();
         PersonalizationStatusText.Text = UiStrings.Get("Personalization_Saved");
