@@ -6,9 +6,13 @@ using SolvaVia.Infrastructure.Diagnostics;
 using SolvaVia.Infrastructure.Storage;
 using SolvaVia.Infrastructure.Time;
 using SolvaVia.Infrastructure.WindowsHello;
+using SolvaVia.Infrastructure.TrustPolicy;
 using SolvaVia.Services.HardwareSecurity;
+using SolvaVia.Services.Monitoring;
+using SolvaVia.Services.Orchestration;
 using SolvaVia.Services.OwnerExperience;
 using SolvaVia.Services.Unlock;
+using SolvaVia.UI.Diagnostics;
 using SolvaVia.UI.OwnerExperience;
 using SolvaVia.UI.Settings;
 using SolvaVia.UI.Unlock;
@@ -52,6 +56,8 @@ public sealed class AppTests : IDisposable
         await viewModel.RefreshAuthenticationMethodsAsync();
         Assert.True(viewModel.CanUseHardwareSecurityKey);
         Assert.False(viewModel.CanUseWindowsHello);
+        var key = await viewModel.SubmitHardwareSecurityKeyAsync();
+        Assert.Equal((UnlockResultStatus.Failure, "not touched"), (key.Status, key.Message));
 
         Assert.Equal(UnlockResultStatus.Failure, (await viewModel.SubmitAsync("not the password".AsMemory())).Status);
         Assert.Equal(UiStrings.Get("Unlock_RequestDenied"), viewModel.StatusMessage);
@@ -83,6 +89,31 @@ public sealed class AppTests : IDisposable
         Assert.False(form.TryBuild(true, out settings));
         Assert.Null(settings);
         Assert.Equal(UiStrings.Get("Settings_InvalidMinutes"), form.ValidationMessage);
+    }
+
+    [Fact]
+    public async Task LockTwice_TheMainViewModelShowsTheOverlayOnTheSecondLockToo()
+    {
+        var stateMachine = new ProtectionStateMachine();
+        var clock = new SystemClock();
+        var monitor = new InactivityMonitor(new ServicesProtectionTests.IdleDouble(), clock, stateMachine);
+        var input = new ServicesProtectionTests.InputHooksDouble();
+        await using var coordinator = new LockCoordinator(monitor, stateMachine, input, input, input, input);
+        var overlay = new OverlayWindows();
+        var hello = new WindowsHelloService(new NoWindowsHello(),
+            new WindowsHelloSettingsStore(new WindowsHelloConfiguration(Path.Combine(_root, "hello.dat"))));
+        var trust = new TrustEngine(new TrustPolicySettingsService(new JsonTrustPolicySettingsRepository(Path.Combine(_root, "trust.json"))));
+        await using var main = new Mission105MainViewModel(monitor, coordinator, overlay, trust,
+            new UnlockViewModel(new UnlockController([]), clock), hello,
+            new OwnerExperienceSettingsService(new JsonOwnerExperienceSettingsRepository(_root)), stateMachine,
+            TimeSpan.FromMinutes(5), false, new SynchronizationContext());
+        await main.StartAsync();
+
+        Assert.True(coordinator.TryLockNow());
+        coordinator.CompleteAuthenticatedUnlock();
+        Assert.True(coordinator.TryLockNow());
+
+        Assert.Equal(2, overlay.Shown);
     }
 
     [Fact]
@@ -121,7 +152,21 @@ public sealed class AppTests : IDisposable
 
         public Task<HardwareSecurityKeyAssertionResult> VerifyAsync(
             HardwareSecurityKeyAssertionRequest request, CancellationToken cancellationToken = default) =>
-            Task.FromResult(new HardwareSecurityKeyAssertionResult(false, string.Empty));
+            Task.FromResult(new HardwareSecurityKeyAssertionResult(false, "not touched"));
+    }
+
+    // The overlay windows on the displays (Windows): counts the times they are shown.
+    private sealed class OverlayWindows : IOverlayEngine
+    {
+        public int Shown { get; private set; }
+        public bool IsVisible => false;
+        public OverlaySession? CurrentSession => null;
+        public string? LastError => null;
+        public event EventHandler<OverlaySessionChangedEventArgs>? SessionChanged { add { } remove { } }
+        public Task ShowAsync(CancellationToken cancellationToken = default) { Shown++; return Task.CompletedTask; }
+        public Task HideAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public Task RefreshAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
     // Windows Hello not set up on this machine (Windows).

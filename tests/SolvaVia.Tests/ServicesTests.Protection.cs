@@ -168,13 +168,13 @@ public sealed class ServicesProtectionTests : IAsyncLifetime
     }
 
     // Doubles stand only where Windows sits: idle time, input hooks, displays and the overlay windows.
-    private sealed class IdleDouble : IIdleTimeProvider
+    internal sealed class IdleDouble : IIdleTimeProvider
     {
         public TimeSpan Idle { get; set; }
         public IdleTimeResult GetIdleTime() => IdleTimeResult.Success(Idle);
     }
 
-    private sealed class InputHooksDouble : IInputGate, IInputSignalChannel, IInputInterceptor, IInputEngineLogger
+    internal sealed class InputHooksDouble : IInputGate, IInputSignalChannel, IInputInterceptor, IInputEngineLogger
     {
         private readonly Channel<InputEngineSignal> _signals = Channel.CreateUnbounded<InputEngineSignal>();
         public bool IsInstalled { get; private set; }
