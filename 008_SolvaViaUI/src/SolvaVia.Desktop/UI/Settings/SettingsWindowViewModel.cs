@@ -10,7 +10,7 @@ namespace SolvaVia.UI.Settings;
 public sealed class SettingsWindowViewModel : SettingsFormViewModel
 {
     private bool _discreetModeEnabled;
-    private ProtectionTestScenario? _selectedProtectionTestScenario;
+    private ProtectionTestScenario? _selectedProtectionTestScenario = ProtectionTestScenario.Password;
     private RecoveryReadinessStatus _recoveryReadiness = RecoveryReadinessStatus.NotVerified;
 
     public SettingsWindowViewModel(ApplicationSettings source, OwnerExperienceSettings ownerExperience)
