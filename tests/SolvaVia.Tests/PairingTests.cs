@@ -177,6 +177,10 @@ public sealed class PairingTests : IAsyncLifetime
 
         var native = await PostAsync($"/channel/{companion.DeviceId}", "{}", RelayHost);
         Assert.Equal(HttpStatusCode.NotFound, native.StatusCode);
+
+        await _trusted.RevokeAsync(companion.DeviceId);
+        var (refusedCode, refused, _) = await SendAsync(companion, CompanionCommand.RequestStatus, host: RelayHost);
+        Assert.Equal((HttpStatusCode.Forbidden, "DEVICE_REVOKED"), (refusedCode, refused.GetProperty("errorCode").GetString()));
     }
 
     private async Task<(Companion Companion, HttpStatusCode Status)> PairAsync(bool approve, TrustDuration duration, string? host = null)

@@ -424,7 +424,7 @@ public sealed class LocalPairingServer : IAsyncDisposable
                     rejectionReason = result switch
                     {
                         TrustTokenValidationResult.Valid => null,
-                        TrustTokenValidationResult.Expired => "TOKEN_EXPIRED",
+                        TrustTokenValidationResult.Expired => "SESSION_EXPIRED",
                         TrustTokenValidationResult.Revoked => "DEVICE_REVOKED",
                         _ => "SESSION_INVALID",
                     };
@@ -463,6 +463,12 @@ public sealed class LocalPairingServer : IAsyncDisposable
                 if (rejectionReason is not null && command != CompanionCommand.RequestStatus)
                 {
                     await LogRejectionAsync(deviceId, rejectionReason, ct, payload?.ToString());
+                }
+
+                // The page reads a refusal on its channel as a sealed 403 {errorCode}, as on its resume route.
+                if (rejectionReason is not null && request.Path.StartsWithSegments("/web"))
+                {
+                    return CreateDeniedResult(request, session, rejectionReason);
                 }
 
                 StatusSnapshot snapshot = await CreateStatusSnapshotAsync(device, ct);
