@@ -314,6 +314,7 @@ public partial class App : Application
 
     private void ApplyAmbientResources(ApplicationSettings settings)
     {
+        Resources["CyberReducedMotionEnabled"] = settings.ReducedMotionEnabled;
         Resources["CyberCustomAmbientEnabled"] = settings.CustomAmbientEnabled;
         Resources["CyberAmbientBackgroundVisibilityPercent"] =
             settings.AmbientBackgroundVisibilityPercent;
