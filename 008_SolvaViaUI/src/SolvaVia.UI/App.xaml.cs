@@ -209,8 +209,10 @@ public partial class App : Application
             new KeyboardShortcutManager(new NativeGlobalHotKey(), settings.Current.ProtectionShortcut);
         shortcuts.ShortcutInvoked += (_, _) => _ = ToggleProtectionAsync(CancellationToken.None);
         _recoveryMediaDriveWatcher = new WindowsRemovableDriveWatcher();
-        _recoveryMediaDriveWatcher.DriveArrived += (_, drive) => recoveryMedia.NotifyDriveArrived(drive);
-        _recoveryMediaDriveWatcher.DriveRemoved += (_, drive) => recoveryMedia.NotifyDriveRemoved(drive);
+        _recoveryMediaDriveWatcher.DriveArrived += (_, drive) =>
+            { recoveryMedia.NotifyDriveArrived(drive); _ = unlockViewModel.RefreshAuthenticationMethodsAsync(); };
+        _recoveryMediaDriveWatcher.DriveRemoved += (_, drive) =>
+            { recoveryMedia.NotifyDriveRemoved(drive); _ = unlockViewModel.RefreshAuthenticationMethodsAsync(); };
         _recoveryMediaDriveWatcher.Start();
         _accountSyncHost = new AccountSyncHost(commercialDirectory);
 
