@@ -75,7 +75,6 @@ public sealed class InfrastructureTests : IDisposable
     {
         private readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         private readonly byte[] _credentialId = RandomNumberGenerator.GetBytes(16);
-        private byte[] _userHandle = [];
 
         public uint Counter { get; set; }
 
@@ -85,7 +84,6 @@ public sealed class InfrastructureTests : IDisposable
             IntPtr windowHandle, string relyingPartyId, string relyingPartyName, byte[] userId, string userName,
             string userDisplayName, byte[] clientDataJson, byte[][] excludedCredentialIds, CancellationToken cancellationToken)
         {
-            _userHandle = userId;
             var point = _key.ExportParameters(false).Q;
             var publicKey = new CborWriter(CborConformanceMode.Ctap2Canonical);
             publicKey.WriteStartMap(5);
@@ -125,7 +123,8 @@ public sealed class InfrastructureTests : IDisposable
                 [.. authenticatorData, .. SHA256.HashData(clientDataJson)],
                 HashAlgorithmName.SHA256,
                 DSASignatureFormat.Rfc3279DerSequence);
-            return Task.FromResult(new WindowsWebAuthnAssertionResponse(_credentialId, authenticatorData, signature, _userHandle));
+            // A non-discoverable credential: webauthn.dll reports no user handle (cbUserId 0).
+            return Task.FromResult(new WindowsWebAuthnAssertionResponse(_credentialId, authenticatorData, signature, []));
         }
 
         private byte[] AuthenticatorData(string relyingPartyId, byte flags) =>

@@ -308,7 +308,7 @@ public sealed class WindowsWebAuthnHardwareSecurityKeyProvider
                     AuthenticatorData = native.AuthenticatorData,
                     Signature = native.Signature,
                     ClientDataJson = clientDataJson,
-                    UserHandle = native.UserHandle
+                    UserHandle = native.UserHandle.Length == 0 ? null : native.UserHandle
                 },
                 ClientExtensionResults = new AuthenticationExtensionsClientOutputs()
             };
