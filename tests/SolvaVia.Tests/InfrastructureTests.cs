@@ -54,7 +54,7 @@ public sealed class InfrastructureTests : IDisposable
     }
 
     // Windows reports the WebAuthn platform; the ceremonies are the real provider's.
-    private sealed class WindowsPlatform(IHardwareSecurityKeyProvider provider) : IHardwareSecurityKeyProvider
+    internal sealed class WindowsPlatform(IHardwareSecurityKeyProvider provider) : IHardwareSecurityKeyProvider
     {
         public string ProviderName => provider.ProviderName;
 
@@ -71,7 +71,7 @@ public sealed class InfrastructureTests : IDisposable
     }
 
     // A FIDO2 USB key behind webauthn.dll: ES256 credential, "none" attestation, signature counter.
-    private sealed class Authenticator : IWindowsWebAuthnNativeClient
+    internal sealed class Authenticator : IWindowsWebAuthnNativeClient
     {
         private readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         private readonly byte[] _credentialId = RandomNumberGenerator.GetBytes(16);

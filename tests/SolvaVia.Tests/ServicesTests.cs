@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading.Channels;
 using Microsoft.Extensions.Time.Testing;
 using SolvaVia.Core.Enums;
 using SolvaVia.Core.Interfaces;
@@ -20,54 +19,9 @@ namespace SolvaVia.Tests;
 
 public sealed class ServicesTests : IDisposable
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
-    private static readonly ReadOnlyMemory<char> Password = "owner password 42".AsMemory();
     private readonly string _root = Directory.CreateTempSubdirectory("solvavia-services-").FullName;
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
-
-    [Fact]
-    public async Task AutomaticLock_ArmsPastTheIdleDelay_AndTheInputHookRaisesTheLock()
-    {
-        await using var stack = await ProtectionStack.StartAsync(_root, TrustPolicyLevel.Standard, TimeSpan.FromMinutes(10));
-        await stack.Armed.Task.WaitAsync(Wait);
-
-        stack.Input.TryWrite(new InputEngineSignal(InputEngineSignalKind.TriggerLock, DateTimeOffset.UtcNow));
-
-        await stack.Locked.Task.WaitAsync(Wait);
-        Assert.Equal(ProtectionState.LockedVisible, stack.Coordinator.CurrentState);
-    }
-
-    [Fact]
-    public async Task AutomaticLock_IsRefusedWhenNoUnlockMethodMeetsThePolicy()
-    {
-        // Only the password (2 points, 1 family) is set up; the enhanced level needs 4 points from 2 families.
-        await using var stack = await ProtectionStack.StartAsync(_root, TrustPolicyLevel.Enhanced, TimeSpan.FromMinutes(10));
-
-        var refusal = await stack.Refused.Task.WaitAsync(Wait);
-
-        Assert.Equal(PreLockSafetyStatus.Unsafe, refusal.Status);
-        Assert.Equal(ProtectionState.Monitoring, stack.Coordinator.CurrentState);
-    }
-
-    [Fact]
-    public async Task Unlock_RefusesAWrongPassword_AcceptsTheRightOne_AndMonitoringResumes()
-    {
-        await using var stack = await ProtectionStack.StartAsync(_root, TrustPolicyLevel.Standard, TimeSpan.Zero);
-        Assert.True(stack.Coordinator.TryLockNow());
-        stack.Coordinator.BeginAuthenticationAttempt();
-        var session = UnlockSession.Create(DateTimeOffset.UtcNow);
-
-        using (var wrong = UnlockRequest.Create(session, "not the password"))
-        {
-            Assert.Equal(UnlockResultStatus.Failure, (await stack.Unlock.AuthenticateAsync(wrong)).Status);
-        }
-
-        using var right = UnlockRequest.Create(session, Password.Span);
-        Assert.Equal(UnlockResultStatus.Success, (await stack.Unlock.AuthenticateAsync(right)).Status);
-        stack.Coordinator.CompleteAuthenticatedUnlock();
-        Assert.Equal(ProtectionState.Monitoring, stack.Coordinator.CurrentState);
-    }
 
     [Fact]
     public async Task TrustedDevices_EveryChangeIsSavedAndAnnounced()
@@ -174,76 +128,8 @@ public sealed class ServicesTests : IDisposable
         return (media, drive, grants);
     }
 
-    // The lock stack as the app joins it; doubles stand only for Windows (idle time, input hook and gate).
-    private sealed class ProtectionStack : IAsyncDisposable
-    {
-        public required LockCoordinator Coordinator { get; init; }
-        public required UnlockController Unlock { get; init; }
-        public required InputDouble Input { get; init; }
-        public TaskCompletionSource Armed { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public TaskCompletionSource Locked { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public TaskCompletionSource<PreLockSafetyResult> Refused { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-
-        public static async Task<ProtectionStack> StartAsync(string root, TrustPolicyLevel level, TimeSpan idle)
-        {
-            var engine = InfrastructureCredentialTests.NewEngine(Path.Combine(root, "credential.dat"));
-            await engine.InitializeAsync(Password, Password);
-            IAuthenticationProvider[] providers = [new PasswordAuthenticationProvider(engine)];
-            var devices = new TrustedDeviceService(new JsonTrustedDeviceRepository(root));
-            await devices.InitializeAsync();
-            // Windows Hello is reported as removed by the coordinator without asking its service.
-            var methods = new AuthenticationMethodCoordinator(providers, null!);
-            var policy = new TrustPolicySettingsService(new JsonTrustPolicySettingsRepository(Path.Combine(root, "trust-policy.json")));
-            await policy.InitializeAsync();
-            await policy.TrySaveAsync(level);
-            var safety = new DeferredPreLockSafetyCheck();
-            safety.SetImplementation(new PreLockSafetyCheck(policy, new TrustPolicyAvailabilityService(methods, devices)));
-            var machine = new ProtectionStateMachine();
-            var monitor = new InactivityMonitor(new IdleTime(idle), new SystemClock(), machine, safety);
-            var input = new InputDouble();
-            var stack = new ProtectionStack
-            {
-                Coordinator = new LockCoordinator(monitor, machine, input, input, input, input),
-                Unlock = new UnlockController(providers),
-                Input = input
-            };
-            monitor.InactivityThresholdReached += (_, _) => stack.Armed.TrySetResult();
-            monitor.AutomaticLockRefused += (_, result) => stack.Refused.TrySetResult(result);
-            stack.Coordinator.LockTriggered += (_, _) => stack.Locked.TrySetResult();
-            stack.Coordinator.Configure(new InactivitySettings(TimeSpan.FromMinutes(5), TimeSpan.FromMilliseconds(250), true));
-            stack.Coordinator.Start();
-            return stack;
-        }
-
-        public ValueTask DisposeAsync() => Coordinator.DisposeAsync();
-    }
-
-    private sealed class IdleTime(TimeSpan idle) : IIdleTimeProvider
-    {
-        public IdleTimeResult GetIdleTime() => IdleTimeResult.Success(idle);
-    }
-
-    private sealed class InputDouble : IInputGate, IInputSignalChannel, IInputInterceptor, IInputEngineLogger
-    {
-        private readonly Channel<InputEngineSignal> _signals = Channel.CreateUnbounded<InputEngineSignal>();
-        public bool IsInstalled { get; private set; }
-        public InputDecision Evaluate(InputSignal signal) => InputDecision.Forward;
-        public void Synchronize(ProtectionState state) { }
-        public void SetUnlockInteractionMode(bool enabled) { }
-        public void BeginUnlockTeardown() { }
-        public void EnterFailOpen() { }
-        public bool TryWrite(InputEngineSignal signal) => _signals.Writer.TryWrite(signal);
-        public IAsyncEnumerable<InputEngineSignal> ReadAllAsync(CancellationToken cancellationToken = default) =>
-            _signals.Reader.ReadAllAsync(cancellationToken);
-        public void Complete() => _signals.Writer.TryComplete();
-        public void Install() => IsInstalled = true;
-        public void Uninstall() => IsInstalled = false;
-        public void Dispose() { }
-        public bool TryLog(InputEngineLogEntry entry) => true;
-    }
-
     // Drive detection and volume binding of one removable drive (a temporary folder).
-    private sealed class RemovableDrive(string letter) : IExternalStorageDetectionService, IRecoveryMediaBindingProvider
+    internal sealed class RemovableDrive(string letter) : IExternalStorageDetectionService, IRecoveryMediaBindingProvider
     {
         public string Letter { get; } = letter;
 

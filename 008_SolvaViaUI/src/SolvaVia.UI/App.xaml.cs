@@ -163,7 +163,7 @@ public partial class App : Application
             new OverlayManager(new OverlayWindowPresenterFactory(Dispatcher, unlockPresenter), logger: logger, clock: clock),
             displays, new SettingsOverlayPresentationOptionsProvider(settings), stateMachine, clock);
         var access = new CommercialAccessPolicy();
-        var commands = new ProtectionCommandService(lockCoordinator, stateMachine, overlay, settings, access);
+        var commands = new ProtectionCommandService(lockCoordinator, stateMachine, overlay, settings, access, preLockSafety);
         var protection = new UpdateHandoffProtectionCommands(commands);
         var entitlement = new CommercialEntitlementRuntime(new JsonCommercialEntitlementStore(dataRoot),
             CommercialEntitlementConfiguration.LoadFromAssembly(typeof(App).Assembly),

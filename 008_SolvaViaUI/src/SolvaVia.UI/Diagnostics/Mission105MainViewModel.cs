@@ -45,6 +45,7 @@ public sealed class Mission105MainViewModel : INotifyPropertyChanged, IAsyncDisp
     private string _hooksStatus = UiStrings.Get("Main_Disabled");
     private string _overlayStatus = UiStrings.Get("Main_Disabled");
     private string _lastError = UiStrings.Get("Common_None");
+    private string? _automaticLockRefusal;
     private int _lockSignalCount;
     private int _overlayCount;
     private int _overlayCycleStarted;
@@ -117,6 +118,7 @@ public sealed class Mission105MainViewModel : INotifyPropertyChanged, IAsyncDisp
         _currentState = stateMachine.CurrentState.ToString();
 
         _monitor.StatusChanged += OnStatusChanged;
+        _monitor.AutomaticLockRefused += OnAutomaticLockRefused;
         _coordinator.StateChanged += OnStateChanged;
         _coordinator.LockTriggered += OnLockTriggered;
         _overlayEngine.SessionChanged += OnOverlaySessionChanged;
@@ -124,6 +126,7 @@ public sealed class Mission105MainViewModel : INotifyPropertyChanged, IAsyncDisp
         _unlockViewModel.AuthenticationStarted += OnAuthenticationStarted;
         _unlockViewModel.AuthenticationCompleted += OnAuthenticationCompleted;
         _unlockViewModel.SafeLockedSelectionRequested += OnSafeLockedSelectionRequested;
+        _unlockViewModel.SetDiscreetMode(_ownerExperienceSettingsService.Current.DiscreetModeEnabled);
 
         AddLog(validationMode
             ? "Validation Windows : délai temporaire de 5 secondes."
@@ -374,6 +377,7 @@ public sealed class Mission105MainViewModel : INotifyPropertyChanged, IAsyncDisp
         {
             await _overlayEngine.HideAsync();
             _coordinator.Stop();
+            IsRunning = _coordinator.IsRunning;
             _trustEngine.Reset();
             AddLog("Protection arrêtée pour modification.");
         }
@@ -406,6 +410,7 @@ public sealed class Mission105MainViewModel : INotifyPropertyChanged, IAsyncDisp
     public async ValueTask DisposeAsync()
     {
         _monitor.StatusChanged -= OnStatusChanged;
+        _monitor.AutomaticLockRefused -= OnAutomaticLockRefused;
         _coordinator.StateChanged -= OnStateChanged;
         _coordinator.LockTriggered -= OnLockTriggered;
         _overlayEngine.SessionChanged -= OnOverlaySessionChanged;
@@ -425,7 +430,7 @@ public sealed class Mission105MainViewModel : INotifyPropertyChanged, IAsyncDisp
             IsRunning = _monitor.IsRunning;
             MonitoringStatus = IsRunning ? "Active" : "Arretee";
             HooksStatus = _coordinator.IsInterceptorInstalled ? "Souris + clavier installes" : "Non installes";
-            LastError = status.Error ?? _overlayEngine.LastError ?? UiStrings.Get("Common_None");
+            LastError = status.Error ?? _overlayEngine.LastError ?? _automaticLockRefusal ?? UiStrings.Get("Common_None");
             OnPropertyChanged(nameof(WindowTitle));
 
             if (!status.IsIdleTimeAvailable)
@@ -435,10 +440,19 @@ public sealed class Mission105MainViewModel : INotifyPropertyChanged, IAsyncDisp
         });
     }
 
+    private void OnAutomaticLockRefused(object? sender, PreLockSafetyResult refusal)
+    {
+        RunOnUiThread(() => LastError = _automaticLockRefusal = refusal.Message);
+    }
+
     private void OnStateChanged(object? sender, ProtectionState state)
     {
         RunOnUiThread(() =>
         {
+            if (state == ProtectionState.ArmedHidden)
+            {
+                _automaticLockRefusal = null;
+            }
             CurrentState = state.ToString();
             AddLog(DescribeState(state));
         });

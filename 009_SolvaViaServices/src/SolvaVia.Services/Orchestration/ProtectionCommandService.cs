@@ -21,6 +21,7 @@ public sealed class ProtectionCommandService :
     private readonly IOverlayEngine _overlay;
     private readonly ISettingsService _settings;
     private readonly ICommercialAccessPolicy _access;
+    private readonly IPreLockSafetyCheck? _preLockSafety;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private volatile bool _suspended;
     private volatile bool _transitioning;
@@ -31,13 +32,15 @@ public sealed class ProtectionCommandService :
         IProtectionStateMachine stateMachine,
         IOverlayEngine overlay,
         ISettingsService settings,
-        ICommercialAccessPolicy access)
+        ICommercialAccessPolicy access,
+        IPreLockSafetyCheck? preLockSafety = null)
     {
         _coordinator = coordinator ?? throw new ArgumentNullException(nameof(coordinator));
         _stateMachine = stateMachine ?? throw new ArgumentNullException(nameof(stateMachine));
         _overlay = overlay ?? throw new ArgumentNullException(nameof(overlay));
         _settings = settings ?? throw new ArgumentNullException(nameof(settings));
         _access = access ?? throw new ArgumentNullException(nameof(access));
+        _preLockSafety = preLockSafety;
         _stateMachine.StateChanged += OnStateChanged;
     }
 
@@ -84,6 +87,7 @@ public sealed class ProtectionCommandService :
         {
             if (Snapshot.IsLocked) return ProtectionCommandStatus.AlreadyInRequestedState;
             if (!_coordinator.IsRunning) return ProtectionCommandStatus.RejectedWhileSuspended;
+            if (_preLockSafety?.Evaluate().IsSafeToLock == false) return ProtectionCommandStatus.RejectedUnsafeToLock;
             return _coordinator.TryLockNow() ? ProtectionCommandStatus.Completed : ProtectionCommandStatus.Failed;
         }, cancellationToken);
 

@@ -25,5 +25,6 @@ namespace SolvaVia.Core.Interfaces
 
         event EventHandler<InactivityStatus> StatusChanged;
         event EventHandler InactivityThresholdReached;
+        event EventHandler<PreLockSafetyResult> AutomaticLockRefused;
     }
 }

@@ -562,7 +562,7 @@ public partial class MainWindow : Window
 
     private async void Start_Click(object sender, RoutedEventArgs e)
     {
-        await _protectionCommands.ActivateAsync();
+        await _viewModel.StartAsync();
         _viewModel.RefreshRuntimeState();
     }
 
