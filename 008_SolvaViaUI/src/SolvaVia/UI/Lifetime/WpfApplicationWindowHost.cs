@@ -207,13 +207,12 @@ public sealed class WpfApplicationWindowHost : IApplicationWindowHost
 
             MainWindow mainWindow = PrepareMainWindowForNavigation();
 
+            // Each opening shows the settings as they are now: the previous form (and its unsaved edits) goes.
             if (_settingsWindow is not null)
             {
-                _settingsWindow.ResetScrollPosition();
-                await mainWindow.ShowSettingsContentAsync(
-                    _settingsWindow.TakeContentForEmbeddedHost(),
-                    _settingsWindow.InitialFocus);
-                return;
+                SettingsWindow previous = _settingsWindow;
+                DetachSettingsWindow();
+                previous.Close();
             }
 
             var viewModel = new SettingsWindowViewModel(

@@ -441,6 +441,7 @@ public partial class SettingsWindow : Window
     private void Window_Closed(object? sender, EventArgs eventArgs)
     {
         _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+        LicenseSyncPanel.Attach(null, null);
         Closed -= Window_Closed;
     }
 }
