@@ -1,16 +1,20 @@
+using SolvaVia.Core.Commercial;
 using SolvaVia.Core.Enums;
 using SolvaVia.Core.Interfaces;
 using SolvaVia.Core.Localization;
 using SolvaVia.Core.Models;
 using SolvaVia.Infrastructure.Diagnostics;
+using SolvaVia.Infrastructure.Settings;
 using SolvaVia.Infrastructure.Storage;
 using SolvaVia.Infrastructure.Time;
 using SolvaVia.Infrastructure.WindowsHello;
 using SolvaVia.Infrastructure.TrustPolicy;
 using SolvaVia.Services.HardwareSecurity;
+using SolvaVia.Services.Lifetime;
 using SolvaVia.Services.Monitoring;
 using SolvaVia.Services.Orchestration;
 using SolvaVia.Services.OwnerExperience;
+using SolvaVia.Services.Settings;
 using SolvaVia.Services.Unlock;
 using SolvaVia.UI.Diagnostics;
 using SolvaVia.UI.OwnerExperience;
@@ -92,6 +96,57 @@ public sealed class AppTests : IDisposable
     }
 
     [Fact]
+    public async Task Settings_AReopenedFormShowsTheCurrentSettings_AndItsSaveKeepsTheMainWindowsBackgroundChoice()
+    {
+        var settings = await SettingsAsync();
+        // The main window's "Hidden background" choice, saved as MainWindow saves it.
+        await settings.SaveAsync(settings.Current.With(protectionPresentationMode: ProtectionPresentationMode.Confidential));
+
+        // Each opening of Settings builds its form from the settings as they are now.
+        var form = new SettingsWindowViewModel(settings.Current, new OwnerExperienceSettings(1, false));
+        Assert.True(form.ConfidentialProtectionEnabled);
+        form.ReducedMotionEnabled = true;
+        Assert.True(form.TryBuild(true, out var saved));
+        await settings.SaveAsync(saved!);
+
+        var reloaded = (await SettingsAsync()).Current;
+        Assert.Equal(ProtectionPresentationMode.Confidential, reloaded.ProtectionPresentationMode);
+        Assert.True(reloaded.ReducedMotionEnabled);
+    }
+
+    [Fact]
+    public async Task SafeExit_TurnsTheSavedAutostartOff_SoTheNextSaveAndTheNextStartLeaveItOff()
+    {
+        var settings = await SettingsAsync();
+        var runKey = new RunKey();
+        settings.SettingsChanged += (_, change) => _ = runKey.SetEnabledAsync(change.Current.StartWithWindows);
+        await settings.SaveAsync(settings.Current.With(startWithWindows: true, firstRunCompleted: true));
+        var stateMachine = new ProtectionStateMachine();
+        var input = new ServicesProtectionTests.InputHooksDouble();
+        var monitor = new InactivityMonitor(new ServicesProtectionTests.IdleDouble(), new SystemClock(), stateMachine);
+        await using var coordinator = new LockCoordinator(monitor, stateMachine, input, input, input, input);
+        var overlay = new OverlayWindows();
+        await using var protection = new ProtectionCommandService(coordinator, stateMachine, overlay, settings, new CommercialAccessPolicy());
+        await protection.ActivateAsync();
+
+        var exit = await new SafeExitCoordinator(protection, overlay, runKey, settings).RestoreNormalWindowsOperationAsync(disableAutostart: true);
+
+        Assert.True(exit.AutostartDisabled);
+        var form = new SettingsWindowViewModel(settings.Current, new OwnerExperienceSettings(1, false));
+        Assert.True(form.TryBuild(true, out var saved));
+        await settings.SaveAsync(saved!);
+        Assert.False(runKey.Enabled);
+        Assert.False((await SettingsAsync()).Current.StartWithWindows);
+    }
+
+    private async Task<SettingsService> SettingsAsync()
+    {
+        var service = new SettingsService(new JsonSettingsRepository(Path.Combine(_root, "settings.json")));
+        await service.InitializeAsync();
+        return service;
+    }
+
+    [Fact]
     public async Task LockTwice_TheMainViewModelShowsTheOverlayOnTheSecondLockToo()
     {
         var stateMachine = new ProtectionStateMachine();
@@ -167,6 +222,18 @@ public sealed class AppTests : IDisposable
         public Task HideAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
         public Task RefreshAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    // The Run key that starts the app with Windows (registry).
+    private sealed class RunKey : IStartupRegistrationService
+    {
+        public bool Enabled { get; private set; }
+
+        public Task SetEnabledAsync(bool enabled, CancellationToken cancellationToken = default)
+        {
+            Enabled = enabled;
+            return Task.CompletedTask;
+        }
     }
 
     // Windows Hello not set up on this machine (Windows).

@@ -222,7 +222,7 @@ public partial class App : Application
         var host = new WpfApplicationWindowHost(Dispatcher, overlay, protection, settings, windowsHello, credentials, ownerExperience,
             trustedDevices, hardwareKeys, recoveryMedia, trustPolicy, availability, pairing, () => shortcuts,
             viewModel.ApplySettingsAsync, viewModel.InitializeWindowsHelloAsync, viewModel.RefreshRuntimeState, accessibility,
-            new WindowsSessionLockService(protection, overlay, sessionLocker), new SafeExitCoordinator(protection, overlay, startup),
+            new WindowsSessionLockService(protection, overlay, sessionLocker), new SafeExitCoordinator(protection, overlay, startup, settings),
             new RecoveryReadinessEvaluator(clock), new ProtectionTestService(clock), access, CommercialPortalConfiguration.Default,
             _accountSyncHost, ReleaseCommercialStatus.Read);
         var windows = new ApplicationWindowCoordinator(host);

@@ -9,16 +9,19 @@ public sealed class SafeExitCoordinator : ISafeExitCoordinator
     private readonly IProtectionCommandService _protection;
     private readonly IOverlayEngine _overlay;
     private readonly IStartupRegistrationService _startup;
+    private readonly ISettingsService _settings;
     private readonly SemaphoreSlim _gate = new(1, 1);
 
     public SafeExitCoordinator(
         IProtectionCommandService protection,
         IOverlayEngine overlay,
-        IStartupRegistrationService startup)
+        IStartupRegistrationService startup,
+        ISettingsService settings)
     {
         _protection = protection ?? throw new ArgumentNullException(nameof(protection));
         _overlay = overlay ?? throw new ArgumentNullException(nameof(overlay));
         _startup = startup ?? throw new ArgumentNullException(nameof(startup));
+        _settings = settings ?? throw new ArgumentNullException(nameof(settings));
     }
 
     public async Task<SafeTransitionResult> RestoreNormalWindowsOperationAsync(
@@ -45,6 +48,9 @@ public sealed class SafeExitCoordinator : ISafeExitCoordinator
             }
             await _overlay.HideAsync(CancellationToken.None).ConfigureAwait(false);
             if (disableAutostart) await _startup.SetEnabledAsync(enabled: false, cancellationToken).ConfigureAwait(false);
+            // The saved choice goes off too, or the next settings save and the next start would register it again.
+            if (disableAutostart && _settings.Current.StartWithWindows)
+                await _settings.SaveAsync(_settings.Current.With(startWithWindows: false), cancellationToken).ConfigureAwait(false);
             var restored = !_protection.Snapshot.IsRunning && !_overlay.IsVisible;
             return Result(
                 restored ? SafeTransitionStatus.Completed : SafeTransitionStatus.Failed,

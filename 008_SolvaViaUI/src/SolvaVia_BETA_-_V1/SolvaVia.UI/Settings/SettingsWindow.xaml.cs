@@ -155,6 +155,7 @@ public partial class SettingsWindow : Window
         }
 
         var result = await _safeExit.RestoreNormalWindowsOperationAsync(disableAutostart: true);
+        if (result.AutostartDisabled) _viewModel.StartWithWindows = false;
         _viewModel.ValidationMessage = result.IsSafe
             ? CoreUiStrings.Get("Settings_SafeExitCompleted")
             : result.Message;
