@@ -317,6 +317,7 @@ public partial class App : Application
     private void ApplyAmbientResources(ApplicationSettings settings)
     {
         Resources["CyberReducedMotionEnabled"] = settings.ReducedMotionEnabled;
+        Resources["CyberAmbientVisualPreset"] = settings.AmbientVisualPreset;
         Resources["CyberCustomAmbientEnabled"] = settings.CustomAmbientEnabled;
         Resources["CyberAmbientBackgroundVisibilityPercent"] =
             settings.AmbientBackgroundVisibilityPercent;
