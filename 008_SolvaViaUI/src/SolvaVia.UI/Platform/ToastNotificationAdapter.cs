@@ -1,4 +1,5 @@
 using System.Security;
+using Microsoft.Win32;
 using SolvaVia.Core.Enums;
 using SolvaVia.Core.Interfaces;
 using SolvaVia.Core.Models;
@@ -26,6 +27,9 @@ public sealed class ToastNotificationAdapter : ILocalNotificationAdapter
         cancellationToken.ThrowIfCancellationRequested();
         try
         {
+            // An unpackaged app's toasts reach Windows only under an AUMID registered for the current user.
+            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\AppUserModelId\" + _applicationId, true))
+                key.SetValue("DisplayName", _applicationId);
             var notifier = ToastNotificationManager.CreateToastNotifier(_applicationId);
             if (notifier.Setting != NotificationSetting.Enabled) return Task.FromResult(LocalNotificationResult.Disabled);
             var content = new XmlDocument();
