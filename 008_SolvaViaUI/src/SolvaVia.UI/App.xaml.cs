@@ -222,7 +222,7 @@ public partial class App : Application
         var host = new WpfApplicationWindowHost(Dispatcher, overlay, protection, settings, windowsHello, credentials, ownerExperience,
             trustedDevices, hardwareKeys, recoveryMedia, trustPolicy, availability, pairing, () => shortcuts,
             viewModel.ApplySettingsAsync, viewModel.InitializeWindowsHelloAsync, viewModel.RefreshRuntimeState, accessibility,
-            new WindowsSessionLockService(protection, overlay, sessionLocker), new SafeExitCoordinator(protection, overlay, startup),
+            new WindowsSessionLockService(protection, overlay, sessionLocker), new SafeExitCoordinator(protection, overlay, startup, settings),
             new RecoveryReadinessEvaluator(clock), new ProtectionTestService(clock), access, CommercialPortalConfiguration.Default,
             _accountSyncHost, ReleaseCommercialStatus.Read);
         var windows = new ApplicationWindowCoordinator(host);
@@ -317,6 +317,7 @@ public partial class App : Application
     private void ApplyAmbientResources(ApplicationSettings settings)
     {
         Resources["CyberReducedMotionEnabled"] = settings.ReducedMotionEnabled;
+        Resources["CyberAmbientVisualPreset"] = settings.AmbientVisualPreset;
         Resources["CyberCustomAmbientEnabled"] = settings.CustomAmbientEnabled;
         Resources["CyberAmbientBackgroundVisibilityPercent"] =
             settings.AmbientBackgroundVisibilityPercent;
