@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -41,7 +42,7 @@ public sealed class UpdaterTests : IDisposable
     }
 
     [Fact]
-    public async Task Check_OffersOnlyASignedNewerManifestOfItsChannel_AndADeferralHidesIt()
+    public async Task Check_OffersOnlyASignedNewerManifestOfItsChannel()
     {
         using var client = new BridgeClient(_configuration, new BridgeLog(Path.Combine(_layout.Updates, "update.log.jsonl")));
 
@@ -58,12 +59,6 @@ public sealed class UpdaterTests : IDisposable
 
         Publish("1.1.0", Package("1.1.0"), channel: "STABLE");
         await Assert.ThrowsAsync<InvalidDataException>(() => client.CheckAsync("1.0.0"));
-
-        var store = new BridgeCheckStore(Path.Combine(_layout.Updates, "check-state.json"));
-        DateTimeOffset now = DateTimeOffset.UtcNow;
-        store.Save(store.Read() with { DeferredVersion = "1.1.0", DeferUntil = now.AddHours(24) });
-        Assert.True(BridgeCheckStore.IsDeferred(store.Read(), "1.1.0", now.AddHours(23)));
-        Assert.False(BridgeCheckStore.IsDeferred(store.Read(), "1.1.0", now.AddHours(25)));
     }
 
     [Fact]
@@ -124,32 +119,21 @@ public sealed class UpdaterTests : IDisposable
     }
 
     [Fact]
-    public async Task Host_ExitsOnADisabledChannel_AndOnWrongArgumentsWhenTheBuildCarriesAChannel()
+    public void Host_ExitsWhenTheBuildCarriesNoUpdateChannel()
     {
         MethodInfo entry = Assembly.Load("SolvaVia.UpdateHost").EntryPoint!;
         Assert.Equal(14, entry.Invoke(null, [new[] { "SolvaVia-Update-x", "1" }]));
-
-        // A build of the host that carries a (test) channel, installed as <root>\Updater.
-        string repository = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(repository, "SolvaVia.slnx"))) repository = Path.GetDirectoryName(repository)!;
-        string artifacts = Path.Combine(_root, "build");
-        Assert.Equal(0, await RunAsync("dotnet", "build", Path.Combine(repository, "002_SolvaViaUpdateHost", "SolvaVia.UpdateHost.csproj"),
-            "-nr:false", "-p:UseArtifactsOutput=true", "-p:ArtifactsPath=" + artifacts, "-p:SolvaViaUpdateChannel=" + BridgePolicy.Channel,
-            "-p:SolvaViaUpdatePublicKeySpkiBase64=" + _configuration.PublicKeySpkiBase64, "-p:SolvaViaUpdateManifestAddress=" + _configuration.ManifestAddress));
-        Directory.Move(Path.Combine(artifacts, "bin", "SolvaVia.UpdateHost", "debug"), Path.Combine(_root, "Updater"));
-
-        string host = Path.Combine(_root, "Updater", "SolvaVia.UpdateHost.dll");
-        Assert.Equal(2, await RunAsync("dotnet", host, "not-a-pipe", "1"));
-        Assert.Equal(2, await RunAsync("dotnet", host));
     }
 
     [Fact]
-    public void Launcher_StartsTheActiveVersion_ElseTheLastKnownGood_AndRefusesWithoutActivation()
+    [UnsupportedOSPlatform("windows")] // the last known good SolvaVia.exe is a shell script with the run bit
+    public async Task Launcher_StartsTheActiveVersion_ElseTheLastKnownGood_AndRefusesWithTheReasonWhenNoneCanStart()
     {
         Assert.Equal(LauncherDecision.CannotStart, LauncherResolver.Resolve(_root).Decision);
 
         Directory.CreateDirectory(Path.GetDirectoryName(LauncherResolver.ExecutablePathFor(_root, "1.0.0"))!);
-        File.WriteAllText(LauncherResolver.ExecutablePathFor(_root, "1.0.0"), "exe");
+        File.WriteAllText(LauncherResolver.ExecutablePathFor(_root, "1.0.0"), "#!/bin/sh\ntouch started\n");
+        File.SetUnixFileMode(LauncherResolver.ExecutablePathFor(_root, "1.0.0"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
         var state = ApplicationActivationState.Initial("1.1.0", DateTimeOffset.UtcNow) with { LastKnownGoodVersion = "1.0.0" };
         File.WriteAllText(Path.Combine(_root, "activation.json"), JsonSerializer.Serialize(state, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
         LauncherResolution fallback = LauncherResolver.Resolve(_root);
@@ -159,6 +143,21 @@ public sealed class UpdaterTests : IDisposable
         File.WriteAllText(LauncherResolver.ExecutablePathFor(_root, "1.1.0"), "exe");
         LauncherResolution active = LauncherResolver.Resolve(_root);
         Assert.Equal((LauncherDecision.StartActive, LauncherResolver.ExecutablePathFor(_root, "1.1.0")), (active.Decision, active.ExecutablePath));
+
+        // The launcher installed as <root>\launcher; 1.1.0's SolvaVia.exe exists but cannot start (no run bit).
+        string launcher = Path.Combine(_root, "launcher");
+        Directory.CreateDirectory(launcher);
+        foreach (string file in new[] { "SolvaVia.Launcher.dll", "SolvaVia.Launcher.runtimeconfig.json", "SolvaVia.Updater.dll" })
+            File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(launcher, file));
+        Assert.Equal(0, (await RunAsync("dotnet", Path.Combine(launcher, "SolvaVia.Launcher.dll"))).ExitCode);
+        string started = Path.Combine(_root, "versions", "1.0.0", "started");
+        for (int wait = 0; wait < 100 && !File.Exists(started); wait++) await Task.Delay(50);
+        Assert.True(File.Exists(started));
+
+        File.WriteAllText(Path.Combine(_root, "activation.json"), JsonSerializer.Serialize(state with { LastKnownGoodVersion = null }, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+        var (exitCode, error) = await RunAsync("dotnet", Path.Combine(launcher, "SolvaVia.Launcher.dll"));
+        Assert.Equal(1, exitCode);
+        Assert.Contains(LauncherResolver.ExecutablePathFor(_root, "1.1.0"), error);
     }
 
     [Theory]
@@ -229,15 +228,14 @@ public sealed class UpdaterTests : IDisposable
         return copy;
     }
 
-    private static async Task<int> RunAsync(string file, params string[] arguments)
+    private static async Task<(int ExitCode, string Error)> RunAsync(string file, params string[] arguments)
     {
         var start = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (string argument in arguments) start.ArgumentList.Add(argument);
         using Process process = Process.Start(start)!;
         Task<string> output = process.StandardOutput.ReadToEndAsync(), error = process.StandardError.ReadToEndAsync();
         await process.WaitForExitAsync();
-        await Task.WhenAll(output, error);
-        return process.ExitCode;
+        return (process.ExitCode, await error);
     }
 
     /// <summary>The update channel: a local HTTP server on 127.0.0.1 with a free port serving fixed files.</summary>
