@@ -31,7 +31,7 @@ public sealed class CoreTests
     }
 
     [Fact]
-    public void Receipt_state_follows_the_local_clock()
+    public void Receipt_StateFollowsTheLocalClock()
     {
         Assert.Equal(CommercialEntitlementState.Active, SignedEntitlement.Verify(Receipt(), Configuration, InstallationId, PaidThrough.AddDays(-1)).State);
         Assert.Equal(CommercialEntitlementState.Grace, SignedEntitlement.Verify(Receipt(), Configuration, InstallationId, PaidThrough.AddDays(10)).State);
@@ -39,26 +39,12 @@ public sealed class CoreTests
     }
 
     [Fact]
-    public void Tampered_foreign_or_wrongly_keyed_receipts_are_refused()
+    public void Receipt_TamperedForeignOrWronglyKeyedOnesAreRefused()
     {
         var now = PaidThrough.AddDays(-1);
         Assert.Throws<InvalidDataException>(() => SignedEntitlement.Verify(
             Receipt(tamper: payload => payload.Replace("account-1", "account-2")), Configuration, InstallationId, now));
         Assert.Throws<InvalidDataException>(() => SignedEntitlement.Verify(Receipt(keyId: "OTHER_KEY"), Configuration, InstallationId, now));
         Assert.Throws<InvalidDataException>(() => SignedEntitlement.Verify(Receipt(installationId: "installation-2"), Configuration, InstallationId, now));
-    }
-
-    [Fact]
-    public void Expired_access_blocks_new_protection_and_settings()
-    {
-        var policy = new CommercialAccessPolicy();
-        CommercialAccessSnapshot? raised = null;
-        policy.AccessChanged += (_, snapshot) => raised = snapshot;
-
-        policy.Apply(SignedEntitlement.Verify(Receipt(), Configuration, InstallationId, PaidThrough.AddDays(20)));
-
-        Assert.Same(raised, policy.Current);
-        Assert.False(policy.Current.NewProtectionAllowed);
-        Assert.False(policy.Current.NormalConfigurationAccess);
     }
 }

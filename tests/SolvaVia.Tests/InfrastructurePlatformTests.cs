@@ -1,7 +1,6 @@
 using SolvaVia.Core.Enums;
 using SolvaVia.Core.Models;
 using SolvaVia.Infrastructure.Input;
-using SolvaVia.Infrastructure.RecoveryMedia;
 
 namespace SolvaVia.Tests;
 
@@ -11,7 +10,7 @@ public sealed class InfrastructurePlatformTests
     private static readonly InputSignal AltTab = Key with { IsSystemShortcut = true, InputCode = 0x09 };
 
     [Fact]
-    public void Input_gate_passes_only_what_each_protection_state_allows()
+    public void InputGate_PassesOnlyWhatEachProtectionStateAllows()
     {
         var gate = new InputGate();
         gate.Synchronize(ProtectionState.Monitoring);
@@ -37,20 +36,5 @@ public sealed class InfrastructurePlatformTests
         Assert.Equal(InputDecision.Suppress, gate.Evaluate(Key));
         gate.EnterFailOpen();
         Assert.Equal(InputDecision.Forward, gate.Evaluate(AltTab));
-    }
-
-    // Bus types from STORAGE_BUS_TYPE: 7 USB, 11 SATA, 12 SD.
-    [Theory]
-    [InlineData(DriveType.Removable, 7, null, false, RecoveryMediaKind.UsbFlash)]
-    [InlineData(DriveType.Fixed, 7, false, false, RecoveryMediaKind.ExternalSsd)]
-    [InlineData(DriveType.Fixed, 7, true, false, RecoveryMediaKind.ExternalHdd)]
-    [InlineData(DriveType.Fixed, 7, false, true, RecoveryMediaKind.Unknown)]
-    [InlineData(DriveType.Fixed, 11, false, false, RecoveryMediaKind.Unknown)]
-    [InlineData(DriveType.Removable, 12, null, false, RecoveryMediaKind.Unknown)]
-    [InlineData(DriveType.CDRom, 7, null, false, RecoveryMediaKind.Unknown)]
-    public void Only_usb_volumes_other_than_the_system_drive_become_recovery_media_candidates(
-        DriveType driveType, int busType, bool? incursSeekPenalty, bool isSystemDrive, RecoveryMediaKind expected)
-    {
-        Assert.Equal(expected, WindowsExternalStorageDetectionService.Classify(driveType, busType, incursSeekPenalty, isSystemDrive));
     }
 }

@@ -15,7 +15,7 @@ public sealed class CoreUiStringsTests
         [("Trusted_DeleteConfirmMessage", 1), ("Trusted_RevokeConfirmMessage", 1)];
 
     [Fact]
-    public void Every_key_the_code_reads_has_a_text_in_each_culture_with_its_callers_arguments()
+    public void UiStrings_EveryKeyTheCodeReadsHasATextInEachCulture_WithItsCallersArguments()
     {
         var (keys, formats) = ScanSources();
         keys.UnionWith(BuiltKeys);
