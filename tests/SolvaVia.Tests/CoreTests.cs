@@ -5,7 +5,7 @@ using SolvaVia.Core.Commercial;
 
 namespace SolvaVia.Tests;
 
-public sealed class CoreTests
+public sealed partial class CoreTests
 {
     private const string InstallationId = "installation-1";
     private static readonly DateTimeOffset PaidThrough = new(2026, 12, 31, 0, 0, 0, TimeSpan.Zero);

@@ -13,7 +13,7 @@ using SolvaVia.Services.Unlock;
 
 namespace SolvaVia.Tests;
 
-public sealed class InfrastructureTests : IDisposable
+public sealed partial class InfrastructureTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("solvavia-infrastructure-").FullName;
 

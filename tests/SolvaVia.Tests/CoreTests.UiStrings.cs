@@ -5,7 +5,7 @@ using SolvaVia.Core.Localization;
 
 namespace SolvaVia.Tests;
 
-public sealed class CoreUiStringsTests
+public sealed partial class CoreTests
 {
     // Keys the source scan cannot see: built from parts (SettingsFormViewModel.CreateAmbientPresetOption)
     // and Format keys passed through a variable (TrustedDevicesWindow.ConfirmDeviceAction, one argument).

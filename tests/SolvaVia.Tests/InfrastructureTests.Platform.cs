@@ -4,7 +4,7 @@ using SolvaVia.Infrastructure.Input;
 
 namespace SolvaVia.Tests;
 
-public sealed class InfrastructurePlatformTests
+public sealed partial class InfrastructureTests
 {
     private static readonly InputSignal Key = new(InputSignalKind.KeyboardKeyDown, DateTimeOffset.UnixEpoch, 0x100, false, false, 0x41);
     private static readonly InputSignal AltTab = Key with { IsSystemShortcut = true, InputCode = 0x09 };

@@ -6,12 +6,8 @@ using SolvaVia.Services.Diagnostics;
 
 namespace SolvaVia.Tests;
 
-public sealed class InfrastructureDiagnosticsTests : IDisposable
+public sealed partial class InfrastructureTests
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("solvavia-logs-").FullName;
-
-    public void Dispose() => Directory.Delete(_root, recursive: true);
-
     [Fact]
     public async Task Logs_AreWrittenRedacted_Exported_AndCleared()
     {
