@@ -5,7 +5,7 @@ using SolvaVia.Core.Localization;
 
 namespace SolvaVia.Tests;
 
-public sealed class CoreUiStringsTests
+public sealed partial class CoreTests
 {
     // Keys the source scan cannot see: built from parts (SettingsFormViewModel.CreateAmbientPresetOption)
     // and Format keys passed through a variable (TrustedDevicesWindow.ConfirmDeviceAction, one argument).
@@ -15,7 +15,7 @@ public sealed class CoreUiStringsTests
         [("Trusted_DeleteConfirmMessage", 1), ("Trusted_RevokeConfirmMessage", 1)];
 
     [Fact]
-    public void Every_key_the_code_reads_has_a_text_in_each_culture_with_its_callers_arguments()
+    public void UiStrings_EveryKeyTheCodeReadsHasATextInEachCulture_WithItsCallersArguments()
     {
         var (keys, formats) = ScanSources();
         keys.UnionWith(BuiltKeys);
