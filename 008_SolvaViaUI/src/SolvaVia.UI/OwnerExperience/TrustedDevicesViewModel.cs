@@ -332,7 +332,8 @@ public sealed class TrustedDevicesViewModel : INotifyPropertyChanged
         IsTrustPolicyOperationBusy = true;
         try
         {
-            var saved = await _trustPolicySettingsService.TrySaveAsync(level, cancellationToken).ConfigureAwait(true);
+            var saved = _trustPolicyAvailabilityService.GetAvailability().IsAvailable(level)
+                && await _trustPolicySettingsService.TrySaveAsync(level, cancellationToken).ConfigureAwait(true);
             RefreshTrustPolicyAvailability();
             if (saved)
             {
