@@ -8,13 +8,16 @@ public sealed class TrustPolicyAvailabilityService : ITrustPolicyAvailabilitySer
 {
     private readonly IAuthenticationMethodCoordinator _authenticationMethodCoordinator;
     private readonly ITrustedDeviceService _trustedDeviceService;
+    private readonly TimeProvider _timeProvider;
 
     public TrustPolicyAvailabilityService(
         IAuthenticationMethodCoordinator authenticationMethodCoordinator,
-        ITrustedDeviceService trustedDeviceService)
+        ITrustedDeviceService trustedDeviceService,
+        TimeProvider? timeProvider = null)
     {
         _authenticationMethodCoordinator = authenticationMethodCoordinator;
         _trustedDeviceService = trustedDeviceService;
+        _timeProvider = timeProvider ?? TimeProvider.System;
     }
 
     public TrustPolicyAvailability GetAvailability()
@@ -73,7 +76,8 @@ public sealed class TrustPolicyAvailabilityService : ITrustPolicyAvailabilitySer
         var hasTrustedMobile = _trustedDeviceService.Devices.Any(device =>
             device.Category == TrustedDeviceCategory.Mobile
             && device.DeviceStatus == TrustedDeviceStatus.Active
-            && device.DevicePermissions.HasFlag(TrustedDevicePermissions.Unlock));
+            && device.DevicePermissions.HasFlag(TrustedDevicePermissions.Unlock)
+            && (device.ExpiresAt is null || device.ExpiresAt > _timeProvider.GetUtcNow()));
 
         if (hasTrustedMobile)
         {
