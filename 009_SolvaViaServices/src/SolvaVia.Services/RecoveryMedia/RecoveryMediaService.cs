@@ -495,7 +495,8 @@ public sealed class RecoveryMediaService : IRecoveryMediaService
             }
 
             if (_temporaryGrantService is not null
-                && await _temporaryGrantService.HasMediaArtifactAsync(driveLetter, cancellationToken).ConfigureAwait(false))
+                && (await _temporaryGrantService.HasMediaArtifactAsync(driveLetter, cancellationToken).ConfigureAwait(false)
+                    || _temporaryGrantService.Grants.Any(grant => grant.RecoveryMediaId == record.RecordId)))
             {
                 var grantResult = recordUsage
                     ? await _temporaryGrantService.ValidateAsync(record, driveLetter, cancellationToken).ConfigureAwait(false)

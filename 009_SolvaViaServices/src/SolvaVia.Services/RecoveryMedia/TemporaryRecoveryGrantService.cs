@@ -46,7 +46,7 @@ public sealed class TemporaryRecoveryGrantService : ITemporaryRecoveryGrantServi
     public event EventHandler? GrantsChanged;
 
     public IReadOnlyList<TemporaryRecoveryGrantRecord> Grants =>
-        _state?.Grants.Where(static grant => grant.Status == TemporaryRecoveryGrantStatus.Active).ToArray() ?? [];
+        _state?.Grants.ToArray() ?? [];
 
     public async Task InitializeAsync(CancellationToken cancellationToken = default)
     {
@@ -64,7 +64,6 @@ public sealed class TemporaryRecoveryGrantService : ITemporaryRecoveryGrantServi
             else
             {
                 TemporaryRecoveryGrantRecord[] active = loaded.Grants
-                    .Where(static grant => grant.Status == TemporaryRecoveryGrantStatus.Active)
                     .GroupBy(static grant => grant.RecoveryMediaId)
                     .Select(static group => group.OrderByDescending(static grant => grant.Artifact.CreatedAtUtc).First())
                     .ToArray();
@@ -204,7 +203,8 @@ public sealed class TemporaryRecoveryGrantService : ITemporaryRecoveryGrantServi
             _state = state with
             {
                 LastObservedUtc = now > state.LastObservedUtc ? now : state.LastObservedUtc,
-                Grants = state.Grants.Where(grant => grant.GrantId != grantId).ToArray()
+                Grants = state.Grants.Select(grant => grant.GrantId == grantId
+                    ? grant.With(TemporaryRecoveryGrantStatus.Revoked, now) : grant).ToArray()
             };
             await _repository.SaveAsync(_state, cancellationToken).ConfigureAwait(false);
             await LogAsync("GrantRevoked", "Success", grantId).ConfigureAwait(false);
@@ -299,11 +299,6 @@ public sealed class TemporaryRecoveryGrantService : ITemporaryRecoveryGrantServi
             }
             if (local.Status != TemporaryRecoveryGrantStatus.Active)
             {
-                _state = state with
-                {
-                    Grants = state.Grants.Where(grant => grant.GrantId != artifact.GrantId).ToArray()
-                };
-                await _repository.SaveAsync(_state, cancellationToken).ConfigureAwait(false);
                 await _grantArtifactStore.DeleteAsync(driveLetter, cancellationToken).ConfigureAwait(false);
                 return await DeniedAsync(TemporaryRecoveryGrantValidationOutcome.Revoked, artifact.GrantId)
                     .ConfigureAwait(false);
@@ -328,11 +323,6 @@ public sealed class TemporaryRecoveryGrantService : ITemporaryRecoveryGrantServi
             }
             if (!artifact.NonExpiringUntilRevoked && now >= artifact.ExpiresAtUtc)
             {
-                _state = state with
-                {
-                    Grants = state.Grants.Where(grant => grant.GrantId != artifact.GrantId).ToArray()
-                };
-                await _repository.SaveAsync(_state, cancellationToken).ConfigureAwait(false);
                 await _grantArtifactStore.DeleteAsync(driveLetter, cancellationToken).ConfigureAwait(false);
                 await LogAsync("GrantExpired", "Denied", artifact.GrantId).ConfigureAwait(false);
                 GrantsChanged?.Invoke(this, EventArgs.Empty);
