@@ -137,7 +137,7 @@ public sealed class AppTests : IDisposable
     }
 
     // The security key the owner touches (a device).
-    private sealed class TouchedSecurityKey : IHardwareSecurityKeyProvider
+    internal sealed class TouchedSecurityKey : IHardwareSecurityKeyProvider
     {
         public string ProviderName => "test key";
 

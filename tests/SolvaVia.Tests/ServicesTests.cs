@@ -5,10 +5,12 @@ using Microsoft.Extensions.Time.Testing;
 using SolvaVia.Core.Enums;
 using SolvaVia.Core.Interfaces;
 using SolvaVia.Core.Models;
+using SolvaVia.Infrastructure.Diagnostics;
 using SolvaVia.Infrastructure.RecoveryMedia;
 using SolvaVia.Infrastructure.Storage;
 using SolvaVia.Infrastructure.Time;
 using SolvaVia.Infrastructure.TrustPolicy;
+using SolvaVia.Services.HardwareSecurity;
 using SolvaVia.Services.Lifetime;
 using SolvaVia.Services.Monitoring;
 using SolvaVia.Services.Orchestration;
@@ -48,6 +50,38 @@ public sealed class ServicesTests : IDisposable
 
         Assert.Equal(PreLockSafetyStatus.Unsafe, refusal.Status);
         Assert.Equal(ProtectionState.Monitoring, stack.Coordinator.CurrentState);
+    }
+
+    [Fact]
+    public async Task ProtectionLevel_MaximumIsUnavailableToAPasswordAndASecurityKey_EnhancedIsAvailable()
+    {
+        // The Protection level page saves only a level this reports available: password and key score 5 of 6 points.
+        var devices = new TrustedDeviceService(new JsonTrustedDeviceRepository(_root));
+        await devices.InitializeAsync();
+        await using var logger = new ApplicationLogger(new DiagnosticSettings(Path.Combine(_root, "logs")));
+        var keys = new HardwareSecurityKeyService(devices, [new AppTests.TouchedSecurityKey()], logger);
+        await keys.EnrollAsync("Clé bleue");
+        var availability = new TrustPolicyAvailabilityService(new AuthenticationMethodCoordinator(
+            [new HardwareSecurityKeyAuthenticationProvider(keys, devices)], null!, keys), devices);
+        await availability.RefreshAsync();
+
+        Assert.True(availability.GetAvailability().IsAvailable(TrustPolicyLevel.Enhanced));
+        Assert.False(availability.GetAvailability().IsAvailable(TrustPolicyLevel.Maximum));
+    }
+
+    [Fact]
+    public async Task ProtectionLevel_APhoneCountsUntilItsTrustEnds_NotAfter()
+    {
+        var time = new FakeTimeProvider(DateTimeOffset.UtcNow);
+        var devices = new TrustedDeviceService(new JsonTrustedDeviceRepository(_root), time);
+        await devices.InitializeAsync();
+        await devices.AddAsync("Téléphone", TrustedDeviceType.Mobile, permanentTrust: false, TimeSpan.FromHours(12));
+        // The password (always counted) and the phone meet the enhanced level: 4 points from 2 families.
+        var availability = new TrustPolicyAvailabilityService(new AuthenticationMethodCoordinator([], null!), devices, time);
+        Assert.True(availability.GetAvailability().IsAvailable(TrustPolicyLevel.Enhanced));
+
+        time.Advance(TimeSpan.FromHours(13));
+        Assert.False(availability.GetAvailability().IsAvailable(TrustPolicyLevel.Enhanced));
     }
 
     [Fact]
@@ -133,13 +167,16 @@ public sealed class ServicesTests : IDisposable
         Assert.True((await media.ValidateAnyAsync()).Succeeded);
         time.Advance(TimeSpan.FromHours(2));
         Assert.Equal(RecoveryMediaValidationOutcome.TemporaryGrantDenied, (await media.ValidateAnyAsync()).Outcome);
+        Assert.Equal(RecoveryMediaValidationOutcome.TemporaryGrantDenied, (await media.ValidateAnyAsync()).Outcome);
 
         var revoked = await media.CreateTemporaryGrantAsync(record.RecordId, TemporaryRecoveryGrantDuration.UntilRevoked);
+        Assert.True((await media.ValidateAnyAsync()).Succeeded);
         var grantFile = Path.Combine(drive.Letter, "SolvaVia", "recovery-grant.json");
         var copy = await File.ReadAllBytesAsync(grantFile);
         await media.RevokeTemporaryGrantAsync(revoked.Grant!.GrantId);
+        Assert.Equal(RecoveryMediaValidationOutcome.TemporaryGrantDenied, (await media.ValidateAnyAsync()).Outcome);
         await File.WriteAllBytesAsync(grantFile, copy);
-        Assert.Equal(TemporaryRecoveryGrantValidationOutcome.UnknownGrant,
+        Assert.Equal(TemporaryRecoveryGrantValidationOutcome.Revoked,
             (await grants.ValidateAsync(record, drive.Letter)).Outcome);
     }
 
