@@ -29,7 +29,8 @@ public sealed partial class AppTests
 {
     // The protection and unlock classes joined as App.OnStartup joins them, over a data folder. Doubles stand
     // only for Windows and devices: idle time, the input hook's P/Invoke side, the displays and overlay
-    // windows, webauthn.dll, the Windows Hello platform and a removable drive.
+    // windows, webauthn.dll, the Windows Hello platform and a removable drive. App leaves the services' clock
+    // at the system's; a test may set it.
     internal sealed class Graph : IAsyncDisposable
     {
         public static readonly ReadOnlyMemory<char> Password = "owner password 42".AsMemory();
@@ -61,14 +62,14 @@ public sealed partial class AppTests
         public ProtectionCommandService Commands { get; private set; } = null!;
         public Mission105MainViewModel Main { get; private set; } = null!;
 
-        public static async Task<Graph> StartAsync(string root)
+        public static async Task<Graph> StartAsync(string root, TimeProvider? time = null)
         {
             var graph = new Graph(root);
-            await graph.JoinAsync();
+            await graph.JoinAsync(time ?? TimeProvider.System);
             return graph;
         }
 
-        private async Task JoinAsync()
+        private async Task JoinAsync(TimeProvider time)
         {
             var clock = new SystemClock();
             Logger = new ApplicationLogger(new DiagnosticSettings(Path.Combine(Root, "Logs")));
@@ -78,16 +79,16 @@ public sealed partial class AppTests
             await OwnerExperience.InitializeAsync();
             var credentials = InfrastructureCredentialTests.NewEngine(Path.Combine(Root, "credential.dat"));
             await credentials.InitializeAsync(Password, Password);
-            TrustedDevices = new TrustedDeviceService(new JsonTrustedDeviceRepository(Root), applicationLogger: Logger);
+            TrustedDevices = new TrustedDeviceService(new JsonTrustedDeviceRepository(Root), time, Logger);
             await TrustedDevices.InitializeAsync();
             Keys = new HardwareSecurityKeyService(TrustedDevices,
                 [new InfrastructureTests.WindowsPlatform(new WindowsWebAuthnHardwareSecurityKeyProvider(() => IntPtr.Zero, SecurityKey))],
                 Logger);
             var drive = new ServicesTests.RemovableDrive(Directory.CreateDirectory(Path.Combine(Root, "E")).FullName);
             var mediaArtifacts = new FileRecoveryMediaArtifactStore();
-            RecoveryMedia = new RecoveryMediaService(new JsonRecoveryMediaRepository(Root), mediaArtifacts, drive, Logger,
+            RecoveryMedia = new RecoveryMediaService(new JsonRecoveryMediaRepository(Root), mediaArtifacts, drive, Logger, time,
                 temporaryGrantService: new TemporaryRecoveryGrantService(new JsonTemporaryRecoveryGrantRepository(Root),
-                    new FileTemporaryRecoveryGrantArtifactStore(), mediaArtifacts, drive, drive, Logger));
+                    new FileTemporaryRecoveryGrantArtifactStore(), mediaArtifacts, drive, drive, Logger, time));
             await RecoveryMedia.InitializeAsync();
             var windowsHello = new WindowsHelloService(new NoWindowsHello(),
                 new WindowsHelloSettingsStore(new WindowsHelloConfiguration(Path.Combine(Root, "hello.dat"))));
@@ -99,7 +100,7 @@ public sealed partial class AppTests
                 new HardwareSecurityKeyAuthenticationProvider(Keys, TrustedDevices), new RecoveryMediaAuthenticationProvider(RecoveryMedia)
             ];
             Methods = new AuthenticationMethodCoordinator(providers, windowsHello, Keys, RecoveryMedia);
-            Availability = new TrustPolicyAvailabilityService(Methods, TrustedDevices);
+            Availability = new TrustPolicyAvailabilityService(Methods, TrustedDevices, time);
             var preLockSafety = new PreLockSafetyCheck(TrustPolicy, Availability);
             UnlockViewModel = new UnlockViewModel(new UnlockController(providers), clock, Methods);
             Monitor = new InactivityMonitor(Idle, clock, StateMachine, preLockSafety);

@@ -4,10 +4,12 @@ using Microsoft.Extensions.Time.Testing;
 using SolvaVia.Core.Enums;
 using SolvaVia.Core.Interfaces;
 using SolvaVia.Core.Models;
+using SolvaVia.Infrastructure.Diagnostics;
 using SolvaVia.Infrastructure.RecoveryMedia;
 using SolvaVia.Infrastructure.Storage;
 using SolvaVia.Infrastructure.Time;
 using SolvaVia.Infrastructure.TrustPolicy;
+using SolvaVia.Services.HardwareSecurity;
 using SolvaVia.Services.Lifetime;
 using SolvaVia.Services.Monitoring;
 using SolvaVia.Services.Orchestration;
@@ -22,6 +24,31 @@ public sealed class ServicesTests : IDisposable
     private readonly string _root = Directory.CreateTempSubdirectory("solvavia-services-").FullName;
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    [Fact]
+    public async Task ProtectionLevel_MaximumIsUnavailableToAPasswordAndASecurityKey_EnhancedIsAvailable()
+    {
+        // The Protection level page saves only a level this reports available: password and key score 5 of 6 points.
+        await using var app = await AppTests.Graph.StartAsync(_root);
+        await app.Keys.EnrollAsync("Clé bleue");
+        await app.Availability.RefreshAsync();
+
+        Assert.True(app.Availability.GetAvailability().IsAvailable(TrustPolicyLevel.Enhanced));
+        Assert.False(app.Availability.GetAvailability().IsAvailable(TrustPolicyLevel.Maximum));
+    }
+
+    [Fact]
+    public async Task ProtectionLevel_APhoneCountsUntilItsTrustEnds_NotAfter()
+    {
+        var time = new FakeTimeProvider(DateTimeOffset.UtcNow);
+        await using var app = await AppTests.Graph.StartAsync(_root, time);
+        await app.TrustedDevices.AddAsync("Téléphone", TrustedDeviceType.Mobile, permanentTrust: false, TimeSpan.FromHours(12));
+        // The password and the phone meet the enhanced level: 4 points from 2 families.
+        Assert.True(app.Availability.GetAvailability().IsAvailable(TrustPolicyLevel.Enhanced));
+
+        time.Advance(TimeSpan.FromHours(13));
+        Assert.False(app.Availability.GetAvailability().IsAvailable(TrustPolicyLevel.Enhanced));
+    }
 
     [Fact]
     public async Task TrustedDevices_EveryChangeIsSavedAndAnnounced()
@@ -87,13 +114,16 @@ public sealed class ServicesTests : IDisposable
         Assert.True((await media.ValidateAnyAsync()).Succeeded);
         time.Advance(TimeSpan.FromHours(2));
         Assert.Equal(RecoveryMediaValidationOutcome.TemporaryGrantDenied, (await media.ValidateAnyAsync()).Outcome);
+        Assert.Equal(RecoveryMediaValidationOutcome.TemporaryGrantDenied, (await media.ValidateAnyAsync()).Outcome);
 
         var revoked = await media.CreateTemporaryGrantAsync(record.RecordId, TemporaryRecoveryGrantDuration.UntilRevoked);
+        Assert.True((await media.ValidateAnyAsync()).Succeeded);
         var grantFile = Path.Combine(drive.Letter, "SolvaVia", "recovery-grant.json");
         var copy = await File.ReadAllBytesAsync(grantFile);
         await media.RevokeTemporaryGrantAsync(revoked.Grant!.GrantId);
+        Assert.Equal(RecoveryMediaValidationOutcome.TemporaryGrantDenied, (await media.ValidateAnyAsync()).Outcome);
         await File.WriteAllBytesAsync(grantFile, copy);
-        Assert.Equal(TemporaryRecoveryGrantValidationOutcome.UnknownGrant,
+        Assert.Equal(TemporaryRecoveryGrantValidationOutcome.Revoked,
             (await grants.ValidateAsync(record, drive.Letter)).Outcome);
     }
 
