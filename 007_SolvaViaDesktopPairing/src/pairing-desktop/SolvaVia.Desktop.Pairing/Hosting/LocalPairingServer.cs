@@ -458,6 +458,10 @@ public sealed class LocalPairingServer : IAsyncDisposable
 
                         rejectionReason = "COMMAND_DENIED";
                     }
+                    else if (command == CompanionCommand.RequestDevices)
+                    {
+                        return CreateWebResumeResult(session, await _commandHandler.GetDevicesAsync(deviceId, ct), StatusCodes.Status200OK);
+                    }
                 }
 
                 if (rejectionReason is not null && command != CompanionCommand.RequestStatus)
@@ -466,7 +470,8 @@ public sealed class LocalPairingServer : IAsyncDisposable
                 }
 
                 // The page reads a refusal on its channel as a sealed 403 {errorCode}, as on its resume route.
-                if (rejectionReason is not null && request.Path.StartsWithSegments("/web"))
+                // A device no longer in the store has no status to give: it is refused so on both routes.
+                if (rejectionReason is not null && (device is null || request.Path.StartsWithSegments("/web")))
                 {
                     return CreateDeniedResult(request, session, rejectionReason);
                 }
