@@ -26,6 +26,12 @@ public sealed class OwnerApprovalViewModel
 
     public string Prompt => UiStrings.Format("Approval_PromptFormat", _request.DisplayName, _request.ShortCode);
 
+    // A temporary (QR / web) pairing takes the chosen duration and the full permission set; an installed
+    // companion is permanent and takes the chosen permissions (PairingCoordinator). The window shows only those.
+    public bool ShowsDuration => _request.Purpose == PairingPurpose.WebCompanionTemporary;
+
+    public bool ShowsPermissions => _request.Purpose == PairingPurpose.InstalledCompanionPermanent;
+
     public IReadOnlyList<TrustDurationOption> DurationOptions => TrustDurationOption.All;
 
     public TrustDurationOption SelectedDuration { get; set; } = TrustDurationOption.All[0];
@@ -47,6 +53,7 @@ public sealed class OwnerApprovalViewModel
         if (AllowLock) permissions |= TrustedDevicePermissions.Lock;
         if (AllowViewStatus) permissions |= TrustedDevicePermissions.ViewProtectionStatus;
         if (AllowViewDevices) permissions |= TrustedDevicePermissions.ViewDevices;
-        return new OwnerApprovalDecision(_approved, SelectedDuration.Duration, Permissions: permissions);
+        var shown = new OwnerApprovalDecision(_approved, ShowsDuration ? SelectedDuration.Duration : TrustDuration.Permanent);
+        return ShowsPermissions ? shown with { Permissions = permissions } : shown;
     }
 }
