@@ -28,22 +28,21 @@ public sealed class PairingTests : IAsyncLifetime
 {
     private const string RelayHost = "solrevan-web-relay.local";
     private readonly string _root = Directory.CreateTempSubdirectory("solvavia-pairing-").FullName;
-    private readonly Queue<(bool Approve, TrustDuration Duration)> _ownerClicks = new();
-    private readonly RecordingProtectionCommands _protection = new();
-    private readonly LockScreenSession _lockScreen = new();
+    private readonly OwnerClick _owner = new();
+    private AppTests.Graph _graph = null!;
     private TrustedDeviceService _trusted = null!;
     private DesktopPairingService _pairing = null!;
     private HttpClient _http = null!;
 
     public async Task InitializeAsync()
     {
-        _trusted = new TrustedDeviceService(new JsonTrustedDeviceRepository(_root));
-        await _trusted.InitializeAsync();
-        var coordinator = new PairingCoordinator(
-            new DesktopIdentityProvider(new MemoryKeyStore()), _trusted, new OwnerClick(_ownerClicks));
+        _graph = await AppTests.Graph.StartAsync(_root);
+        _trusted = _graph.TrustedDevices;
+        var coordinator = new PairingCoordinator(new DesktopIdentityProvider(new MemoryKeyStore()), _trusted, _owner);
         var server = new LocalPairingServer(
             coordinator,
-            new CompanionCommandHandler(_protection, _lockScreen, _trusted),
+            new CompanionCommandHandler(_graph.Commands, _graph.Main, _trusted, _graph.Logger),
+            _graph.Logger,
             currentLanAddressResolver: () => IPAddress.Loopback);
         using var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -57,11 +56,12 @@ public sealed class PairingTests : IAsyncLifetime
     {
         _http.Dispose();
         await _pairing.StopAsync();
+        await _graph.DisposeAsync();
         Directory.Delete(_root, recursive: true);
     }
 
     [Fact]
-    public async Task Pairing_gives_a_valid_token_and_saves_the_device_but_not_on_refusal_or_replay()
+    public async Task Pairing_GivesAValidTokenAndSavesTheDevice_ButNotOnRefusalOrReplay()
     {
         var web = await Assert.ThrowsAsync<PairingStartException>(() => _pairing.StartWebPairingSessionAsync());
         Assert.Equal(PairingStartFailureReason.WebTunnelUnavailable, web.Reason);
@@ -83,8 +83,9 @@ public sealed class PairingTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_single_session_device_reads_status_locks_and_unlocks_until_revoked()
+    public async Task SingleSessionDevice_ReadsStatusLocksAndUnlocks_UntilRevokedOrDeleted()
     {
+        await _graph.Commands.ActivateAsync();
         var (companion, _) = await PairAsync(true, TrustDuration.SingleSession);
 
         var (code, status, _) = await SendAsync(companion, CompanionCommand.RequestStatus);
@@ -92,7 +93,8 @@ public sealed class PairingTests : IAsyncLifetime
         Assert.False(status.GetProperty("locked").GetBoolean());
 
         var (_, locked, sent) = await SendAsync(companion, CompanionCommand.Lock);
-        Assert.Equal(1, _protection.LockCount);
+        await ServicesProtectionTests.Eventually(() => _graph.Overlay.IsVisible);
+        _graph.UnlockViewModel.BeginSession(); // as the lock window on the primary display opens its unlock panel
         Assert.Equal(JsonValueKind.Null, locked.GetProperty("message").ValueKind);
         Assert.True(locked.GetProperty("locked").GetBoolean());
         Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync($"/channel/{companion.DeviceId}", sent)).StatusCode);
@@ -102,20 +104,57 @@ public sealed class PairingTests : IAsyncLifetime
         var proof = new TrustedDeviceUnlockProof(authorization.GetProperty("challengeId").GetGuid(), Convert.ToBase64String(signature));
         var (_, unlocked, _) = await SendAsync(companion, CompanionCommand.Unlock, proof);
         Assert.Equal(JsonValueKind.Null, unlocked.GetProperty("message").ValueKind);
-        Assert.Equal(new VerifiedTrustedDeviceProof(_lockScreen.CurrentAuthenticationSessionId), _lockScreen.Completed);
+        await ServicesProtectionTests.Eventually(() => !_graph.Overlay.IsVisible);
+        Assert.Equal(ProtectionState.Monitoring, _graph.StateMachine.CurrentState);
         var (_, replayedProof, _) = await SendAsync(companion, CompanionCommand.Unlock, proof);
         Assert.Equal("COMMAND_DENIED", replayedProof.GetProperty("message").GetString());
 
         await _trusted.RevokeAsync(companion.DeviceId);
         var (_, refused, _) = await SendAsync(companion, CompanionCommand.Lock);
         Assert.Equal("DEVICE_REVOKED", refused.GetProperty("message").GetString());
-        Assert.Equal(1, _protection.LockCount);
+        await _trusted.DeleteAsync(companion.DeviceId);
+        var (deletedCode, deleted, _) = await SendAsync(companion, CompanionCommand.Lock);
+        Assert.Equal((HttpStatusCode.Forbidden, "DEVICE_REVOKED"), (deletedCode, deleted.GetProperty("errorCode").GetString()));
+        Assert.False(_graph.Commands.Snapshot.IsLocked);
     }
 
     [Fact]
-    public async Task A_biometric_device_unlocks_only_with_its_biometric_key_signature()
+    public async Task DeviceList_IsSentSealedToADeviceAllowedToViewIt()
+    {
+        var (first, _) = await PairAsync(true, TrustDuration.Hours24);
+        var (second, _) = await PairAsync(true, TrustDuration.Hour1);
+
+        var (code, reply, _) = await SendAsync(second, CompanionCommand.RequestDevices);
+
+        Assert.Equal(HttpStatusCode.OK, code);
+        var devices = reply.Deserialize<DeviceSummary[]>()!;
+        Assert.Equal([(first.DeviceId, false), (second.DeviceId, true)], devices.Select(d => (d.DeviceId, d.IsThisDevice)));
+    }
+
+    [Fact]
+    public async Task OwnerApproval_CarriesTheDurationOfAQrPairing_AndThePermissionsOfAnInstalledCompanion()
+    {
+        // The owner picks one hour and unticks "view devices" wherever the window shows them.
+        var (qr, _) = await PairAsync(true, TrustDuration.Hour1, viewDevices: false);
+        var (installed, _) = await PairAsync(true, TrustDuration.Hour1, viewDevices: false, installed: true);
+
+        var all = new OwnerApprovalDecision(true, TrustDuration.Hour1).Permissions;
+        var chosen = all & ~TrustedDevicePermissions.ViewDevices;
+        Assert.Equal([(TrustDuration.Hour1, all), (TrustDuration.Permanent, chosen)], _owner.Decisions.Select(d => (d.Duration, d.Permissions)));
+        Assert.Contains(_trusted.Devices, d => d.DeviceId == qr.DeviceId && d.TrustDuration == TimeSpan.FromHours(1) && d.DevicePermissions == all);
+        Assert.Contains(_trusted.Devices, d => d.DeviceId == installed.DeviceId && d.PermanentTrust && d.DevicePermissions == chosen);
+        var (code, refused, _) = await SendAsync(installed, CompanionCommand.RequestDevices);
+        Assert.Equal((HttpStatusCode.Forbidden, "COMMAND_DENIED"), (code, refused.GetProperty("errorCode").GetString()));
+    }
+
+    [Fact]
+    public async Task BiometricDevice_UnlocksOnlyWithItsBiometricKeySignature()
     {
         var (companion, _) = await PairAsync(true, TrustDuration.Hours24);
+        await _graph.Commands.ActivateAsync();
+        await _graph.Commands.LockNowAsync();
+        await ServicesProtectionTests.Eventually(() => _graph.Overlay.IsVisible);
+        _graph.UnlockViewModel.BeginSession(); // as the lock window on the primary display opens its unlock panel
         using var biometricKey = DeviceSigningKey.Create();
         var (_, reported, _) = await SendAsync(companion, CompanionCommand.ReportBiometricCapability, new TrustedDeviceBiometricCapabilityReport(true));
         Assert.True(reported.GetProperty("capabilityReported").GetBoolean());
@@ -138,12 +177,12 @@ public sealed class PairingTests : IAsyncLifetime
                 Convert.ToBase64String(signature));
             var (_, reply, _) = await SendAsync(companion, CompanionCommand.Unlock, new { requirement = 1, response });
             Assert.Equal(signer == biometricKey, reply.GetProperty("message").ValueKind == JsonValueKind.Null);
-            Assert.Equal(signer == biometricKey, _lockScreen.Completed is not null);
+            Assert.Equal(signer == biometricKey, !_graph.Commands.Snapshot.IsLocked);
         }
     }
 
     [Fact]
-    public async Task A_known_device_resumes_natively_and_from_the_page_until_revoked()
+    public async Task KnownDevice_ResumesNativelyAndFromThePage_UntilRevoked()
     {
         var (companion, _) = await PairAsync(true, TrustDuration.Hours24);
 
@@ -161,7 +200,7 @@ public sealed class PairingTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task The_page_is_served_and_its_relayed_replies_carry_the_fields_its_script_reads()
+    public async Task CompanionPage_IsServed_AndItsRelayedRepliesCarryTheFieldsItsScriptReads()
     {
         var (companion, _) = await PairAsync(true, TrustDuration.Hour1, RelayHost);
         var page = await SendHttpAsync(HttpMethod.Get, "/companion/", null, RelayHost);
@@ -183,10 +222,12 @@ public sealed class PairingTests : IAsyncLifetime
         Assert.Equal((HttpStatusCode.Forbidden, "DEVICE_REVOKED"), (refusedCode, refused.GetProperty("errorCode").GetString()));
     }
 
-    private async Task<(Companion Companion, HttpStatusCode Status)> PairAsync(bool approve, TrustDuration duration, string? host = null)
+    private async Task<(Companion Companion, HttpStatusCode Status)> PairAsync(
+        bool approve, TrustDuration duration, string? host = null, bool viewDevices = true, bool installed = false)
     {
-        _ownerClicks.Enqueue((approve, duration));
-        var (challenge, _, _, _, _) = await _pairing.StartPairingSessionAsync();
+        _owner.Clicks.Enqueue((approve, duration, viewDevices));
+        var (challenge, _, _, _, _) = await (installed
+            ? _pairing.StartInstalledCompanionPairingSessionAsync() : _pairing.StartPairingSessionAsync());
         var companion = new Companion();
         using var ephemeral = EphemeralKeyExchange.Create();
         var (response, keys) = CompanionPairingHandshake.Begin(
@@ -297,49 +338,21 @@ public sealed class PairingTests : IAsyncLifetime
         public Task DeleteAsync() => Task.FromResult(_key = null);
     }
 
-    // The owner's choice and click in the approval window.
-    private sealed class OwnerClick(Queue<(bool Approve, TrustDuration Duration)> clicks) : IOwnerApprovalPrompt
+    // The owner's choices and click in the approval window: only what the window shows can be changed.
+    private sealed class OwnerClick : IOwnerApprovalPrompt
     {
+        public Queue<(bool Approve, TrustDuration Duration, bool ViewDevices)> Clicks { get; } = new();
+        public List<OwnerApprovalDecision> Decisions { get; } = [];
+
         public Task<OwnerApprovalDecision> RequestApprovalAsync(PairingApprovalRequest request, CancellationToken cancellationToken)
         {
-            var (approve, duration) = clicks.Dequeue();
-            var window = new OwnerApprovalViewModel(request) { SelectedDuration = TrustDurationOption.All.Single(o => o.Duration == duration) };
+            var (approve, duration, viewDevices) = Clicks.Dequeue();
+            var window = new OwnerApprovalViewModel(request);
+            if (window.ShowsDuration) window.SelectedDuration = TrustDurationOption.All.Single(o => o.Duration == duration);
+            if (window.ShowsPermissions) window.AllowViewDevices = viewDevices;
             if (approve) window.Approve();
-            return Task.FromResult(window.BuildDecision());
+            Decisions.Add(window.BuildDecision());
+            return Task.FromResult(Decisions[^1]);
         }
-    }
-
-    // The lock screen's authentication session that a trusted device's proof completes.
-    private sealed class LockScreenSession : ITrustedUnlockCompletion
-    {
-        public Guid CurrentAuthenticationSessionId { get; } = Guid.NewGuid();
-        public VerifiedTrustedDeviceProof? Completed { get; private set; }
-        public bool IsCurrentAuthenticationSession(Guid sessionId) => sessionId == CurrentAuthenticationSessionId;
-
-        public Task<bool> CompleteAsync(VerifiedTrustedDeviceProof proof, CancellationToken cancellationToken)
-        {
-            Completed = proof;
-            return Task.FromResult(true);
-        }
-    }
-
-    // The app's protection engine behind its seam (issue 7 writes the real one).
-    private sealed class RecordingProtectionCommands : IProtectionCommandService
-    {
-        public int LockCount { get; private set; }
-        public ProtectionRuntimeSnapshot Snapshot { get; private set; } = new(ProtectionState.Monitoring, true, false, false);
-        public event EventHandler<ProtectionRuntimeSnapshot>? StatusChanged;
-
-        public Task<ProtectionCommandResult> LockNowAsync(CancellationToken cancellationToken = default)
-        {
-            LockCount++;
-            Snapshot = Snapshot with { OfficialState = ProtectionState.LockedVisible };
-            StatusChanged?.Invoke(this, Snapshot);
-            return Task.FromResult(new ProtectionCommandResult(ProtectionCommandStatus.Completed, "locked"));
-        }
-
-        public Task<ProtectionCommandResult> ActivateAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<ProtectionCommandResult> SuspendAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 }
