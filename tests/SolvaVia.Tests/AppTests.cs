@@ -1,24 +1,13 @@
-using SolvaVia.Core.Commercial;
 using SolvaVia.Core.Enums;
 using SolvaVia.Core.Interfaces;
 using SolvaVia.Core.Localization;
 using SolvaVia.Core.Models;
-using SolvaVia.Infrastructure.Diagnostics;
 using SolvaVia.Infrastructure.Settings;
 using SolvaVia.Infrastructure.Storage;
-using SolvaVia.Infrastructure.Time;
-using SolvaVia.Infrastructure.WindowsHello;
-using SolvaVia.Infrastructure.TrustPolicy;
-using SolvaVia.Services.HardwareSecurity;
 using SolvaVia.Services.Lifetime;
-using SolvaVia.Services.Monitoring;
-using SolvaVia.Services.Orchestration;
 using SolvaVia.Services.OwnerExperience;
 using SolvaVia.Services.Settings;
-using SolvaVia.Services.Unlock;
-using SolvaVia.UI.Diagnostics;
 using SolvaVia.UI.Settings;
-using SolvaVia.UI.Unlock;
 
 namespace SolvaVia.Tests;
 

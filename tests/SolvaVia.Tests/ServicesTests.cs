@@ -4,18 +4,11 @@ using Microsoft.Extensions.Time.Testing;
 using SolvaVia.Core.Enums;
 using SolvaVia.Core.Interfaces;
 using SolvaVia.Core.Models;
-using SolvaVia.Infrastructure.Diagnostics;
 using SolvaVia.Infrastructure.RecoveryMedia;
 using SolvaVia.Infrastructure.Storage;
-using SolvaVia.Infrastructure.Time;
-using SolvaVia.Infrastructure.TrustPolicy;
-using SolvaVia.Services.HardwareSecurity;
 using SolvaVia.Services.Lifetime;
-using SolvaVia.Services.Monitoring;
-using SolvaVia.Services.Orchestration;
 using SolvaVia.Services.OwnerExperience;
 using SolvaVia.Services.RecoveryMedia;
-using SolvaVia.Services.Unlock;
 
 namespace SolvaVia.Tests;
 
