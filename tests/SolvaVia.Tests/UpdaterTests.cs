@@ -151,8 +151,7 @@ public sealed class UpdaterTests : IDisposable
             File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(launcher, file));
         Assert.Equal(0, (await RunAsync("dotnet", Path.Combine(launcher, "SolvaVia.Launcher.dll"))).ExitCode);
         string started = Path.Combine(_root, "versions", "1.0.0", "started");
-        for (int wait = 0; wait < 100 && !File.Exists(started); wait++) await Task.Delay(50);
-        Assert.True(File.Exists(started));
+        await ServicesProtectionTests.Eventually(() => File.Exists(started));
 
         File.WriteAllText(Path.Combine(_root, "activation.json"), JsonSerializer.Serialize(state with { LastKnownGoodVersion = null }, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
         var (exitCode, error) = await RunAsync("dotnet", Path.Combine(launcher, "SolvaVia.Launcher.dll"));
