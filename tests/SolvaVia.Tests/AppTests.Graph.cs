@@ -111,7 +111,7 @@ public sealed partial class AppTests
                 new SettingsOverlayPresentationOptionsProvider(Settings), StateMachine, clock);
             Commands = new ProtectionCommandService(Coordinator, StateMachine, Overlay, Settings, Access, preLockSafety);
             Main = new Mission105MainViewModel(Monitor, Coordinator, Overlay, new TrustEngine(TrustPolicy), UnlockViewModel,
-                windowsHello, OwnerExperience, StateMachine, Settings.Current.InactivityDelay, false, new SynchronizationContext(),
+                windowsHello, OwnerExperience, StateMachine, Settings.Current.InactivityDelay, false, new DispatcherContext(),
                 null, null, () => Access.Current.NewProtectionAllowed, Commands);
         }
 
@@ -122,6 +122,19 @@ public sealed partial class AppTests
             await Overlay.DisposeAsync();
             await Coordinator.DisposeAsync();
             await Logger.DisposeAsync();
+        }
+    }
+
+    // The WPF dispatcher's context, as App hands it to the main view model: posted callbacks run one at a
+    // time, in the order they were posted.
+    private sealed class DispatcherContext : SynchronizationContext
+    {
+        private Task _last = Task.CompletedTask;
+
+        public override void Post(SendOrPostCallback callback, object? state)
+        {
+            lock (this)
+                _last = _last.ContinueWith(_ => callback(state), TaskScheduler.Default);
         }
     }
 
