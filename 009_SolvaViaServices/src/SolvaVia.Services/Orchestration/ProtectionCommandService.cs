@@ -21,7 +21,7 @@ public sealed class ProtectionCommandService :
     private readonly IOverlayEngine _overlay;
     private readonly ISettingsService _settings;
     private readonly ICommercialAccessPolicy _access;
-    private readonly IPreLockSafetyCheck? _preLockSafety;
+    private readonly IPreLockSafetyCheck _preLockSafety;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private volatile bool _suspended;
     private volatile bool _transitioning;
@@ -33,14 +33,14 @@ public sealed class ProtectionCommandService :
         IOverlayEngine overlay,
         ISettingsService settings,
         ICommercialAccessPolicy access,
-        IPreLockSafetyCheck? preLockSafety = null)
+        IPreLockSafetyCheck preLockSafety)
     {
         _coordinator = coordinator ?? throw new ArgumentNullException(nameof(coordinator));
         _stateMachine = stateMachine ?? throw new ArgumentNullException(nameof(stateMachine));
         _overlay = overlay ?? throw new ArgumentNullException(nameof(overlay));
         _settings = settings ?? throw new ArgumentNullException(nameof(settings));
         _access = access ?? throw new ArgumentNullException(nameof(access));
-        _preLockSafety = preLockSafety;
+        _preLockSafety = preLockSafety ?? throw new ArgumentNullException(nameof(preLockSafety));
         _stateMachine.StateChanged += OnStateChanged;
     }
 
@@ -87,7 +87,7 @@ public sealed class ProtectionCommandService :
         {
             if (Snapshot.IsLocked) return ProtectionCommandStatus.AlreadyInRequestedState;
             if (!_coordinator.IsRunning) return ProtectionCommandStatus.RejectedWhileSuspended;
-            if (_preLockSafety?.Evaluate().IsSafeToLock == false) return ProtectionCommandStatus.RejectedUnsafeToLock;
+            if (!_preLockSafety.Evaluate().IsSafeToLock) return ProtectionCommandStatus.RejectedUnsafeToLock;
             return _coordinator.TryLockNow() ? ProtectionCommandStatus.Completed : ProtectionCommandStatus.Failed;
         }, cancellationToken);
 
