@@ -28,6 +28,17 @@ public sealed class ProtocolTests
         return (desktopSide, response, keys);
     }
 
+    private static PairingResponse Altered(PairingResponse response, string ephemeralPublicKeyBase64, string proofBase64) => new()
+    {
+        PairingId = response.PairingId,
+        DeviceId = response.DeviceId,
+        DisplayName = response.DisplayName,
+        Platform = response.Platform,
+        CompanionIdentityPublicKeyBase64 = response.CompanionIdentityPublicKeyBase64,
+        CompanionEphemeralPublicKeyBase64 = ephemeralPublicKeyBase64,
+        ProofOfPossessionSignatureBase64 = proofBase64,
+    };
+
     [Fact]
     public void Pairing_GivesBothSidesTheSameKeys_AndRefusesTamperingAndExpiry()
     {
@@ -39,17 +50,12 @@ public sealed class ProtocolTests
         var (tamperedSide, tamperedResponse, _) = BeginPairing();
         var forged = DeviceSigningKey.Create().Sign(Encoding.UTF8.GetBytes("forged"));
         Assert.Throws<PairingException>(() => tamperedSide.ProcessResponse(
-            new PairingResponse
-            {
-                PairingId = tamperedResponse.PairingId,
-                DeviceId = tamperedResponse.DeviceId,
-                DisplayName = tamperedResponse.DisplayName,
-                Platform = tamperedResponse.Platform,
-                CompanionIdentityPublicKeyBase64 = tamperedResponse.CompanionIdentityPublicKeyBase64,
-                CompanionEphemeralPublicKeyBase64 = tamperedResponse.CompanionEphemeralPublicKeyBase64,
-                ProofOfPossessionSignatureBase64 = Convert.ToBase64String(forged),
-            },
-            Now));
+            Altered(tamperedResponse, tamperedResponse.CompanionEphemeralPublicKeyBase64, Convert.ToBase64String(forged)), Now));
+
+        var (swappedSide, swappedResponse, _) = BeginPairing();
+        using var interceptor = EphemeralKeyExchange.Create();
+        Assert.Throws<PairingException>(() => swappedSide.ProcessResponse(
+            Altered(swappedResponse, interceptor.ExportPublicKeyBase64(), swappedResponse.ProofOfPossessionSignatureBase64), Now));
 
         var (lateSide, lateResponse, _) = BeginPairing();
         Assert.Throws<PairingException>(() => lateSide.ProcessResponse(lateResponse, Now.AddMinutes(3)));

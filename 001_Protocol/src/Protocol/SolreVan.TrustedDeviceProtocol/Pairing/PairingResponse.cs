@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -36,8 +37,8 @@ public sealed class PairingResponse
     [JsonPropertyName("strongBiometricAvailable")]
     public bool StrongBiometricAvailable { get; init; }
 
-    private static byte[] ProofBytes(Guid pairingId, string nonceBase64) =>
-        Encoding.UTF8.GetBytes($"{pairingId}|{nonceBase64}");
+    private static byte[] ProofBytes(Guid pairingId, string nonceBase64, string companionEphemeralPublicKeyBase64) =>
+        Encoding.UTF8.GetBytes($"{pairingId}|{nonceBase64}|{companionEphemeralPublicKeyBase64}");
 
     public static PairingResponse Create(
         PairingChallenge challenge,
@@ -48,7 +49,8 @@ public sealed class PairingResponse
         DevicePlatform platform,
         bool strongBiometricAvailable = false)
     {
-        var proof = companionIdentity.Sign(ProofBytes(challenge.PairingId, challenge.NonceBase64));
+        var ephemeralPublicKey = companionEphemeral.ExportPublicKeyBase64();
+        var proof = companionIdentity.Sign(ProofBytes(challenge.PairingId, challenge.NonceBase64, ephemeralPublicKey));
 
         return new PairingResponse
         {
@@ -57,17 +59,26 @@ public sealed class PairingResponse
             DisplayName = displayName,
             Platform = platform,
             CompanionIdentityPublicKeyBase64 = companionIdentity.ExportPublicKeyBase64(),
-            CompanionEphemeralPublicKeyBase64 = companionEphemeral.ExportPublicKeyBase64(),
+            CompanionEphemeralPublicKeyBase64 = ephemeralPublicKey,
             ProofOfPossessionSignatureBase64 = Convert.ToBase64String(proof),
             StrongBiometricAvailable = strongBiometricAvailable
         };
     }
 
-    public bool VerifyProofOfPossession(string expectedNonceBase64) =>
-        DeviceSigningKey.Verify(
-            CompanionIdentityPublicKeyBase64,
-            ProofBytes(PairingId, expectedNonceBase64),
-            Convert.FromBase64String(ProofOfPossessionSignatureBase64));
+    public bool VerifyProofOfPossession(string expectedNonceBase64)
+    {
+        try
+        {
+            return DeviceSigningKey.Verify(
+                CompanionIdentityPublicKeyBase64,
+                ProofBytes(PairingId, expectedNonceBase64, CompanionEphemeralPublicKeyBase64),
+                Convert.FromBase64String(ProofOfPossessionSignatureBase64));
+        }
+        catch (Exception ex) when (ex is FormatException or CryptographicException)
+        {
+            return false;
+        }
+    }
 
     public string ToJson() => JsonSerializer.Serialize(this, JsonOptions);
 

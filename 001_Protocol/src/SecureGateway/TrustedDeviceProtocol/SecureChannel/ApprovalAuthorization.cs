@@ -35,8 +35,17 @@ public sealed record TrustedDeviceUnlockAuthorization
     [JsonPropertyName("response")]
     public TrustedDeviceBiometricUnlockResponse? Response { get; init; }
 
+    /// <summary>Null, and not written, while the challenge is incomplete.</summary>
     [JsonPropertyName("signingPayloadBase64")]
-    public string SigningPayloadBase64 => Convert.ToBase64String(BuildSigningPayload());
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? SigningPayloadBase64
+    {
+        get
+        {
+            try { return Convert.ToBase64String(BuildSigningPayload()); }
+            catch (InvalidOperationException) { return null; }
+        }
+    }
 
     public byte[] BuildSigningPayload()
     {
