@@ -80,6 +80,10 @@ public sealed class PairingTests : IAsyncLifetime
         Assert.Equal(HttpStatusCode.Forbidden, refusedStatus);
         Assert.Null(refused.Token);
         Assert.DoesNotContain(_trusted.Devices, d => d.DeviceId == refused.DeviceId);
+
+        // The approval window fails to open (no click is queued): the companion is told, not left pending.
+        var (_, failedStatus) = await PairAsync(true, TrustDuration.Hours24, windowFails: true);
+        Assert.Equal(HttpStatusCode.Forbidden, failedStatus);
     }
 
     [Fact]
@@ -223,9 +227,9 @@ public sealed class PairingTests : IAsyncLifetime
     }
 
     private async Task<(Companion Companion, HttpStatusCode Status)> PairAsync(
-        bool approve, TrustDuration duration, string? host = null, bool viewDevices = true, bool installed = false)
+        bool approve, TrustDuration duration, string? host = null, bool viewDevices = true, bool installed = false, bool windowFails = false)
     {
-        _owner.Clicks.Enqueue((approve, duration, viewDevices));
+        if (!windowFails) _owner.Clicks.Enqueue((approve, duration, viewDevices));
         var (challenge, _, _, _, _) = await (installed
             ? _pairing.StartInstalledCompanionPairingSessionAsync() : _pairing.StartPairingSessionAsync());
         var companion = new Companion();
@@ -239,7 +243,7 @@ public sealed class PairingTests : IAsyncLifetime
 
         string route = host is null ? $"/pair/{challenge.PairingId}/status" : $"/web/pair/{challenge.PairingId}/status";
         HttpResponseMessage status;
-        while ((status = await SendHttpAsync(HttpMethod.Get, route, null, host)).StatusCode == HttpStatusCode.Accepted)
+        for (var i = 0; (status = await SendHttpAsync(HttpMethod.Get, route, null, host)).StatusCode == HttpStatusCode.Accepted && i < 100; i++)
         {
             await Task.Delay(50);
         }
@@ -286,8 +290,13 @@ public sealed class PairingTests : IAsyncLifetime
         using var ephemeral = EphemeralKeyExchange.Create();
         var request = WebSessionResumeRequest.Create(companion.DeviceId, companion.Key, ephemeral);
         var started = await ReadJsonAsync(await PostAsync("/web/session/resume/start", request.ToJson(), RelayHost));
+        string desktopEphemeralKey = started.GetProperty("desktopEphemeralPublicKey").GetString()!;
+        Assert.True(DeviceSigningKey.Verify(   // the page refuses an ephemeral key that the desktop identity did not sign
+            await _pairing.Coordinator.GetDesktopIdentityPublicKeyBase64Async(),
+            Encoding.UTF8.GetBytes($"{request.NonceBase64}|{request.CompanionEphemeralPublicKeyBase64}|{desktopEphemeralKey}"),
+            Convert.FromBase64String(started.GetProperty("signature").GetString()!)));
         var session = SecureSession.ForCompanion(SessionKeyMaterial.Derive(
-            ephemeral.DeriveSharedSecret(started.GetProperty("desktopEphemeralPublicKey").GetString()!),
+            ephemeral.DeriveSharedSecret(desktopEphemeralKey),
             Convert.FromBase64String(request.NonceBase64)));
         var complete = await PostAsync(
             $"/web/session/resume/{started.GetProperty("resumeId").GetGuid()}/complete",

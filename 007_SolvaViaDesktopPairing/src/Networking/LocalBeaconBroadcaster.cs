@@ -130,7 +130,14 @@ public sealed class LocalBeaconBroadcaster : IAsyncDisposable
         }
 
         // Send the limited broadcast, then the directed broadcast of the host's /24.
-        await udp.SendAsync(payload, new IPEndPoint(IPAddress.Broadcast, _beaconPort), ct).ConfigureAwait(false);
+        try
+        {
+            await udp.SendAsync(payload, new IPEndPoint(IPAddress.Broadcast, _beaconPort), ct).ConfigureAwait(false);
+        }
+        catch (SocketException)
+        {
+            // As below: the directed broadcast is still tried.
+        }
         foreach (var directed in DirectedBroadcastAddresses(hostIp))
         {
             ct.ThrowIfCancellationRequested();

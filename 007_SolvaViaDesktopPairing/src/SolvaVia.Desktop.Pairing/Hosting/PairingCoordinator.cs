@@ -142,8 +142,10 @@ public sealed class PairingCoordinator
 
         // Fire-and-forget the approval prompt; the companion's POST has already
         // returned Accepted. The approval token flows in so a superseding/cancelled
-        // challenge can dismiss the dialog immediately.
-        _ = RunApprovalAsync(pending, shortCode, purpose, approvalToken);
+        // challenge can dismiss the dialog immediately. A prompt or save that fails ends as Denied.
+        _ = RunApprovalAsync(pending, shortCode, purpose, approvalToken).ContinueWith(
+            _ => _outcomes[pending.PairingId] = new PairStatusResult(PairStatusOutcome.Denied, null, null),
+            CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
 
         return Task.FromResult(PairPostOutcome.Accepted);
     }

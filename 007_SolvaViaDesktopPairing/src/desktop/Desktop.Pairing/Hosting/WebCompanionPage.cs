@@ -554,7 +554,16 @@ internal static class WebCompanionPage
       if (response.status === 403) throw codedError("SESSION_INVALID");
       if (!response.ok) throw codedError("PC_UNAVAILABLE");
       const started = await response.json();
-      if (!started?.resumeId || !started?.desktopEphemeralPublicKey) {
+      if (!started?.resumeId || !started?.desktopEphemeralPublicKey || !started?.signature || !pairingState.desktopIdentityKey) {
+        throw codedError("SESSION_INVALID");
+      }
+      const desktopIdentity = await crypto.subtle.importKey(
+        "spki", base64ToBytes(pairingState.desktopIdentityKey), { name: "ECDSA", namedCurve: "P-256" }, false, ["verify"]);
+      if (!await crypto.subtle.verify(
+          { name: "ECDSA", hash: "SHA-256" },
+          desktopIdentity,
+          base64ToBytes(started.signature),
+          utf8.encode(nonce + "|" + ekpk + "|" + started.desktopEphemeralPublicKey))) {
         throw codedError("SESSION_INVALID");
       }
 
@@ -827,7 +836,8 @@ internal static class WebCompanionPage
           sendKey: keys.c2d,
           receiveKey: keys.d2c,
           sendCounter: 0,
-          receiveCounter: envelope.counter
+          receiveCounter: envelope.counter,
+          desktopIdentityKey: challenge.idpk
         };
         await writeState("pairing", state);
         await activate(state);
@@ -840,17 +850,17 @@ internal static class WebCompanionPage
       const identity = await getIdentity();
       const ephemeral = await crypto.subtle.generateKey({ name: "ECDH", namedCurve: "P-256" }, false, ["deriveBits"]);
       const identitySpki = new Uint8Array(await crypto.subtle.exportKey("spki", identity.publicKey));
-      const ephemeralSpki = new Uint8Array(await crypto.subtle.exportKey("spki", ephemeral.publicKey));
+      const ekpk = bytesToBase64(new Uint8Array(await crypto.subtle.exportKey("spki", ephemeral.publicKey)));
       const proof = await crypto.subtle.sign(
         { name: "ECDSA", hash: "SHA-256" }, identity.privateKey,
-        utf8.encode(`${challenge.pid}|${challenge.nonce}`));
+        utf8.encode(`${challenge.pid}|${challenge.nonce}|${ekpk}`));
       const response = {
         pid: challenge.pid,
         deviceId: identity.deviceId,
         displayName: "Téléphone Web SolreVan",
         platform: /iPad|iPhone|iPod/.test(navigator.userAgent) ? 1 : 0,
         idpk: bytesToBase64(identitySpki),
-        ekpk: bytesToBase64(ephemeralSpki),
+        ekpk,
         proof: bytesToBase64(new Uint8Array(proof))
       };
       const keys = await deriveKeys(challenge, ephemeral.privateKey);

@@ -312,7 +312,11 @@ public sealed class LocalPairingServer : IAsyncDisposable
                         Convert.FromBase64String(resumeRequest.NonceBase64));
                     Guid resumeId = Guid.NewGuid();
                     _pendingWebResumes[resumeId] = new PendingWebResume(resumeRequest.DeviceId, SecureSession.ForDesktop(keys), now.AddSeconds(30));
-                    return Results.Ok(new { resumeId, desktopEphemeralPublicKey = desktopEphemeral.ExportPublicKeyBase64() });
+                    // The desktop identity signs its ephemeral key, bound to this request, so the page can refuse any other answerer.
+                    string desktopEphemeralPublicKey = desktopEphemeral.ExportPublicKeyBase64();
+                    byte[] signature = (await _coordinator.GetIdentityAsync()).Sign(Encoding.UTF8.GetBytes(
+                        $"{resumeRequest.NonceBase64}|{resumeRequest.CompanionEphemeralPublicKeyBase64}|{desktopEphemeralPublicKey}"));
+                    return Results.Ok(new { resumeId, desktopEphemeralPublicKey, signature = Convert.ToBase64String(signature) });
                 }
                 catch (Exception ex) when (ex is FormatException or CryptographicException or ArgumentException) { return Results.BadRequest(); }
             });
@@ -496,6 +500,7 @@ public sealed class LocalPairingServer : IAsyncDisposable
             try
             {
                 await app.StartAsync();
+                Port = new Uri(app.Urls.First()).Port;  // the bound port, also when 0 asked for a free one
                 _app = app;
             }
             catch
