@@ -35,11 +35,23 @@ public sealed partial class AppTests : IDisposable
         Assert.Equal(UnlockResultStatus.Success, (await viewModel.SubmitHardwareSecurityKeyAsync()).Status);
 
         viewModel.BeginSession();
+        var canSubmitShown = new List<bool>();  // what the bound Unlock button reads on each notification
+        viewModel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(viewModel.CanSubmit)) canSubmitShown.Add(viewModel.CanSubmit); };
         Assert.Equal(UnlockResultStatus.Failure, (await viewModel.SubmitAsync("not the password".AsMemory())).Status);
         Assert.Equal(UiStrings.Get("Unlock_RequestDenied"), viewModel.StatusMessage);
+        Assert.True(canSubmitShown[^1]);
 
         Assert.Equal(UnlockResultStatus.Success, (await viewModel.SubmitAsync(Graph.Password)).Status);
         Assert.Equal(UnlockResultStatus.Success, viewModel.LastResultStatus);
+
+        // The owner cancels while the key waits for a touch: the attempt ends and the next one can be submitted.
+        viewModel.BeginSession(AuthenticationProviderType.YubiKey);
+        app.SecurityKey.Touch = new TaskCompletionSource();
+        var waiting = viewModel.SubmitHardwareSecurityKeyAsync();
+        viewModel.CancelAuthenticationAttempt();
+        app.SecurityKey.Touch.SetResult();
+        Assert.Equal(UnlockResultStatus.Cancelled, (await waiting).Status);
+        Assert.True(viewModel.CanSubmit);
     }
 
     [Fact]

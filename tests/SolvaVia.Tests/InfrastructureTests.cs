@@ -78,6 +78,9 @@ public sealed partial class InfrastructureTests : IDisposable
 
         public uint Counter { get; set; }
 
+        // When set, the key waits for the owner's touch before it answers an assertion.
+        public TaskCompletionSource? Touch { get; set; }
+
         public uint ApiVersion => 4;
 
         public Task<WindowsWebAuthnRegistrationResponse> MakeCredentialAsync(
@@ -113,10 +116,11 @@ public sealed partial class InfrastructureTests : IDisposable
             return Task.FromResult(new WindowsWebAuthnRegistrationResponse(_credentialId, attestation.Encode(), 1));
         }
 
-        public Task<WindowsWebAuthnAssertionResponse> GetAssertionAsync(
+        public async Task<WindowsWebAuthnAssertionResponse> GetAssertionAsync(
             IntPtr windowHandle, string relyingPartyId, byte[] clientDataJson, byte[][] allowedCredentialIds,
             CancellationToken cancellationToken)
         {
+            if (Touch is not null) await Touch.Task;
             Counter++;
             var authenticatorData = AuthenticatorData(relyingPartyId, 0x01);
             var signature = _key.SignData(
@@ -124,7 +128,7 @@ public sealed partial class InfrastructureTests : IDisposable
                 HashAlgorithmName.SHA256,
                 DSASignatureFormat.Rfc3279DerSequence);
             // A non-discoverable credential: webauthn.dll reports no user handle (cbUserId 0).
-            return Task.FromResult(new WindowsWebAuthnAssertionResponse(_credentialId, authenticatorData, signature, []));
+            return new WindowsWebAuthnAssertionResponse(_credentialId, authenticatorData, signature, []);
         }
 
         private byte[] AuthenticatorData(string relyingPartyId, byte flags) =>

@@ -154,6 +154,12 @@ public partial class UnlockPanel : UserControl
                     return;
                 }
 
+                if (CancelAuthenticationButton.IsKeyboardFocusWithin)
+                {
+                    CancelAuthenticationRequested?.Invoke(this, EventArgs.Empty);
+                    return;
+                }
+
                 UnlockRequested?.Invoke(this, EventArgs.Empty);
                 break;
             case UnlockInteractionAction.KeepOverlayOpen:

@@ -356,7 +356,7 @@ public partial class App : Application
         _accessibility = null;
         if (_pairingService is not null)
         {
-            _pairingService.StopAsync();
+            Task.Run(_pairingService.StopAsync).GetAwaiter().GetResult();  // the server and tunnel are down before the process ends
             _pairingService = null;
         }
 

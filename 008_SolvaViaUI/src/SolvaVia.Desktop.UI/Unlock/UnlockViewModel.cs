@@ -524,15 +524,13 @@ public sealed class UnlockViewModel : INotifyPropertyChanged
         }
         finally
         {
-            if (ReferenceEquals(session, CurrentSession))
+            IsBusy = false;  // also when a cancel replaced the session: the new one must be able to submit
+            if (ReferenceEquals(session, CurrentSession) && !isStaleSelection)
             {
-                IsBusy = false;
-                if (!isStaleSelection)
-                {
-                    PasswordFocusRequested?.Invoke(this, EventArgs.Empty);
-                }
+                PasswordFocusRequested?.Invoke(this, EventArgs.Empty);
             }
             Volatile.Write(ref _submitReservation, 0);
+            OnPropertyChanged(nameof(CanSubmit));
         }
     }
 

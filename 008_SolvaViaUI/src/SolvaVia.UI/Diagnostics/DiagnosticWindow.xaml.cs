@@ -107,6 +107,10 @@ public partial class DiagnosticWindow
                 null,
                 _viewModel.Report.ExportCorrelationId));
         }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            _viewModel.StatusMessage = UiStrings.Format("Diagnostic_ExportFailedFormat", exception.GetType().Name);
+        }
         finally
         {
             _busy = false;

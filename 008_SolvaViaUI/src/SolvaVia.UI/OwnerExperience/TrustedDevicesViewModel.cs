@@ -414,20 +414,21 @@ public sealed class TrustedDevicesViewModel : INotifyPropertyChanged
             return;
         }
 
-        await RefreshRecoveryMediaCandidatesAsync(cancellationToken).ConfigureAwait(true);
-        var selectedCandidate = SelectedRecoveryMediaCandidate;
-        if (selectedCandidate is null)
-        {
-            StatusMessage = UiStrings.Get("RecoveryMedia_NoCandidateSelected");
-            return;
-        }
-
-        var friendlyName = string.IsNullOrWhiteSpace(NewRecoveryMediaFriendlyName)
-            ? selectedCandidate.DisplayLabel
-            : NewRecoveryMediaFriendlyName;
+        // Busy from the candidate refresh on, so a second click cannot create the media again.
         IsRecoveryMediaOperationBusy = true;
         try
         {
+            await RefreshRecoveryMediaCandidatesAsync(cancellationToken).ConfigureAwait(true);
+            var selectedCandidate = SelectedRecoveryMediaCandidate;
+            if (selectedCandidate is null)
+            {
+                StatusMessage = UiStrings.Get("RecoveryMedia_NoCandidateSelected");
+                return;
+            }
+
+            var friendlyName = string.IsNullOrWhiteSpace(NewRecoveryMediaFriendlyName)
+                ? selectedCandidate.DisplayLabel
+                : NewRecoveryMediaFriendlyName;
             var result = await _recoveryMediaService
                 .CreateAsync(selectedCandidate.DriveLetter, friendlyName, cancellationToken).ConfigureAwait(true);
             StatusMessage = result.Message;

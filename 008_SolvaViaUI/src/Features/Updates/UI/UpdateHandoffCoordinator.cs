@@ -20,7 +20,7 @@ internal sealed record UpdateHandoffProcessFacts(
         Environment.ProcessId,
         Environment.ProcessPath,
         updater.Id,
-        updater.MainModule?.FileName,
+        updater.HasExited ? null : updater.MainModule?.FileName,  // an exited process has no module to read
         !updater.HasExited,
         pipe.IsConnected,
         PipeIdentity.IsClient(pipe, updater.Id));

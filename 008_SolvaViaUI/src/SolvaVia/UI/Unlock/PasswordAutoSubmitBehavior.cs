@@ -24,8 +24,11 @@ public static class PasswordAutoSubmitBehavior
             typeof(DispatcherTimer),
             typeof(PasswordAutoSubmitBehavior));
 
-    private static bool IsPlausibleAttempt(PasswordBox passwordBox) =>
-        passwordBox.SecurePassword.Length >= 8;
+    private static bool IsPlausibleAttempt(PasswordBox passwordBox)
+    {
+        using var password = passwordBox.SecurePassword;  // each read is a fresh copy
+        return password.Length >= 8;
+    }
 
     public static void SetAutoSubmitTarget(DependencyObject element, Button? value) =>
         element.SetValue(AutoSubmitTargetProperty, value);

@@ -399,11 +399,11 @@ public partial class SettingsWindow : Window
                     return;
                 }
             }
-            await _ownerExperienceSettingsService.SaveAsync(new OwnerExperienceSettings(1, _viewModel.DiscreetModeEnabled));
             var result = await _settingsService.SaveAsync(requested);
             _viewModel.ValidationMessage = result.Message;
             if (result.IsSuccess)
             {
+                await _ownerExperienceSettingsService.SaveAsync(new OwnerExperienceSettings(1, _viewModel.DiscreetModeEnabled));
                 Application.Current.Resources["CyberReducedMotionEnabled"] = requested.ReducedMotionEnabled;
                 Application.Current.Resources["CyberAmbientVisualPreset"] = requested.AmbientVisualPreset;
                 Application.Current.Resources["CyberCustomAmbientEnabled"] = requested.CustomAmbientEnabled;
