@@ -207,7 +207,8 @@ public sealed class ApplicationLogger : IApplicationLogger
         for (var index = 0; ; index++)
         {
             var path = Path.Combine(LogDirectory, FilePrefix + day + (index == 0 ? "" : "-" + index) + FileExtension);
-            var length = File.Exists(path) ? new FileInfo(path).Length : 0;
+            // The active file's size counts the batch's lines not yet written to disk.
+            var length = path == _activeFilePath ? _activeFileSize : File.Exists(path) ? new FileInfo(path).Length : 0;
             if (length == 0 || length + incomingBytes <= _settings.MaximumFileSizeBytes)
             {
                 _activeFileSize = length;
