@@ -133,6 +133,22 @@ public sealed class ServicesTests : IDisposable
         Assert.Equal(new[] { "Confirm", "Authorize", "StopProtection", "CloseWindows", "DisposeTray", "Shutdown" }, authorized.Steps);
     }
 
+    [Fact]
+    public async Task Exit_TheSessionEndingWhileTheOwnerIsAsked_ShutsDownEvenWhenTheOwnerCancels()
+    {
+        var owner = new TaskCompletionSource<ShutdownAuthorizationResult>();
+        var steps = new ShutdownSteps(owner.Task);
+        var lifetime = new ApplicationLifetimeService(steps);
+        var ownerExit = lifetime.RequestExitAsync();
+        var sessionEnding = lifetime.ShutdownForSessionEndingAsync();
+
+        owner.SetResult(ShutdownAuthorizationResult.Cancelled);
+
+        Assert.Equal(ApplicationExitResult.Cancelled, await ownerExit);
+        Assert.Equal(ApplicationExitResult.Completed, await sessionEnding);
+        Assert.Equal(new[] { "Confirm", "Authorize", "StopProtection", "CloseWindows", "DisposeTray", "Shutdown" }, steps.Steps);
+    }
+
     private async Task<(RecoveryMediaService Media, RemovableDrive Drive, TemporaryRecoveryGrantService Grants)> NewRecoveryMediaAsync(
         TimeProvider time)
     {
@@ -171,13 +187,15 @@ public sealed class ServicesTests : IDisposable
     }
 
     // The WPF shell's shutdown adapter: the owner confirms and authorizes.
-    private sealed class ShutdownSteps(ShutdownAuthorizationResult authorization) : IApplicationShutdownAdapter
+    private sealed class ShutdownSteps(Task<ShutdownAuthorizationResult> authorization) : IApplicationShutdownAdapter
     {
+        public ShutdownSteps(ShutdownAuthorizationResult authorization) : this(Task.FromResult(authorization)) { }
+
         public List<string> Steps { get; } = [];
 
         public Task<bool> ConfirmExitAsync(CancellationToken cancellationToken = default) => Step("Confirm", true);
         public Task<ShutdownAuthorizationResult> AuthorizeExitAsync(CancellationToken cancellationToken = default) =>
-            Step("Authorize", authorization);
+            Step("Authorize", authorization).Unwrap();
         public Task StopProtectionAsync(CancellationToken cancellationToken = default) => Step("StopProtection", 0);
         public Task CloseWindowsAsync(CancellationToken cancellationToken = default) => Step("CloseWindows", 0);
         public Task DisposeTrayAsync(CancellationToken cancellationToken = default) => Step("DisposeTray", 0);

@@ -44,12 +44,23 @@ public sealed partial class ShutdownCoordinator : IApplicationShutdownCoordinato
     {
         lock (_sync)
         {
-            if (_activeExit is not null) return _activeExit;
+            // A session ending waits on a pending owner exit, and exits anyway if the owner cancels it or fails to authenticate.
+            if (_activeExit is not null) return requiresUserAuthorization ? _activeExit : ExitAfterAsync(_activeExit, cancellationToken);
 
             _isShuttingDown = true;
             _activeExit = ExitCoreAsync(requiresUserAuthorization, cancellationToken);
             return _activeExit;
         }
+    }
+
+    private async Task<ApplicationExitResult> ExitAfterAsync(
+        Task<ApplicationExitResult> pendingExit,
+        CancellationToken cancellationToken)
+    {
+        var result = await pendingExit.ConfigureAwait(false);
+        return result is ApplicationExitResult.Cancelled or ApplicationExitResult.AuthenticationFailed
+            ? await GetOrStartExitAsync(requiresUserAuthorization: false, cancellationToken).ConfigureAwait(false)
+            : result;
     }
 
     private async Task<ApplicationExitResult> ExitCoreAsync(
