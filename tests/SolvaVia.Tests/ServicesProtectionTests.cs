@@ -6,6 +6,7 @@ using SolvaVia.Core.Models;
 using SolvaVia.Infrastructure.Storage;
 using SolvaVia.Infrastructure.TrustPolicy;
 using SolvaVia.Services.Entitlement;
+using SolvaVia.Services.Lifetime;
 using SolvaVia.Services.Orchestration;
 using SolvaVia.Services.Unlock;
 
@@ -69,6 +70,17 @@ public sealed class ServicesProtectionTests : IAsyncLifetime
 
         await Eventually(() => _app.Overlay.IsVisible);
         Assert.Equal(2, _app.Presenters.Visible.Count);
+    }
+
+    [Fact]
+    public async Task LockWindows_ProtectionResumesEvenWhenWindowsFailsToLock()
+    {
+        await _app.Commands.ActivateAsync();
+        var windowsLock = new WindowsSessionLockService(_app.Commands, _app.Overlay, new FailingSessionLocker());
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => windowsLock.LockWindowsAsync());
+
+        Assert.True(_app.Commands.Snapshot is { IsRunning: true, IsSuspended: false, OfficialState: ProtectionState.Monitoring });
     }
 
     [Fact]
@@ -156,7 +168,7 @@ public sealed class ServicesProtectionTests : IAsyncLifetime
         Assert.True(condition());
     }
 
-    // Doubles stand only where Windows sits: idle time, the displays and the overlay windows.
+    // Doubles stand only where Windows sits: idle time, the displays, the overlay windows and the session lock.
     internal sealed class IdleDouble : IIdleTimeProvider
     {
         public TimeSpan Idle { get; set; }
@@ -170,6 +182,12 @@ public sealed class ServicesProtectionTests : IAsyncLifetime
             new DisplayDescriptor("left", new DisplayBounds(0, 0, 1920, 1080), 96, 96, isPrimary: true),
             new DisplayDescriptor("right", new DisplayBounds(1920, 0, 1920, 1080), 96, 96, isPrimary: false),
         ];
+    }
+
+    // LockWorkStation (Windows), failing.
+    private sealed class FailingSessionLocker : IWindowsSessionLocker
+    {
+        public bool TryLock() => throw new InvalidOperationException();
     }
 
     internal sealed class PresenterFactoryDouble : IOverlayPresenterFactory

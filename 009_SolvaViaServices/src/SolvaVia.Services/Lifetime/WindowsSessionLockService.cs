@@ -32,10 +32,15 @@ public sealed class WindowsSessionLockService : IWindowsSessionLockService
                 var suspend = await _protection.SuspendAsync(cancellationToken).ConfigureAwait(false);
                 if (suspend.Status == ProtectionCommandStatus.Failed) return false;
             }
-            await _overlay.HideAsync(CancellationToken.None).ConfigureAwait(false);
-            var locked = _windows.TryLock();
-            if (before.IsRunning) await _protection.ActivateAsync(CancellationToken.None).ConfigureAwait(false);
-            return locked;
+            try
+            {
+                await _overlay.HideAsync(CancellationToken.None).ConfigureAwait(false);
+                return _windows.TryLock();
+            }
+            finally
+            {
+                if (before.IsRunning) await _protection.ActivateAsync(CancellationToken.None).ConfigureAwait(false);
+            }
         }
         finally { _gate.Release(); }
     }
