@@ -218,11 +218,14 @@ public sealed class LockCoordinator : ILockCoordinator
     public async ValueTask DisposeAsync()
     {
         lock (_sync) if (_isDisposed) return;
-        Stop();
-        _signalChannel.Complete();
-        _inputInterceptor.Dispose();
-        await _inactivityMonitor.DisposeAsync().ConfigureAwait(false);
-        lock (_sync) _isDisposed = true;
+        try { Stop(); }
+        finally
+        {
+            _signalChannel.Complete();
+            _inputInterceptor.Dispose();
+            await _inactivityMonitor.DisposeAsync().ConfigureAwait(false);
+            lock (_sync) _isDisposed = true;
+        }
     }
 
     private async Task ConsumeSignalsAsync(CancellationToken cancellationToken)
