@@ -24,6 +24,11 @@ public sealed class TrustPolicyAvailabilityService : ITrustPolicyAvailabilitySer
     {
         var registeredFamilies = GetRegisteredFamilies();
         var availableNowFamilies = GetAvailableNowFamilies();
+        // A trusted phone that counts (active, unexpired, allowed to unlock) can unlock now; it has no presence to probe.
+        if (registeredFamilies.Contains(AuthenticationFactorFamily.TrustedDevice))
+        {
+            availableNowFamilies.Add(AuthenticationFactorFamily.TrustedDevice);
+        }
         var availableTrustWeight = registeredFamilies.Sum(TrustWeights.For);
         var availableDistinctFamilies = registeredFamilies.Count;
 
