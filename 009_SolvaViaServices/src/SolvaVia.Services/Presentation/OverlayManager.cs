@@ -139,9 +139,10 @@ public sealed class OverlayManager : IOverlayManager
                 else
                 {
                     var presenter = _presenterFactory.Create(layout);
+                    // Held before staging, so that the rollback below closes it when staging fails.
+                    _presenters.Add(layout.Monitor, presenter); UpdateCount();
                     await presenter.StageAsync(layout, session.Presentation, cancellationToken)
                         .ConfigureAwait(false);
-                    _presenters.Add(layout.Monitor, presenter); UpdateCount();
                 }
             }
             catch (Exception exception) { errors.Add(exception); break; }
