@@ -115,6 +115,7 @@ public sealed class InactivityMonitor : IInactivityMonitor, IAsyncDisposable
             _armedGeneration = null;
             _cycleGeneration++;
             _lastError = null;
+            _lastRefusedStatus = null;
             _stopRequested = false;
             _isRunning = true;
         }
@@ -317,6 +318,7 @@ public sealed class InactivityMonitor : IInactivityMonitor, IAsyncDisposable
                 _cycleGeneration++;
                 cycleGeneration = _cycleGeneration;
                 _armedGeneration = null;
+                _lastRefusedStatus = null;
             }
 
             _currentIdleDuration = idleTimeResult.IdleTime;
