@@ -242,6 +242,8 @@ public sealed class InactivityMonitor : IInactivityMonitor, IAsyncDisposable
         }
         finally
         {
+            // Before the run is released: a run started after it must not have its state stopped.
+            _stateMachine.StopMonitoring();
             lock (_sync)
             {
                 if (ReferenceEquals(_monitoringCancellation, monitoringCancellation))
@@ -256,7 +258,6 @@ public sealed class InactivityMonitor : IInactivityMonitor, IAsyncDisposable
             }
 
             monitoringCancellation.Dispose();
-            _stateMachine.StopMonitoring();
         }
     }
 
