@@ -115,6 +115,7 @@ public sealed class InactivityMonitor : IInactivityMonitor, IAsyncDisposable
             _armedGeneration = null;
             _cycleGeneration++;
             _lastError = null;
+            _lastRefusedStatus = null;
             _stopRequested = false;
             _isRunning = true;
         }
@@ -241,6 +242,8 @@ public sealed class InactivityMonitor : IInactivityMonitor, IAsyncDisposable
         }
         finally
         {
+            // Before the run is released: a run started after it must not have its state stopped.
+            _stateMachine.StopMonitoring();
             lock (_sync)
             {
                 if (ReferenceEquals(_monitoringCancellation, monitoringCancellation))
@@ -255,7 +258,6 @@ public sealed class InactivityMonitor : IInactivityMonitor, IAsyncDisposable
             }
 
             monitoringCancellation.Dispose();
-            _stateMachine.StopMonitoring();
         }
     }
 
@@ -317,6 +319,7 @@ public sealed class InactivityMonitor : IInactivityMonitor, IAsyncDisposable
                 _cycleGeneration++;
                 cycleGeneration = _cycleGeneration;
                 _armedGeneration = null;
+                _lastRefusedStatus = null;
             }
 
             _currentIdleDuration = idleTimeResult.IdleTime;
