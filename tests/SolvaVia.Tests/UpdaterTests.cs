@@ -159,6 +159,20 @@ public sealed class UpdaterTests : IDisposable
         Assert.Contains(LauncherResolver.ExecutablePathFor(_root, "1.1.0"), error);
     }
 
+    [Fact]
+    public async Task VersionStore_RemovesAnUnreferencedVersion_AndNoneWhileTheActivationStateCannotBeRead()
+    {
+        var versions = new ApplicationVersionStore(_layout.Updates);
+        await versions.EnsureInitialisedAsync("1.1.0");
+        foreach (string version in new[] { "1.0.0", "1.1.0" })
+            WritePayload(versions.DirectoryForVersion(version), version, "payload");
+        Assert.True(await versions.TryRemoveVersionAsync("1.0.0"));
+
+        File.WriteAllText(versions.StateFilePath, File.ReadAllText(versions.StateFilePath)[..20]);
+        Assert.False(await versions.TryRemoveVersionAsync("1.1.0"));
+        Assert.True(versions.VersionExists("1.1.0"));
+    }
+
     [Theory]
     [InlineData(false, UpdateOutcomeStatus.RolledBack, UpdateStage.RolledBack, "1.0.0")]
     [InlineData(true, UpdateOutcomeStatus.Committed, UpdateStage.Committed, "1.1.0")]

@@ -337,7 +337,7 @@ public sealed class ApplicationVersionStore
         try
         {
             var state = await ReadUnsynchronisedAsync(cancellationToken).ConfigureAwait(false);
-            if (state is not null &&
+            if (state is null ||
                 (string.Equals(state.ActiveVersion, version, StringComparison.OrdinalIgnoreCase) ||
                  string.Equals(state.PreviousVersion, version, StringComparison.OrdinalIgnoreCase) ||
                  string.Equals(state.PendingVersion, version, StringComparison.OrdinalIgnoreCase) ||
