@@ -59,6 +59,7 @@ public enum UpdateCheckStatus
 public enum UpdateOutcomeStatus
 {
     NoUpdateInFlight,
+    InstallLaunched,
     Committed,
     InstallFailed,
     RejectedBeforeInstall,

@@ -129,7 +129,7 @@ public sealed class UpdateResilienceCoordinator
       }
 
       await LogAsync("Install", "Launched", targetVersion, cancellationToken).ConfigureAwait(false);
-      return new UpdateOutcome(UpdateOutcomeStatus.Committed, "Installateur lancé ; la validation aura lieu au prochain démarrage.", targetVersion);
+      return new UpdateOutcome(UpdateOutcomeStatus.InstallLaunched, "Installateur lancé ; la validation aura lieu au prochain démarrage.", targetVersion);
    }
 
    /// <summary>Appelé au démarrage : valide ou annule une mise à jour en attente.</summary>
