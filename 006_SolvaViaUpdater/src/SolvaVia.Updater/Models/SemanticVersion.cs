@@ -64,7 +64,7 @@ public sealed class SemanticVersion : IComparable<SemanticVersion>, IEquatable<S
 
     public bool Equals(SemanticVersion? other) => CompareTo(other) == 0;
     public override bool Equals(object? obj) => obj is SemanticVersion other && Equals(other);
-    public override int GetHashCode() => Value.GetHashCode(StringComparison.Ordinal);
+    public override int GetHashCode() => HashCode.Combine(Major, Minor, Patch);
     public override string ToString() => Value;
 
     public static bool operator ==(SemanticVersion? left, SemanticVersion? right) => left is null ? right is null : left.Equals(right);
