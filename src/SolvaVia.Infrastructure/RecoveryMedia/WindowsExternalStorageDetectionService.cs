@@ -87,10 +87,10 @@ public sealed class WindowsExternalStorageDetectionService : IExternalStorageDet
         return Task.FromResult<RecoveryMediaBinding?>(new RecoveryMediaBinding(1, Convert.ToBase64String(hash)));
     }
 
-    private static List<RemovableVolume> FindVolumes()
+    private static List<ExternalVolume> FindVolumes()
     {
         var systemRoot = Path.GetPathRoot(Environment.SystemDirectory);
-        var volumes = new List<RemovableVolume>();
+        var volumes = new List<ExternalVolume>();
         foreach (var drive in DriveInfo.GetDrives())
         {
             try
@@ -106,7 +106,7 @@ public sealed class WindowsExternalStorageDetectionService : IExternalStorageDet
                 if (kind == RecoveryMediaKind.Unknown) continue;
                 var writable = GetVolumeInformationW(drive.Name, null, 0, out _, out _, out var flags, null, 0)
                     && (flags & FileReadOnlyVolume) == 0;
-                volumes.Add(new RemovableVolume(drive.Name, drive.VolumeLabel, kind, drive.TotalSize, writable));
+                volumes.Add(new ExternalVolume(drive.Name, drive.VolumeLabel, kind, drive.TotalSize, writable));
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {
@@ -145,7 +145,7 @@ public sealed class WindowsExternalStorageDetectionService : IExternalStorageDet
         return new StorageDevice(busType, incursSeekPenalty, serial);
     }
 
-    private sealed record RemovableVolume(string Root, string Label, RecoveryMediaKind Kind, long CapacityBytes, bool IsWritable);
+    private sealed record ExternalVolume(string Root, string Label, RecoveryMediaKind Kind, long CapacityBytes, bool IsWritable);
 
     private sealed record StorageDevice(int BusType, bool? IncursSeekPenalty, string SerialNumber);
 
