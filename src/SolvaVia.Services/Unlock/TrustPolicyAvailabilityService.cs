@@ -32,7 +32,7 @@ public sealed class TrustPolicyAvailabilityService : ITrustPolicyAvailabilitySer
         var availableTrustWeight = registeredFamilies.Sum(TrustWeights.For);
         var availableDistinctFamilies = registeredFamilies.Count;
 
-        var thresholds = Enum.GetValues<TrustPolicyLevel>()
+        var levelAvailability = Enum.GetValues<TrustPolicyLevel>()
             .ToDictionary(
                 level => level,
                 level =>
@@ -45,7 +45,7 @@ public sealed class TrustPolicyAvailabilityService : ITrustPolicyAvailabilitySer
         return new TrustPolicyAvailability(
             availableTrustWeight,
             availableDistinctFamilies,
-            thresholds,
+            levelAvailability,
             registeredFamilies.ToArray(),
             availableNowFamilies.ToArray());
     }
