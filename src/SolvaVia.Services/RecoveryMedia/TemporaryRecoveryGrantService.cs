@@ -57,7 +57,7 @@ public sealed class TemporaryRecoveryGrantService : ITemporaryRecoveryGrantServi
             TemporaryRecoveryGrantState? loaded = await _repository.LoadAsync(cancellationToken).ConfigureAwait(false);
             if (loaded is null)
             {
-                byte[] key = RandomNumberGenerator.GetBytes(32);
+                byte[] key = RandomNumberGenerator.GetBytes(TemporaryRecoveryGrantAuthenticator.AuthenticationKeySizeBytes);
                 loaded = new TemporaryRecoveryGrantState(StateVersion, Guid.NewGuid(), key, now, []);
                 await _repository.SaveAsync(loaded, cancellationToken).ConfigureAwait(false);
             }
@@ -268,7 +268,7 @@ public sealed class TemporaryRecoveryGrantService : ITemporaryRecoveryGrantServi
                     .ConfigureAwait(false);
             }
 
-            if (artifact.FormatVersion != 1
+            if (artifact.FormatVersion != TemporaryRecoveryGrantAuthenticator.CurrentFormatVersion
                 || !TemporaryRecoveryGrantAuthenticator.Verify(artifact, state.AuthenticationKey))
             {
                 return await DeniedAsync(TemporaryRecoveryGrantValidationOutcome.MalformedGrant)
