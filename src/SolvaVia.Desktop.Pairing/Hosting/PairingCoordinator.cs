@@ -32,7 +32,7 @@ public sealed class PairingCoordinator
     // precisely the action that binds a long-term trusted identity, so
     // serialising it is also the safer default.
     //
-    // Watch periyodik bildirim varyantı ortak SDK kısıtı olduğu için desteklenmiyor (PERM-3).
+    // A watch's periodic-notification variant is not supported: the shared SDK does not allow it.
     private const TrustedDevicePermissions SupportedCompanionPermissions =
         TrustedDevicePermissions.Unlock |
         TrustedDevicePermissions.Lock |
@@ -49,7 +49,7 @@ public sealed class PairingCoordinator
     // UI cannot relabel a tray request as a permanent one.
     private PairingPurpose _activePurpose = PairingPurpose.WebCompanionTemporary;
     // Cancels the in-flight owner-approval prompt when the challenge is superseded
-    // (a new QR is shown) or explicitly cancelled (EkranKoruyucu.4v). Without this
+    // (a new QR is shown) or explicitly cancelled. Without this
     // the WPF dialog stays bound to the old HWND/QR forever.
     private CancellationTokenSource? _activeApprovalCancellation;
     private readonly ConcurrentDictionary<Guid, SecureSession> _liveSessions = new();
@@ -94,14 +94,14 @@ public sealed class PairingCoordinator
             _activePurpose = purpose;
         }
 
-        var qrPng = QrCodeRenderer.RenderPng(challenge, 10);
+        var qrPng = QrCodeRenderer.RenderPng(challenge, QrCodeRenderer.DefaultPixelsPerModule);
         return (challenge, qrPng, challenge.ComputeShortCode());
     }
 
     /// <summary>
-    /// Processes an incoming POST /pair/complete body. Returns quickly so the
+    /// Processes an incoming POST /pair body. Returns quickly so the
     /// companion is not blocked on the owner's approval (which can take seconds).
-    /// The companion polls /pair/status for the outcome.
+    /// The companion polls /pair/{pairingId}/status for the outcome.
     /// </summary>
     public Task<PairPostOutcome> HandlePairPostAsync(PairingResponse response, CancellationToken cancellationToken)
     {
@@ -177,7 +177,7 @@ public sealed class PairingCoordinator
         catch (OperationCanceledException)
         {
             // The challenge was superseded or explicitly cancelled while the owner
-            // prompt was open (EkranKoruyucu.4v). Record Expired so no credential
+            // prompt was open. Record Expired so no credential
             // is issued and the status endpoint reports a terminal state.
             _outcomes[pending.PairingId] = new PairStatusResult(PairStatusOutcome.Expired, null, null);
             return;
@@ -199,7 +199,7 @@ public sealed class PairingCoordinator
         }
 
         // A known identity that is revoked, or that now presents a different key,
-        // is never re-paired here (PERM-2). The owner has to remove the device first.
+        // is never re-paired here. The owner has to remove the device first.
         var existing = _trustedDeviceService.Devices.FirstOrDefault(device => device.DeviceId == pending.DeviceId);
         if (existing is not null &&
             (existing.DeviceStatus == TrustedDeviceStatus.Revoked ||
@@ -237,14 +237,14 @@ public sealed class PairingCoordinator
         if (existing is null)
         {
             // A session-only pairing is kept for its token's lifetime, so its commands find the device.
-            var (isTrusted, expiresAfter) = trustDuration == TrustDuration.SingleSession
+            var (isPermanent, expiresAfter) = trustDuration == TrustDuration.SingleSession
                 ? (false, TrustTokenIssuer.SingleSessionTokenLifetime)
                 : TrustDurationMapping.ToCoreTrust(trustDuration);
 
             await _trustedDeviceService.AddAsync(
                 pending.DisplayName,
                 TrustedDeviceType.Mobile,
-                isTrusted,
+                isPermanent,
                 expiresAfter,
                 permissions,
                 pending.CompanionPublicKeyBase64,
@@ -276,7 +276,7 @@ public sealed class PairingCoordinator
     /// browser submitted.
     ///
     /// Cancellation is idempotent: a second call after the challenge is gone
-    /// is a no-op (EkranKoruyucu.4v).
+    /// is a no-op.
     /// </summary>
     public void CancelActivePairing(Guid pairingId)
     {
