@@ -40,7 +40,7 @@ public sealed class LocalPairingServer : IAsyncDisposable
     private readonly IApplicationEventLogger? _applicationLogger;
     private readonly string? _companionApkFilePath;
     private readonly Func<bool> _isCompanionInstallEnabled;
-    private readonly Func<System.Net.IPAddress> _currentLanAddressResolver;
+    private readonly Func<IPAddress> _currentLanAddressResolver;
     private readonly SemaphoreSlim _startLock = new(1, 1);
     private readonly ConcurrentDictionary<Guid, PendingWebResume> _pendingWebResumes = new();
     private readonly ConcurrentDictionary<string, DateTimeOffset> _seenWebResumeProofs = new(StringComparer.Ordinal);
@@ -79,7 +79,7 @@ public sealed class LocalPairingServer : IAsyncDisposable
         IApplicationEventLogger? applicationLogger = null,
         string? companionApkFilePath = null,
         Func<bool>? isCompanionInstallEnabled = null,
-        Func<System.Net.IPAddress>? currentLanAddressResolver = null)
+        Func<IPAddress>? currentLanAddressResolver = null)
     {
         _coordinator = coordinator;
         _commandHandler = commandHandler;
@@ -190,8 +190,8 @@ public sealed class LocalPairingServer : IAsyncDisposable
                     }
 
                     var approved = new WebPairingApproved(status.DeviceId.Value, status.Token.ToJson(), Environment.MachineName);
-                    SealedMessage sealed1 = SecureChannelCodec.SealResponse(session, approved);
-                    return Results.Ok(new WireSealedMessage(sealed1.Counter, Convert.ToBase64String(sealed1.Ciphertext)));
+                    SealedMessage sealedMessage = SecureChannelCodec.SealResponse(session, approved);
+                    return Results.Ok(new WireSealedMessage(sealedMessage.Counter, Convert.ToBase64String(sealedMessage.Ciphertext)));
                 }
 
                 return status.Outcome switch
@@ -364,9 +364,9 @@ public sealed class LocalPairingServer : IAsyncDisposable
                         };
                 }
                 if (command != CompanionCommand.RequestStatus && errorCode is null) errorCode = "COMMAND_DENIED";
-                if (errorCode is not null) return CreateWebResumeResult(pending.Session, new WebChannelError(errorCode), StatusCodes.Status403Forbidden);
+                if (errorCode is not null) return CreateSealedResult(pending.Session, new WebChannelError(errorCode), StatusCodes.Status403Forbidden);
                 _coordinator.RegisterSession(pending.DeviceId, pending.Session);
-                return CreateWebResumeResult(pending.Session, new WebResumeAccepted(true), StatusCodes.Status200OK);
+                return CreateSealedResult(pending.Session, new WebResumeAccepted(true), StatusCodes.Status200OK);
             });
 
             // The browser page, served through the relay, sends the same sealed commands to /web/channel.
@@ -444,8 +444,8 @@ public sealed class LocalPairingServer : IAsyncDisposable
 
                     if (command == CompanionCommand.Lock)
                     {
-                        bool canLock = await _commandHandler.LockAsync(deviceId, ct);
-                        rejectionReason = canLock ? null : "COMMAND_DENIED";
+                        bool locked = await _commandHandler.LockAsync(deviceId, ct);
+                        rejectionReason = locked ? null : "COMMAND_DENIED";
                     }
                     else if (command == CompanionCommand.Unlock)
                     {
@@ -457,14 +457,14 @@ public sealed class LocalPairingServer : IAsyncDisposable
                         TrustedDeviceUnlockAuthorization? authorization = CreateUnlockAuthorization(device);
                         if (authorization is not null)
                         {
-                            return CreateWebResumeResult(session, authorization, StatusCodes.Status200OK);
+                            return CreateSealedResult(session, authorization, StatusCodes.Status200OK);
                         }
 
                         rejectionReason = "COMMAND_DENIED";
                     }
                     else if (command == CompanionCommand.RequestDevices)
                     {
-                        return CreateWebResumeResult(session, await _commandHandler.GetDevicesAsync(deviceId, ct), StatusCodes.Status200OK);
+                        return CreateSealedResult(session, await _commandHandler.GetDevicesAsync(deviceId, ct), StatusCodes.Status200OK);
                     }
                 }
 
@@ -492,7 +492,7 @@ public sealed class LocalPairingServer : IAsyncDisposable
                     snapshot = snapshot with { Message = rejectionReason };
                 }
 
-                return CreateWebResumeResult(session, snapshot, StatusCodes.Status200OK);
+                return CreateSealedResult(session, snapshot, StatusCodes.Status200OK);
             };
             app.MapPost("/channel/{deviceId:guid}", channel);
             app.MapPost("/web/channel/{deviceId:guid}", channel);
@@ -538,16 +538,16 @@ public sealed class LocalPairingServer : IAsyncDisposable
             if (expiry <= now) _seenWebResumeProofs.TryRemove(fingerprint, out _);
     }
 
-    private static IResult CreateWebResumeResult(SecureSession session, object payload, int statusCode)
+    private static IResult CreateSealedResult(SecureSession session, object payload, int statusCode)
     {
-        SealedMessage sealed1 = SecureChannelCodec.SealResponse(session, payload);
-        return Results.Json(new WireSealedMessage(sealed1.Counter, Convert.ToBase64String(sealed1.Ciphertext)), statusCode: statusCode);
+        SealedMessage sealedMessage = SecureChannelCodec.SealResponse(session, payload);
+        return Results.Json(new WireSealedMessage(sealedMessage.Counter, Convert.ToBase64String(sealedMessage.Ciphertext)), statusCode: statusCode);
     }
 
     private static IResult CreateDeniedResult(HttpRequest request, SecureSession session, string errorCode)
     {
-        SealedMessage sealed1 = SecureChannelCodec.SealResponse(session, new WebChannelError(errorCode));
-        return Results.Json(new WireSealedMessage(sealed1.Counter, Convert.ToBase64String(sealed1.Ciphertext)), statusCode: StatusCodes.Status403Forbidden);
+        SealedMessage sealedMessage = SecureChannelCodec.SealResponse(session, new WebChannelError(errorCode));
+        return Results.Json(new WireSealedMessage(sealedMessage.Counter, Convert.ToBase64String(sealedMessage.Ciphertext)), statusCode: StatusCodes.Status403Forbidden);
     }
 
     private static IResult ServeWebCompanion(HttpContext context)
@@ -725,11 +725,10 @@ public sealed class LocalPairingServer : IAsyncDisposable
                 return false;
             }
 
-            bool unlocked = await _commandHandler.UnlockAsync(
+            return await _commandHandler.UnlockAsync(
                 device.DeviceId,
                 new VerifiedTrustedDeviceProof(standard.Authorization.AuthenticationSessionId.Value),
                 cancellationToken).ConfigureAwait(false);
-            return unlocked;
         }
 
         if (payload is null ||
@@ -802,11 +801,10 @@ public sealed class LocalPairingServer : IAsyncDisposable
             return false;
         }
 
-        bool biometricResult = await _commandHandler.UnlockAsync(
+        return await _commandHandler.UnlockAsync(
             device.DeviceId,
             new VerifiedTrustedDeviceProof(response.AuthenticationSessionId),
             cancellationToken).ConfigureAwait(false);
-        return biometricResult;
     }
 
     private static bool VerifyStandardProof(TrustedDevice device, TrustedDeviceUnlockAuthorization authorization, TrustedDeviceUnlockProof proof)
