@@ -100,7 +100,7 @@ public sealed class ManifestVerifier
         if (document.RootElement.ValueKind != JsonValueKind.Object || document.RootElement.EnumerateObject().Select(p => p.Name).Distinct(StringComparer.Ordinal).Count() != document.RootElement.EnumerateObject().Count())
             throw new InvalidDataException("MANIFEST_INVALID");
         BridgeManifest manifest = JsonSerializer.Deserialize<BridgeManifest>(bytes, BridgePolicy.Json) ?? throw new InvalidDataException("MANIFEST_INVALID");
-        if (manifest.SchemaVersion != 1 || manifest.Product != "SolvaVia" || manifest.Channel != _configuration.Channel || manifest.PublishedAt == default || manifest.PublishedAt > DateTimeOffset.UtcNow.AddMinutes(10) || manifest.Size is <= 0 or > 536870912 || manifest.Sha256 is null || !System.Text.RegularExpressions.Regex.IsMatch(manifest.Sha256, @"\A[0-9A-Fa-f]{64}\z") || manifest.Urgency is not ("NORMAL" or "CRITICAL"))
+        if (manifest.SchemaVersion != 1 || manifest.Product != "SolvaVia" || manifest.Channel != _configuration.Channel || manifest.PublishedAt == default || manifest.PublishedAt > DateTimeOffset.UtcNow.AddMinutes(10) || manifest.Size is <= 0 or > BridgePolicy.MaximumPackageBytes || manifest.Sha256 is null || !System.Text.RegularExpressions.Regex.IsMatch(manifest.Sha256, @"\A[0-9A-Fa-f]{64}\z") || manifest.Urgency is not ("NORMAL" or "CRITICAL"))
             throw new InvalidDataException("MANIFEST_INVALID");
         BridgePolicy.Version(manifest.LatestVersion);
         if (manifest.MinimumSupportedVersion is not null) BridgePolicy.Version(manifest.MinimumSupportedVersion);

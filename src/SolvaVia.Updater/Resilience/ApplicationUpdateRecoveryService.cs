@@ -179,13 +179,13 @@ public sealed class ApplicationUpdateRecoveryService
         // devient la sauvegarde saine.
         try
         {
-            string? path = await _configuration.CaptureAsync(cancellationToken).ConfigureAwait(false);
-            if (string.IsNullOrWhiteSpace(path))
+            string? snapshot = await _configuration.CaptureAsync(cancellationToken).ConfigureAwait(false);
+            if (string.IsNullOrWhiteSpace(snapshot))
                 return;
 
             DateTimeOffset now = _timeProvider.GetUtcNow();
             await _configurationLastKnownGood.SaveAsync(
-                new LastKnownGoodRecord(version, path, FileLastKnownGoodStore.ComputeSnapshotHash(path), now, now, null),
+                new LastKnownGoodRecord(version, snapshot, FileLastKnownGoodStore.ComputeSnapshotHash(snapshot), now, now, null),
                 cancellationToken).ConfigureAwait(false);
         }
         catch (Exception exception)
