@@ -4,8 +4,8 @@ namespace SolvaVia.Updater.Models;
 
 /// <summary>
 /// The restart-survivable record of an in-flight or concluded update, persisted at
-/// <c>%ProgramData%\ScreenShield21\Update\update-journal.json</c> (architecture &#xA7;17.4). Recovery keys
-/// off <see cref="Stage"/>: a journal left in <see cref="UpdateStage.Applying"/> by a crash is resumed or rolled
+/// <c>%LOCALAPPDATA%\SolvaVia\Updates\update.journal.json</c>. Recovery keys
+/// off <see cref="Stage"/>: a journal left in <see cref="UpdateStage.InstallLaunched"/> by a crash is resumed or rolled
 /// back by the next recovery pass, and <see cref="StartupAttempts"/> feeds the crash-loop counter.
 /// </summary>
 public sealed record UpdateJournalEntry(
@@ -18,7 +18,7 @@ public sealed record UpdateJournalEntry(
     [property: JsonPropertyName("startupAttempts")] int StartupAttempts = 0,
     [property: JsonPropertyName("detail")] string? Detail = null);
 /// <summary>
-/// The last-known-good record retained before an update (architecture &#xA7;17.4). Points at a
+/// The last-known-good record retained before an update. Points at a
 /// <i>complete</i> application package plus the settings snapshot, and is "keep-able" once an accepted update's
 /// health has confirmed for <c>UpdatePolicy.KeepLastKnownGoodUntilHealthyDays</c>.
 /// </summary>
@@ -32,10 +32,10 @@ public sealed record LastKnownGoodRecord(
 /// <summary>Outcome of the post-update health verification of touchpoints that do not require a logon session.</summary>
 /// <remarks>
 /// <para>
-/// Architecture &#xA7;17.3: the client, tray and logon provider are verified from the interactive user session
+/// The client, tray and logon provider are verified from the interactive user session
 /// only, so the post-update <i>health</i> phase — which runs under SYSTEM — verifies the server, the service
 /// registration, the token-keys directory and crash counters, and leaves the interactive touchpoints to the
-/// user-session phase. It moves <c>UpdateStage.PostUpdateHealth</c> → <c>UpdateStage.Committing</c> and is
+/// user-session phase. It moves <c>UpdateStage.AwaitingHealthCheck</c> → <c>UpdateStage.Committed</c> and is
 /// <em>required</em> to have passed before <see cref="Models.LastKnownGoodRecord"/> may be discarded.
 /// </para>
 /// </remarks>

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace SolvaVia.Updater.Models;
 
-/// <summary>An update whose package has been validated down to <see cref="AuthenticityStatus.Verified"/>.</summary>
+/// <summary>An update whose package has been validated down to <see cref="AuthenticityStatus.Valid"/>.</summary>
 public sealed record VerifiedUpdate(
     [property: JsonPropertyName("manifest")] UpdateManifest Manifest,
     [property: JsonPropertyName("packagePath")] string PackagePath,
@@ -12,7 +12,7 @@ public sealed record AuthenticityResult(
     [property: JsonPropertyName("status")] AuthenticityStatus Status,
     [property: JsonPropertyName("detail")] string Detail)
 {
-    /// <summary>No authenticity verification has been configured yet (Stage-2 baseline).</summary>
+    /// <summary>No authenticity verification has been configured yet.</summary>
     public static AuthenticityResult NotPresent(string detail) =>
         new(AuthenticityStatus.NotPresent, detail);
 }
