@@ -64,7 +64,7 @@ public sealed class SessionResumeResponse
         if (!unsigned.HasValidShape())
             throw new ArgumentException("Outcome, error code and Desktop ephemeral key were inconsistent.");
 
-        var signed = new SessionResumeResponse
+        return new SessionResumeResponse
         {
             DeviceId = unsigned.DeviceId,
             RequestNonceBase64 = unsigned.RequestNonceBase64,
@@ -76,7 +76,6 @@ public sealed class SessionResumeResponse
             SignatureBase64 = Convert.ToBase64String(
                 desktopIdentity.Sign(unsigned.BuildSigningPayload()))
         };
-        return signed;
     }
 
     private bool HasValidShape()
