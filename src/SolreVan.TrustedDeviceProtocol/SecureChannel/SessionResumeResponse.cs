@@ -87,10 +87,10 @@ public sealed class SessionResumeResponse
                 !string.IsNullOrWhiteSpace(DesktopEphemeralPublicKeyBase64),
             SessionResumeOutcome.TokenRevoked =>
                 DesktopEphemeralPublicKeyBase64 is null &&
-                ErrorCode is "DEVICE_SUSPENDED" or "DEVICE_REVOKED",
+                ErrorCode is SessionResumeErrorCodes.DeviceSuspended or SessionResumeErrorCodes.DeviceRevoked,
             SessionResumeOutcome.TokenExpired =>
                 DesktopEphemeralPublicKeyBase64 is null &&
-                ErrorCode == "SESSION_EXPIRED",
+                ErrorCode == SessionResumeErrorCodes.SessionExpired,
             _ => false
         };
     }
