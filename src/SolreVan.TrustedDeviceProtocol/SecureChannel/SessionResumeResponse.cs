@@ -64,7 +64,7 @@ public sealed class SessionResumeResponse
         if (!unsigned.HasValidShape())
             throw new ArgumentException("Outcome, error code and Desktop ephemeral key were inconsistent.");
 
-        var signed = new SessionResumeResponse
+        return new SessionResumeResponse
         {
             DeviceId = unsigned.DeviceId,
             RequestNonceBase64 = unsigned.RequestNonceBase64,
@@ -76,7 +76,6 @@ public sealed class SessionResumeResponse
             SignatureBase64 = Convert.ToBase64String(
                 desktopIdentity.Sign(unsigned.BuildSigningPayload()))
         };
-        return signed;
     }
 
     private bool HasValidShape()
@@ -88,10 +87,10 @@ public sealed class SessionResumeResponse
                 !string.IsNullOrWhiteSpace(DesktopEphemeralPublicKeyBase64),
             SessionResumeOutcome.TokenRevoked =>
                 DesktopEphemeralPublicKeyBase64 is null &&
-                ErrorCode is "DEVICE_SUSPENDED" or "DEVICE_REVOKED",
+                ErrorCode is SessionResumeErrorCodes.DeviceSuspended or SessionResumeErrorCodes.DeviceRevoked,
             SessionResumeOutcome.TokenExpired =>
                 DesktopEphemeralPublicKeyBase64 is null &&
-                ErrorCode == "SESSION_EXPIRED",
+                ErrorCode == SessionResumeErrorCodes.SessionExpired,
             _ => false
         };
     }
