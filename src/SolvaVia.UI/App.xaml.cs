@@ -173,7 +173,7 @@ public partial class App : Application
         _commercialEntitlementMonitor = new CommercialEntitlementFileMonitor(commercialDirectory, entitlement);
 
         var sessionLocker = new WindowsSessionLocker();
-        var viewModel = new Mission105MainViewModel(monitor, lockCoordinator, overlay, trustEngine, unlockViewModel, windowsHello,
+        var viewModel = new MainViewModel(monitor, lockCoordinator, overlay, trustEngine, unlockViewModel, windowsHello,
             ownerExperience, stateMachine, settings.Current.InactivityDelay, false, SynchronizationContext.Current!, sessionLocker,
             null, () => access.Current.NewProtectionAllowed, commands);
         var pairingCoordinator = new PairingCoordinator(new DesktopIdentityProvider(new DpapiKeyStore()), trustedDevices,

@@ -34,7 +34,7 @@ public partial class MainWindow : Window
     private const double ExpandedSidebarWidth = 230;
     private const double CollapsedSidebarWidth = 72;
 
-    private readonly Mission105MainViewModel _viewModel;
+    private readonly MainViewModel _viewModel;
     private readonly ISettingsService _settingsService;
     private readonly IOwnerExperienceSettingsService _ownerExperienceSettingsService;
     private readonly IApplicationWindowCoordinator _windowCoordinator;
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
     private bool _wasMinimized;
 
     public MainWindow(
-        Mission105MainViewModel viewModel,
+        MainViewModel viewModel,
         ISettingsService settingsService,
         IOwnerExperienceSettingsService ownerExperienceSettingsService,
         IApplicationWindowCoordinator windowCoordinator,
@@ -1068,9 +1068,9 @@ public partial class MainWindow : Window
 
     private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs eventArgs)
     {
-        if (eventArgs.PropertyName is nameof(Mission105MainViewModel.IsRunning) or
-            nameof(Mission105MainViewModel.CurrentState) or
-            nameof(Mission105MainViewModel.WindowTitle))
+        if (eventArgs.PropertyName is nameof(MainViewModel.IsRunning) or
+            nameof(MainViewModel.CurrentState) or
+            nameof(MainViewModel.WindowTitle))
         {
             QueueProtectionSnapshotRefresh();
             return;
@@ -1083,13 +1083,13 @@ public partial class MainWindow : Window
 
         switch (eventArgs.PropertyName)
         {
-            case nameof(Mission105MainViewModel.LastError):
+            case nameof(MainViewModel.LastError):
                 _accessibility.AnnounceStatus(LastErrorText, _viewModel.LastError, assertive: true);
                 break;
-            case nameof(Mission105MainViewModel.UnlockStatus):
+            case nameof(MainViewModel.UnlockStatus):
                 _accessibility.AnnounceStatus(UnlockStatusText, _viewModel.UnlockStatus);
                 break;
-            case nameof(Mission105MainViewModel.WindowsHelloStatus):
+            case nameof(MainViewModel.WindowsHelloStatus):
                 _accessibility.AnnounceStatus(WindowsHelloStatusText, _viewModel.WindowsHelloStatus);
                 break;
         }

@@ -60,7 +60,7 @@ public sealed partial class AppTests
         public OverlayEngine Overlay { get; private set; } = null!;
         public CommercialAccessPolicy Access { get; } = new();
         public ProtectionCommandService Commands { get; private set; } = null!;
-        public Mission105MainViewModel Main { get; private set; } = null!;
+        public MainViewModel Main { get; private set; } = null!;
 
         public static async Task<Graph> StartAsync(string root, TimeProvider? time = null)
         {
@@ -110,7 +110,7 @@ public sealed partial class AppTests
                 new DisplayManager(new ServicesProtectionTests.TwoDisplays(), new DisplayChangeDetector(), clock, Logger),
                 new SettingsOverlayPresentationOptionsProvider(Settings), StateMachine, clock);
             Commands = new ProtectionCommandService(Coordinator, StateMachine, Overlay, Settings, Access, preLockSafety);
-            Main = new Mission105MainViewModel(Monitor, Coordinator, Overlay, new TrustEngine(TrustPolicy), UnlockViewModel,
+            Main = new MainViewModel(Monitor, Coordinator, Overlay, new TrustEngine(TrustPolicy), UnlockViewModel,
                 windowsHello, OwnerExperience, StateMachine, Settings.Current.InactivityDelay, false, new DispatcherContext(),
                 null, null, () => Access.Current.NewProtectionAllowed, Commands);
         }

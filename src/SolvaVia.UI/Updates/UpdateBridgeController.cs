@@ -25,7 +25,7 @@ public sealed class UpdateBridgeController : INotifyPropertyChanged,IDisposable
  readonly BridgeLayout _layout;readonly UpdateChannelConfiguration _updateConfiguration;readonly BridgeLog _log;readonly BridgeClient _client;readonly BridgeCheckStore _store;readonly CancellationTokenSource _stop=new(); readonly System.Threading.SemaphoreSlim _operation=new(1,1);
  VerifiedOffer? _offer;string? _job;bool _busy,_banner,_started;string _statusKey="Bridge_Idle";volatile bool _handoff;StreamWriter? _commitWriter;NamedPipeServerStream? _pipe;
  readonly BridgeApplyGate _applyGate=new();readonly TrustedUpdateShutdown _trustedShutdown;readonly UpdateHandoffProtectionCommands _handoffCommands;
- readonly Mission105MainViewModel? _runtimeModel;
+ readonly MainViewModel? _runtimeModel;
  Guid _userUpdateRequest;
  TrustedExitPermission? _exitPermission;
  bool _trustedCleanupStarted;
@@ -185,7 +185,7 @@ public sealed class UpdateBridgeController : INotifyPropertyChanged,IDisposable
  public UpdateBridgeController(Dispatcher dispatcher,IProtectionCommandService protection,IOverlayEngine overlay,IApplicationLifetimeService lifetime,ISettingsService settings,ILocalNotificationService notifications,INotifyPropertyChanged? runtimeChanges=null)
  {
   _dispatcher=dispatcher;_protection=protection;_overlay=overlay;_lifetime=lifetime;_runtimeChanges=runtimeChanges;
-  _runtimeModel=runtimeChanges as Mission105MainViewModel;
+  _runtimeModel=runtimeChanges as MainViewModel;
   _trustedShutdown=lifetime as TrustedUpdateShutdown;
   _handoffCommands=protection as UpdateHandoffProtectionCommands;
   _maintenance=_runtimeModel?.UpdateMaintenance;

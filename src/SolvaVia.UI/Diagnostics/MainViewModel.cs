@@ -15,10 +15,10 @@ using System.Threading;
 namespace SolvaVia.UI.Diagnostics;
 
 /// <summary>
-/// Mission 105 validation model. It exercises the same core coordinator,
+/// Main window model. It exercises the same core coordinator,
 /// overlay engine and unlock subsystem as the final product.
 /// </summary>
-public sealed class Mission105MainViewModel : INotifyPropertyChanged, IAsyncDisposable, ITrustedUnlockCompletion
+public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable, ITrustedUnlockCompletion
 {
     private const int MaximumLogEntries = 30;
     private const string ErrorDetailHint = "Le détail technique reste dans Paramètres → Avancé → Diagnostics.";
@@ -56,7 +56,7 @@ public sealed class Mission105MainViewModel : INotifyPropertyChanged, IAsyncDisp
     public ObservableCollection<string> TechnicalLog { get; } = new();
     public bool IsValidationMode { get; }
 
-    public Mission105MainViewModel(
+    public MainViewModel(
         IInactivityMonitor monitor,
         ILockCoordinator coordinator,
         IOverlayEngine overlayEngine,
