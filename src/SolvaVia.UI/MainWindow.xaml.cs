@@ -1063,7 +1063,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        throw new InvalidOperationException("Mission107RecoveryProbe");
+        throw new InvalidOperationException("RecoveryProbe");
     }
 
     private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs eventArgs)

@@ -4,7 +4,7 @@ using SolreVan.TrustedDeviceProtocol.SecureChannel;
 using SolvaVia.Desktop.Pairing.Hosting;
 using SolvaVia.Core.Models;
 
-public sealed class SprintJCompanionCommandHandler : ICompanionCommandHandler
+public sealed class DisabledCompanionCommandHandler : ICompanionCommandHandler
 {
     public Task<bool> UnlockAsync(Guid deviceId, VerifiedTrustedDeviceProof proof, CancellationToken cancellationToken) =>
         Task.FromResult(false);
