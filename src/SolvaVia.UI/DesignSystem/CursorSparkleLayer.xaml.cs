@@ -233,10 +233,10 @@ public partial class CursorSparkleLayer : UserControl
 
     private void FollowPointer(double x, double y)
     {
-        AnimateTranslate(GlowTranslate, x, y, 380);
-        AnimateTranslate(HaloTranslate, x, y, 720);
-        AnimateOpacity(CursorGlow, 0.18);
-        AnimateOpacity(CursorHalo, 0.09);
+        AnimateTranslate(GlowTranslate, x, y, CursorSparkle.GlowGlideMilliseconds);
+        AnimateTranslate(HaloTranslate, x, y, CursorSparkle.HaloGlideMilliseconds);
+        AnimateOpacity(CursorGlow, CursorSparkle.GlowPeakOpacity);
+        AnimateOpacity(CursorHalo, CursorSparkle.HaloPeakOpacity);
     }
 
     private void Spawn(double x, double y)
@@ -287,7 +287,7 @@ public partial class CursorSparkleLayer : UserControl
 
     private void FadeOut()
     {
-        var duration = new Duration(TimeSpan.FromMilliseconds(900));
+        var duration = new Duration(TimeSpan.FromMilliseconds(CursorSparkle.SettleMilliseconds));
         FadeElement(CursorGlow, duration);
         FadeElement(CursorHalo, duration);
 
