@@ -42,10 +42,10 @@ public static class AmbientVisualPolicy
             return profile;
         }
 
-        var animationScale = Math.Clamp(animationDensityPercent, 50, 150) / 100.0;
-        var motionScale = Math.Clamp(motionIntensityPercent, 50, 125) / 100.0;
-        var glowScale = Math.Clamp(glowIntensityPercent, 60, 140) / 100.0;
-        var backgroundScale = Math.Clamp(backgroundVisibilityPercent, 70, 115) / 100.0;
+        var animationScale = Math.Clamp(animationDensityPercent, ApplicationSettings.MinimumAmbientAnimationDensityPercent, ApplicationSettings.MaximumAmbientAnimationDensityPercent) / 100.0;
+        var motionScale = Math.Clamp(motionIntensityPercent, ApplicationSettings.MinimumAmbientMotionIntensityPercent, ApplicationSettings.MaximumAmbientMotionIntensityPercent) / 100.0;
+        var glowScale = Math.Clamp(glowIntensityPercent, ApplicationSettings.MinimumAmbientGlowIntensityPercent, ApplicationSettings.MaximumAmbientGlowIntensityPercent) / 100.0;
+        var backgroundScale = Math.Clamp(backgroundVisibilityPercent, ApplicationSettings.MinimumAmbientBackgroundVisibilityPercent, ApplicationSettings.MaximumAmbientBackgroundVisibilityPercent) / 100.0;
         return profile with
         {
             LayerIntensity = Math.Clamp(profile.LayerIntensity * glowScale, 0.60, 1.55),

@@ -52,7 +52,7 @@ public sealed record ApplicationSettings
         bool classicWindowChromeEnabled = false,
         ProtectionPresentationMode protectionPresentationMode = ProtectionPresentationMode.Visible)
     {
-        if (version != 3)
+        if (version != SettingsVersion.Current)
         {
             throw new NotSupportedException("La version des paramètres n'est pas prise en charge.");
         }
@@ -199,7 +199,7 @@ public sealed record ApplicationSettings
     {
         return new SettingsRecord(
             this.Version,
-            (long)this.InactivityDelay.Ticks,
+            this.InactivityDelay.Ticks,
             this.PasswordEnabled,
             this.WindowsHelloEnabled,
             this.StartWithWindows,
@@ -318,7 +318,7 @@ public sealed record ApplicationSettings
     public static ApplicationSettings CreateDefault()
     {
         return new ApplicationSettings(
-            3,
+            SettingsVersion.Current,
             TimeSpan.FromMinutes(2),
             passwordEnabled: true,
             windowsHelloEnabled: false,
@@ -331,7 +331,7 @@ public sealed record ApplicationSettings
             soundVolumePercent: DefaultSoundVolumePercent,
             reducedMotionEnabled: false,
             protectionShortcut: null,
-            uiCultureName: "fr-CA",
+            uiCultureName: UiCulturePolicy.DefaultCultureName,
             ambientVisualPreset: AmbientVisualPreset.Light,
             customAmbientEnabled: false,
             ambientBackgroundVisibilityPercent: DefaultAmbientBackgroundVisibilityPercent,

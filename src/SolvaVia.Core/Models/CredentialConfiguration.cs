@@ -11,7 +11,13 @@ public sealed record CredentialConfiguration
         }
 
         FilePath = Path.GetFullPath(filePath);
-        Policy = policy ?? new CredentialPolicy(8, 128, 210000, 3, null, null);
+        Policy = policy ?? new CredentialPolicy(
+            CredentialPolicy.DefaultMinimumLength,
+            CredentialPolicy.DefaultMaximumLength,
+            CredentialPolicy.DefaultPbkdf2Iterations,
+            CredentialPolicy.DefaultFreeAttempts,
+            null,
+            null);
     }
 
     public string FilePath { get; }
