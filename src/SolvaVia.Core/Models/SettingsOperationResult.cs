@@ -1,7 +1,7 @@
 namespace SolvaVia.Core.Models
 {
     /// <summary>
-    /// Результат чтения, сохранения или инициализации настроек.
+    /// Résultat d'une lecture, d'un enregistrement ou d'une initialisation des paramètres.
     /// </summary>
     public sealed record SettingsOperationResult(bool IsSuccess, ApplicationSettings Settings, string Message)
     {
