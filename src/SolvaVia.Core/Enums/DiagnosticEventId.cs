@@ -59,7 +59,7 @@ namespace SolvaVia.Core.Enums
         DiagnosticExportFailed,
         LogsCleared,
 
-        // Protección Total: security key, mobile trust, and companion commands.
+        // Security key, mobile trust, and companion commands.
         HardwareKeyEnrollmentStarted,
         HardwareKeyEnrolled,
         HardwareKeyEnrollmentFailed,
