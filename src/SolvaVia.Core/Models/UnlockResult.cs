@@ -29,7 +29,7 @@ public sealed record UnlockResult(
         => Create(
             UnlockResultStatus.NotImplemented,
             providerType,
-            "L'authentification n'est pas implementee.");
+            "L'authentification n'est pas implementee dans la Mission 102.");
 
     public static UnlockResult Cancelled(
         AuthenticationProviderType providerType,
