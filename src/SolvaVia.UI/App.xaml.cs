@@ -282,7 +282,7 @@ public partial class App : Application
                 configurationLastKnownGood,
                 configuration,
                 updateLogger,
-                3).ResolveAtStartupAsync(runningVersion).ConfigureAwait(true);
+                ApplicationUpdateRecoveryService.DefaultMaximumHealthAttempts).ResolveAtStartupAsync(runningVersion).ConfigureAwait(true);
             if (recovery.Action != ApplicationRecoveryAction.None && applicationLogger is not null)
             {
                 await applicationLogger.WriteAsync(new ApplicationEvent(DateTimeOffset.UtcNow,
@@ -304,7 +304,7 @@ public partial class App : Application
                 new ProcessUpdateInstaller(),
                 updateLogger,
                 UpdateSignaturePolicy.DiagnosticSha256,
-                3);
+                UpdateResilienceCoordinator.DefaultMaximumStartupAttempts);
             await resilience.ResolvePendingUpdateAsync(runningVersion).ConfigureAwait(true);
         }
         catch (Exception exception)
